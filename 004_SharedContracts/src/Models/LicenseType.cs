@@ -1,0 +1,13 @@
+namespace Shared.Contracts.Models;
+
+public enum LicenseType
+{
+    /// <summary>
+    /// Custom = 99 leaves room for new tiers without renumbering.
+    /// </summary>
+    Trial = 0,
+    Basic = 1,
+    Professional = 2,
+    Enterprise = 3,
+    Custom = 99
+}
