@@ -1,7 +1,6 @@
 using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
-using Applebackuptool.Server.Network.Tls;
 using Shared.Contracts.Models;
 
 namespace BackupClient.Network;

@@ -212,6 +212,45 @@ public sealed class RestBackupApiClient : IBackupApiClient, IDisposable
         return await response.Content.ReadFromJsonAsync<BackupCompleteResponse>(ct)!;
     }
 
+    /// <summary>
+    /// Completes the backup within <paramref name="timeout"/>. After a dropped connection, a timeout
+    /// or a server error the request may already have been applied, so the job status is asked
+    /// first and the request is sent again only while the job is not completed.
+    /// </summary>
+    public async Task<BackupCompleteResponse> CompleteBackupWithNetworkRecoveryAsync(
+        BackupCompleteRequest request,
+        TimeSpan timeout,
+        CancellationToken ct = default)
+    {
+        using var deadline = CancellationTokenSource.CreateLinkedTokenSource(ct);
+        deadline.CancelAfter(timeout);
+        for (var attempt = 1; ; attempt++)
+        {
+            try
+            {
+                return await CompleteBackupAsync(request, deadline.Token).ConfigureAwait(false);
+            }
+            catch (Exception ex) when (!deadline.IsCancellationRequested &&
+                                       ex is HttpRequestException { StatusCode: null or >= System.Net.HttpStatusCode.InternalServerError } or IOException or TaskCanceledException)
+            {
+                _logger.Warning(ex, "Yedekleme tamamlama isteği yanıtsız kaldı: {JobId} (deneme {Attempt}); iş durumu sorgulanıyor.", request.BackupJobId, attempt);
+            }
+
+            try
+            {
+                var status = await GetBackupStatusAsync(request.BackupJobId, deadline.Token).ConfigureAwait(false);
+                if (string.Equals(status?.Status, nameof(BackupJobStatus.Completed), StringComparison.OrdinalIgnoreCase))
+                    return new BackupCompleteResponse { IsSuccess = true, ErrorMessage = string.Empty };
+            }
+            catch (Exception ex) when (!deadline.IsCancellationRequested && ex is HttpRequestException or IOException or TaskCanceledException)
+            {
+                _logger.Debug(ex, "Yedekleme durumu alınamadı: {JobId}", request.BackupJobId);
+            }
+
+            await Task.Delay(GetRetryDelay(attempt), deadline.Token).ConfigureAwait(false);
+        }
+    }
+
     public async Task<BackupStatusResponse> GetBackupStatusAsync(
         string backupJobId,
         CancellationToken ct = default)
@@ -338,10 +377,10 @@ public sealed class RestBackupApiClient : IBackupApiClient, IDisposable
         return await _requestCoordinator.ExecuteAsync(
             coalesceKey,
             forceRefresh: forceRefresh,
-            bypassCooldown: false,
-            cooldownTtl: TimeSpan.FromSeconds(90),
-            shouldCacheResult: r => r is not null && r.IsValid,
-            valueFactory: async () =>
+            useSessionCacheOnSuccess: false,
+            successTtl: TimeSpan.FromSeconds(90),
+            shouldCacheSuccess: r => r is not null && r.IsValid,
+            load: async () =>
             {
                 var response = await PostJsonWithRetryAsync(
                     "license/validate",
@@ -564,10 +603,10 @@ public sealed class RestBackupApiClient : IBackupApiClient, IDisposable
         return await _requestCoordinator.ExecuteAsync(
             coalesceKey,
             forceRefresh: forceRefresh,
-            bypassCooldown: false,
-            cooldownTtl: TimeSpan.FromMinutes(4),
-            shouldCacheResult: r => r is not null,
-            valueFactory: async () =>
+            useSessionCacheOnSuccess: false,
+            successTtl: TimeSpan.FromMinutes(4),
+            shouldCacheSuccess: r => r is not null,
+            load: async () =>
             {
                 try
                 {
