@@ -106,7 +106,7 @@ public static class BackupServiceUploadEndpointPolicy
                     UseTls = e.UseTls,
                     CertificatePath = primary.CertificatePath,
                     CertificatePassword = primary.CertificatePassword,
-                    BackupDestination = BackupDestinationType.Local
+                    BackupDestination = BackupDestinationType.LocalDisk
                 });
             }
         }

@@ -104,7 +104,7 @@ public static class ClientApiServerResolver
                 Host = "localhost",
                 Port = 6443,
                 UseTls = true,
-                BackupDestination = BackupDestinationType.Local
+                BackupDestination = BackupDestinationType.LocalDisk
             };
             LogResolution("dev_localhost_fallback", server, rejectedLocal);
             return true;
@@ -138,7 +138,7 @@ public static class ClientApiServerResolver
             Host = "localhost",
             Port = 6443,
             UseTls = true,
-            BackupDestination = BackupDestinationType.Local
+            BackupDestination = BackupDestinationType.LocalDisk
         };
     }
 
@@ -232,7 +232,7 @@ public static class ClientApiServerResolver
                     Host = ep.Host.Trim(),
                     Port = p,
                     UseTls = ep.UseTls,
-                    BackupDestination = BackupDestinationType.Local
+                    BackupDestination = BackupDestinationType.LocalDisk
                 },
                 "client_config");
         }
@@ -241,7 +241,7 @@ public static class ClientApiServerResolver
         // local services in Servers are ignored.
         foreach (var s in config?.Servers ?? new List<ServerConnection>())
         {
-            if (s.BackupDestination != BackupDestinationType.Local) continue;
+            if (s.BackupDestination != BackupDestinationType.LocalDisk) continue;
             if (string.IsNullOrWhiteSpace(s.Host)) continue;
             if (!IsLikelyBackupPlatformApiListenerPort(s.Port)) continue;
             TryAdd(s, "client_config_servers");
@@ -487,7 +487,7 @@ public static class ClientApiServerResolver
                 Host = host.Trim(),
                 Port = port,
                 UseTls = useTls,
-                BackupDestination = BackupDestinationType.Local
+                BackupDestination = BackupDestinationType.LocalDisk
             };
             return true;
         }
@@ -512,7 +512,7 @@ public static class ClientApiServerResolver
             Host = uri.Host,
             Port = port2,
             UseTls = httpsScheme,
-            BackupDestination = BackupDestinationType.Local
+            BackupDestination = BackupDestinationType.LocalDisk
         };
         return true;
     }

@@ -72,7 +72,7 @@ public static class PinnedTlsHttpClientFactory
                 return 6443;
             }
 
-            return JalriDexEnvironment.NormalizeBackupApiListenPort(server.Port, useHttps: true);
+            return JalriDexEnvironment.NormalizeBackupApiListenPort(server.Port, useTls: true);
         }
 
         // Non-TLS connections expect HTTPS one port above the stored one: port 8080 gives 8081,

@@ -1094,7 +1094,7 @@ public sealed class RestBackupApiClient : IBackupApiClient, IDisposable
 
             if (!response.IsSuccessStatusCode)
             {
-                result.ErrorMessage = await response.Content.ReadAsStringAsync(ct);
+                result = result with { ErrorMessage = await response.Content.ReadAsStringAsync(ct) };
             }
         }
 
@@ -1119,7 +1119,7 @@ public sealed class RestBackupApiClient : IBackupApiClient, IDisposable
 
             if (!response.IsSuccessStatusCode)
             {
-                result.ErrorMessage = await response.Content.ReadAsStringAsync(ct);
+                result = result with { ErrorMessage = await response.Content.ReadAsStringAsync(ct) };
             }
         }
 

@@ -21,11 +21,11 @@ public static class SingleFileBackupServerUploader
     {
         var ext = Path.GetExtension(localFilePath);
         if (ext.Equals(".bak", StringComparison.OrdinalIgnoreCase))
-            return BackupTypeDto.SqlBackup;
+            return BackupTypeDto.SqlDatabase;
         if (ext.Equals(".zip", StringComparison.OrdinalIgnoreCase))
-            return BackupTypeDto.ApplicationBackup;
+            return BackupTypeDto.ZipArchive;
 
-        return BackupTypeDto.File;
+        return BackupTypeDto.Full;
     }
 
     /// <summary>

@@ -9,5 +9,7 @@ public enum LicenseType
     Basic = 1,
     Professional = 2,
     Enterprise = 3,
+    // Licence managed by the Nexus authority (NexusLicenseAuthority).
+    Nexus = 4,
     Custom = 99
 }
