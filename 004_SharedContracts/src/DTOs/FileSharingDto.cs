@@ -137,6 +137,32 @@ public sealed record FileShareLinkDto
     /// 备注
     /// </summary>
     public string? Note { get; init; }
+
+    public string Code { get; init; } = null!;
+    public string? Name { get; init; }
+    public string Mode { get; init; } = null!;
+    public string? PublicUrl { get; init; }
+    public bool Active { get; init; }
+    /// <summary>
+    /// Starts as "active" while Active starts false, so the two disagree unless both are set.
+    /// </summary>
+    public string Status { get; init; } = "active";
+    public DateTime CreatedAtUtc { get; init; }
+    public DateTime ExpiresAtUtc { get; init; }
+    public DateTime? ClosedAtUtc { get; init; }
+    /// <summary>
+    /// A char's default is '\0', which is what callers see when the server does not set it.
+    /// </summary>
+    public char EntryType { get; init; }
+    public long TotalSize { get; init; }
+    public IReadOnlyList<string> Paths { get; init; } = [];
+    public bool ContainsSymlinks { get; init; }
+    public long? MaxFileSizeBytes { get; init; }
+    public int? BatchId { get; init; }
+    /// <summary>
+    /// Defaults to empty so callers can enumerate recipients without a null check.
+    /// </summary>
+    public IReadOnlyList<string> Recipients { get; init; } = [];
 }
 
 /// <summary>

@@ -273,3 +273,12 @@ public sealed class UpdateCheckResponse
         Outcome = IsUpdateAvailable ? UpdateCheckOutcome.UpdateAvailable : UpdateCheckOutcome.NoUpdate;
     }
 }
+
+/// <summary>One reachable address of the node a licence is routed to.</summary>
+public sealed class RouteEndpointDto
+{
+    public string EndpointId { get; set; } = string.Empty;
+    public string Host { get; set; } = string.Empty;
+    public int Port { get; set; }
+    public bool UseTls { get; set; } = true;
+}

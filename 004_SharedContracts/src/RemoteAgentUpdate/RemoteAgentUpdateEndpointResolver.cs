@@ -175,3 +175,41 @@ public sealed class UpdateServerInfoDto
     [System.Text.Json.Serialization.JsonPropertyName("healthUrl")]
     public string? HealthUrl { get; set; }
 }
+
+/// <summary>Configuration files read while resolving the remote agent update endpoint.</summary>
+public static class RemoteAgentUpdateEndpointResolver
+{
+    public const string SqlClientUpdateJsonFileName = "SqlClientUpdate.json";
+
+    /// <summary>Overrides first; else next to the executable, then the SQL client data root.</summary>
+    public static IEnumerable<string> EnumerateSqlClientUpdateJsonPaths(RemoteAgentUpdateResolveRequest request)
+    {
+        if (request.PathOverrides?.SqlClientUpdateJsonPaths is { } overrides)
+            return overrides;
+
+        var paths = new List<string>();
+        if (!string.IsNullOrWhiteSpace(request.ExecutableDirectoryForSqlClientUpdateJson))
+            paths.Add(Path.Combine(request.ExecutableDirectoryForSqlClientUpdateJson, SqlClientUpdateJsonFileName));
+        paths.Add(Path.Combine(JalriDexEnvironment.SqlClientDataRoot(), SqlClientUpdateJsonFileName));
+        return paths;
+    }
+
+    public static IEnumerable<string> EnumerateSqlClientSettingsPaths(RemoteAgentUpdateResolveRequest request)
+    {
+        if (request.PathOverrides?.SqlClientSettingsJsonPaths is { } overrides)
+            return overrides;
+
+        return new[] { JalriDexEnvironment.SqlClientSettingsPath() }
+            .Concat(InstalledProductNames.EnumerateSqlClientSettingsJsonInProgramFiles());
+    }
+
+    public static IEnumerable<string> EnumerateClientConfigPaths(RemoteAgentUpdateResolveRequest request)
+    {
+        if (request.PathOverrides?.ClientConfigJsonPaths is { } overrides)
+            return overrides;
+
+        return new[] { Models.AbClientPaths.ClientConfigPath(), Path.Combine(JalriDexEnvironment.ProgramDataRoot(), "client_config.json") }
+            .Concat(TechnicalProductPathResolver.EnumerateLegacyProgramDataClientConfigCandidates())
+            .Concat(TechnicalProductPathResolver.EnumerateLegacyRoamingClientConfigCandidates());
+    }
+}
