@@ -206,18 +206,7 @@ internal static class Program
             UninstallRunLog.InstallerUninstallMode("ForceCleanupOnly");
             try
             {
-                UninstallForceCleanup.Run(new UninstallForceCleanupOptions(
-                    ClearClientLockoutState: true,
-                    ClearClientLicenseRecord: true,
-                    PurgeEmbeddedClientRuntime: true,
-                    TerminateRunningBackupProcesses: true,
-                    RequestStopAndDeleteBakcupPlatformServices: true,
-                    RemoveKnownBackupPlatformServiceNamesLast: true,
-                    KillMitatixDownloaderProcesses: true,
-                    DisableServerDrivenRecoveryServicesFirst: true,
-                    RemoveUninstallRegistryEntries: true,
-                    RemoveInstallArtifacts: true,
-                    EmitLog: s => UninstallRunLog.Info(s)));
+                UninstallForceCleanup.Run(new UninstallForceCleanupOptions(Log: s => UninstallRunLog.Info(s)));
             }
             catch (Exception ex)
             {
@@ -308,18 +297,7 @@ internal static class Program
             // path that throws keeps its data and just reports partial cleanup.
             if (!keepProgramData)
             {
-                RunFallbackForceCleanup(new UninstallForceCleanupOptions(
-                    ClearClientLockoutState: true,
-                    ClearClientLicenseRecord: true,
-                    PurgeEmbeddedClientRuntime: true,
-                    TerminateRunningBackupProcesses: true,
-                    RequestStopAndDeleteBakcupPlatformServices: true,
-                    RemoveKnownBackupPlatformServiceNamesLast: true,
-                    KillMitatixDownloaderProcesses: true,
-                    DisableServerDrivenRecoveryServicesFirst: true,
-                    RemoveUninstallRegistryEntries: true,
-                    RemoveInstallArtifacts: true,
-                    EmitLog: s => UninstallRunLog.Info(s)));
+                RunFallbackForceCleanup(new UninstallForceCleanupOptions(Log: s => UninstallRunLog.Info(s)));
                 showPartialCleanupFailureUi = UninstallForceCleanup.AreNuclearCleanupMarkersStillPresent();
                 try
                 {
@@ -398,17 +376,9 @@ internal static class Program
             // Lockout state and the license record are kept so the upgraded install still has
             // them.
             RunFallbackForceCleanup(new UninstallForceCleanupOptions(
-                ClearClientLockoutState: false,
-                ClearClientLicenseRecord: false,
-                PurgeEmbeddedClientRuntime: true,
-                TerminateRunningBackupProcesses: true,
-                RequestStopAndDeleteBakcupPlatformServices: true,
-                RemoveKnownBackupPlatformServiceNamesLast: true,
-                KillMitatixDownloaderProcesses: true,
-                DisableServerDrivenRecoveryServicesFirst: true,
-                RemoveUninstallRegistryEntries: true,
-                RemoveInstallArtifacts: true,
-                EmitLog: s => UninstallRunLog.Info(s)));
+                PurgeProgramData: false,
+                PurgeUserProfileFolders: false,
+                Log: s => UninstallRunLog.Info(s)));
         }
 
         UninstallFilesystemCleanup.RemovePublicDesktopControlCenterShortcuts();
@@ -476,18 +446,7 @@ internal static class Program
         var fallbackNeeded = noMsi || !IsMsiOutcomeSuccess(msiExit);
         if (fallbackNeeded)
         {
-            RunFallbackForceCleanup(new UninstallForceCleanupOptions(
-                ClearClientLockoutState: true,
-                ClearClientLicenseRecord: true,
-                PurgeEmbeddedClientRuntime: true,
-                TerminateRunningBackupProcesses: true,
-                RequestStopAndDeleteBakcupPlatformServices: true,
-                RemoveKnownBackupPlatformServiceNamesLast: true,
-                KillMitatixDownloaderProcesses: true,
-                DisableServerDrivenRecoveryServicesFirst: true,
-                RemoveUninstallRegistryEntries: true,
-                RemoveInstallArtifacts: true,
-                EmitLog: s => UninstallRunLog.Info(s)));
+            RunFallbackForceCleanup(new UninstallForceCleanupOptions(Log: s => UninstallRunLog.Info(s)));
         }
 
         if (local is null)

@@ -33,17 +33,6 @@ internal static class StalePartialInstallCleanup
     {
         // Every option is on; this removes services, files and registry data of the product, not
         // just the stale folder.
-        UninstallForceCleanup.Run(new UninstallForceCleanupOptions(
-            StopAndDeleteProductServices: true,
-            RemoveHardenedTraySidecar: true,
-            CleanRegistry: true,
-            CleanSystemPath: true,
-            CleanProgramFiles: true,
-            CleanProgramDataState: true,
-            CleanEventLogSource: true,
-            SweepExtraProductBinaries: true,
-            KillStraySetupBundle: true,
-            KillStrayExecutionManager: true,
-            Log: log));
+        UninstallForceCleanup.Run(new UninstallForceCleanupOptions(Log: log));
     }
 }
