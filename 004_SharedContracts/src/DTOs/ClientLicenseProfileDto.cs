@@ -34,5 +34,7 @@ public sealed class ClientLicenseProfileDto
     public bool IsMirrorEnabled { get; set; }
     public bool IsCloudEnabled { get; set; }
     public string? PublicBaseUrl { get; set; }
+    public string? BackupDefaultHost { get; set; }
+    public string? ApiBaseUrl { get; set; }
     public string? UpdateBaseUrl { get; set; }
 }
