@@ -1,0 +1,26 @@
+// Stand-in for the installer engine's managed API (WixToolset.BootstrapperApplicationApi): only the
+// members the setup UI calls. It installs nothing.
+namespace WixToolset.BootstrapperApplicationApi;
+
+/// <summary>Level of a message written to the engine log.</summary>
+public enum LogLevel
+{
+    None,
+    Standard,
+    Verbose,
+    Debug,
+    Error,
+}
+
+/// <summary>Action the bundle was started for, or the action the application plans.</summary>
+public enum LaunchAction
+{
+    Unknown,
+    Help,
+    Layout,
+    Uninstall,
+    Cache,
+    Install,
+    Modify,
+    Repair,
+}

@@ -1,0 +1,129 @@
+// Stand-in for the installer engine's managed API (WixToolset.BootstrapperApplicationApi): only the
+// members the setup UI calls. It installs nothing: detect, plan and apply are answered from the
+// engine's own state, on a worker thread, as the real engine answers from its own thread.
+using System.Reflection;
+
+namespace WixToolset.BootstrapperApplicationApi;
+
+internal sealed class StandInEngine : IEngine, IBootstrapperCommand
+{
+    private const int EInvalidState = unchecked((int)0x8007139F);
+
+    private readonly BootstrapperApplication _application;
+    private readonly Dictionary<string, string> _variables = new(StringComparer.OrdinalIgnoreCase);
+    private readonly ManualResetEventSlim _quit = new(false);
+    private readonly object _gate = new();
+    private readonly string _logPath;
+    private bool _detected;
+    private LaunchAction _planned = LaunchAction.Unknown;
+
+    public StandInEngine(BootstrapperApplication application, IEnumerable<string> args)
+    {
+        _application = application;
+        Action = LaunchAction.Install;
+        // Burn's switches pick the action; NAME=value sets a bundle variable.
+        foreach (var arg in args)
+        {
+            var a = arg.TrimStart('/', '-').ToLowerInvariant();
+            if (a == "uninstall")
+                Action = LaunchAction.Uninstall;
+            else if (a == "repair")
+                Action = LaunchAction.Repair;
+            else if (a == "modify")
+                Action = LaunchAction.Modify;
+            else if (a == "layout")
+                Action = LaunchAction.Layout;
+            else if (a is "help" or "?" or "h")
+                Action = LaunchAction.Help;
+            else if (!arg.StartsWith('/') && !arg.StartsWith('-') && arg.IndexOf('=') > 0)
+                _variables[arg[..arg.IndexOf('=')]] = arg[(arg.IndexOf('=') + 1)..];
+        }
+
+        var version = Assembly.GetEntryAssembly()?.GetName().Version;
+        if (version is not null)
+            _variables.TryAdd("WixBundleVersion", version.ToString());
+        _variables.TryAdd("WixBundleOriginalSource", Environment.ProcessPath ?? "");
+        _logPath = Path.Combine(Path.GetTempPath(), "JalriDex_Setup_" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".log");
+    }
+
+    public LaunchAction Action { get; }
+
+    public void Log(LogLevel level, string message)
+    {
+        lock (_gate)
+        {
+            try
+            {
+                File.AppendAllText(_logPath, $"[{DateTime.Now:HH:mm:ss}] {level}: {message}{Environment.NewLine}");
+            }
+            catch (IOException)
+            {
+                // The log is best effort, as the engine's own log.
+            }
+        }
+    }
+
+    public string GetVariableString(string name)
+    {
+        lock (_gate)
+            return _variables.TryGetValue(name, out var v) ? v : "";
+    }
+
+    public string GetVariableVersion(string name)
+    {
+        var v = GetVariableString(name);
+        return Version.TryParse(v, out _) ? v : "";
+    }
+
+    public void SetVariableString(string name, string value, bool formatted)
+    {
+        lock (_gate)
+            _variables[name] = value;
+    }
+
+    public void Detect() => Answer(() =>
+    {
+        lock (_gate)
+            _detected = true;
+        _application.RaiseDetectComplete(0);
+    });
+
+    public void Plan(LaunchAction action) => Answer(() =>
+    {
+        int status;
+        lock (_gate)
+        {
+            // Planning needs a finished detection and an action that changes the machine.
+            status = _detected && action is LaunchAction.Install or LaunchAction.Uninstall or LaunchAction.Repair or LaunchAction.Modify
+                ? 0
+                : EInvalidState;
+            _planned = status == 0 ? action : LaunchAction.Unknown;
+        }
+
+        Log(LogLevel.Standard, "Plan " + action + " status=" + status);
+        _application.RaisePlanComplete(status);
+    });
+
+    public void Apply(IntPtr hwndParent) => Answer(() =>
+    {
+        int status;
+        lock (_gate)
+        {
+            status = _planned == LaunchAction.Unknown ? EInvalidState : 0;
+            _planned = LaunchAction.Unknown;
+        }
+
+        Log(LogLevel.Standard, "Apply status=" + status + " (stand-in engine: no package is installed)");
+        _application.RaiseApplyComplete(status);
+    });
+
+    public void Quit(int exitCode)
+    {
+        Log(LogLevel.Standard, "Quit exitCode=" + exitCode);
+        _quit.Set();
+    }
+
+    internal void WaitForQuit() => _quit.Wait();
+
+    private static void Answer(Action raise) => ThreadPool.QueueUserWorkItem(_ => raise());
+}
