@@ -10,7 +10,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Threading;
-using JalriDex.Setup.Bootstrapper;
 using WixToolset.BootstrapperApplicationApi;
 
 namespace JalriDex.Setup.BootstrapperUi;

@@ -3,7 +3,6 @@ using System.Net.Http.Json;
 using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
-using JalriDex.Setup.Bootstrapper;
 using Shared.Contracts.DTOs;
 
 namespace JalriDex.Setup.BootstrapperUi;

@@ -1,5 +1,6 @@
 namespace JalriDex.Setup.BootstrapperUi;
 
+using System.IO;
 using JalriDex.UninstallForceCleanup;
 using Shared.Contracts;
 
