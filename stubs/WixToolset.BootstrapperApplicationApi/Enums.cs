@@ -16,11 +16,7 @@ public enum LogLevel
 public enum LaunchAction
 {
     Unknown,
-    Help,
-    Layout,
     Uninstall,
-    Cache,
     Install,
-    Modify,
     Repair,
 }

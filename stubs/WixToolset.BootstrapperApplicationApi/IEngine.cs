@@ -13,8 +13,6 @@ public interface IEngine
     /// <summary>Value of a version variable in its text form; empty when the variable is not set.</summary>
     string GetVariableVersion(string name);
 
-    void SetVariableString(string name, string value, bool formatted);
-
     /// <summary>Starts detection; the result arrives as <see cref="BootstrapperApplication.DetectComplete"/>.</summary>
     void Detect();
 

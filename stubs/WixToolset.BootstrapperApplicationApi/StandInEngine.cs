@@ -21,20 +21,11 @@ internal sealed class StandInEngine : IEngine, IBootstrapperCommand
     {
         _application = application;
         Action = LaunchAction.Install;
-        // Burn's switches pick the action; NAME=value sets a bundle variable.
+        // As with Burn, /uninstall picks the action and NAME=value sets a bundle variable.
         foreach (var arg in args)
         {
-            var a = arg.TrimStart('/', '-').ToLowerInvariant();
-            if (a == "uninstall")
+            if (arg.TrimStart('/', '-').Equals("uninstall", StringComparison.OrdinalIgnoreCase))
                 Action = LaunchAction.Uninstall;
-            else if (a == "repair")
-                Action = LaunchAction.Repair;
-            else if (a == "modify")
-                Action = LaunchAction.Modify;
-            else if (a == "layout")
-                Action = LaunchAction.Layout;
-            else if (a is "help" or "?" or "h")
-                Action = LaunchAction.Help;
             else if (!arg.StartsWith('/') && !arg.StartsWith('-') && arg.IndexOf('=') > 0)
                 _variables[arg[..arg.IndexOf('=')]] = arg[(arg.IndexOf('=') + 1)..];
         }
@@ -75,12 +66,6 @@ internal sealed class StandInEngine : IEngine, IBootstrapperCommand
         return Version.TryParse(v, out _) ? v : "";
     }
 
-    public void SetVariableString(string name, string value, bool formatted)
-    {
-        lock (_gate)
-            _variables[name] = value;
-    }
-
     public void Detect() => Answer(() =>
     {
         lock (_gate)
@@ -93,8 +78,8 @@ internal sealed class StandInEngine : IEngine, IBootstrapperCommand
         int status;
         lock (_gate)
         {
-            // Planning needs a finished detection and an action that changes the machine.
-            status = _detected && action is LaunchAction.Install or LaunchAction.Uninstall or LaunchAction.Repair or LaunchAction.Modify
+            // Planning needs a finished detection and a known action.
+            status = _detected && action != LaunchAction.Unknown
                 ? 0
                 : EInvalidState;
             _planned = status == 0 ? action : LaunchAction.Unknown;

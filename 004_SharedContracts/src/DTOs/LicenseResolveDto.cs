@@ -7,7 +7,6 @@ namespace Shared.Contracts.DTOs;
 public sealed class LicenseResolveDto
 {
     public bool IsValid { get; set; }
-    public string? ErrorCode { get; set; }
     public string? ErrorMessage { get; set; }
     public string? LicenseKeyMasked { get; set; }
     public string? BrandingPackageId { get; set; }
