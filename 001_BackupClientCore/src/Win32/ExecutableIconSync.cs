@@ -24,12 +24,12 @@ public static class ExecutableIconSync
             return;
         }
 
-        // The production layout root is tried first, and the other layout is used only when that
+        // The x86 Program Files root is tried first, and the native one is used only when that
         // folder is missing. If neither exists, the folder step is skipped but ARP is still
         // synced.
-        var installFolder = TechnicalProductPathResolver.PreferredProgramFilesInstallRoot(productionLayout: true);
+        var installFolder = TechnicalProductPathResolver.PreferredProgramFilesInstallRoot(preferX86: true);
         if (!Directory.Exists(installFolder))
-            installFolder = TechnicalProductPathResolver.PreferredProgramFilesInstallRoot(productionLayout: false);
+            installFolder = TechnicalProductPathResolver.PreferredProgramFilesInstallRoot(preferX86: false);
         if (Directory.Exists(installFolder))
             ExecutableIconResources.TrySyncInstallFolderExes(installFolder, ico, log);
 
