@@ -1,12 +1,12 @@
 using System.Windows;
 using BackupClient.Core.Configuration;
 using BackupClient.Core.Services;
+using BackupClient.Core.SupportDiagnostics;
 using BackupClient.Network;
 using BackupClient.Network.Nexus;
 using BackupClient.Security;
 using BackupClient.UI.Services;
 using BackupClient.UI.ViewModels;
-using BackupClient.UI.Views;
 using Microsoft.Extensions.DependencyInjection;
 using Serilog;
 using Shared.Contracts.Interfaces;
@@ -92,7 +92,6 @@ public partial class App : Application
         services.AddSingleton<ControlCenterCoordinatorInboundService>();
         services.AddTransient<LinkedBackupsViewModel>();
         services.AddTransient<ChangePasswordViewModel>();
-        services.AddTransient<ChangePasswordView>();
         return services.BuildServiceProvider();
     }
 }

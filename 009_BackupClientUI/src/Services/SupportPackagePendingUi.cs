@@ -29,7 +29,7 @@ public static class SupportPackagePendingUi
             try
             {
                 // CancellationToken.None means a resend cannot be cancelled from here.
-                var o = await svc.ResendPendingAsync(z, SupportPackageSourceType.Tools, "JalriDex Control Center", null, CancellationToken.None);
+                var o = await svc.ResendPendingAsync(z, SupportPackageSourceType.ControlCenter, "JalriDex Control Center", null, CancellationToken.None);
                 if (o.Success)
                     _ = owner != null
                         ? MessageBox.Show(owner, "Gönderildi.\nTakip Kodu: " + o.TrackingCode, "Destek paketi", MessageBoxButton.OK, MessageBoxImage.Information)

@@ -1070,7 +1070,7 @@ public sealed class UiLanguageService : INotifyPropertyChanged
                 .TryLoadTranslationsAsync(code, config.Localization?.MinimumTranslationKeysForValidCache)
                 .ConfigureAwait(false);
 
-            if (diskHit.Kind == LanguageDiskCacheLoadKind.CorruptCache)
+            if (diskHit.Kind == LanguageDiskCacheLoadKind.Corrupt)
             {
                 Log.Warning("[Language] failed to read cache, falling back to server (code={Code} path={Path})", code, diskHit.PathTried);
             }
@@ -1127,7 +1127,7 @@ public sealed class UiLanguageService : INotifyPropertyChanged
             return merged;
         }
 
-        if (diskHit.Kind == LanguageDiskCacheLoadKind.Miss)
+        if (diskHit.Kind == LanguageDiskCacheLoadKind.None)
         {
             Log.Debug("[Language] cache miss for selected language (code={Code})", code);
         }

@@ -81,7 +81,7 @@ public static class UpdateCheckFailureDialogPresenter
         // Every result other than Created, including any unshown ones, shows the
         // run-as-administrator warning.
         var result = UpdateCheckFirewallInteraction.TryEnsureFromUiProcess();
-        if (result == FirewallEnsureResult.Created)
+        if (result == FirewallEnsureResult.Success)
         {
             MessageBox.Show("Güvenlik duvarı izni eklendi. Lütfen güncelleme kontrolünü tekrar deneyin.", "Güncelleme", MessageBoxButton.OK, MessageBoxImage.Information);
             return;

@@ -12,7 +12,7 @@ using Serilog;
 using Shared.Contracts.Models;
 using Shared.Contracts.Security;
 
-namespace BackupClient.Services;
+namespace BackupClient.UI.Services;
 
 /// <summary>
 /// Control Center paylaşımlı istemci konfigürasyonunda <see cref="ClientConfiguration.ClientId"/> ile alt ajan
