@@ -2,10 +2,8 @@ using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
 using BackupClient.UI.ViewModels;
-using BackupClient.UI.Controls.CcIcons;
 using Shared.Contracts.Enums;
 using Shared.Contracts.Models;
-using Shared.Contracts.Network;
 
 namespace BackupClient.UI.Views.Pages;
 

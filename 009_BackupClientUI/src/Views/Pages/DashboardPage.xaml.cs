@@ -1,12 +1,8 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
-using BackupClient.UI.Controls;
-using BackupClient.UI.Controls.CcIcons;
 using BackupClient.UI.Services;
 using BackupClient.UI.ViewModels;
-using BackupClient.UI.ViewModels.DashboardMonitoring;
-using BackupClient.UI.Views.Dialogs;
 
 namespace BackupClient.UI.Views.Pages;
 

@@ -7,7 +7,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
-using BackupClient.UI.Controls.CcIcons;
 using BackupClient.UI.Helpers;
 using BackupClient.UI.Services;
 using BackupClient.UI.ViewModels;
