@@ -727,7 +727,7 @@ internal static class ClientSettingsSnapshotService
         if (urls.Count == 0)
         {
             var servers = config.Servers
-                .Where(s => s.BackupDestination == BackupDestination.ApiEndpoint && !string.IsNullOrWhiteSpace(s.Host))
+                .Where(s => s.BackupDestination == Shared.Contracts.Enums.BackupDestinationType.Server && !string.IsNullOrWhiteSpace(s.Host))
                 .ToList();
             // When no server targets the API endpoint destination, every server with a host is
             // tried instead.
