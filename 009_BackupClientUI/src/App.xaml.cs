@@ -88,6 +88,8 @@ public partial class App : Application
         services.AddSingleton(sp => new AutoUpdateService(sp.GetRequiredService<IBackupApiClient>()));
         services.AddSingleton<IGlobalUpdateGuard, GlobalUpdateGuard>();
         services.AddSingleton<SupportPackageSendService>();
+        services.AddSingleton<TicketService>();
+        services.AddSingleton<ControlCenterLocalizationService>();
         services.AddSingleton<LinkedBackupAgentsStore>();
         services.AddSingleton<ControlCenterCoordinatorInboundService>();
         services.AddTransient<LinkedBackupsViewModel>();

@@ -444,6 +444,24 @@ public sealed class UiLanguageService : INotifyPropertyChanged
     }
 
     /// <summary>
+    /// Uygulama sürümü son dil paketi eşitlemesinden beri değiştiyse geçerli dili sunucudan zorla
+    /// yeniler ve sürümü yapılandırmaya yazar; aynı sürümde hiçbir şey indirilmez.
+    /// </summary>
+    public async Task EnsureLanguageSyncedWithServerAsync(ClientConfiguration config)
+    {
+        var appVersion = Assembly.GetEntryAssembly()?.GetName().Version?.ToString();
+        if (string.IsNullOrWhiteSpace(appVersion)
+            || string.Equals(config.LastUiLanguagePackSyncVersion, appVersion, StringComparison.OrdinalIgnoreCase))
+        {
+            return;
+        }
+
+        await SetLanguageAsync(config, CurrentLanguageCode, tryServerSync: true, persist: false, forceServerRefresh: true).ConfigureAwait(false);
+        config.LastUiLanguagePackSyncVersion = appVersion;
+        SaveClientConfig(config);
+    }
+
+    /// <summary>
     /// Açık pencerelerde otomatik çeviriyi yeniden uygular.
     /// </summary>
     public void NotifyVisualTreeLocalizationRefresh()
