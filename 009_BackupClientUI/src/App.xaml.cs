@@ -72,7 +72,7 @@ public partial class App : Application
     {
         var services = new ServiceCollection();
         services.AddSingleton(config);
-        services.AddSingleton<IBackupApiClient>(_ => new RestBackupApiClient(
+        services.AddSingleton<IBackupApiClient>(sp => new RestBackupApiClient(
             ClientApiServerResolver.ResolvePrimaryOrDefault(config, LicenseService.ShouldOpenDashboardFromProvisionedInstaller(out _))));
         services.AddSingleton<PasswordHasher>();
         services.AddSingleton<CertificateManager>();

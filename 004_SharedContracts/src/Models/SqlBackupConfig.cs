@@ -37,6 +37,12 @@ public sealed class SqlBackupConfig
     public bool MdfFileBackupIncludeLogFiles { get; set; }
     public bool UseSqlScriptExport { get; set; }
     public bool UseSqlMirrorProfile { get; set; }
+
+    /// <summary>
+    /// Lets a mirror profile keep its full/differential scheduler tasks in step with the profile;
+    /// on unless turned off.
+    /// </summary>
+    public bool MirrorScheduleEnabled { get; set; } = true;
     public bool BackupToUncShare { get; set; }
 
     public bool UseRemoteAgent { get; set; }

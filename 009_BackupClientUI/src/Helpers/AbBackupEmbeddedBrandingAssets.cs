@@ -2,7 +2,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using BackupClient.Core.Branding;
-using BackupClient.UI.Properties;
 
 namespace BackupClient.UI.Helpers;
 

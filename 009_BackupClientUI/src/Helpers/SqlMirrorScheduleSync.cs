@@ -115,12 +115,12 @@ public static class SqlMirrorScheduleSync
                 string.Equals(t.LinkedSqlBackupName, sqlBackupName, System.StringComparison.OrdinalIgnoreCase));
 
             var servers = config.Servers
-                .Where(s => s.BackupDestination == BackupDestinationType.LocalSqlDatabase &&
+                .Where(s => s.BackupDestination == BackupDestinationType.SqlMirror &&
                             s.SqlBackupNames.Any(n => string.Equals(n, sqlBackupName, System.StringComparison.OrdinalIgnoreCase)))
                 .ToList();
 
             // Tasks are generated only when all three profile flags are set and at least one
-            // LocalSqlDatabase server lists this backup. Otherwise only the removals from the
+            // SqlMirror server lists this backup. Otherwise only the removals from the
             // first pass are saved.
             var wantSync = sqlProfile.MirrorScheduleEnabled
                            && sqlProfile.UseSqlMirrorProfile
@@ -287,7 +287,7 @@ public static class SqlMirrorScheduleSync
             string.Equals(t.SetName, serverName, System.StringComparison.OrdinalIgnoreCase)
             && string.Equals(t.TemplateTag ?? "", templateTag, System.StringComparison.OrdinalIgnoreCase)
             && string.Equals(t.LinkedSqlBackupName ?? "", sqlBackupName, System.StringComparison.OrdinalIgnoreCase));
-        return match is { Id: not System.Guid.Empty } ? match.Id : System.Guid.NewGuid();
+        return match is not null && match.Id != System.Guid.Empty ? match.Id : System.Guid.NewGuid();
     }
 
     /// <summary>

@@ -11,5 +11,8 @@ public enum ConnectionTestResultKind
     /// </summary>
     Success,
     Warning,
-    Error
+    Error,
+
+    /// <summary>Plain information that is not a test outcome; it gets no hints.</summary>
+    Info
 }

@@ -10,7 +10,7 @@ public static class ManualBackupPromptHelper
 {
     /// <summary>
     /// True only when a server backup set name matches, case-insensitively, a configured set of
-    /// type File; null or empty lists give false.
+    /// type Incremental; null or empty lists give false.
     /// </summary>
     public static bool ServerHasIncrementalFileBackupSet(ServerConnection server, ClientConfiguration config)
     {
@@ -24,7 +24,7 @@ public static class ManualBackupPromptHelper
             // FirstOrDefault takes the first configured set with that name, so duplicate names
             // after the first are never checked.
             var set = sets.FirstOrDefault(b => string.Equals(b.Name, name, StringComparison.OrdinalIgnoreCase));
-            return set != null && set.Type == BackupType.File;
+            return set != null && set.Type == BackupType.Incremental;
         });
     }
 

@@ -17,8 +17,8 @@ public static class NexusIntegrationService
 
     public static bool EnsureDestination(ClientConfiguration config)
     {
-        // Returns false and adds nothing when a NexusCloud destination already exists.
-        if (config.Servers.Any(s => s.BackupDestination == BackupDestinationType.NexusCloud))
+        // Returns false and adds nothing when a NexusStorage destination already exists.
+        if (config.Servers.Any(s => s.BackupDestination == BackupDestinationType.NexusStorage))
             return false;
         var name = "JalriDex depolama";
         // Avoids a name clash with an existing server by appending a suffix.
@@ -30,7 +30,7 @@ public static class NexusIntegrationService
             Host = "Nexus ataması",
             Port = 443,
             UseTls = true,
-            BackupDestination = BackupDestinationType.NexusCloud,
+            BackupDestination = BackupDestinationType.NexusStorage,
         });
         return true;
     }

@@ -1,6 +1,5 @@
 using System.Net.Http;
 using System.Text.Json;
-using BackupClient.UI.Properties;
 using BackupClient.Core.Branding;
 
 namespace BackupClient.UI.Services;
