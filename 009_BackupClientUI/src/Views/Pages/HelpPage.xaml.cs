@@ -699,7 +699,7 @@ public partial class HelpPage : System.Windows.Controls.UserControl
 
             // An endpoint failure is reported before the policy and availability flags, which are
             // not examined in that case.
-            if (response.Outcome == UpdateCheckOutcome.EndpointFailed)
+            if (response.Outcome == UpdateCheckOutcome.CheckFailed)
             {
                 TxtUpdateStatus.Text = response.CheckFailureMessage ?? "Güncelleme kontrolü yapılamadı.";
                 TxtUpdateDebug.Text = UpdateCheckTelemetry.LastSummary;
@@ -1010,7 +1010,7 @@ public partial class HelpPage : System.Windows.Controls.UserControl
             uploadProgressSink.Report(0.02);
             var outcome = await _supportPackageSend.SendAsync(
                 hours,
-                SupportPackageSourceType.ManualHelpPromptOkSubmit,
+                SupportPackageSourceType.ControlCenter,
                 "JalriDex Control Center",
                 uploadProgressSink,
                 CancellationToken.None).ConfigureAwait(true);
@@ -1398,7 +1398,7 @@ public partial class HelpPage : System.Windows.Controls.UserControl
         {
             SupportTicketStatus.Open => "Açık",
             SupportTicketStatus.InProgress => "İşlemde",
-            SupportTicketStatus.Resolved => "Kapalı",
+            SupportTicketStatus.Answered => "Kapalı",
             SupportTicketStatus.Closed => "Kapalı",
             _ => status.ToString()
         };
@@ -1419,7 +1419,7 @@ public partial class HelpPage : System.Windows.Controls.UserControl
     {
         // Alpha 70 of 255 gives about 27% opacity, so the status colour tints the cell without
         // hiding its text.
-        if (!string.IsNullOrWhiteSpace(ticket.Response) || ticket.Status == SupportTicketStatus.Closed || ticket.Status == SupportTicketStatus.Resolved)
+        if (!string.IsNullOrWhiteSpace(ticket.Response) || ticket.Status == SupportTicketStatus.Closed || ticket.Status == SupportTicketStatus.Answered)
         {
             return new SolidColorBrush(Color.FromArgb(70, 46, 204, 113));
         }
@@ -1565,7 +1565,7 @@ public partial class HelpPage : System.Windows.Controls.UserControl
         }
 
         var server = (_config.Servers ?? new List<ServerConnection>())
-            .FirstOrDefault(s => s.BackupDestination == BackupDestination.CentralServer && !string.IsNullOrWhiteSpace(s.Host));
+            .FirstOrDefault(s => s.BackupDestination == BackupDestinationType.Server && !string.IsNullOrWhiteSpace(s.Host));
         if (server != null)
         {
             var serverScheme = server.UseTls ? "https" : "http";

@@ -2017,7 +2017,7 @@ public partial class SchedulerPage : UserControl
         // SqlMirror, any SQL selection gives SqlNightly, a local directory gives Local6h, and
         // everything else gives SqlNightly.
         var hasSqlSelections = server.SqlBackupNames != null && server.SqlBackupNames.Count > 0;
-        var usesMirrorProfile = server.BackupDestination == BackupDestinationType.AbSystemBackup;
+        var usesMirrorProfile = server.BackupDestination == BackupDestinationType.SqlMirror;
         if (!usesMirrorProfile && hasSqlSelections && _config?.SqlBackups != null)
         {
             var sqlNames = server.SqlBackupNames ?? new List<string>();
@@ -2032,7 +2032,7 @@ public partial class SchedulerPage : UserControl
         if (hasSqlSelections)
             return "SqlNightly";
 
-        if (server.BackupDestination == BackupDestinationType.LocalDirectory)
+        if (server.BackupDestination == BackupDestinationType.LocalDisk)
             return "Local6h";
 
         return "SqlNightly";
