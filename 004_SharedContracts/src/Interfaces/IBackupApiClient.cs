@@ -81,6 +81,7 @@ public interface IBackupApiClient
     /// owning client.
     /// </summary>
     Task<bool> RevokeFileShareLinkAsync(Guid shareId, string clientId, CancellationToken ct = default);
+    Task<Shared.Contracts.DTOs.ReactivateFileShareLinkResponse> ReactivateFileShareLinkAsync(Guid shareId, Shared.Contracts.DTOs.ReactivateFileShareLinkRequest request, CancellationToken ct = default);
     Task<Shared.Contracts.DTOs.FileShareCodeVerifyResponse?> VerifyFileShareCodeAsync(string token, Shared.Contracts.DTOs.FileShareCodeVerifyRequest request, CancellationToken ct = default);
 
     /// <summary>
