@@ -10,7 +10,7 @@ public static class SqlBackupDatabaseNameResolver
         // Listed mode uses only the configured names: blank entries are dropped, names trimmed and
         // case-insensitive duplicates removed. A null list yields an empty list, with no
         // connection-string fallback.
-        if (cfg.DatabaseSelectionMode == SqlBackupSelectionMode.Listed)
+        if (cfg.DatabaseSelectionMode == SqlBackupSelectionMode.Selected)
         {
             return cfg.Databases?
                 .Where(x => !string.IsNullOrWhiteSpace(x))

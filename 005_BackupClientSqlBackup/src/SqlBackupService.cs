@@ -15,12 +15,6 @@ namespace BackupClient.SqlBackup;
 /// </summary>
 public sealed partial class SqlBackupService
 {
-    /// <summary>
-    /// A full backup older than this is refreshed instead of adding another differential, the same
-    /// window the smart selection planner uses.
-    /// </summary>
-    private static readonly TimeSpan FullBackupRefreshWindow = TimeSpan.FromDays(7);
-
     private const string DifferentialSkipMessagePrefix = "Atlandı: minimum fark süresi dolmadı ve diferansiyel dilimi değiştirilmemiş";
 
     private readonly ILogger _logger;
@@ -87,7 +81,7 @@ public sealed partial class SqlBackupService
 
     /// <summary>
     /// Full when forced, when the profile is not full+differential (or is MDF/script), when no full
-    /// is recorded or the last one is older than the refresh window; otherwise differential. The
+    /// is recorded or the profile's full interval has passed since it; otherwise differential. The
     /// flag tells whether the differential falls inside the minimum differential interval.
     /// </summary>
     internal static (string BackupType, bool WithinMinInterval) DecidePlan(
@@ -103,8 +97,11 @@ public sealed partial class SqlBackupService
         }
 
         var lastFull = state?.LastFullBackupUtc;
-        if (!lastFull.HasValue || nowUtc - lastFull.Value >= FullBackupRefreshWindow)
+        if (!lastFull.HasValue ||
+            (config.FullBackupIntervalHours > 0 && nowUtc - lastFull.Value >= TimeSpan.FromHours(config.FullBackupIntervalHours)))
+        {
             return ("Full", false);
+        }
 
         if (overrides?.BypassDifferentialMinimumInterval == true)
             return ("Differential", false);

@@ -14,7 +14,7 @@ public static class SqlBackupSmartSelectionPlanner
     private static readonly TimeSpan WeeklyFullSlidingWindow = TimeSpan.FromDays(7);
 
     /// <summary>
-    /// Evaluates selection mode <see cref="SqlBackupSelectionMode.BackupDatabasesChangedSince"/> for parallel backup workers.
+    /// Evaluates selection mode <see cref="SqlBackupSelectionMode.ChangedSinceLastBackup"/> for parallel backup workers.
     /// When <paramref name="config"/> uses MDF or T-SQL script export, all databases are executed (smart selection applies to .bak only).
     /// </summary>
     public static async Task<IReadOnlyList<SqlSmartSelectionPlanItem>> BuildPlanAsync(
@@ -22,7 +22,7 @@ public static class SqlBackupSmartSelectionPlanner
         IReadOnlyList<string> candidateDatabaseNames,
         CancellationToken ct)
     {
-        if (config.DatabaseSelectionMode != SqlBackupSelectionMode.BackupDatabasesChangedSince)
+        if (config.DatabaseSelectionMode != SqlBackupSelectionMode.ChangedSinceLastBackup)
         {
             return candidateDatabaseNames.Select(db => new SqlSmartSelectionPlanItem(
                 db, false, "mode_not_changed_since_last_backup", false, null, null)).ToList();

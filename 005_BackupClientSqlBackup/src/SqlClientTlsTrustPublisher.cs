@@ -26,9 +26,9 @@ public static class SqlClientTlsTrustPublisher
             return;
         }
 
-        // Trust is pushed only for LocalOrNetwork destinations; other destination types leave the
-        // agent unchanged.
-        if (backupApiServer.BackupDestination != BackupDestinationType.LocalOrNetwork)
+        // Trust is pushed only for backup API server destinations (the enum's zero value); other
+        // destination types leave the agent unchanged.
+        if (backupApiServer.BackupDestination != BackupDestinationType.Server)
         {
             return;
         }
