@@ -100,16 +100,26 @@ public sealed partial class SqlBackupService
                         MdfBackupSessionFileLog.TryAppend(sessionId, "SQL hizmeti durduruldu.");
                     }
 
-                    await Task.Run(() =>
+                    try
                     {
-                        using var zip = ZipFile.Open(zipPath, ZipArchiveMode.Create);
-                        foreach (var file in files)
+                        await Task.Run(() =>
                         {
-                            ct.ThrowIfCancellationRequested();
-                            zip.CreateEntryFromFile(file, Path.GetFileName(file), CompressionLevel.Optimal);
-                            MdfBackupSessionFileLog.TryAppend(sessionId, "Kopyalandı: " + file);
-                        }
-                    }, ct).ConfigureAwait(false);
+                            using var zip = ZipFile.Open(zipPath, ZipArchiveMode.Create);
+                            foreach (var file in files)
+                            {
+                                ct.ThrowIfCancellationRequested();
+                                zip.CreateEntryFromFile(file, Path.GetFileName(file), CompressionLevel.Optimal);
+                                MdfBackupSessionFileLog.TryAppend(sessionId, "Kopyalandı: " + file);
+                            }
+                        }, ct).ConfigureAwait(false);
+                    }
+                    catch
+                    {
+                        // A half-written archive must not be picked up by the upload of the SQL folder.
+                        File.Delete(zipPath);
+                        throw;
+                    }
+
                     return zipPath;
                 },
                 async rct =>

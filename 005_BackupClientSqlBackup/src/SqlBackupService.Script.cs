@@ -34,7 +34,27 @@ public sealed partial class SqlBackupService
                 tables.Add((reader.GetString(0), reader.GetString(1), reader.GetInt32(2)));
         }
 
-        await using var writer = new StreamWriter(path, append: false, new UTF8Encoding(encoderShouldEmitUTF8Identifier: false));
+        try
+        {
+            await using var writer = new StreamWriter(path, append: false, new UTF8Encoding(encoderShouldEmitUTF8Identifier: false));
+            await WriteScriptAsync(conn, writer, tables, ct).ConfigureAwait(false);
+        }
+        catch
+        {
+            // A half-written script must not be picked up by the upload of the SQL folder.
+            File.Delete(path);
+            throw;
+        }
+
+        return path;
+    }
+
+    private static async Task WriteScriptAsync(
+        SqlConnection conn,
+        StreamWriter writer,
+        List<(string Schema, string Name, int Id)> tables,
+        CancellationToken ct)
+    {
         writer.WriteLine(SqlScriptExportFormat.Header);
 
         foreach (var schema in tables.Select(t => t.Schema).Distinct(StringComparer.Ordinal).Where(s => s != "dbo"))
@@ -72,7 +92,6 @@ public sealed partial class SqlBackupService
         }
 
         await writer.FlushAsync(ct).ConfigureAwait(false);
-        return path;
     }
 
     private sealed record ScriptColumn(
