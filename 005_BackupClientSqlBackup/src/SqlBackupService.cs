@@ -165,7 +165,9 @@ public sealed partial class SqlBackupService
         var nowUtc = DateTime.UtcNow;
         var (backupType, withinMinInterval) = DecidePlan(config, FindState(config, db), overrides, nowUtc);
 
-        if (withinMinInterval)
+        // The extent count needs a direct connection; through the SQL Client Agent the server may
+        // not be reachable from here, so the differential is taken.
+        if (withinMinInterval && !config.UseSqlClientAgent)
         {
             var (pages, error) = await QueryModifiedExtentPagesAsync(config, db, ct).ConfigureAwait(false);
             if (error is not null)
