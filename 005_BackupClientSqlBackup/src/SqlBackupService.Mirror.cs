@@ -265,6 +265,7 @@ public sealed partial class SqlBackupService
             catch (Exception ex) when (ex is not OperationCanceledException)
             {
                 _logger.Error(ex, "SQL Mirror restore hatası: {Db}", databaseName);
+                await TryRestoreMultiUserAsync(master, databaseName).ConfigureAwait(false);
                 seed.RestoreCommandSucceeded = false;
                 seed.Status = "Failed";
                 seed.UserMessage = "Mirror restore komutu başarısız.";
@@ -371,6 +372,35 @@ public sealed partial class SqlBackupService
 
         restore.CommandText = sql.Append(';').ToString();
         await restore.ExecuteNonQueryAsync(ct).ConfigureAwait(false);
+    }
+
+    /// <summary>
+    /// After a failed restore the database the restore had switched to SINGLE_USER is opened to
+    /// all users again; a database left RESTORING refuses this, which is ignored.
+    /// </summary>
+    private async Task TryRestoreMultiUserAsync(string masterConnectionString, string db)
+    {
+        try
+        {
+            using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(60));
+            await using var conn = new SqlConnection(masterConnectionString);
+            await conn.OpenAsync(cts.Token).ConfigureAwait(false);
+            await using var cmd = new SqlCommand(
+                """
+                IF DB_ID(@db) IS NOT NULL AND DATABASEPROPERTYEX(@db, 'UserAccess') = N'SINGLE_USER'
+                BEGIN
+                    DECLARE @sql nvarchar(max) = N'ALTER DATABASE ' + QUOTENAME(@db) + N' SET MULTI_USER;';
+                    EXEC (@sql);
+                END
+                """,
+                conn);
+            cmd.Parameters.Add("@db", SqlDbType.NVarChar, 128).Value = db;
+            await cmd.ExecuteNonQueryAsync(cts.Token).ConfigureAwait(false);
+        }
+        catch (Exception ex)
+        {
+            _logger.Warning(ex, "SQL Mirror veritabanı MULTI_USER moduna alınamadı: {Db}", db);
+        }
     }
 
     /// <summary>Joins a folder of the SQL Server's machine with a file name, keeping its separator style.</summary>

@@ -44,7 +44,10 @@ public sealed partial class SqlBackupService
         public bool AgentDirectUploadSucceeded { get; init; }
     }
 
-    /// <summary>Online databases of the server, by name; tempdb never, other system databases on request.</summary>
+    /// <summary>
+    /// Online databases of the server, by name; tempdb never, the other system databases
+    /// (master, model, msdb, ReportServer*, distribution) only on request.
+    /// </summary>
     public async Task<List<string>> DiscoverDatabasesAsync(string connectionString, bool includeSystemDatabases, CancellationToken ct)
     {
         await using var conn = new SqlConnection(connectionString);
@@ -52,7 +55,8 @@ public sealed partial class SqlBackupService
         await using var cmd = new SqlCommand(
             """
             SELECT name FROM sys.databases
-            WHERE state_desc = N'ONLINE' AND name <> N'tempdb' AND (@includeSystem = 1 OR database_id > 4)
+            WHERE state_desc = N'ONLINE' AND name <> N'tempdb'
+              AND (@includeSystem = 1 OR (database_id > 4 AND is_distributor = 0 AND name NOT LIKE N'ReportServer%'))
             ORDER BY name;
             """,
             conn)
