@@ -18,7 +18,7 @@ public static class SqlBackupConnectionStringHelper
         // "db01,1444".
         var builder = new SqlConnectionStringBuilder
         {
-            DataSource = cfg.Port > 0 ? $"{server},{cfg.Port}" : server,
+            DataSource = int.TryParse(cfg.Port, out var port) && port > 0 ? $"{server},{port}" : server,
             TrustServerCertificate = true
         };
 

@@ -11,7 +11,8 @@ public sealed class SqlBackupConfig
     public string Name { get; set; } = string.Empty;
     public string JobName { get; set; } = string.Empty;
     public string ServerName { get; set; } = string.Empty;
-    public int Port { get; set; }
+    /// <summary>TCP port as typed in the settings; empty uses the instance's default or the SQL Browser.</summary>
+    public string Port { get; set; } = string.Empty;
     public bool UseSqlAuth { get; set; }
     public string? SqlUser { get; set; }
 
@@ -58,4 +59,7 @@ public sealed class SqlBackupDatabaseState
     public string? LastFullBackupPath { get; set; }
     public DateTime? LastDifferentialBackupUtc { get; set; }
     public string? LastDifferentialBackupPath { get; set; }
+
+    /// <summary>Newest object modify date seen by the smart selection at the last backup.</summary>
+    public DateTime? LastKnownMaxObjectModifyDateUtc { get; set; }
 }

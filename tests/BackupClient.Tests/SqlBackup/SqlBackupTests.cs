@@ -203,7 +203,7 @@ public class SqlConnectionAndMaskTests
         var windows = new SqlConnectionStringBuilder(SqlBackupConnectionStringHelper.Resolve(
             new SqlBackupConfig { ServerName = @" PC\SQLEXPRESS ", UseSqlAuth = false }));
         var sqlLogin = new SqlConnectionStringBuilder(SqlBackupConnectionStringHelper.Resolve(
-            new SqlBackupConfig { ServerName = "db01", Port = 1444, UseSqlAuth = true, SqlUser = "yedek" }));
+            new SqlBackupConfig { ServerName = "db01", Port = "1444", UseSqlAuth = true, SqlUser = "yedek" }));
 
         Assert.Equal(@"PC\SQLEXPRESS", windows.DataSource);
         Assert.True(windows.IntegratedSecurity);
