@@ -1,0 +1,138 @@
+using BackupClient.Core.Win32;
+using Microsoft.Win32;
+using Shared.Contracts;
+
+namespace BackupClient.Uninstall;
+
+/// <summary>
+/// msiexec sonucundan bağımsız olarak «Programlar ve Özellikler» satırlarını ve Windows Installer ürün
+/// kayıtlarını temizler; böylece başarısız bir kaldırmadan sonra da eski kayıt kalmaz.
+/// </summary>
+internal static class UninstallRegistrySweep
+{
+    private const string UninstallPath = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall";
+    private const string Manufacturer = "MimeVik";
+
+    /// <summary>Our ARP rows in HKLM (both views) and HKCU: MSI rows, bundle rows and legacy names.</summary>
+    public static void RemoveOurProductUninstallRegistryEntries(Action<string> log)
+    {
+        foreach (var hive in new[] { RegistryHive.LocalMachine, RegistryHive.CurrentUser })
+        foreach (var view in new[] { RegistryView.Registry64, RegistryView.Registry32 })
+        {
+            try
+            {
+                using var root = RegistryKey.OpenBaseKey(hive, view);
+                using var uninstall = root.OpenSubKey(UninstallPath, writable: true);
+                if (uninstall == null)
+                    continue;
+                foreach (var name in uninstall.GetSubKeyNames())
+                {
+                    using (var sk = uninstall.OpenSubKey(name))
+                    {
+                        if (sk == null || !IsOurUninstallRow(sk))
+                            continue;
+                    }
+
+                    uninstall.DeleteSubKeyTree(name, throwOnMissingSubKey: false);
+                    log($"Programlar listesi kaydı silindi: {hive}\\{UninstallPath}\\{name} ({view})");
+                }
+            }
+            catch (Exception ex)
+            {
+                log($"Programlar listesi taranamadı ({hive}, {view}): {ex.Message}");
+            }
+        }
+    }
+
+    /// <summary>
+    /// Windows Installer product registrations (<c>Installer\Products</c>, features and per-SID <c>UserData</c>)
+    /// whose product name is ours, so a failed msiexec does not block the next install.
+    /// </summary>
+    public static void RemoveOurProductInstallerProductsEntries(Action<string> log)
+    {
+        try
+        {
+            using var hklm = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
+            foreach (var packed in DeleteOurProducts(hklm, @"SOFTWARE\Classes\Installer\Products", log))
+            {
+                using var features = hklm.OpenSubKey(@"SOFTWARE\Classes\Installer\Features", writable: true);
+                features?.DeleteSubKeyTree(packed, throwOnMissingSubKey: false);
+            }
+
+            using var userData = hklm.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Installer\UserData");
+            foreach (var sid in userData?.GetSubKeyNames() ?? Array.Empty<string>())
+            {
+                using var products = userData!.OpenSubKey(sid + @"\Products", writable: true);
+                foreach (var packed in products?.GetSubKeyNames() ?? Array.Empty<string>())
+                {
+                    using (var props = products!.OpenSubKey(packed + @"\InstallProperties"))
+                    {
+                        if (!IsOurName(props?.GetValue("DisplayName") as string))
+                            continue;
+                    }
+
+                    products.DeleteSubKeyTree(packed, throwOnMissingSubKey: false);
+                    log($"Windows Installer UserData kaydı silindi: {sid}\\Products\\{packed}");
+                }
+            }
+        }
+        catch (Exception ex)
+        {
+            log("Windows Installer makine kayıtları temizlenemedi: " + ex.Message);
+        }
+
+        try
+        {
+            using var hkcu = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry64);
+            DeleteOurProducts(hkcu, @"Software\Microsoft\Installer\Products", log);
+        }
+        catch (Exception ex)
+        {
+            log("Windows Installer kullanıcı kayıtları temizlenemedi: " + ex.Message);
+        }
+    }
+
+    private static List<string> DeleteOurProducts(RegistryKey root, string path, Action<string> log)
+    {
+        var deleted = new List<string>();
+        using var products = root.OpenSubKey(path, writable: true);
+        if (products == null)
+            return deleted;
+        foreach (var packed in products.GetSubKeyNames())
+        {
+            using (var sk = products.OpenSubKey(packed))
+            {
+                if (!IsOurName(sk?.GetValue("ProductName") as string))
+                    continue;
+            }
+
+            products.DeleteSubKeyTree(packed, throwOnMissingSubKey: false);
+            deleted.Add(packed);
+            log($"Windows Installer ürün kaydı silindi: {path}\\{packed}");
+        }
+
+        return deleted;
+    }
+
+    private static bool IsOurUninstallRow(RegistryKey sk)
+    {
+        // Bundles store BundleUpgradeCode as REG_MULTI_SZ of braced GUIDs.
+        var upgrades = sk.GetValue("BundleUpgradeCode") switch
+        {
+            string s => new[] { s },
+            string[] a => a,
+            _ => Array.Empty<string>(),
+        };
+        if (upgrades.Any(u => u.Trim().Trim('{', '}').Equals(ArpRegistrySync.ControlCenterBundleUpgradeCode, StringComparison.OrdinalIgnoreCase)))
+            return true;
+
+        // Same publisher rule as the product-code discovery: a row without publisher is judged by its name.
+        var publisher = ((sk.GetValue("Publisher") as string) ?? "").Trim();
+        if (publisher.Length > 0 && !publisher.Equals(Manufacturer, StringComparison.OrdinalIgnoreCase))
+            return false;
+        return IsOurName(sk.GetValue("DisplayName") as string);
+    }
+
+    private static bool IsOurName(string? name) =>
+        name != null && name.Contains(TechnicalProductIdentity.TechnicalProductName, StringComparison.OrdinalIgnoreCase);
+}
