@@ -573,7 +573,7 @@ internal static class Program
         if (config.Servers != null)
         {
             foreach (var s in config.Servers.Where(s =>
-                         s.BackupDestination == BackupDestinationType.ClientAgentServer &&
+                         s.BackupDestination == BackupDestinationType.Server &&
                          !string.IsNullOrWhiteSpace(s.Host)))
             {
                 AddServiceEndpointVariants(urls, s.Host, s.Port, s.UseTls);

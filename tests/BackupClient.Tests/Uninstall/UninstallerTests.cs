@@ -5,8 +5,11 @@ namespace BackupClient.Tests.Uninstall;
 
 /// <summary>
 /// Runs the real Backup.Uninstall program in a child process with its own HOME and TMPDIR, so the
-/// cleanup it does never touches this machine's profile and runs never share a log folder.
+/// cleanup it does never touches this machine's profile and runs never share a log folder. The
+/// machine-wide data folder (CommonApplicationData, /usr/share/JalriDex here) cannot be moved, so
+/// these tests run alone, after the others, to not purge it under another test.
 /// </summary>
+[Collection(nameof(UninstallerRunsAlone))]
 public sealed class UninstallerTests : IDisposable
 {
     private readonly string _root = Path.Combine(Path.GetTempPath(), "uninst-test-" + Guid.NewGuid().ToString("N"));
@@ -63,9 +66,9 @@ public sealed class UninstallerTests : IDisposable
     }
 
     [Theory]
-    [InlineData(new[] { "/VERYSILENT" }, "Mod: Upgrade, ProgramData korunacak: True")]
-    [InlineData(new[] { " -silent", "--PurgeData" }, "Mod: Silent, ProgramData korunacak: False")]
-    [InlineData(new[] { "-force-cleanup-only", "--quiet" }, "Mod: ForceCleanupOnly, ProgramData korunacak: False")]
+    [InlineData(new[] { "/VERYSILENT" }, "Mod: Upgrade, ProgramData korunacak: true")]
+    [InlineData(new[] { " -silent", "--PurgeData" }, "Mod: Silent, ProgramData korunacak: false")]
+    [InlineData(new[] { "-force-cleanup-only", "--quiet" }, "Mod: ForceCleanupOnly, ProgramData korunacak: false")]
     public void Switches_pick_the_uninstall_mode(string[] args, string expectedModeLine)
     {
         Assert.Equal(0, RunUninstaller(args));
@@ -118,3 +121,6 @@ public sealed class UninstallerTests : IDisposable
         Assert.Contains("Kaldırma tamamlandı.", log);
     }
 }
+
+[CollectionDefinition(nameof(UninstallerRunsAlone), DisableParallelization = true)]
+public sealed class UninstallerRunsAlone;
