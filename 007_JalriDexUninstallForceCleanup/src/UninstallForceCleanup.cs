@@ -93,14 +93,15 @@ public static class UninstallForceCleanup
     }
 
     /// <summary>
-    /// True while a product service is still registered, the ProgramData folder still exists or a
+    /// True while a product service is still registered, <c>%ProgramData%\JalriDex</c> still exists or a
     /// product executable is still on disk under Program Files.
     /// </summary>
     public static bool AreNuclearCleanupMarkersStillPresent()
     {
         try
         {
-            if (ProgramDataFolders().Any(Directory.Exists))
+            // Only the current data root counts; the legacy one is removed by the forced cleanup alone.
+            if (ProgramDataFolders().Take(1).Any(Directory.Exists))
                 return true;
 
             foreach (var dir in InstallFolders())
