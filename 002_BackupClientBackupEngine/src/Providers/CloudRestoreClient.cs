@@ -311,5 +311,17 @@ public sealed class CloudRestoreClient : IDisposable
         return Convert.ToHexString(blocks.GetHashAndReset());
     }
 
+    /// <summary>
+    /// Uploads a local archive into the configured OneDrive folder and checks the stored copy. A token
+    /// refreshed on the way is written into the server's CloudConfig, so the caller can save it.
+    /// </summary>
+    public async Task UploadOneDriveArchiveAsync(string archivePath, CancellationToken ct = default)
+    {
+        var provider = new OneDriveBackupProvider();
+        await provider.InitializeAsync(Config, ct);
+        if (!await provider.UploadFileAsync(archivePath, Path.GetFileName(archivePath), null, ct))
+            throw new IOException("OneDrive yüklemesi veya sunucu kopyası doğrulaması başarısız.");
+    }
+
     public void Dispose() { if (_ownsHttp) _http.Dispose(); }
 }
