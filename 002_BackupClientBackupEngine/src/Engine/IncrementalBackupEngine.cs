@@ -54,16 +54,16 @@ public sealed class IncrementalBackupEngine
                 continue;
             }
 
-            // ByHash and Hybrid compare FileHash; if hashes were not computed both sides may be
-            // null and compare equal, so ByHash alone then reports no change. An unknown method
+            // Hash and SizeTimestampAndHash compare FileHash; if hashes were not computed both sides may
+            // be null and compare equal, so Hash alone then reports no change. An unknown method
             // treats every file as changed.
             var hasChanged = method switch
             {
-                ChangeDetectionMethod.ByTimestampAndSize =>
+                ChangeDetectionMethod.SizeAndTimestamp =>
                     file.FileSize != prev.FileSize || file.LastWriteTimeUtc != prev.LastWriteTimeUtc,
-                ChangeDetectionMethod.ByHash =>
+                ChangeDetectionMethod.Hash =>
                     !string.Equals(file.FileHash, prev.FileHash, StringComparison.OrdinalIgnoreCase),
-                ChangeDetectionMethod.Hybrid =>
+                ChangeDetectionMethod.SizeTimestampAndHash =>
                     file.FileSize != prev.FileSize ||
                     file.LastWriteTimeUtc != prev.LastWriteTimeUtc ||
                     !string.Equals(file.FileHash, prev.FileHash, StringComparison.OrdinalIgnoreCase),
