@@ -120,13 +120,22 @@ public sealed class Worker : BackgroundService
                 continue;
             }
 
+            var isFolderSync = string.Equals(task.TaskKind, "FolderSync", StringComparison.OrdinalIgnoreCase);
+            // As with Windows Task Scheduler registration, a folder sync without a job id is not run.
+            if (isFolderSync && string.IsNullOrWhiteSpace(task.FolderSyncJobId))
+            {
+                _logger.LogWarning("Klasör eşitleme görevi atlandı (iş kimliği yok): {TaskId} {Name}", task.Id, task.SetName);
+                SchedulerDiagnosticsLog.Append("Worker", $"DECISION taskId={task.Id:D} SKIP_NO_JOB_ID");
+                continue;
+            }
+
             _lastLaunchLocal[task.Id] = nowLocal;
             launched++;
             SchedulerDiagnosticsLog.Append("Worker", $"DECISION taskId={task.Id:D} LAUNCH plan={nextLocal:yyyy-MM-dd HH:mm:ss}");
-            if (string.Equals(task.TaskKind, "FolderSync", StringComparison.OrdinalIgnoreCase))
+            if (isFolderSync)
             {
                 _logger.LogInformation("Zamanlanmış klasör eşitleme başlatılıyor: {TaskId} iş {JobId}, plan {Planned}", task.Id, task.FolderSyncJobId, nextLocal);
-                _running.Add(WatchAsync(ClientUiProcessLauncher.RunFolderSyncAsync(task.FolderSyncJobId ?? string.Empty, task.Id, _logger, ct), task.Id));
+                _running.Add(WatchAsync(ClientUiProcessLauncher.RunFolderSyncAsync(task.FolderSyncJobId!, task.Id, _logger, ct), task.Id));
             }
             else
             {
