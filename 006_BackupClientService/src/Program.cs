@@ -71,10 +71,10 @@ public class Program
                 {
                     var config = sp.GetRequiredService<ClientConfiguration>();
                     var dashboardFallback = LicenseService.ShouldOpenDashboardFromProvisionedInstaller(out var resolveMessage);
-                    // Filled in by the resolver through ref; it is only used after the resolver
+                    // Filled in by the resolver through out; it is only used after the resolver
                     // reports success.
                     ServerConnection server = default!;
-                    if (!ClientApiServerResolver.TryResolveCentralApiServer(config, dashboardFallback, ref server, ref resolveMessage))
+                    if (!ClientApiServerResolver.TryResolveCentralApiServer(config, dashboardFallback, out server, out resolveMessage))
                     {
                         Log.Fatal("ApiBaseUrl.Resolve failed: merkez sunucu adresi bulunamadı (Windows hizmeti).");
                         // Exits the process with code 3. The throw that follows only satisfies the
