@@ -92,6 +92,8 @@ public partial class App : Application
         services.AddSingleton<ControlCenterCoordinatorInboundService>();
         services.AddTransient<LinkedBackupsViewModel>();
         services.AddTransient<ChangePasswordViewModel>();
-        return services.BuildServiceProvider();
+        // Every registration is checked when the container is built, so a missing dependency stops
+        // the start here instead of when a page first asks for it.
+        return services.BuildServiceProvider(new ServiceProviderOptions { ValidateOnBuild = true });
     }
 }
