@@ -25,4 +25,8 @@ public static class SqlConnectionPasswordVault
             return null;
         }
     }
+
+    /// <summary>Protects a password the way <see cref="Unprotect"/> reads it (DPAPI, machine scope, Base64).</summary>
+    public static string Protect(string password) =>
+        Convert.ToBase64String(ProtectedData.Protect(Encoding.UTF8.GetBytes(password), null, DataProtectionScope.LocalMachine));
 }

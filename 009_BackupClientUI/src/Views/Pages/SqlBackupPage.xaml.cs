@@ -70,7 +70,7 @@ public partial class SqlBackupPage : UserControl
         {
             TxtName.Text = cfg.Name;
             TxtServerName.Text = cfg.ServerName;
-            TxtPort.Text = cfg.Port > 0 ? cfg.Port.ToString() : string.Empty;
+            TxtPort.Text = cfg.Port;
             ChkSqlAuth.IsChecked = cfg.UseSqlAuth;
             TxtSqlUser.Text = cfg.SqlUser ?? string.Empty;
             PwdSqlPassword.Clear();
@@ -114,7 +114,7 @@ public partial class SqlBackupPage : UserControl
     private void WriteConnection(SqlBackupConfig cfg)
     {
         cfg.ServerName = TxtServerName.Text.Trim();
-        cfg.Port = ParseNonNegative(TxtPort.Text, 0);
+        cfg.Port = TxtPort.Text.Trim();
         cfg.UseSqlAuth = ChkSqlAuth.IsChecked == true;
         cfg.SqlUser = string.IsNullOrWhiteSpace(TxtSqlUser.Text) ? null : TxtSqlUser.Text.Trim();
         if (!string.IsNullOrEmpty(PwdSqlPassword.Password))
