@@ -63,6 +63,49 @@ public partial class ServerBackupProgressViewModel : ObservableObject
 
     public ObservableCollection<BackupStageRowVm> Stages { get; } = new();
 
+    [ObservableProperty]
+    private Visibility _uploadDetailVisibility = Visibility.Collapsed;
+
+    [ObservableProperty]
+    private double _uploadProgress;
+
+    [ObservableProperty]
+    private bool _isUploadIndeterminate;
+
+    [ObservableProperty]
+    private string _uploadDetail = "";
+
+    /// <summary>Run time shown when the run ends, measured from <see cref="Initialize"/>.</summary>
+    [ObservableProperty]
+    private string _runtimeElapsedText = "";
+
+    private DateTime _startedUtc = DateTime.UtcNow;
+
+    public void ShowUploadDetail(bool show) => UploadDetailVisibility = show ? Visibility.Visible : Visibility.Collapsed;
+
+    public void NotifyRuntimeElapsed()
+    {
+        var span = DateTime.UtcNow - _startedUtc;
+        RuntimeElapsedText = span.TotalHours >= 1
+            ? $"Süre: {(int)span.TotalHours:00}:{span.Minutes:00}:{span.Seconds:00}"
+            : $"Süre: {(int)span.TotalMinutes:00}:{span.Seconds:00}";
+    }
+
+    /// <summary>
+    /// Closes a stage by its place in the order: "Error" marks it failed; "Stopped" skips it unless
+    /// it had already completed.
+    /// </summary>
+    public void FinalizeStageState(int stageIndex, string state)
+    {
+        if (stageIndex < 0 || stageIndex >= Stages.Count)
+            return;
+        var st = Stages[stageIndex];
+        if (string.Equals(state, "Error", StringComparison.OrdinalIgnoreCase))
+            st.State = BackupStageUiState.Failed;
+        else if (string.Equals(state, "Stopped", StringComparison.OrdinalIgnoreCase) && st.State != BackupStageUiState.Completed)
+            st.State = BackupStageUiState.Skipped;
+    }
+
     /// <summary>
     /// When the total is unknown, only the count is shown, and the bar keeps its current mode and
     /// value.
@@ -95,6 +138,7 @@ public partial class ServerBackupProgressViewModel : ObservableObject
         string zipTitle,
         string uploadTitle)
     {
+        _startedUtc = DateTime.UtcNow;
         HeaderPrimary = headerPrimary;
         SummaryText = summaryText;
         FlowSubtitle = "";

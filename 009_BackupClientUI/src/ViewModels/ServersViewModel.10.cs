@@ -5,27 +5,18 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Win32;
 using BackupClient.UI.Services;
-using BackupClient.UI.Services.Navigation;
 using BackupClient.Security;
 using FluentFTP;
-using CoreTransfer = BackupClient.Core.Transfer;
 using BackupClient.Core.Services;
 using BackupClient.Core.Scheduling;
 using BackupClient.Core.Security;
-using BackupClient.Network.Security;
-using BackupClient.Network.UNC;
 using BackupClient.UI.Helpers;
 using Shared.Contracts;
-using Shared.Contracts.Abstractions.Security;
 using Shared.Contracts.Enums;
 using Shared.Contracts.Models;
-using Shared.Contracts.Messages;
 using Shared.Logging;
 using Serilog;
 using System.Diagnostics;
-using ContractsCloudConfig = Shared.Contracts.Models.CloudStorageConfig;
-using ContractsCloudProvider = Shared.Contracts.Models.CloudStorageProvider;
-using ContractsNasConfig = Shared.Contracts.Models.NasIntegrationConfig;
 
 namespace BackupClient.UI.ViewModels
 {

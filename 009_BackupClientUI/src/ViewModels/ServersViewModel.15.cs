@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
-using BackupClient.Core.Models;
 using BackupClient.Core.Services;
 using CommunityToolkit.Mvvm.ComponentModel;
 using BackupClient.UI.Services;

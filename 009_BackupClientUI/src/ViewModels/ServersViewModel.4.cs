@@ -1,4 +1,3 @@
-using BackupClient.UI.Models;
 using BackupClient.UI.Services;
 using BackupClient.UI.Helpers;
 using CommunityToolkit.Mvvm.ComponentModel;

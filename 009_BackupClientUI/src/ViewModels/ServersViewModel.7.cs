@@ -29,14 +29,12 @@ using BackupClient.Core.Services;
 using Shared.Contracts.Enums;
 using Shared.Contracts.Interfaces;
 using Shared.Contracts.Models;
-using Shared.Contracts.Utilities;
 using Shared.Security;
 using Microsoft.Data.SqlClient;
 using Microsoft.Win32;
 using BackupClient.BackupEngine;
 using BackupClient.BackupEngine.Providers;
 using BackupClient.Network;
-using BackupClient.UI.Models;
 
 namespace BackupClient.UI.ViewModels;
 
