@@ -38,6 +38,8 @@ public partial class App : Application
 
         var config = ClientPathsLayout.LoadClientConfigurationBestEffort();
         ServiceProvider = ConfigureServices(config);
+        if (TryStartHeadlessRun(e, config))
+            return;
         ThemeManager.ApplyFromConfiguration(config);
 
         try
@@ -90,6 +92,7 @@ public partial class App : Application
         services.AddSingleton<SupportPackageSendService>();
         services.AddSingleton<LinkedBackupAgentsStore>();
         services.AddSingleton<ControlCenterCoordinatorInboundService>();
+        AddServersServices(services);
         services.AddTransient<LinkedBackupsViewModel>();
         services.AddTransient<ChangePasswordViewModel>();
         services.AddTransient<ChangePasswordView>();

@@ -566,9 +566,9 @@ namespace BackupClient.UI.ViewModels
                 // counts as false.
                 var ftpPort        = int.TryParse(cfg.GetValueOrDefault("Port", "21"), out var fpt) ? fpt : 21;
                 var ftpSsl         = bool.TryParse(cfg.GetValueOrDefault("UseSsl", "false"), out var ssl) && ssl;
-                var ftpTransferMethod = NormalizeFtpMethod(cfg.GetValueOrDefault("TransferMethod", "Modern"));
+                var ftpTransferMethod = FtpConnectionHelper.NormalizeFtpMethod(cfg.GetValueOrDefault("TransferMethod", "Modern"));
 
-                var client = CreateFtpClient(ftpHost, ftpPort, ftpUser, ftpPass, ftpSsl, ftpTransferMethod);
+                var client = FtpConnectionHelper.CreateClient(ftpHost, ftpPort, ftpUser, ftpPass, ftpSsl, ftpTransferMethod);
                 try
                 {
                     await client.AutoConnect(ct);

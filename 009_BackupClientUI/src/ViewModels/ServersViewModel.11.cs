@@ -257,7 +257,7 @@ public partial class ServersViewModel : ObservableObject
         // A missing or non-numeric port falls back to 21; an unparsable UseSsl value means no SSL.
         var port = int.TryParse(ftp.GetValueOrDefault("Port", "21"), out var parsedPort) ? parsedPort : 21;
         var useSsl = bool.TryParse(ftp.GetValueOrDefault("UseSsl", "false"), out var ssl) && ssl;
-        var transferMethod = NormalizeFtpMethod(ftp.GetValueOrDefault("TransferMethod", "Modern"));
+        var transferMethod = FtpConnectionHelper.NormalizeFtpMethod(ftp.GetValueOrDefault("TransferMethod", "Modern"));
 
         if (string.IsNullOrWhiteSpace(host) || string.IsNullOrWhiteSpace(username))
             throw new InvalidOperationException("FTP hedefi için Host ve Kullanıcı gereklidir.");
@@ -294,7 +294,7 @@ public partial class ServersViewModel : ObservableObject
         Action<string>? logAction,
         CancellationToken ct)
     {
-        await using var client = CreateFtpClient(host, port, username, password, useSsl, transferMethod);
+        await using var client = FtpConnectionHelper.CreateClient(host, port, username, password, useSsl, transferMethod);
         await client.AutoConnect(ct);
         await EnsureFtpDirectoryAsync(client, baseRemotePath, ct);
 

@@ -448,7 +448,7 @@ namespace BackupClient.UI.ViewModels
                                 // diagnostic line. A caller-supplied id lets outside diagnostics
                                 // share the same label.
                                 sqlMirrorDiagRunShort = diagRunId.ToString("N")[..8];
-                                mirrorDiag = (k, d) => SqlMirrorDiagnosticFileLog.Append(sqlMirrorDiagRunShort, k, d);
+                                mirrorDiag = (k, d) => SqlMirrorDiagnosticFileLog.Write(sqlMirrorDiagRunShort, k, d);
                                 mirrorDiag("Run.Open", BuildSqlMirrorDiagnosticRunSummary(server, forceSqlFull, schedulerTaskId));
                             }
 

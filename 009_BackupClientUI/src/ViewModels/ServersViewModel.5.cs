@@ -63,7 +63,7 @@ public partial class ServersViewModel
             // These three reads use the raw FtpConfig, not the normalized dictionary, so they see
             // the keys exactly as stored.
             FtpUseSsl = bool.TryParse(server.FtpConfig.GetValueOrDefault("UseSsl", "false"), out var ssl) && ssl;
-            FtpTransferMethod = NormalizeFtpMethod(server.FtpConfig.GetValueOrDefault("TransferMethod", "Modern"));
+            FtpTransferMethod = FtpConnectionHelper.NormalizeFtpMethod(server.FtpConfig.GetValueOrDefault("TransferMethod", "Modern"));
             FtpUploadFlatToRemoteRoot = ReadFtpUploadFlatToRemoteRoot(server.FtpConfig);
         }
         else

@@ -104,7 +104,7 @@ public partial class ServersViewModel : ObservableObject
         // true.
         var port = int.TryParse(connection.GetValueOrDefault("Port", "21"), out var parsedPort) ? parsedPort : 21;
         var useSsl = bool.TryParse(connection.GetValueOrDefault("UseSsl", "false"), out var parsedUseSsl) && parsedUseSsl;
-        var transferMethod = NormalizeFtpMethod(connection.GetValueOrDefault("TransferMethod", "Modern"));
+        var transferMethod = FtpConnectionHelper.NormalizeFtpMethod(connection.GetValueOrDefault("TransferMethod", "Modern"));
 
         if (string.IsNullOrWhiteSpace(host) || string.IsNullOrWhiteSpace(user))
         {
@@ -233,7 +233,7 @@ public partial class ServersViewModel : ObservableObject
     {
         // One client per source; it is disposed in the finally block whether the transfer
         // succeeds, is filtered out or throws.
-        var ftp = CreateFtpClient(host, port, user, pass, useSsl, transferMethod);
+        var ftp = FtpConnectionHelper.CreateClient(host, port, user, pass, useSsl, transferMethod);
         try
         {
             await ftp.AutoConnect(ct);

@@ -149,10 +149,9 @@ public partial class ServersViewModel : ObservableObject
                         };
 
                         ChunkUploadResponse chunkResponse = await ExecuteWithRetryAsync(
-                            async token => await apiClient.UploadFileChunkAsync(
+                            async token => await apiClient.UploadChunkAsync(
                                 chunkRequest,
                                 payload,
-                                payload.Length,
                                 token),
                             ct,
                             chunkTimeout);
