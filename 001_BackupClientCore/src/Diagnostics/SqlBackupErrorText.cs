@@ -9,6 +9,12 @@ namespace BackupClient.Core.Diagnostics;
 public static class SqlBackupErrorText
 {
     /// <summary>
+    /// Where a service message's technical body starts; the on-screen line keeps only the text
+    /// before it, the log file keeps the whole message.
+    /// </summary>
+    public const string TechnicalDetailMarker = "(Teknik)";
+
+    /// <summary>
     /// Patterns are checked in a fixed order, so a message matching several classes gets the first,
     /// e.g. instance-not-found wins over network and timeout.
     /// </summary>

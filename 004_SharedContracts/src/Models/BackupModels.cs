@@ -73,6 +73,13 @@ public sealed class ServerConnection
     public bool UseTransferCompression { get; set; } = true;
     public string TransferCompressionFormat { get; set; } = "Zip";
 
+    /// <summary>Backup API upload tuning the Control Center copies onto each alternate endpoint it tries.</summary>
+    public int CompleteAfterNetworkHealWaitSeconds { get; set; } = 600;
+    public bool EnableResumableUpload { get; set; }
+    public int UploadAlternatePathRetryCount { get; set; }
+    public bool EnableBackupUploadResume { get; set; }
+    public int BackupUploadAlternatePathRetryCount { get; set; }
+
     /// <summary>
     /// FTP hedefinde <see cref="FtpConfig"/> içindeki host, yerel diskte yol, diğer hedeflerde <c>Host</c> gösterilir.
     /// </summary>

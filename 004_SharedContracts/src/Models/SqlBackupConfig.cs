@@ -58,4 +58,7 @@ public sealed class SqlBackupDatabaseState
     public string? LastFullBackupPath { get; set; }
     public DateTime? LastDifferentialBackupUtc { get; set; }
     public string? LastDifferentialBackupPath { get; set; }
+
+    /// <summary>Newest object modify date the smart selection saw at this database's last backup.</summary>
+    public DateTime? LastKnownMaxObjectModifyDateUtc { get; set; }
 }

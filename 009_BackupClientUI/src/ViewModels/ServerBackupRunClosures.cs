@@ -129,15 +129,12 @@ public partial class ServersViewModel
         {
             var log = drg.drd.dtl;
             var counters = new FileSourceCopyCounters();
-            var skipSent = string.IsNullOrEmpty(skipSentChildDir)
-                ? new HashSet<string>(StringComparer.OrdinalIgnoreCase)
-                : new HashSet<string>(StringComparer.OrdinalIgnoreCase) { skipSentChildDir };
             await log.drn.dqi.dqg.CopyBackupSourceAsync(
                 source,
                 backupSet,
                 setBackupDir,
-                excludeList.ToArray(),
-                includeOnlyList is { Count: > 0 } ? includeOnlyList.ToArray() : null,
+                excludeList,
+                includeOnlyList is { Count: > 0 } ? includeOnlyList : null,
                 incrementalFileBackup,
                 previousSetFilesRoot,
                 log.writeLog,
@@ -146,7 +143,7 @@ public partial class ServersViewModel
                 copyYieldDelayMs,
                 counters,
                 new FileSourceCopyCounters(),
-                skipSent,
+                skipSentChildDir,
                 null,
                 () => { }).ConfigureAwait(false);
             Interlocked.Add(ref copiedCount, counters.CopiedCount);

@@ -158,7 +158,7 @@ namespace BackupClient.UI.ViewModels
                     }
                     else
                     {
-                        if (server.BackupDestination == BackupDestinationType.NetworkUNC)
+                        if (server.BackupDestination == BackupDestinationType.LocalDisk)
                         {
                             var (resOk, resGuid, resDenial, resDetail, ticket) =
                                 await _licenseConcurrency.TryReserveAsync("sync", ct);
@@ -358,7 +358,7 @@ namespace BackupClient.UI.ViewModels
                     var dirName = new DirectoryInfo(src.Path).Name;
                     logAction?.Invoke(string.Format(LocalizedMessageBox.L("  Klasör kontrol ediliyor: {0}"), dirName));
                     CopyDirectoryFlatIncremental(src.Path, setBackupDir, excludeList,
-                        includeSubfolders, cache, prefix: string.Empty, stats, logAction,
+                        includeSubfolders, cache, relativePrefix: string.Empty, stats, logAction,
                         dateUtcForPipeline, namePatternsForPipeline);
                 }
                 else if (File.Exists(src.Path))

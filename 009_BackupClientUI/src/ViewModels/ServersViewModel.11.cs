@@ -116,10 +116,10 @@ public partial class ServersViewModel : ObservableObject
     {
         switch (server.BackupDestination)
         {
-            case BackupDestinationType.NexusBackupCloud:
-                await NexusBackupPublisher.PublishAsync(server, stagingRoot, enablePausableTransfer: true, logAction, ct);
+            case BackupDestinationType.NexusStorage:
+                await NexusBackupPublisher.PublishAsync(server, stagingRoot, skipSql: false, logAction, ct);
                 break;
-            case BackupDestinationType.BackupServer:
+            case BackupDestinationType.Server:
                 await UploadFolderSyncMirrorToBackupServerAsync(server, stagingRoot, backupSet, logAction, ct);
                 break;
             case BackupDestinationType.Ftp:
@@ -149,8 +149,6 @@ public partial class ServersViewModel : ObservableObject
                     ApplyFolderSyncDeletesOnLocalTarget(stagingRoot, targetDir, logAction);
                 break;
             case BackupDestinationType.Dropbox:
-            case BackupDestinationType.SqlServerCloud:
-            case BackupDestinationType.MySqlCloud:
                 throw new NotSupportedException(LocalizedMessageBox.L("Bu hedef türü için eşitleme henüz desteklenmiyor. Yerel disk, FTP, Backup sunucusu veya Google/OneDrive seçin."));
             default:
                 throw new NotSupportedException(string.Format(LocalizedMessageBox.L("Desteklenmeyen hedef: {0}"), server.BackupDestination));
@@ -174,11 +172,10 @@ public partial class ServersViewModel : ObservableObject
             stagingRoot,
             logAction,
             ct,
-            usePausableTransfer: true,
+            skipSqlFolder: false,
             remoteRootFolder,
-            disableTransferCompression: true,
-            preserveSubfolderStructure: true,
-            stagingDateFilterBuilder: null);
+            preserveUploadRelativeTree: true,
+            forceUncompressed: true);
     }
 
     /// <summary>
@@ -239,7 +236,7 @@ public partial class ServersViewModel : ObservableObject
         Action<string>? logAction,
         CancellationToken ct)
     {
-        var files = CollectFilesForUpload(localDirectory, includeSubfolders: true);
+        var files = CollectFilesForUpload(localDirectory, skipSqlFolder: false);
         // An empty staging folder returns before any FTP settings are checked or a connection is
         // opened.
         if (files.Count == 0)

@@ -79,7 +79,7 @@ public partial class ServersViewModel : ObservableObject
                             log.drw("  ⚠ SQL Mirror: Bu koşuda restore çalıştırılmadı (fark atlandı). Atlanma koşulu: minimum fark süresi dolmadı ve SQL modified_extent_page_count toplamı 0 (bu aralıkta diferansiyel için bekleyen extent yok).");
                             log.dru("    Kaynakta yeni yazım olduysa normalde fark alınır; bu mesajı görüyorsanız büyük olasılıkla gerçekten veri değişimi yoktur. Şüphede günlükte «SqlDiffIntervalGate» satırlarına bakın.");
                         }
-                        if (owner.server.BackupDestination == BackupDestinationType.MirrorSqlToSqlServer)
+                        if (owner.server.BackupDestination == BackupDestinationType.SqlMirror)
                         {
                             AppendSqlMirrorReport(new SqlMirrorReportEntry
                             {
@@ -130,7 +130,7 @@ public partial class ServersViewModel : ObservableObject
                             Interlocked.Increment(ref run.sqlPipelineUploadSuccessCount);
                             log.drw("    ↥ SQL hedefe ajan üzerinden tamamlandı (CC gönderimi atlandı): {0}", databaseName);
                         }
-                        viewModel.TryRecordLinkedAgentSqlBackup(sqlBackupConfig, true, null, AgentBackupPathMode.BackupDirectorySqlFile, dqx.sqlBackupName);
+                        viewModel.TryRecordLinkedAgentSqlBackup(sqlBackupConfig, true, null, AgentBackupPathMode.DirectToServer, dqx.sqlBackupName);
                         // With a mirror plan, the report records that no restore ran, because
                         // restore needs a local file.
                         if (dqx.dqu.mirrorPlan != null)
@@ -218,7 +218,7 @@ public partial class ServersViewModel : ObservableObject
                             }, owner.schedulerTaskId);
                             Interlocked.Increment(ref run.sqlErrorCount);
                             Interlocked.Increment(ref sqlSetErrorCount);
-                            viewModel.TryRecordLinkedAgentSqlBackup(sqlBackupConfig, false, "SQL Mirror source catalog snapshot failed", AgentBackupPathMode.TemporaryBackupFile, dqx.sqlBackupName);
+                            viewModel.TryRecordLinkedAgentSqlBackup(sqlBackupConfig, false, "SQL Mirror source catalog snapshot failed", AgentBackupPathMode.ViaControlCenter, dqx.sqlBackupName);
                             return;
                         }
 
@@ -255,7 +255,7 @@ public partial class ServersViewModel : ObservableObject
                             }
                             Interlocked.Increment(ref run.sqlErrorCount);
                             Interlocked.Increment(ref sqlSetErrorCount);
-                            viewModel.TryRecordLinkedAgentSqlBackup(sqlBackupConfig, false, mirrorOutcome.UserBrief ?? "SQL Mirror restore failed", AgentBackupPathMode.TemporaryBackupFile, dqx.sqlBackupName);
+                            viewModel.TryRecordLinkedAgentSqlBackup(sqlBackupConfig, false, mirrorOutcome.UserBrief ?? "SQL Mirror restore failed", AgentBackupPathMode.ViaControlCenter, dqx.sqlBackupName);
                             return;
                         }
                     }
@@ -282,7 +282,7 @@ public partial class ServersViewModel : ObservableObject
                     // instead, so the agent result reflects the transfer.
                     if (!run.sqlPipelineEnabled)
                     {
-                        viewModel.TryRecordLinkedAgentSqlBackup(sqlBackupConfig, true, null, AgentBackupPathMode.TemporaryBackupFile, dqx.sqlBackupName);
+                        viewModel.TryRecordLinkedAgentSqlBackup(sqlBackupConfig, true, null, AgentBackupPathMode.ViaControlCenter, dqx.sqlBackupName);
                     }
                 }
                 catch (Exception ex3)
@@ -318,7 +318,7 @@ public partial class ServersViewModel : ObservableObject
                     viewModel._logger?.Error(ex3, "Veritabanı yedekleme hatası: {Database}", databaseName);
                     // A mirror report entry is written for mirror destinations even when the
                     // backup itself fails, so every database appears in the report.
-                    if (owner.server.BackupDestination == BackupDestinationType.MirrorSqlToSqlServer)
+                    if (owner.server.BackupDestination == BackupDestinationType.SqlMirror)
                     {
                         AppendSqlMirrorReport(new SqlMirrorReportEntry
                         {
@@ -336,7 +336,7 @@ public partial class ServersViewModel : ObservableObject
                     }
                     Interlocked.Increment(ref run.sqlErrorCount);
                     Interlocked.Increment(ref sqlSetErrorCount);
-                    viewModel.TryRecordLinkedAgentSqlBackup(sqlBackupConfig, false, ex3.Message, AgentBackupPathMode.TemporaryBackupFile, dqx.sqlBackupName);
+                    viewModel.TryRecordLinkedAgentSqlBackup(sqlBackupConfig, false, ex3.Message, AgentBackupPathMode.ViaControlCenter, dqx.sqlBackupName);
                     return;
                 }
             }
@@ -365,7 +365,7 @@ public partial class ServersViewModel : ObservableObject
                     session.mirrorDiag.Invoke("Transfer.Ok", "db=" + databaseName + " file=" + Path.GetFileName(sessionBackupFile));
                     log.drw("    ✓ SQL hedefe gönderildi: {0}", Path.GetFileName(sessionBackupFile));
                     Interlocked.Increment(ref run.sqlPipelineUploadSuccessCount);
-                    viewModel.TryRecordLinkedAgentSqlBackup(sqlBackupConfig, true, null, AgentBackupPathMode.TemporaryBackupFile, dqx.sqlBackupName);
+                    viewModel.TryRecordLinkedAgentSqlBackup(sqlBackupConfig, true, null, AgentBackupPathMode.ViaControlCenter, dqx.sqlBackupName);
                 }
                 catch (Exception ex4)
                 {
@@ -373,7 +373,7 @@ public partial class ServersViewModel : ObservableObject
                     log.drw("    ✗ SQL hedef gönderim hatası ({0}): {1}", databaseName, ex4.Message);
                     viewModel._logger?.Error(ex4, "SQL pipeline hedef gönderim hatası: {Database}", databaseName);
                     Interlocked.Increment(ref run.sqlPipelineUploadErrorCount);
-                    viewModel.TryRecordLinkedAgentSqlBackup(sqlBackupConfig, false, ex4.Message, AgentBackupPathMode.TemporaryBackupFile, dqx.sqlBackupName);
+                    viewModel.TryRecordLinkedAgentSqlBackup(sqlBackupConfig, false, ex4.Message, AgentBackupPathMode.ViaControlCenter, dqx.sqlBackupName);
                 }
             }
             finally

@@ -31,8 +31,8 @@ public partial class ServersViewModel : ObservableObject
         BackupSourceConfig source,
         BackupSetConfig backupSet,
         string setBackupDir,
-        string[] excludeList,
-        string[]? includeOnlyList,
+        List<string> excludeList,
+        List<string>? includeOnlyList,
         bool incrementalFileBackup,
         string? previousSetFilesRoot,
         Action<string> writeLog,
@@ -41,7 +41,7 @@ public partial class ServersViewModel : ObservableObject
         int copyYieldDelayMs,
         FileSourceCopyCounters setCounters,
         FileSourceCopyCounters sessionCounters,
-        HashSet<string> skipSentChildDir,
+        string? skipSentChildDir,
         Dictionary<string, string>? ftpStagingToOriginal,
         Action onFileTransferProgress)
     {

@@ -355,7 +355,7 @@ namespace BackupClient.UI.ViewModels
                 }
                 writeLog($"Yedekleme başlatılıyor: {server.Name}");
                 writeLog($"Hedef: {GetBackupDestinationDisplayName(server.BackupDestination)}");
-                if (server.BackupDestination == BackupDestinationType.Local)
+                if (server.BackupDestination == BackupDestinationType.LocalDisk)
                 {
                     writeLog(LocalizedMessageBox.L("Not: Yerel disk hedefi — yedek yalnızca seçtiğiniz klasöre (ve sıkıştırma açıksa ZIP'e) yazılır; JalriDex Control Center sunucusuna dosya gönderilmez."));
                 }
@@ -396,7 +396,7 @@ namespace BackupClient.UI.ViewModels
                 if (sqlUsesSqlClientAgent)
                 {
                     writeLog(LocalizedMessageBox.L("SQL Client (Remote Agent) -> Control Center akisi: (1) Uzak SQL makinesinde Backup SQL Client .bak veya MDF/ZIP uretir; (2) Control Center bu dosyalari oturum klasorundeki «SQL» altina indirir; (3) Yedek hedefi «Sunucu (Backup API)» ise bu oturum Backup Server'a yuklenir."));
-                    if (server.BackupDestination == BackupDestinationType.Local)
+                    if (server.BackupDestination == BackupDestinationType.LocalDisk)
                         writeLog(LocalizedMessageBox.L("Uyari: Hedef «Yerel disk» — adim (3) calismaz; dosyalar yalnizca bu PC'deki klasore/ZIP'e yazilir. Merkezi sunucuya aktarmak icin Sunucular'da hedefi Sunucu (Backup API) olarak secin."));
                     else if (server.BackupDestination == BackupDestinationType.Server)
                         writeLog(LocalizedMessageBox.L("Hedef Sunucu: SQL dosyalari (SQL\\...) nihai adimda API ile Backup Server'a gonderilir."));
@@ -434,8 +434,8 @@ namespace BackupClient.UI.ViewModels
                             backupToken.ThrowIfCancellationRequested();
                             await Task.Delay(0, backupToken).ConfigureAwait(false);
 
-                            // Yeniden yüklenen ayarlardaki aynı Id'li sunucu kaydını kullan.
-                            var fromConfig = _config.Servers.FirstOrDefault(s => s.Id == server.Id);
+                            // Yeniden yüklenen ayarlardaki aynı adlı sunucu kaydını kullan.
+                            var fromConfig = _config.Servers.FirstOrDefault(s => string.Equals(s.Name, server.Name, StringComparison.OrdinalIgnoreCase));
                             if (fromConfig != null)
                             {
                                 server = fromConfig;
@@ -724,9 +724,9 @@ namespace BackupClient.UI.ViewModels
                             if (server.BackupDestination == BackupDestinationType.Server)
                             {
                                 var reservation = await _licenseConcurrency.TryReserveAsync("backup", backupToken);
-                                if (!reservation.Ok)
+                                if (!reservation.Allowed)
                                 {
-                                    var reserveUser = reservation.DisplayMessage ?? "İşlem başlatılamadı.";
+                                    var reserveUser = reservation.UserMessage ?? "İşlem başlatılamadı.";
 
                                     var tech = reservation.TechnicalDetail ?? string.Empty;
                                     // The error code is compared without regard to case. It
@@ -798,23 +798,23 @@ namespace BackupClient.UI.ViewModels
 
                                 // Stored before the touch loop starts, so the finally releases the
                                 // slot even if a later step throws.
-                                licenseReservationId = reservation.ReservationId;
+                                licenseReservationId = reservation.JobId;
                                 // An empty reservation id starts no keep-alive loop. Because
                                 // licenseReservationId stays empty, the finally also skips
                                 // release.
-                                if (reservation.ReservationId != Guid.Empty)
+                                if (reservation.JobId != Guid.Empty)
                                 {
                                     // Linked to the backup token, so a user cancel also stops the
                                     // keep-alive loop. The finally disposes the loop before the
                                     // slot is released.
                                     periodicLicenseTouchCts = CancellationTokenSource.CreateLinkedTokenSource(backupToken);
                                     periodicLicenseTouchTask =
-                                        _licenseConcurrency.RunPeriodicTouchLoopAsync(reservation.ReservationId, periodicLicenseTouchCts.Token);
+                                        _licenseConcurrency.RunPeriodicTouchLoopAsync(reservation.JobId, periodicLicenseTouchCts.Token);
                                 }
                             }
 
                             string backupBaseDir;
-                            if (server.BackupDestination == BackupDestinationType.Local)
+                            if (server.BackupDestination == BackupDestinationType.LocalDisk)
                                 backupBaseDir = server.LocalDiskPath
                                                    ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "Backup");
                             else if (server.BackupDestination == BackupDestinationType.SqlMirror)
@@ -1042,7 +1042,7 @@ namespace BackupClient.UI.ViewModels
                                         // In smart mode the planner's order replaces the resolved
                                         // order. Databases marked Skip are logged and dropped
                                         // before any backup starts.
-                                        if (sqlBackupConfig.DatabaseSelectionMode == SqlBackupSelectionMode.SmartModifiedOrNew)
+                                        if (sqlBackupConfig.DatabaseSelectionMode == SqlBackupSelectionMode.ChangedSinceLastBackup)
                                         {
                                             var planItems = await SqlBackupSmartSelectionPlanner
                                                 .BuildPlanAsync(sqlBackupConfig, resolvedList, backupToken)
@@ -1062,7 +1062,7 @@ namespace BackupClient.UI.ViewModels
                                         // An empty list for any other reason counts as one.
                                         if (orderedRestoreNames.Count == 0)
                                         {
-                                            if (sqlBackupConfig.DatabaseSelectionMode == SqlBackupSelectionMode.SmartModifiedOrNew
+                                            if (sqlBackupConfig.DatabaseSelectionMode == SqlBackupSelectionMode.ChangedSinceLastBackup
                                                 && resolvedList.Count > 0)
                                             {
                                                 writeLog($"SQL «{sqlBackupName}»: Akıllı seçim — yedeklenecek veritabanı yok; {resolvedList.Count} adayın tamamı son yedekten sonra sys.objects değişimi olmadığı için atlandı.");
@@ -1962,7 +1962,7 @@ namespace BackupClient.UI.ViewModels
                                                     destinationPath = Path.Combine(outlookSetDir, $"{baseName}_{DateTime.Now:HHmmssfff}_{copiedFileCount:000}{ext}");
                                                 }
                                                 await OutlookDataFileCopyHelper
-                                                    .CopyWithSharingAndRetryAsync(sourceFile, destinationPath, backupToken, writeLog: writeLog);
+                                                    .CopyWithSharingAndRetryAsync(sourceFile, destinationPath, backupToken, logRetry: writeLog);
                                                 copiedFileCount++;
                                             }
                                             catch (OperationCanceledException)
@@ -2036,7 +2036,7 @@ namespace BackupClient.UI.ViewModels
 
                             // Local and SQL Mirror runs never publish. Local runs may zip below
                             // instead.
-                            if (server.BackupDestination is not (BackupDestinationType.Local or BackupDestinationType.SqlMirror))
+                            if (server.BackupDestination is not (BackupDestinationType.LocalDisk or BackupDestinationType.SqlMirror))
                             {
                                 publishBlockEntered = true;
 
@@ -2143,7 +2143,7 @@ namespace BackupClient.UI.ViewModels
                             }
 
                             string? localFinalArchivePath = null;
-                            if (server.BackupDestination == BackupDestinationType.Local && server.UseTransferCompression)
+                            if (server.BackupDestination == BackupDestinationType.LocalDisk && server.UseTransferCompression)
                             {
                                 try
                                 {
@@ -2309,7 +2309,7 @@ namespace BackupClient.UI.ViewModels
 
                             var destinationLabel = server.BackupDestination switch
                             {
-                                BackupDestinationType.Local => server.LocalDiskPath ?? "Yerel Disk",
+                                BackupDestinationType.LocalDisk => server.LocalDiskPath ?? "Yerel Disk",
                                 BackupDestinationType.Server => $"Sunucu ({server.Host})",
                                 BackupDestinationType.Ftp => $"FTP ({(server.FtpConfig?.TryGetValue("host", out var ftpHost) == true ? ftpHost : server.Host)})",
                                 BackupDestinationType.SqlMirror => $"SQL Mirror ({server.Host})",
@@ -2318,10 +2318,10 @@ namespace BackupClient.UI.ViewModels
 
                             var destinationKind = server.BackupDestination switch
                             {
-                                BackupDestinationType.Local => "Yerel",
+                                BackupDestinationType.LocalDisk => "Yerel",
                                 BackupDestinationType.Ftp => "FTP",
                                 BackupDestinationType.Server => "Servis",
-                                BackupDestinationType.CloudS3 or BackupDestinationType.CloudAzure or BackupDestinationType.CloudGoogle => "Cloud",
+                                BackupDestinationType.GoogleDrive or BackupDestinationType.OneDrive or BackupDestinationType.Dropbox or BackupDestinationType.YandexDisk => "Cloud",
                                 BackupDestinationType.SqlMirror => "SQL Mirror",
                                 _ => server.BackupDestination.ToString()
                             };
@@ -2392,10 +2392,10 @@ namespace BackupClient.UI.ViewModels
 
                             var cancelDestinationKind = server.BackupDestination switch
                             {
-                                BackupDestinationType.Local => "Yerel",
+                                BackupDestinationType.LocalDisk => "Yerel",
                                 BackupDestinationType.Ftp => "FTP",
                                 BackupDestinationType.Server => "Servis",
-                                BackupDestinationType.CloudS3 or BackupDestinationType.CloudAzure or BackupDestinationType.CloudGoogle => "Cloud",
+                                BackupDestinationType.GoogleDrive or BackupDestinationType.OneDrive or BackupDestinationType.Dropbox or BackupDestinationType.YandexDisk => "Cloud",
                                 _ => server.BackupDestination.ToString()
                             };
 
@@ -2449,10 +2449,10 @@ namespace BackupClient.UI.ViewModels
 
                             var errorDestinationKind = server.BackupDestination switch
                             {
-                                BackupDestinationType.Local => "Yerel",
+                                BackupDestinationType.LocalDisk => "Yerel",
                                 BackupDestinationType.Ftp => "FTP",
                                 BackupDestinationType.Server => "Servis",
-                                BackupDestinationType.CloudS3 or BackupDestinationType.CloudAzure or BackupDestinationType.CloudGoogle => "Cloud",
+                                BackupDestinationType.GoogleDrive or BackupDestinationType.OneDrive or BackupDestinationType.Dropbox or BackupDestinationType.YandexDisk => "Cloud",
                                 _ => server.BackupDestination.ToString()
                             };
 

@@ -79,7 +79,7 @@ public partial class ServersViewModel : ObservableObject
 
             switch (BackupDestination)
             {
-                case BackupDestinationType.JalriDexCloud:
+                case BackupDestinationType.NexusStorage:
                     // The storage client wraps a shared integration client. Success here only
                     // means the listing call did not throw. Any exception goes to the generic
                     // error message.
@@ -95,7 +95,7 @@ public partial class ServersViewModel : ObservableObject
                 case BackupDestinationType.Server:
                     await TestServerConnectionAsync();
                     break;
-                case BackupDestinationType.FTP:
+                case BackupDestinationType.Ftp:
                     await TestFtpConnectionAsync();
                     break;
                 case BackupDestinationType.GoogleDrive:
@@ -114,7 +114,7 @@ public partial class ServersViewModel : ObservableObject
                     // Runs synchronously and checks no cancellation.
                     TestLocalDiskConnection();
                     break;
-                case BackupDestinationType.SQL:
+                case BackupDestinationType.SqlMirror:
                     await TestSqlMirrorConnectionAsync();
                     break;
                 default:

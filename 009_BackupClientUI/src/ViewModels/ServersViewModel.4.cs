@@ -22,7 +22,7 @@ namespace BackupClient.UI.ViewModels
             // Fixed host, port and TLS values for these destinations overwrite whatever the user
             // typed. This must run before the endpoint values are derived below, because those
             // read Host and Port.
-            if (BackupDestination == BackupDestinationType.Nexus)
+            if (BackupDestination == BackupDestinationType.NexusStorage)
             {
                 Host = "Nexus ataması";
                 Port = 443;
@@ -94,7 +94,7 @@ namespace BackupClient.UI.ViewModels
 
             // A RemoteServer with no host defaults to "localhost", and the value is written back
             // to Host so the form shows what was saved.
-            if (BackupDestination == BackupDestinationType.RemoteServer && string.IsNullOrWhiteSpace(effectiveEndpointHost))
+            if (BackupDestination == BackupDestinationType.Server && string.IsNullOrWhiteSpace(effectiveEndpointHost))
             {
                 effectiveEndpointHost = "localhost";
                 Host = effectiveEndpointHost;
@@ -213,7 +213,7 @@ namespace BackupClient.UI.ViewModels
 
                     // A strict UNC staging path is required only when the mirror does not go
                     // through the agent.
-                    var mirrorGoErr = GetSqlMirrorStagingUncValidationError(SqlMirrorStagingUnc, strictUncStagingRequired: !SqlMirrorViaAgent);
+                    var mirrorGoErr = GetSqlMirrorStagingUncValidationError(SqlMirrorStagingUnc, requireUncStaging: !SqlMirrorViaAgent);
                     if (mirrorGoErr != null)
                     {
                         LocalizedMessageBox.Show(mirrorGoErr, "SQL Mirror", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Warning);
@@ -392,7 +392,7 @@ namespace BackupClient.UI.ViewModels
                         return;
                     }
 
-                    var mirrorNewErr = GetSqlMirrorStagingUncValidationError(SqlMirrorStagingUnc, strictUncStagingRequired: !SqlMirrorViaAgent);
+                    var mirrorNewErr = GetSqlMirrorStagingUncValidationError(SqlMirrorStagingUnc, requireUncStaging: !SqlMirrorViaAgent);
                     if (mirrorNewErr != null)
                     {
                         LocalizedMessageBox.Show(mirrorNewErr, "SQL Mirror", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Warning);

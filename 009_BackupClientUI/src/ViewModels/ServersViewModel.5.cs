@@ -37,7 +37,7 @@ public partial class ServersViewModel
         // Remote agent targets have their port normalized together with the TLS flag; a stored
         // port of 0 or below falls back to 6443 first. Other destinations keep the stored port
         // unchanged, including 0.
-        Port = server.BackupDestination == BackupDestinationType.RemoteAgent
+        Port = server.BackupDestination == BackupDestinationType.Server
             ? Shared.Contracts.JalriDexEnvironment.NormalizeBackupApiListenPort(server.Port > 0 ? server.Port : 6443, server.UseTls)
             : server.Port;
         UseTls = server.UseTls;
@@ -206,7 +206,7 @@ public partial class ServersViewModel
         Port = 6443;
         UseTls = true;
         CertificatePath = string.Empty;
-        BackupDestination = BackupDestinationType.RemoteAgent;
+        BackupDestination = BackupDestinationType.Server;
         UseTransferCompression = true;
         TransferCompressionFormat = "Zip";
         // A new entry reuses the local disk path of the last configured local-disk target, if
@@ -267,7 +267,7 @@ public partial class ServersViewModel
         // The last match in configuration order wins. Whitespace-only paths are skipped and the
         // chosen path is trimmed.
         var lastLocalDisk = _config.Servers
-            .Where(s => s.BackupDestination == BackupDestinationType.Local
+            .Where(s => s.BackupDestination == BackupDestinationType.LocalDisk
                         && !string.IsNullOrWhiteSpace(s.LocalDiskPath))
             .Select(s => s.LocalDiskPath!.Trim())
             .LastOrDefault();
@@ -527,7 +527,7 @@ public partial class ServersViewModel
     {
         // Only SQL mirror targets are checked. A missing CloudConfig or an unparsable
         // MirrorViaAgent counts as direct mode, which requires a UNC path.
-        if (server.BackupDestination != BackupDestinationType.SqlServerMirror)
+        if (server.BackupDestination != BackupDestinationType.SqlMirror)
             return null;
 
         // Agent modu: UNC staging gerekmez.

@@ -260,7 +260,7 @@ public partial class ServersViewModel : ObservableObject
                     // The first Local-destination server with a host is passed along to the agent
                     // restore. When none is configured, null is passed.
                     var remoteHost = _config.Servers.FirstOrDefault(s =>
-                        s.BackupDestination == BackupDestinationType.Local && !string.IsNullOrWhiteSpace(s.Host));
+                        s.BackupDestination == BackupDestinationType.LocalDisk && !string.IsNullOrWhiteSpace(s.Host));
                     mirrorExec = await sqlBackupService.RestoreToMirrorViaAgentAsync(
                         mirrorPlan.AgentHost,
                         mirrorPlan.AgentPort,

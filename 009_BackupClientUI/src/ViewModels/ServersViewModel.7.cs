@@ -44,15 +44,15 @@ public partial class ServersViewModel : ObservableObject
     {
         return destination switch
         {
-            BackupDestinationType.NexusBackup => LocalizedMessageBox.L("JalriDex Bulut Depolama (Otomatik)"),
-            BackupDestinationType.BackupService => LocalizedMessageBox.L("JalriDex Control Center Sunucusuna"),
+            BackupDestinationType.NexusStorage => LocalizedMessageBox.L("JalriDex Bulut Depolama (Otomatik)"),
+            BackupDestinationType.Server => LocalizedMessageBox.L("JalriDex Control Center Sunucusuna"),
             BackupDestinationType.Ftp => LocalizedMessageBox.L("FTP Sunucuya"),
             BackupDestinationType.GoogleDrive => LocalizedMessageBox.L("Google Drive"),
             BackupDestinationType.OneDrive => LocalizedMessageBox.L("OneDrive"),
             BackupDestinationType.Dropbox => LocalizedMessageBox.L("Dropbox"),
             BackupDestinationType.YandexDisk => LocalizedMessageBox.L("Yandex Disk"),
             BackupDestinationType.LocalDisk => LocalizedMessageBox.L("Yerel Diske"),
-            BackupDestinationType.SqlServerMirror => LocalizedMessageBox.L("SQL Sunucusuna (Mirror)"),
+            BackupDestinationType.SqlMirror => LocalizedMessageBox.L("SQL Sunucusuna (Mirror)"),
             _ => LocalizedMessageBox.L("Bilinmeyen")
         };
     }
@@ -305,7 +305,7 @@ public partial class ServersViewModel : ObservableObject
             // Single-file reuse applies only to the size-plus-timestamp method, and only when the
             // baseline is an existing file.
             if (incrementalEnabled &&
-                changeDetection == ChangeDetectionMethod.FilenameSizeTimestamp &&
+                changeDetection == ChangeDetectionMethod.SizeAndTimestamp &&
                 ftpBaselineRoot != null &&
                 File.Exists(ftpBaselineRoot))
             {
@@ -549,10 +549,10 @@ public partial class ServersViewModel : ObservableObject
     {
         switch (server.BackupDestination)
         {
-            case BackupDestinationType.NexusBackup:
+            case BackupDestinationType.NexusStorage:
                 await NexusBackupPublisher.PublishAsync(server, localBackupDirectory, skipSqlFolder, logAction, ct);
                 break;
-            case BackupDestinationType.BackupService:
+            case BackupDestinationType.Server:
                 await UploadDirectoryToBackupServiceAsync(
                     server,
                     localBackupDirectory,

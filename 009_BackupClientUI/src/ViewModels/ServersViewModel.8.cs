@@ -207,7 +207,7 @@ public partial class ServersViewModel : ObservableObject
     {
         var filesForUpload = new List<string> { sqlFilePath };
 
-        if (server.BackupDestination == BackupDestinationType.Service)
+        if (server.BackupDestination == BackupDestinationType.Server)
         {
             var backupSetName = $"Manual-{server.Name}-SQL-Pipeline";
             await UploadFilesToBackupServiceAsync(
@@ -215,7 +215,7 @@ public partial class ServersViewModel : ObservableObject
             return;
         }
 
-        if (server.BackupDestination == BackupDestinationType.FTP)
+        if (server.BackupDestination == BackupDestinationType.Ftp)
         {
             await UploadFilesToFtpAsync(server, localBackupDirectory, filesForUpload, logAction, ct);
             return;
@@ -229,23 +229,23 @@ public partial class ServersViewModel : ObservableObject
         if (!string.IsNullOrWhiteSpace(backupSetName) &&
             backupSetName.Contains("SQL-Pipeline", StringComparison.OrdinalIgnoreCase))
         {
-            return BackupTypeDto.Sql;
+            return BackupTypeDto.SqlDatabase;
         }
 
         if (!string.IsNullOrWhiteSpace(backupSetName) &&
             backupSetName.Contains("COMPRESSED", StringComparison.OrdinalIgnoreCase) &&
             allFiles.Count == 1)
         {
-            return BackupTypeDto.Compressed;
+            return BackupTypeDto.ZipArchive;
         }
 
         if (allFiles.Count == 1)
         {
             var ext = Path.GetExtension(allFiles[0]);
             if (ext.Equals(".zip", StringComparison.OrdinalIgnoreCase))
-                return BackupTypeDto.Compressed;
+                return BackupTypeDto.ZipArchive;
             if (ext.Equals(".bak", StringComparison.OrdinalIgnoreCase))
-                return BackupTypeDto.Sql;
+                return BackupTypeDto.SqlDatabase;
         }
 
         return BackupTypeDto.Full;
@@ -368,7 +368,7 @@ public partial class ServersViewModel : ObservableObject
                 Name = primary.Name,
                 Host = host.Trim(),
                 Port = port,
-                BackupDestination = BackupDestinationType.Service,
+                BackupDestination = BackupDestinationType.Server,
                 UseTls = useTls,
                 TlsCertificateThumbprint = string.IsNullOrWhiteSpace(thumbprint) ? primary.TlsCertificateThumbprint : thumbprint,
                 CompleteAfterNetworkHealWaitSeconds = primary.CompleteAfterNetworkHealWaitSeconds > 0

@@ -264,10 +264,10 @@ public partial class ServersViewModel : ObservableObject
                 _postFtpSentCreatedDirs.Add(ctx.SentRoot);
             }
 
-            // The configured Skip mode is turned into Rename here, so the Skip branch below never
+            // The configured Skip mode is turned into Overwrite here, so the Skip branch below never
             // runs; any mode other than ReplaceIfOriginalNewer falls through to a move with
             // overwrite.
-            var conflictMode = backupSet.SentSubfolderConflictMode == SentSubfolderConflictMode.Skip ? SentSubfolderConflictMode.Rename : backupSet.SentSubfolderConflictMode;
+            var conflictMode = backupSet.SentSubfolderConflictMode == SentSubfolderConflictMode.Skip ? SentSubfolderConflictMode.Overwrite : backupSet.SentSubfolderConflictMode;
             var destDir = Path.GetDirectoryName(dest);
             if (!string.IsNullOrWhiteSpace(destDir) && !_postFtpSentCreatedDirs.Contains(destDir))
             {
@@ -282,7 +282,7 @@ public partial class ServersViewModel : ObservableObject
                     case SentSubfolderConflictMode.Skip:
                         logAction?.Invoke("    ⚠ Sent taşıma atlandı (hedef zaten var): " + dest);
                         return Task.CompletedTask;
-                    case SentSubfolderConflictMode.ReplaceIfOriginalNewer:
+                    case SentSubfolderConflictMode.DateCheck:
                         var sentTime = File.GetLastWriteTimeUtc(dest);
                         var origTime = File.GetLastWriteTimeUtc(originalFull);
                         // When the copy already in the sent folder is as new as the original or
@@ -482,7 +482,7 @@ public partial class ServersViewModel : ObservableObject
     {
         // Only the time and size method can be checked against an FTP listing; every other method
         // returns false so the file is handled as changed.
-        if (changeDetection != ChangeDetectionMethod.ModifiedTimeAndSize)
+        if (changeDetection != ChangeDetectionMethod.SizeAndTimestamp)
             return false;
         if (!File.Exists(localPath))
             return false;
@@ -512,7 +512,7 @@ public partial class ServersViewModel : ObservableObject
     }
 
     private static void CopyDirectory(string sourceDir, string destDir, List<string> excludePatterns, Action<string> logAction)
-        => CopyDirectory(sourceDir, destDir, excludePatterns, logAction, false, null, ChangeDetectionMethod.ModifiedTimeAndSize, null);
+        => CopyDirectory(sourceDir, destDir, excludePatterns, logAction, false, null, ChangeDetectionMethod.SizeAndTimestamp, null);
 
     private static void CopyDirectory(
         string sourceDir,

@@ -421,9 +421,9 @@ public partial class ServersViewModel : ObservableObject
                      BackupDestinationType.OneDrive,
                      BackupDestinationType.Dropbox,
                      BackupDestinationType.YandexDisk,
-                     BackupDestinationType.SqlMirrorServer,
-                     BackupDestinationType.FtpWithLocalStaging,
-                     BackupDestinationType.GoogleDriveWithLocalStaging
+                     BackupDestinationType.SqlMirror,
+                     BackupDestinationType.Server,
+                     BackupDestinationType.NexusStorage
                  })
         {
             BackupDestinationTypes.Add(new BackupDestinationOption(v, GetBackupDestinationDisplayName(v)));

@@ -3,11 +3,13 @@ using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Net;
+using System.Net.Http;
 using System.Text.RegularExpressions;
 using System.Windows;
 using BackupClient.UI.Services;
 using BackupClient.UI.Views;
 using FluentFTP;
+using Shared.Contracts;
 using Shared.Contracts.DTOs;
 using Shared.Contracts.Enums;
 using Shared.Contracts.Interfaces;
@@ -96,6 +98,64 @@ public partial class ServersViewModel
             window.ViewModel.EnterStage("zip");
             window.ViewModel.ReportFileTransferProgress(done, total, label);
         });
+    }
+
+    /// <summary>Moves the overall bar to the start of a stage (0 prepare, 1 backup, 2 zip/transfer, 3 upload); it never goes back.</summary>
+    private void UpdateOverallProgress(int stageIndex)
+    {
+        if (_activeServerBackupProgressWindow is not ServerBackupProgressWindow window)
+            return;
+        var floor = stageIndex switch { <= 0 => 5d, 1 => 10d, 2 => 64d, _ => 82d };
+        window.ViewModel.IsOverallIndeterminate = false;
+        window.ViewModel.OverallProgress = Math.Max(window.ViewModel.OverallProgress, floor);
+    }
+
+    /// <summary>Re-evaluates the Servers screen's commands after a run starts or ends.</summary>
+    private void InvalidateAppCommands()
+    {
+        RunBackupForServerCommand.NotifyCanExecuteChanged();
+        TestConnectionCommand.NotifyCanExecuteChanged();
+        SaveServerCommand.NotifyCanExecuteChanged();
+        OnPropertyChanged(nameof(ActiveBackupServerName));
+    }
+
+    /// <summary>
+    /// Runs a server backup for the screen, the scheduler page and the mirror alert recovery.
+    /// <paramref name="skipIfSameDayWindowAfterFullCompleted"/> skips a forced full SQL run when
+    /// every database of the server's SQL sets already had a full backup today.
+    /// <paramref name="skipSelectiveSqlMaintenanceExports"/> is accepted for callers; the run has no
+    /// selective export step to leave out.
+    /// </summary>
+    public async Task RunBackupForServerAsync(
+        ServerConnection server,
+        bool forceSqlFull,
+        bool skipIfSameDayWindowAfterFullCompleted = false,
+        bool skipSelectiveSqlMaintenanceExports = false,
+        Guid? schedulerTaskId = null,
+        bool autoShowProgressWindow = true,
+        CancellationToken? externalCancellationToken = null)
+    {
+        _ = skipSelectiveSqlMaintenanceExports;
+        if (forceSqlFull && skipIfSameDayWindowAfterFullCompleted)
+        {
+            var today = DateTime.UtcNow.Date;
+            var states = _config.SqlBackups
+                .Where(s => server.SqlBackupNames.Contains(s.Name, StringComparer.OrdinalIgnoreCase))
+                .SelectMany(s => s.DatabaseStates ?? new List<SqlBackupDatabaseState>())
+                .ToList();
+            if (states.Count > 0 && states.All(d => d.LastFullBackupUtc?.Date == today))
+            {
+                _logger?.Information("Tam SQL yedeği bugün zaten alınmış; yeniden başlatılmadı: {Server}", server.Name);
+                return;
+            }
+        }
+
+        await RunSelectedServerBackupCoreAsync(
+            server,
+            autoShowProgressWindow,
+            schedulerTaskId,
+            externalCancellationToken,
+            forceSqlFull: forceSqlFull);
     }
 
     // ── Performance profile ─────────────────────────────────────────────
@@ -499,7 +559,7 @@ public partial class ServersViewModel
             ClientId = clientId.ToString(),
             ClientName = Environment.MachineName,
             BackupSetName = $"Manual-{server.Name}",
-            EstimatedSizeBytes = estimatedSize,
+            EstimatedSize = estimatedSize,
             BackupType = backupType
         };
         var response = await ExecuteWithRetryAsync(async token => await apiClient.AuthorizeBackupAsync(request, token), ct, timeout, logAction);
