@@ -1,12 +1,12 @@
 using System.Windows;
 using BackupClient.Core.Configuration;
 using BackupClient.Core.Services;
+using BackupClient.Core.SupportDiagnostics;
 using BackupClient.Network;
 using BackupClient.Network.Nexus;
 using BackupClient.Security;
 using BackupClient.UI.Services;
 using BackupClient.UI.ViewModels;
-using BackupClient.UI.Views;
 using Microsoft.Extensions.DependencyInjection;
 using Serilog;
 using Shared.Contracts.Interfaces;
@@ -74,7 +74,7 @@ public partial class App : Application
     {
         var services = new ServiceCollection();
         services.AddSingleton(config);
-        services.AddSingleton<IBackupApiClient>(_ => new RestBackupApiClient(
+        services.AddSingleton<IBackupApiClient>(sp => new RestBackupApiClient(
             ClientApiServerResolver.ResolvePrimaryOrDefault(config, LicenseService.ShouldOpenDashboardFromProvisionedInstaller(out _))));
         services.AddSingleton<PasswordHasher>();
         services.AddSingleton<CertificateManager>();
@@ -95,7 +95,6 @@ public partial class App : Application
         AddServersServices(services);
         services.AddTransient<LinkedBackupsViewModel>();
         services.AddTransient<ChangePasswordViewModel>();
-        services.AddTransient<ChangePasswordView>();
         return services.BuildServiceProvider();
     }
 }
