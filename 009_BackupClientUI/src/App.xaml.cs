@@ -38,6 +38,8 @@ public partial class App : Application
 
         var config = ClientPathsLayout.LoadClientConfigurationBestEffort();
         ServiceProvider = ConfigureServices(config);
+        if (TryStartHeadlessRun(e, config))
+            return;
         ThemeManager.ApplyFromConfiguration(config);
 
         try
@@ -92,6 +94,7 @@ public partial class App : Application
         services.AddSingleton<ControlCenterLocalizationService>();
         services.AddSingleton<LinkedBackupAgentsStore>();
         services.AddSingleton<ControlCenterCoordinatorInboundService>();
+        AddServersServices(services);
         services.AddTransient<LinkedBackupsViewModel>();
         services.AddTransient<ChangePasswordViewModel>();
         // Every registration is checked when the container is built, so a missing dependency stops

@@ -5,27 +5,18 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Win32;
 using BackupClient.UI.Services;
-using BackupClient.UI.Services.Navigation;
 using BackupClient.Security;
 using FluentFTP;
-using CoreTransfer = BackupClient.Core.Transfer;
 using BackupClient.Core.Services;
 using BackupClient.Core.Scheduling;
 using BackupClient.Core.Security;
-using BackupClient.Network.Security;
-using BackupClient.Network.UNC;
 using BackupClient.UI.Helpers;
 using Shared.Contracts;
-using Shared.Contracts.Abstractions.Security;
 using Shared.Contracts.Enums;
 using Shared.Contracts.Models;
-using Shared.Contracts.Messages;
 using Shared.Logging;
 using Serilog;
 using System.Diagnostics;
-using ContractsCloudConfig = Shared.Contracts.Models.CloudStorageConfig;
-using ContractsCloudProvider = Shared.Contracts.Models.CloudStorageProvider;
-using ContractsNasConfig = Shared.Contracts.Models.NasIntegrationConfig;
 
 namespace BackupClient.UI.ViewModels
 {
@@ -167,7 +158,7 @@ namespace BackupClient.UI.ViewModels
                     }
                     else
                     {
-                        if (server.BackupDestination == BackupDestinationType.NetworkUNC)
+                        if (server.BackupDestination == BackupDestinationType.LocalDisk)
                         {
                             var (resOk, resGuid, resDenial, resDetail, ticket) =
                                 await _licenseConcurrency.TryReserveAsync("sync", ct);
@@ -367,7 +358,7 @@ namespace BackupClient.UI.ViewModels
                     var dirName = new DirectoryInfo(src.Path).Name;
                     logAction?.Invoke(string.Format(LocalizedMessageBox.L("  Klasör kontrol ediliyor: {0}"), dirName));
                     CopyDirectoryFlatIncremental(src.Path, setBackupDir, excludeList,
-                        includeSubfolders, cache, prefix: string.Empty, stats, logAction,
+                        includeSubfolders, cache, relativePrefix: string.Empty, stats, logAction,
                         dateUtcForPipeline, namePatternsForPipeline);
                 }
                 else if (File.Exists(src.Path))
@@ -575,9 +566,9 @@ namespace BackupClient.UI.ViewModels
                 // counts as false.
                 var ftpPort        = int.TryParse(cfg.GetValueOrDefault("Port", "21"), out var fpt) ? fpt : 21;
                 var ftpSsl         = bool.TryParse(cfg.GetValueOrDefault("UseSsl", "false"), out var ssl) && ssl;
-                var ftpTransferMethod = NormalizeFtpMethod(cfg.GetValueOrDefault("TransferMethod", "Modern"));
+                var ftpTransferMethod = FtpConnectionHelper.NormalizeFtpMethod(cfg.GetValueOrDefault("TransferMethod", "Modern"));
 
-                var client = CreateFtpClient(ftpHost, ftpPort, ftpUser, ftpPass, ftpSsl, ftpTransferMethod);
+                var client = FtpConnectionHelper.CreateClient(ftpHost, ftpPort, ftpUser, ftpPass, ftpSsl, ftpTransferMethod);
                 try
                 {
                     await client.AutoConnect(ct);

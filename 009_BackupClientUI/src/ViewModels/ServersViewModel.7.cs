@@ -29,14 +29,12 @@ using BackupClient.Core.Services;
 using Shared.Contracts.Enums;
 using Shared.Contracts.Interfaces;
 using Shared.Contracts.Models;
-using Shared.Contracts.Utilities;
 using Shared.Security;
 using Microsoft.Data.SqlClient;
 using Microsoft.Win32;
 using BackupClient.BackupEngine;
 using BackupClient.BackupEngine.Providers;
 using BackupClient.Network;
-using BackupClient.UI.Models;
 
 namespace BackupClient.UI.ViewModels;
 
@@ -46,15 +44,15 @@ public partial class ServersViewModel : ObservableObject
     {
         return destination switch
         {
-            BackupDestinationType.NexusBackup => LocalizedMessageBox.L("JalriDex Bulut Depolama (Otomatik)"),
-            BackupDestinationType.BackupService => LocalizedMessageBox.L("JalriDex Control Center Sunucusuna"),
+            BackupDestinationType.NexusStorage => LocalizedMessageBox.L("JalriDex Bulut Depolama (Otomatik)"),
+            BackupDestinationType.Server => LocalizedMessageBox.L("JalriDex Control Center Sunucusuna"),
             BackupDestinationType.Ftp => LocalizedMessageBox.L("FTP Sunucuya"),
             BackupDestinationType.GoogleDrive => LocalizedMessageBox.L("Google Drive"),
             BackupDestinationType.OneDrive => LocalizedMessageBox.L("OneDrive"),
             BackupDestinationType.Dropbox => LocalizedMessageBox.L("Dropbox"),
             BackupDestinationType.YandexDisk => LocalizedMessageBox.L("Yandex Disk"),
             BackupDestinationType.LocalDisk => LocalizedMessageBox.L("Yerel Diske"),
-            BackupDestinationType.SqlServerMirror => LocalizedMessageBox.L("SQL Sunucusuna (Mirror)"),
+            BackupDestinationType.SqlMirror => LocalizedMessageBox.L("SQL Sunucusuna (Mirror)"),
             _ => LocalizedMessageBox.L("Bilinmeyen")
         };
     }
@@ -106,7 +104,7 @@ public partial class ServersViewModel : ObservableObject
         // true.
         var port = int.TryParse(connection.GetValueOrDefault("Port", "21"), out var parsedPort) ? parsedPort : 21;
         var useSsl = bool.TryParse(connection.GetValueOrDefault("UseSsl", "false"), out var parsedUseSsl) && parsedUseSsl;
-        var transferMethod = NormalizeFtpMethod(connection.GetValueOrDefault("TransferMethod", "Modern"));
+        var transferMethod = FtpConnectionHelper.NormalizeFtpMethod(connection.GetValueOrDefault("TransferMethod", "Modern"));
 
         if (string.IsNullOrWhiteSpace(host) || string.IsNullOrWhiteSpace(user))
         {
@@ -235,7 +233,7 @@ public partial class ServersViewModel : ObservableObject
     {
         // One client per source; it is disposed in the finally block whether the transfer
         // succeeds, is filtered out or throws.
-        var ftp = CreateFtpClient(host, port, user, pass, useSsl, transferMethod);
+        var ftp = FtpConnectionHelper.CreateClient(host, port, user, pass, useSsl, transferMethod);
         try
         {
             await ftp.AutoConnect(ct);
@@ -307,7 +305,7 @@ public partial class ServersViewModel : ObservableObject
             // Single-file reuse applies only to the size-plus-timestamp method, and only when the
             // baseline is an existing file.
             if (incrementalEnabled &&
-                changeDetection == ChangeDetectionMethod.FilenameSizeTimestamp &&
+                changeDetection == ChangeDetectionMethod.SizeAndTimestamp &&
                 ftpBaselineRoot != null &&
                 File.Exists(ftpBaselineRoot))
             {
@@ -551,10 +549,10 @@ public partial class ServersViewModel : ObservableObject
     {
         switch (server.BackupDestination)
         {
-            case BackupDestinationType.NexusBackup:
+            case BackupDestinationType.NexusStorage:
                 await NexusBackupPublisher.PublishAsync(server, localBackupDirectory, skipSqlFolder, logAction, ct);
                 break;
-            case BackupDestinationType.BackupService:
+            case BackupDestinationType.Server:
                 await UploadDirectoryToBackupServiceAsync(
                     server,
                     localBackupDirectory,
