@@ -51,6 +51,7 @@ public partial class App : Application
 
         ServiceProvider.GetRequiredService<ControlCenterCoordinatorInboundService>().EnsureStarted();
         DeferDashboardNavigationForProvisionedStartup = LicenseService.ShouldOpenDashboardFromProvisionedInstaller(out _);
+        await ShowStartWindowAsync();
     }
 
     protected override void OnExit(ExitEventArgs e)
@@ -92,6 +93,7 @@ public partial class App : Application
         services.AddSingleton<ControlCenterCoordinatorInboundService>();
         services.AddTransient<LinkedBackupsViewModel>();
         services.AddTransient<ChangePasswordViewModel>();
+        AddShellWindows(services);
         return services.BuildServiceProvider();
     }
 }

@@ -232,27 +232,27 @@ public static class LoginDiagnostics
         string host,
         int port,
         string configSource,
-        Exception? ex,
-        string? requestEndpoint,
-        TimeSpan? timeout)
+        Exception? exception,
+        string? httpMethodPath,
+        TimeSpan? elapsed = null)
     {
-        var msg = NonEmptyExceptionMessage(ex);
-        var chain = FormatExceptionChain(ex);
+        var msg = NonEmptyExceptionMessage(exception);
+        var chain = FormatExceptionChain(exception);
         // The full chain is logged as text as well as the exception object so the artifact and
         // sinks without exception rendering still keep it.
         LogWithCorrelation(logger, correlationId, "Login.ConnectionFailed", () => logger.Error(
-            ex,
+            exception,
             "Login.ConnectionFailed attemptedBaseUrl={AttemptedBaseUrl} host={Host} port={Port} configSource={ConfigSource} timeoutSeconds={TimeoutSec} requestEndpoint={RequestEndpoint} exceptionType={ExType} exceptionMessage={ExMessage} stackTrace={Stack}",
             attemptedBaseUrl,
             host,
             port,
             configSource,
-            timeout?.TotalSeconds,
-            requestEndpoint ?? "—",
-            ex?.GetType().FullName ?? "none",
+            elapsed?.TotalSeconds,
+            httpMethodPath ?? "—",
+            exception?.GetType().FullName ?? "none",
             msg,
             string.IsNullOrWhiteSpace(chain) ? "—" : chain));
-        AppendArtifactLine(correlationId, $"Login.ConnectionFailed url={attemptedBaseUrl} host={host} port={port} source={configSource} endpoint={requestEndpoint ?? "—"} timeout={timeout} err={msg}");
+        AppendArtifactLine(correlationId, $"Login.ConnectionFailed url={attemptedBaseUrl} host={host} port={port} source={configSource} endpoint={httpMethodPath ?? "—"} timeout={elapsed} err={msg}");
     }
 
     public static void TryOpenLastLoginLogOrFolder(string? artifactPath)

@@ -2,7 +2,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using BackupClient.Core.Models;
 using BackupClient.Core.Orchestration;
-using BackupClient.Core.Health;
 using BackupClient.Core.Dashboard;
 using BackupClient.Core.Services;
 using BackupClient.Security;
@@ -892,7 +891,7 @@ public partial class DashboardViewModel : ObservableObject
             _logger.Information("Kullanıcı arayüzünde güncelleme kontrolü başlatıldı. Otomatik: {Automatic}", isAutomaticCheck);
             var response = await _updateService.CheckForUpdatesAsync();
 
-            if (response.Outcome == UpdateCheckOutcome.SoftFailure)
+            if (response.Outcome == UpdateCheckOutcome.CheckFailed)
             {
                 _logger.Warning("Güncelleme kontrolü başarısız: {Msg}", response.CheckFailureMessage);
                 Status = "Hazır";
@@ -909,6 +908,13 @@ public partial class DashboardViewModel : ObservableObject
 
                 return;
             }
+
+            // A required update holds the guard (pages and critical work wait for it) until a
+            // later check no longer requires one.
+            if (response.IsUpdateRequired && response.IsUpdateAvailable)
+                _globalUpdateGuard.Activate(response);
+            else if (_globalUpdateGuard.IsLocked)
+                _globalUpdateGuard.Clear();
 
             if (!response.IsUpdateAllowed)
             {

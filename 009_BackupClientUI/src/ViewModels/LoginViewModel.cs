@@ -245,7 +245,7 @@ public partial class LoginViewModel : ObservableObject
             try
             {
                 using var loginCts = new CancellationTokenSource(TimeSpan.FromSeconds(30));
-                using var apiClient = new RestBackupApiClient(server, null, provisionedInstaller: provisionedInstaller);
+                using var apiClient = new RestBackupApiClient(server, null, forbidLocalHostEndpointFanout: provisionedInstaller);
                 var authRequest = new AuthenticationRequest
                 {
                     Username = Email,
@@ -471,7 +471,7 @@ public partial class LoginViewModel : ObservableObject
                     _licenseService,
                     Email,
                     "Merkez sunucu adresi bulunamadı.",
-                    title: "Bağlantı").ConfigureAwait(false);
+                    headingText: "Bağlantı").ConfigureAwait(false);
                 _authService.Logout();
                 return;
             }
@@ -493,7 +493,7 @@ public partial class LoginViewModel : ObservableObject
                 using var licenseValidateClient = new RestBackupApiClient(
                     licServer,
                     null,
-                    provisionedInstaller: licenseProvisioned);
+                    forbidLocalHostEndpointFanout: licenseProvisioned);
 
                 var validation = await _licenseService.ValidateLicenseAsync(
                         null,
@@ -594,7 +594,7 @@ public partial class LoginViewModel : ObservableObject
                     Host = "?",
                     Port = 0,
                     UseTls = true,
-                    BackupDestination = Shared.Contracts.Enums.BackupDestinationType.DirectNetwork
+                    BackupDestination = Shared.Contracts.Enums.BackupDestinationType.Server
                 };
             }
             else
@@ -615,7 +615,7 @@ public partial class LoginViewModel : ObservableObject
                 _licenseService,
                 Email,
                 LoginDiagnostics.NonEmptyExceptionMessage(ex) + " (Hata Kodu: " + correlationId + ")",
-                title: "Lisans doğrulanamadı").ConfigureAwait(false);
+                headingText: "Lisans doğrulanamadı").ConfigureAwait(false);
             _authService.Logout();
             if (connResult == LicenseIssueDialogResult.ClearedLocalLicense)
             {

@@ -29,8 +29,8 @@ public partial class DashboardView : Window
     private readonly UiLanguageService _uiLanguageService;
     private System.Windows.Threading.DispatcherTimer? _licenseRecheckTimer;
     /// <summary>
-    /// Set only by the user logout path so that OnClosed does not shut the whole application down
-    /// while the login window is being shown.
+    /// Set by the logout paths (user logout, forced move to login or licence registration) so that
+    /// OnClosed does not shut the whole application down while the next window is being shown.
     /// </summary>
     private bool _isLogoutClose;
 
@@ -473,7 +473,7 @@ public partial class DashboardView : Window
                 // A branding seal is attempted only when no lock exists on disk yet.
                 if (!branding.IsBrandingLockedOnDisk())
                 {
-                    await branding.TrySealBrandingIfEligibleAsync(BrandingSealMode.AutoFirstOrVersionBump)
+                    await branding.TrySealBrandingIfEligibleAsync(BrandingSealMode.SessionBrandingRefresh)
                         .ConfigureAwait(false);
                 }
             }).ConfigureAwait(false);
@@ -611,7 +611,7 @@ public partial class DashboardView : Window
     }
 
     /// <summary>
-    /// A hard block is an expired, revoked or inactive status, an expiry date already in the past
+    /// A hard block is an expired, revoked or suspended status, an expiry date already in the past
     /// (compared in UTC), or an error code containing EXPIRED, REVOKED, INACTIVE or SUSPENDED,
     /// matched case-insensitively anywhere in the code; a null error code counts as empty.
     /// </summary>
@@ -619,7 +619,7 @@ public partial class DashboardView : Window
     {
         if (lic.License != null)
         {
-            if (lic.License.Status is LicenseStatus.Expired or LicenseStatus.Revoked or LicenseStatus.Inactive)
+            if (lic.License.Status is LicenseStatus.Expired or LicenseStatus.Revoked or LicenseStatus.Suspended)
             {
                 return true;
             }
@@ -654,6 +654,7 @@ public partial class DashboardView : Window
             nextWin.Show();
             _viewModel.LogoutRequested -= OnLogoutRequested;
             Closing -= DashboardView_Closing;
+            _isLogoutClose = true;
             Close();
         }
         catch
@@ -673,6 +674,7 @@ public partial class DashboardView : Window
             reg.Show();
             _viewModel.LogoutRequested -= OnLogoutRequested;
             Closing -= DashboardView_Closing;
+            _isLogoutClose = true;
             Close();
         }
         catch
