@@ -38,6 +38,8 @@ public partial class App : Application
 
         var config = ClientPathsLayout.LoadClientConfigurationBestEffort();
         ServiceProvider = ConfigureServices(config);
+        if (TryStartHeadlessRun(e, config))
+            return;
         ThemeManager.ApplyFromConfiguration(config);
 
         try
@@ -73,7 +75,7 @@ public partial class App : Application
     {
         var services = new ServiceCollection();
         services.AddSingleton(config);
-        services.AddSingleton<IBackupApiClient>(_ => new RestBackupApiClient(
+        services.AddSingleton<IBackupApiClient>(sp => new RestBackupApiClient(
             ClientApiServerResolver.ResolvePrimaryOrDefault(config, LicenseService.ShouldOpenDashboardFromProvisionedInstaller(out _))));
         services.AddSingleton<PasswordHasher>();
         services.AddSingleton<CertificateManager>();
@@ -91,6 +93,7 @@ public partial class App : Application
         services.AddSingleton<SupportPackageSendService>();
         services.AddSingleton<LinkedBackupAgentsStore>();
         services.AddSingleton<ControlCenterCoordinatorInboundService>();
+        AddServersServices(services);
         services.AddTransient<LinkedBackupsViewModel>();
         services.AddTransient<ChangePasswordViewModel>();
         AddShellWindows(services);

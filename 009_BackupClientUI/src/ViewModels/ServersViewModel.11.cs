@@ -8,11 +8,8 @@ using System.Text;
 using System.Text.Json;
 using BackupClient.UI.Helpers;
 using BackupClient.BackupEngine;
-using BackupClient.Core.Interfaces;
 using BackupClient.Security;
-using BackupClient.UI.Security;
 using BackupClient.UI.Services;
-using BackupClient.UI.TransferSync;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using BackupClient.UI.Views;
@@ -22,7 +19,6 @@ using FluentFTP;
 using Microsoft.Data.SqlClient;
 using Microsoft.Extensions.DependencyInjection;
 using Serilog;
-using Shared.Contracts.Constants;
 using Shared.Contracts.Enums;
 using Shared.Contracts.Models;
 
@@ -120,10 +116,10 @@ public partial class ServersViewModel : ObservableObject
     {
         switch (server.BackupDestination)
         {
-            case BackupDestinationType.NexusBackupCloud:
-                await NexusBackupPublisher.PublishAsync(server, stagingRoot, enablePausableTransfer: true, logAction, ct);
+            case BackupDestinationType.NexusStorage:
+                await NexusBackupPublisher.PublishAsync(server, stagingRoot, skipSql: false, logAction, ct);
                 break;
-            case BackupDestinationType.BackupServer:
+            case BackupDestinationType.Server:
                 await UploadFolderSyncMirrorToBackupServerAsync(server, stagingRoot, backupSet, logAction, ct);
                 break;
             case BackupDestinationType.Ftp:
@@ -153,8 +149,6 @@ public partial class ServersViewModel : ObservableObject
                     ApplyFolderSyncDeletesOnLocalTarget(stagingRoot, targetDir, logAction);
                 break;
             case BackupDestinationType.Dropbox:
-            case BackupDestinationType.SqlServerCloud:
-            case BackupDestinationType.MySqlCloud:
                 throw new NotSupportedException(LocalizedMessageBox.L("Bu hedef türü için eşitleme henüz desteklenmiyor. Yerel disk, FTP, Backup sunucusu veya Google/OneDrive seçin."));
             default:
                 throw new NotSupportedException(string.Format(LocalizedMessageBox.L("Desteklenmeyen hedef: {0}"), server.BackupDestination));
@@ -178,11 +172,10 @@ public partial class ServersViewModel : ObservableObject
             stagingRoot,
             logAction,
             ct,
-            usePausableTransfer: true,
+            skipSqlFolder: false,
             remoteRootFolder,
-            disableTransferCompression: true,
-            preserveSubfolderStructure: true,
-            stagingDateFilterBuilder: null);
+            preserveUploadRelativeTree: true,
+            forceUncompressed: true);
     }
 
     /// <summary>
@@ -243,7 +236,7 @@ public partial class ServersViewModel : ObservableObject
         Action<string>? logAction,
         CancellationToken ct)
     {
-        var files = CollectFilesForUpload(localDirectory, includeSubfolders: true);
+        var files = CollectFilesForUpload(localDirectory, skipSqlFolder: false);
         // An empty staging folder returns before any FTP settings are checked or a connection is
         // opened.
         if (files.Count == 0)
@@ -261,7 +254,7 @@ public partial class ServersViewModel : ObservableObject
         // A missing or non-numeric port falls back to 21; an unparsable UseSsl value means no SSL.
         var port = int.TryParse(ftp.GetValueOrDefault("Port", "21"), out var parsedPort) ? parsedPort : 21;
         var useSsl = bool.TryParse(ftp.GetValueOrDefault("UseSsl", "false"), out var ssl) && ssl;
-        var transferMethod = NormalizeFtpMethod(ftp.GetValueOrDefault("TransferMethod", "Modern"));
+        var transferMethod = FtpConnectionHelper.NormalizeFtpMethod(ftp.GetValueOrDefault("TransferMethod", "Modern"));
 
         if (string.IsNullOrWhiteSpace(host) || string.IsNullOrWhiteSpace(username))
             throw new InvalidOperationException("FTP hedefi için Host ve Kullanıcı gereklidir.");
@@ -298,7 +291,7 @@ public partial class ServersViewModel : ObservableObject
         Action<string>? logAction,
         CancellationToken ct)
     {
-        await using var client = CreateFtpClient(host, port, username, password, useSsl, transferMethod);
+        await using var client = FtpConnectionHelper.CreateClient(host, port, username, password, useSsl, transferMethod);
         await client.AutoConnect(ct);
         await EnsureFtpDirectoryAsync(client, baseRemotePath, ct);
 

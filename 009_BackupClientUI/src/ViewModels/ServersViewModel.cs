@@ -8,23 +8,14 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Threading;
 using BackupClient.BackupEngine.Engine;
-using BackupClient.Network.Network;
-using BackupClient.Core.Hosting;
-using BackupClient.Network.Upload;
 using BackupClient.Security;
-using BackupClient.Security.Cryptography;
 using BackupClient.Core.Alerts;
 using BackupClient.Core.Configuration;
 using BackupClient.Core.Scheduling;
-using BackupClient.FileTransfer;
 using BackupClient.SqlBackup;
-using BackupClient.Core.Licensing;
-using BackupClient.UI.Behaviors;
 using BackupClient.UI.Services;
-using BackupClient.UI.Views.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Shared.Contracts.Constants;
 using BackupClient.Core.Services;
 using Shared.Contracts.Enums;
 using Shared.Contracts.Models;
@@ -430,9 +421,9 @@ public partial class ServersViewModel : ObservableObject
                      BackupDestinationType.OneDrive,
                      BackupDestinationType.Dropbox,
                      BackupDestinationType.YandexDisk,
-                     BackupDestinationType.SqlMirrorServer,
-                     BackupDestinationType.FtpWithLocalStaging,
-                     BackupDestinationType.GoogleDriveWithLocalStaging
+                     BackupDestinationType.SqlMirror,
+                     BackupDestinationType.Server,
+                     BackupDestinationType.NexusStorage
                  })
         {
             BackupDestinationTypes.Add(new BackupDestinationOption(v, GetBackupDestinationDisplayName(v)));
