@@ -24,8 +24,6 @@ public partial class App
         services.AddSingleton<ICompressionService, GZipCompressionService>();
         services.AddSingleton<INotificationService>(sp => new EmailNotificationService(sp.GetRequiredService<ClientConfiguration>().SmtpSettings));
         services.AddSingleton<BackupOrchestrator>();
-        services.AddSingleton<LicenseProfileClientService>();
-        services.AddSingleton<LicenseConcurrentJobCoordinator>();
         services.AddTransient<LoginViewModel>();
         services.AddTransient<DashboardViewModel>();
         services.AddTransient<LoginView>();
