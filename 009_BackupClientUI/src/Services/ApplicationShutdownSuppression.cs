@@ -1,16 +1,10 @@
 namespace BackupClient.UI.Services;
 
 /// <summary>
-/// Set just before the application shuts itself down (restart after a licence change); the
-/// dashboard then closes without its exit question and clears the flag.
+/// Uygulama kendisi kapanırken (ör. dil değişikliği sonrası yeniden başlatma) ana pencerenin
+/// "çıkmak istiyor musunuz" sorularını bir kapanış için susturur; ana pencere bayrağı okuyunca sıfırlar.
 /// </summary>
 public static class ApplicationShutdownSuppression
 {
-    private static volatile bool _suppressDashboardClosePrompts;
-
-    public static bool SuppressDashboardClosePrompts
-    {
-        get => _suppressDashboardClosePrompts;
-        set => _suppressDashboardClosePrompts = value;
-    }
+    public static bool SuppressDashboardClosePrompts { get; set; }
 }
