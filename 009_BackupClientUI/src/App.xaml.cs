@@ -53,6 +53,7 @@ public partial class App : Application
 
         ServiceProvider.GetRequiredService<ControlCenterCoordinatorInboundService>().EnsureStarted();
         DeferDashboardNavigationForProvisionedStartup = LicenseService.ShouldOpenDashboardFromProvisionedInstaller(out _);
+        await ShowStartWindowAsync();
     }
 
     protected override void OnExit(ExitEventArgs e)
@@ -97,6 +98,7 @@ public partial class App : Application
         AddServersServices(services);
         services.AddTransient<LinkedBackupsViewModel>();
         services.AddTransient<ChangePasswordViewModel>();
+        AddShellWindows(services);
         // Every registration is checked when the container is built, so a missing dependency stops
         // the start here instead of when a page first asks for it.
         return services.BuildServiceProvider(new ServiceProviderOptions { ValidateOnBuild = true });
