@@ -37,14 +37,6 @@ namespace BackupClient.UI.Views.Pages
 {
     public partial class RestorePage : UserControl, System.Windows.Markup.IComponentConnector
     {
-        private enum SqlSafetyBackupFailureKind
-        {
-            PathAccess,
-            PermissionDenied,
-            DiskFull,
-            GeneralSql
-        }
-
         /// <summary>
         /// Runs only when the restore view was entered; otherwise it returns at once and leaves the
         /// cancellation source untouched.
@@ -116,6 +108,9 @@ namespace BackupClient.UI.Views.Pages
         /// </summary>
         public string RemoteTransferMethod { get; set; } = "Modern";
         public string RemoteJobId { get; set; }
+        /// <summary>"ScheduleConfig" for a scheduler configuration snapshot kept by the service.</summary>
+        public string? RemoteType { get; set; }
+        public string? RemoteSource { get; set; }
         public string RemotePath { get; set; }
         public string RemoteUsername { get; set; }
         public string RemotePassword { get; set; }
@@ -125,5 +120,7 @@ namespace BackupClient.UI.Views.Pages
         public string BackupSetName { get; set; } = string.Empty;
         public string BackupSetType { get; set; } = string.Empty;
         public int? JobFileCount { get; set; }
+        /// <summary>True when the entry belongs to a known backup set, whose earlier links form its chain.</summary>
+        public bool HasBackupSetHistory => BackupSetId is { } id && id != Guid.Empty;
     }
 }

@@ -245,7 +245,7 @@ public partial class RestorePage : System.Windows.Controls.UserControl
             var ftpWarning = await LoadBackupsFromFtpAsync();
             if (!string.IsNullOrWhiteSpace(ftpWarning)) warnings.Add(ftpWarning);
 
-            var gdriveWarning = await LoadBackupsFromGoogleDriveAsync();
+            var gdriveWarning = await LoadGoogleDriveBackupsAsync();
             if (!string.IsNullOrWhiteSpace(gdriveWarning)) warnings.Add(gdriveWarning);
 
             var otherCloudWarning = await LoadBackupsFromOtherCloudsAsync();

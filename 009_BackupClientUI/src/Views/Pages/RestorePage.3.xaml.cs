@@ -184,7 +184,7 @@ namespace BackupClient.UI.Views.Pages
                 return null;
 
             var selectedFtpServers = config.Servers
-                .Where(s => s.BackupDestination == BackupDestinationType.FTP && s.FtpConfig != null)
+                .Where(s => s.BackupDestination == BackupDestinationType.Ftp && s.FtpConfig != null)
                 .ToList();
             if (selectedFtpServers.Count == 0)
                 return null;
@@ -474,7 +474,7 @@ namespace BackupClient.UI.Views.Pages
             var byId = new Dictionary<string, GoogleDriveFileItem>(StringComparer.OrdinalIgnoreCase);
             foreach (var query in queries)
             {
-                await foreach (var item in ListGoogleDriveFilesPageAsync(accessToken, query, ct))
+                await foreach (var item in EnumerateGoogleDriveFilesAsync(query, accessToken, ct))
                 {
                     // Results from all queries are keyed by file id, so a file matched by both
                     // queries appears once; the later query's copy wins. The dictionary ignores

@@ -471,7 +471,7 @@ public partial class RestorePage : UserControl
         // Marked started before any check, so a second click during the update prompt or the
         // dialogs returns early; the finally block always clears it, including on the early
         // returns.
-        _restoreOperationUi.MarkStarted();
+        _restoreOperationUi.Enter();
         try
         {
         if (!EnsureUpdateGuardAllowsCriticalAction())
@@ -789,7 +789,7 @@ public partial class RestorePage : UserControl
             Time = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"),
             BackupItemName = string.Join(", ", selectedBackups.Take(3).Select(x => x.BackupName)) + (selectedBackups.Count > 3 ? $" (+{selectedBackups.Count - 3})" : ""),
             Source = string.Join(", ", selectedBackups.Select(GetRestoreHistorySourceKindLabel).Distinct(StringComparer.OrdinalIgnoreCase)),
-            Destination = targetRoot,
+            Target = targetRoot,
             Status = string.Format(_uiLanguageService.T("restore.status.summary", "Tamamlandı ({0})"), summary)
         }, default);
 
@@ -825,7 +825,7 @@ public partial class RestorePage : UserControl
         }
         finally
         {
-            _restoreOperationUi.MarkFinished();
+            _restoreOperationUi.Exit();
         }
     }
 

@@ -209,6 +209,8 @@ namespace BackupClient.UI.Views.Pages
                 {
                     UpdateRowVisualState(isSelected: false);
                 };
+                checkBox.Checked += Backup_CheckChanged;
+                checkBox.Unchecked += Backup_CheckChanged;
                 // Clicking anywhere on the row toggles the checkbox, which fires Checked or
                 // Unchecked and repaints the row. A null IsChecked is treated as unchecked and
                 // becomes true.

@@ -145,7 +145,7 @@ namespace BackupClient.UI.Views.Pages
 
                     // The checkbox can only be read on the UI thread, so the read is marshalled
                     // through the Dispatcher.
-                    bool verifyRequested = await Dispatcher.InvokeAsync(() => VerifyBeforeRestoreCheckBox.IsChecked == true);
+                    bool verifyRequested = await Dispatcher.InvokeAsync(() => ChkVerifyIntegrity.IsChecked == true);
                     // Zip backups skip the .sha256 sidecar. This step only loads the expected hash
                     // into the entry, and the comparison happens after this method returns.
                     if (verifyRequested && !entry.RemotePath.EndsWith(".zip", StringComparison.OrdinalIgnoreCase))

@@ -32,7 +32,7 @@ public partial class RestorePage : UserControl
     {
         // Sorting by full path fixes the processing order, so the "i/N" status text and the
         // history records follow the same sequence on every run.
-        var selectedList = _selectedBackups.OrderBy(x => x.FullBackupPath).ToList();
+        var selectedList = _allBackups.Where(x => _selectedBackups.Contains(x.Key)).OrderBy(x => x.SourceFullPath).ToList();
         if (selectedList.Count == 0)
         {
             LocalizedMessageBox.Show("Geri yüklenecek yedek seçilmedi.", "Backup", MessageBoxButton.OK,
@@ -98,13 +98,13 @@ public partial class RestorePage : UserControl
                 // leaves skipOverwriteSafetyBackup true but never uses it, because every later
                 // check also requires Matching.
                 var sqlRestoreMode = RbSqlBakRestoreDatedNew?.IsChecked == true
-                    ? SqlBakRestoreTargetMode.TeamCenterDatedNew
-                    : SqlBakRestoreTargetMode.Matching;
+                    ? SqlBakRestoreTargetMode.DatedNewDatabase
+                    : SqlBakRestoreTargetMode.OverwriteExisting;
 
                 // Despite its name, true here means a safety backup will be taken before
                 // overwriting. The flag is only read together with Matching mode.
                 var skipOverwriteSafetyBackup = true;
-                if (sqlRestoreMode == SqlBakRestoreTargetMode.Matching)
+                if (sqlRestoreMode == SqlBakRestoreTargetMode.OverwriteExisting)
                 {
                     // If the user declines the confirmation, the whole SQL restore is abandoned
                     // before anything is pushed to the UI or any lock is taken.
@@ -216,7 +216,7 @@ public partial class RestorePage : UserControl
                             // safety backup will actually be written. That means Matching mode
                             // with the safety backup enabled and a known service account.
                             if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows)
-                                && sqlRestoreMode == SqlBakRestoreTargetMode.Matching
+                                && sqlRestoreMode == SqlBakRestoreTargetMode.OverwriteExisting
                                 && skipOverwriteSafetyBackup
                                 && !string.IsNullOrWhiteSpace(restoreAclResult.ServiceAccountUsed))
                             {
@@ -277,14 +277,14 @@ public partial class RestorePage : UserControl
                             // blocks can log the temporary paths and decide on cleanup.
                             string? zipExtractWork = null;
                             bool perItemSucceeded = false;
-                            RestoreInputEntry? sqlWorkEntry = null;
+                            BackupEntry? sqlWorkEntry = null;
                             string? overwriteSafetyBackupPath = null;
                             try
                             {
                                 await RunRestoreUiAsync(() => { RestoreProgressSegmentCommand(); });
                                 // A remote backup is downloaded first. Everything after this works
                                 // on a local path.
-                                var sqlSourcePath = await EnsureLocalSourceAsync(backup, true, GetRestoreCancellationToken());
+                                var sqlSourcePath = await ResolveLocalBackupPathAsync(backup, true, GetRestoreCancellationToken());
                                 AppendSqlRestoreDiagLine("SQL restore local source path (after download if remote): " +
                                                          sqlSourcePath);
                                 // The work entry is set before verification, so a verification
@@ -355,7 +355,7 @@ public partial class RestorePage : UserControl
                                     // share of the progress bar so the safety phases fit after it.
                                     // Otherwise validation is shown at the halfway point.
                                     var bakValidateProgressFraction =
-                                        sqlRestoreMode == SqlBakRestoreTargetMode.Matching && skipOverwriteSafetyBackup
+                                        sqlRestoreMode == SqlBakRestoreTargetMode.OverwriteExisting && skipOverwriteSafetyBackup
                                             ? RestorePhaseSqlBakValidateWhenOverwriteSafety
                                             : 0.5;
 
@@ -411,7 +411,7 @@ public partial class RestorePage : UserControl
                                             }
                                         }
 
-                                        if (sqlRestoreMode == SqlBakRestoreTargetMode.Matching &&
+                                        if (sqlRestoreMode == SqlBakRestoreTargetMode.OverwriteExisting &&
                                             skipOverwriteSafetyBackup)
                                         {
                                             AppendSqlRestoreDiagLine("overwrite safety backup requested");
@@ -800,7 +800,7 @@ public partial class RestorePage : UserControl
                             Directory.CreateDirectory(Path.GetDirectoryName(targetPath)!);
                             await RunRestoreUiAsync(() => { RestoreProgressSegmentCommand(); });
                             await RestoreArchiveFromRestoreEntryAsync(backup, targetPath, GetRestoreCancellationToken());
-                            var successPath = string.Format(_uiLanguageService.T("restore.history.pathStatusSuccess", "Başarılı — veri klasörü: {0} — tam hedef: {1}"), AbClientPaths.DataBasePath, FormatDisplayPathQuoted(targetPath));
+                            var successPath = string.Format(_uiLanguageService.T("restore.history.pathStatusSuccess", "Başarılı — veri klasörü: {0} — tam hedef: {1}"), AbClientPaths.AppDataAbRoot(), FormatDisplayPathQuoted(targetPath));
                             AddRestoreHistoryRecord(backup, $"Hedef Klasör: {targetRoot}", successPath);
                             perItem = true;
                         }
@@ -845,7 +845,7 @@ public partial class RestorePage : UserControl
                 }
                 finally
                 {
-                    await TeardownRestoreOperationUiAsync();
+                    await TeardownRestoreOperationUiAsync(true);
                     uiPushPath.Pop("restore");
                 }
 

@@ -20,6 +20,7 @@ using Microsoft.Data.SqlClient;
 using Microsoft.Win32;
 using Serilog;
 using Shared.Security;
+using BackupClient.UI.Services;
 
 namespace BackupClient.UI.Views.Pages;
 
@@ -207,13 +208,13 @@ public partial class RestorePage
         if (missingEntries.Count > 0)
         {
             var missingNamesSql = string.Join(Environment.NewLine, missingEntries.Select(e => $"• {e.BackupName}"));
-            var proceedSql = Shared.UI.AppDialog.Confirm(
-                _uiLanguageService.T("restore.sql.missingFilesBody",
-                    "{0} adet seçili .bak/.sql dosyası bulunamadı. Sadece bulunan dosyalar yüklenecek;{1}{1}{2}{1}{1}Devam edilsin mi?",
+            var proceedSql = LocalizedMessageBox.ShowRaw(
+                string.Format(_uiLanguageService.T("restore.sql.missingFilesBody",
+                    "{0} adet seçili .bak/.sql dosyası bulunamadı. Sadece bulunan dosyalar yüklenecek;{1}{1}{2}{1}{1}Devam edilsin mi?"),
                     missingEntries.Count, Environment.NewLine, missingNamesSql),
                 _uiLanguageService.T("restore.sql.missingFilesTitle", "Eksik yedek dosyaları"),
-                this,
-                destructive: true);
+                MessageBoxButton.YesNo,
+                MessageBoxImage.Warning) == MessageBoxResult.Yes;
             if (!proceedSql)
             {
                 SetRestoreLoadState(_uiLanguageService.T("restore.sql.loadCancelled", "Yükleme iptal edildi."));
@@ -229,15 +230,15 @@ public partial class RestorePage
 
         SetRestoreLoadState(_uiLanguageService.T("restore.sql.connecting", "Veritabanı sunucusuna bağlanılıyor..."));
         var (server, port) = ResolveSqlServerConnectionTarget();
-        bool useSqlAuth = RadioSqlAuth.IsChecked == true;
+        bool useSqlAuth = RbSqlAuth.IsChecked == true;
 
-        string masterConnectionString = BuildSqlConnectionString(server, port, useSqlAuth, TxtSqlUsername.Text.Trim(), TxtSqlPassword.Password);
+        string masterConnectionString = BuildSqlConnectionString(server, port, useSqlAuth, TxtSqlUsername.Text.Trim(), PwdSqlPassword.Password);
         SetRestoreLoadState(string.Format(CultureInfo.CurrentCulture,
             _uiLanguageService.T("restore.sql.yuklenyor", "Geri yükleniyor: 0 / {0}"),
             loadedEntries.Count));
-        SqlBakRestoreTargetMode bakTargetMode = BakRestoreNewDbRadio.IsChecked == true
-            ? SqlBakRestoreTargetMode.NewDatabaseName
-            : SqlBakRestoreTargetMode.BackupHeaderDatabaseReplace;
+        SqlBakRestoreTargetMode bakTargetMode = RbSqlBakRestoreDatedNew.IsChecked == true
+            ? SqlBakRestoreTargetMode.DatedNewDatabase
+            : SqlBakRestoreTargetMode.OverwriteExisting;
 
         var allSqlResults = new List<string>();
         foreach (var entry in loadedEntries)
@@ -270,10 +271,11 @@ public partial class RestorePage
         var resultMessage = string.Join(Environment.NewLine, allSqlResults);
         _restoreOperationLogs.Info($"SQL restore özet: başarılı={okCount}, hatalı={failCount}");
 
-        Shared.UI.AppDialog.Info(
+        LocalizedMessageBox.ShowRaw(
             resultMessage,
             _uiLanguageService.T("restore.sql.resultTitle", "SQL Restore Sonucu"),
-            this);
+            MessageBoxButton.OK,
+            MessageBoxImage.Information);
     }
 
     private static (List<BackupEntry> LoadedEntries, List<BackupEntry> MissingEntries) SplitMissingEntries(List<BackupEntry> selectedList)
@@ -393,7 +395,7 @@ public partial class RestorePage
         }
         // A differential chain cannot go through the in-place replace path; it needs a new
         // database. The existing one is left untouched.
-        if (bakTargetMode == SqlBakRestoreTargetMode.BackupHeaderDatabaseReplace)
+        if (bakTargetMode == SqlBakRestoreTargetMode.OverwriteExisting)
         {
             if (differentialPath is not null)
                 throw new InvalidOperationException("Tam + fark zinciri için yeni veritabanına geri yükleme seçin; mevcut veritabanı değiştirilmedi.");

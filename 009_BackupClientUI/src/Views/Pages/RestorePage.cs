@@ -142,13 +142,13 @@ public partial class RestorePage
                     LiveRestoreEtaText = "—";
                     LiveRestoreBytesText = "—";
                     LiveRestorePercent = 0;
-                    RestoreOperationProgressBar.IsIndeterminate = true;
+                    RestoreProgressBar.IsIndeterminate = true;
                 });
 
                 // The same cancellation token is used for fetching the source and, in the ZIP
                 // branch, for extracting. Cancelling during either lands in the
                 // OperationCanceledException handler.
-                var localSource = await EnsureLocalSourceAsync(entry, false, GetRestoreCancellationToken());
+                var localSource = await ResolveLocalBackupPathAsync(entry, false, GetRestoreCancellationToken());
                 // Verification runs before anything is written to the target. A failure here goes
                 // to the general handler, the item is counted as failed and the loop moves on.
                 await VerifyRestoreSourceAsync(entry, localSource);
@@ -252,7 +252,7 @@ public partial class RestorePage
                     });
                     // The copy runs on a worker thread so the window stays responsive. It returns
                     // the final path that is written to history.
-                    newPath = await Task.Run(() => CopyToTarget(restoreEntry, restoreTarget));
+                    newPath = await Task.Run(() => RestoreEntry(restoreEntry, restoreTarget));
                 }
 
                 AddRestoreHistoryRecord(entry, newPath, _uiLanguageService.T("restore.history.status.success", "Başarılı"));
@@ -266,7 +266,7 @@ public partial class RestorePage
                 await RunRestoreUiAsync(() =>
                 {
                     LiveRestoreStatusText = _uiLanguageService.T("restore.item.cancelled", "Bu yedek iptal edildi (sonraki geçerliyse işleme devam edilebilir).");
-                    RestoreOperationProgressBar.IsIndeterminate = false;
+                    RestoreProgressBar.IsIndeterminate = false;
                 });
                 LocalizedMessageBox.ShowRaw(
                     string.Format(_uiLanguageService.T("restore.operation.errorFriendlyPerItem", "“{0}” geri yüklenirken bir sorun oluştu.") , entry.BackupName) + "\n\n" + ocex.Message,
@@ -286,7 +286,7 @@ public partial class RestorePage
                 await RunRestoreUiAsync(() =>
                 {
                     LiveRestoreStatusText = _uiLanguageService.T("restore.item.failed", "Bu öğede hata oluştu (sonraki varsa işlem devam edilebilir).");
-                    RestoreOperationProgressBar.IsIndeterminate = false;
+                    RestoreProgressBar.IsIndeterminate = false;
                 });
                 LocalizedMessageBox.ShowRaw(
                     string.Format(_uiLanguageService.T("restore.operation.errorFriendlyPerItem", "“{0}” geri yüklenirken bir sorun oluştu."), entry.BackupName) + "\n\n" + ex.Message,

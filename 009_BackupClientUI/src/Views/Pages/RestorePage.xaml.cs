@@ -228,6 +228,8 @@ namespace BackupClient.UI.Views.Pages
             // IsRestoring reads this state.
             _restoreOperationUi.Enter();
             _restoreShellEntered = true;
+            _restoreProgressTotal = Math.Max(1, totalItemsHint ?? 1);
+            _restoreProgressItemIndex = -1;
             if (BtnRestoreSelected != null)
             {
                 BtnRestoreSelected.IsEnabled = false;
