@@ -816,7 +816,7 @@ public partial class RestorePage : UserControl
         // The preference is read before the dialog is awaited, so the explorer decision uses the
         // value as it was when the restore ended.
         var restoreOpenPref = _restoreUxSettings.GetPreference();
-        await LocalizedMessageBox.ShowRestoreCompleteAsync(message);
+        LocalizedMessageBox.ShowRaw(message, "Backup", MessageBoxButton.OK, MessageBoxImage.Information);
         if (_restoreUxSettings.ShouldOpenFolderInExplorer(restoreOpenPref) &&
             !string.IsNullOrWhiteSpace(lastSuccessRestoredFolderForExplorerOpen))
         {
