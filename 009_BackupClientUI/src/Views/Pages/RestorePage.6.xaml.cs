@@ -12,7 +12,6 @@ using BackupClient.Core.Restore;
 using BackupClient.Network;
 using Shared.Contracts.Models;
 using BackupClient.UI.Services;
-using BackupClient.UI.ViewModels.Pages;
 
 namespace BackupClient.UI.Views.Pages
 {

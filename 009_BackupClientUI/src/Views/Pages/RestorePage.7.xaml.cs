@@ -11,9 +11,6 @@ using Microsoft.Data.SqlClient;
 using FluentFTP;
 using BackupClient.BackupEngine;
 using BackupClient.UI.Services;
-using BackupClient.UI.Models;
-using BackupClient.UI.Services.SqlBackup;
-using BackupClient.UI.Views.Dialogs;
 using Shared.Contracts.Models;
 using Shared.Contracts;
 using Microsoft.Win32;
@@ -23,7 +20,6 @@ using System.Management;
 using System.ServiceProcess;
 using System.Windows.Threading;
 using System.Threading.Tasks;
-using SqlLoginCreds = BackupClient.UI.Services.SqlBackup.SqlLoginCredentials;
 
 namespace BackupClient.UI.Views.Pages;
 

@@ -9,10 +9,7 @@ using System.Runtime.CompilerServices;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
-using BackupClient.Core.Serialization;
-using BackupClient.SqlBackup.Core;
 using FluentFTP;
-using Shared.Contracts.Database;
 
 namespace BackupClient.UI.Views.Pages
 {
