@@ -142,4 +142,11 @@ public static class RestoreBackupDisplayHelper
             return true;
         return string.Equals(n, c, StringComparison.OrdinalIgnoreCase);
     }
+
+    /// <summary>
+    /// The name a SQL backup job's files are grouped and shown under: its display name, else its
+    /// job name.
+    /// </summary>
+    public static string GetGroupingDisplayName(Shared.Contracts.Models.SqlBackupConfig config) =>
+        (!string.IsNullOrWhiteSpace(config.Name) ? config.Name : config.JobName ?? string.Empty).Trim();
 }

@@ -22,6 +22,7 @@ using Serilog;
 using Shared.Contracts.Enums;
 using Shared.Contracts.Models;
 using Shared.Security;
+using RestoreFilesListResult = System.Runtime.CompilerServices.StrongBox<(bool ok, System.Collections.Generic.List<BackupClient.UI.Views.Pages.ServiceRestoreFileDto>? list, string? err)>;
 
 namespace BackupClient.UI.Views.Pages
 {
@@ -60,7 +61,7 @@ namespace BackupClient.UI.Views.Pages
                     // Identical in-flight list requests for the same URL share one call through
                     // the coordinator, so overlapping refreshes do not hit the service twice. The
                     // request key is the URL with a fixed prefix.
-                    var parsed = await ClientEndpointRequestCoordinator.Shared.DedupeInFlightAsync<(bool ok, List<ServiceRestoreFileDto>? list, string? err)>(
+                    var parsed = (await ClientEndpointRequestCoordinator.Shared.DedupeInFlightAsync<RestoreFilesListResult>(
                         "restore-files-list|" + url,
                         async () =>
                         {
@@ -72,14 +73,14 @@ namespace BackupClient.UI.Views.Pages
                                 var err = $"HTTP {(int)response.StatusCode}";
                                 if (!string.IsNullOrWhiteSpace(errBody))
                                     err += ": " + TruncateForStatus(errBody, 200);
-                                return (false, null, err);
+                                return new RestoreFilesListResult((false, null, err));
                             }
 
                             var list = await response.Content.ReadFromJsonAsync<List<ServiceRestoreFileDto>>()
                                        ?? new List<ServiceRestoreFileDto>();
-                            return (true, list, null);
+                            return new RestoreFilesListResult((true, list, null));
                         },
-                        CancellationToken.None);
+                        CancellationToken.None)).Value;
                     // A failed endpoint only records its error and the loop moves on. The method
                     // reports failure only if every endpoint failed, and then it shows the last
                     // error seen.

@@ -11,6 +11,7 @@ using System.Windows.Documents;
 using System.Windows.Media;
 using BackupClient.Core.Services;
 using BackupClient.UI.Services;
+using BackupClient.UI.Views;
 using Microsoft.Extensions.DependencyInjection;
 using Shared.Contracts.DTOs;
 using Microsoft.Win32;

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Controls;
@@ -375,8 +376,8 @@ public partial class RestorePage : UserControl
                                                 AppendSqlRestoreDiagLine,
                                                 GetRestoreCancellationToken());
 
-                                        var bakCandidatePath = readinessResult.EffectiveBakPath;
-                                        if (readinessResult.ReplacedByFallback ||
+                                        var bakCandidatePath = readinessResult.Path;
+                                        if (readinessResult.UsedLocalFallbackCopy ||
                                             !string.Equals(bakCandidatePath, sqlWorkEntry.SourceFullPath,
                                                 StringComparison.OrdinalIgnoreCase))
                                         {

@@ -126,7 +126,7 @@ public partial class RestorePage
             await RunRestoreUiAsync(() =>
             {
                 CurrentRestoreItemIndex = i + 1;
-                var name = string.IsNullOrWhiteSpace(entry.OperationDisplayName) ? entry.BackupName : entry.OperationDisplayName;
+                var name = string.IsNullOrWhiteSpace(entry.FriendlyBackupName) ? entry.BackupName : entry.FriendlyBackupName;
                 LiveRestoreOperationName = $"{CurrentRestoreItemIndex} / {total} — {name}";
             });
 
@@ -202,10 +202,10 @@ public partial class RestorePage
                     {
                         _ = RunRestoreUiAsync(() =>
                         {
-                            LiveRestoreBytesText = PcFileStatsHelper.FormatBytes(v.Bytes);
+                            LiveRestoreBytesText = FormatSize(v.Bytes);
                             LiveRestoreStatusText = string.Format(
                                 _uiLanguageService.T("restore.zip.extract.progressFormat", "Zip çıkarılıyor: {0} dosya, {1}"),
-                                v.Processed, PcFileStatsHelper.FormatBytes(v.Bytes));
+                                v.Processed, FormatSize(v.Bytes));
                         });
                     });
 
