@@ -11,7 +11,7 @@ using Shared.Contracts.Security;
 
 namespace BackupClient.UI.Services;
 
-internal static class ClientSettingsSnapshotService
+internal static partial class ClientSettingsSnapshotService
 {
     private static readonly JsonSerializerOptions JsonOptions = new JsonSerializerOptions
     {

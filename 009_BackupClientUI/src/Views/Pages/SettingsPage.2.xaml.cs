@@ -14,6 +14,7 @@ using BackupClient.Network;
 using Microsoft.Extensions.DependencyInjection;
 using Serilog;
 using Shared.Logging;
+using Shared.Contracts.Enums;
 using Shared.Contracts.Models;
 
 namespace BackupClient.UI.Views.Pages
@@ -321,7 +322,7 @@ namespace BackupClient.UI.Views.Pages
             if (ordered.Count == 0 && config.Servers != null && config.Servers.Count > 0)
             {
                 var backupApiServers = config.Servers
-                    .Where(s => s.BackupDestination == BackupDestinationType.Api && !string.IsNullOrWhiteSpace(s.Host))
+                    .Where(s => s.BackupDestination == BackupDestinationType.Server && !string.IsNullOrWhiteSpace(s.Host))
                     .ToList();
 
                 if (backupApiServers.Count > 0)
@@ -484,7 +485,7 @@ namespace BackupClient.UI.Views.Pages
                     if (enabledApiServers.Count == 0 && cfg.Servers is { Count: > 0 })
                     {
                         var backupApiServers = cfg.Servers
-                            .Where(s => s.BackupDestination == BackupDestinationType.Api && !string.IsNullOrWhiteSpace(s.Host))
+                            .Where(s => s.BackupDestination == BackupDestinationType.Server && !string.IsNullOrWhiteSpace(s.Host))
                             .ToList();
                         if (backupApiServers.Count > 0)
                         {

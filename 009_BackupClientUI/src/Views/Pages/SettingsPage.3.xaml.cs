@@ -11,7 +11,6 @@ using Serilog;
 using Shared.Contracts.Enums;
 using Shared.Contracts.DTOs;
 using BackupClient.Core.Services;
-using BackupClient.Security.Services;
 using Shared.Contracts.Interfaces;
 using Microsoft.Win32;
 using System.Net.Security;
@@ -263,7 +262,7 @@ public partial class SettingsPage : UserControl
             // The server can report failure inside a normal response. That is handled here, before
             // the policy and availability flags are read, since those flags may not be meaningful
             // for a failed outcome.
-            if (response.Outcome == UpdateCheckOutcome.Failed)
+            if (response.Outcome == UpdateCheckOutcome.CheckFailed)
             {
                 await System.Windows.Application.Current.Dispatcher.InvokeAsync(() =>
                 {
@@ -663,7 +662,7 @@ public partial class SettingsPage : UserControl
             BtnDownloadServerCert.Content = "⏳";
             // Messages are suppressed, so the only feedback the user gets is the button changing
             // state.
-            await EnsureServerCertificateVisibleAsync(showMessages: false);
+            await EnsureServerCertificateVisibleAsync(silent: true);
         }
         finally
         {

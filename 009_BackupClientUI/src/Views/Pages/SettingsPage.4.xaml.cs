@@ -6,8 +6,7 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using BackupClient.UI.Services;
 using BackupClient.SqlBackup;
-using BackupClient.SqlBackup.Models;
-using BackupClient.UI.Windows;
+using BackupClient.UI.Views;
 using Microsoft.Data.SqlClient;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Win32;
@@ -16,8 +15,6 @@ using Shared.Contracts.Models;
 using Shared.Contracts.DTOs;
 using System.Text.Json;
 using BackupClient.Core.Services;
-using BackupClient.Core.Interfaces;
-using BackupClient.UI.Resources;
 
 namespace BackupClient.UI.Views.Pages
 {

@@ -401,7 +401,7 @@ namespace BackupClient.UI.Views.Pages
                 IsEnabled = true
             });
 
-            SetApiServerList(servers, preservePendingChanges: true);
+            SetApiServerList(servers, markDirty: true);
 
             TxtManualServerName.Text = string.Empty;
             TxtManualServerHost.Text = string.Empty;
@@ -487,7 +487,7 @@ namespace BackupClient.UI.Views.Pages
                     return;
                 }
 
-                SetApiServerList(syncedServers, preservePendingChanges: !silent);
+                SetApiServerList(syncedServers, markDirty: !silent);
                 if (!silent)
                 {
                     var message = "Sunucudan API listesi alındı. Kaydet ile kalıcı hale getirebilirsiniz.";

@@ -16,8 +16,6 @@ using Microsoft.Data.SqlClient;
 using Microsoft.Win32;
 using Microsoft.Extensions.DependencyInjection;
 using BackupClient.UI.Services;
-using BackupClient.UI.ViewModels.Dialogs;
-using BackupClient.UI.Views.Windows;
 using Serilog;
 
 namespace BackupClient.UI.Views.Pages;
@@ -268,9 +266,9 @@ public partial class SettingsPage : UserControl
 
     private static string BuildSqlConnectionStringForProbe(Shared.Contracts.Models.SqlBackupConfig sqlCfg)
     {
-        // A blank or non-numeric port falls back to 1433. The port always goes into DataSource as
+        // An unset port (0) falls back to 1433. The port always goes into DataSource as
         // "server,port".
-        var port = int.TryParse(sqlCfg.Port, out var p) ? p : 1433;
+        var port = sqlCfg.Port > 0 ? sqlCfg.Port : 1433;
         var b = new SqlConnectionStringBuilder
         {
             DataSource = $"{(sqlCfg.ServerName ?? string.Empty).Trim()},{port}",

@@ -29,7 +29,6 @@ using BackupClient.Core.Configuration;
 using BackupClient.Core.Security;
 using BackupClient.Core.Services;
 using SharedCore = Shared.Contracts;
-using SharedServices = Shared.Contracts.Services;
 using SharedLogging = Shared.Logging;
 using SharedModels = Shared.Contracts.Models;
 using BackupClient.Network;
