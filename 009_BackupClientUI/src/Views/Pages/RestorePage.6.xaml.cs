@@ -687,9 +687,9 @@ namespace BackupClient.UI.Views.Pages
                     .Select(c =>
                     {
                         string s = (c.ServerName ?? string.Empty).Trim();
-                        // An unset port (0) counts as "1433", so a job with no port and a job with
-                        // port 1433 on the same server collapse into one tuple and still auto-fill.
-                        string p = c.Port <= 0 ? "1433" : c.Port.ToString(System.Globalization.CultureInfo.InvariantCulture);
+                        // A blank port counts as "1433", so a job with no port and a job with port
+                        // "1433" on the same server collapse into one tuple and still auto-fill.
+                        string p = string.IsNullOrWhiteSpace(c.Port) ? "1433" : c.Port.Trim();
                         return (s, p);
                     })
                     .Distinct()

@@ -266,9 +266,9 @@ public partial class SettingsPage : UserControl
 
     private static string BuildSqlConnectionStringForProbe(Shared.Contracts.Models.SqlBackupConfig sqlCfg)
     {
-        // An unset port (0) falls back to 1433. The port always goes into DataSource as
+        // A blank or non-numeric port falls back to 1433. The port always goes into DataSource as
         // "server,port".
-        var port = sqlCfg.Port > 0 ? sqlCfg.Port : 1433;
+        var port = int.TryParse(sqlCfg.Port, out var p) ? p : 1433;
         var b = new SqlConnectionStringBuilder
         {
             DataSource = $"{(sqlCfg.ServerName ?? string.Empty).Trim()},{port}",
