@@ -1,6 +1,7 @@
 using Emoji.Wpf;
 using BackupClient.BackupEngine;
 using BackupClient.Core.Sql;
+using BackupClient.Core.Configuration;
 using BackupClient.Core.Restore;
 using Microsoft.Data.SqlClient;
 using Microsoft.Win32;

@@ -18,6 +18,7 @@ using Shared.Contracts.Enums;
 using Shared.Contracts.Models;
 using Shared.Contracts.Security;
 using FluentFTP;
+using BackupClient.Core.Security;
 using BackupClient.Network;
 using BackupClient.Security;
 using BackupClient.UI.Services;

@@ -11,6 +11,7 @@ using System.Text.Json.Serialization;
 using System.Windows;
 using System.Windows.Controls;
 using BackupClient.BackupEngine;
+using BackupClient.Core.Configuration;
 using BackupClient.Core.Restore;
 using BackupClient.Core.Sql;
 using BackupClient.Core.Services;
