@@ -90,6 +90,7 @@ public partial class App : Application
         services.AddSingleton<SupportPackageSendService>();
         services.AddSingleton<LinkedBackupAgentsStore>();
         services.AddSingleton<ControlCenterCoordinatorInboundService>();
+        services.AddSingleton<CloudContentCipher>();
         services.AddTransient<LinkedBackupsViewModel>();
         services.AddTransient<ChangePasswordViewModel>();
         // Every registration is checked when the container is built, so a missing dependency stops
