@@ -1,7 +1,4 @@
-using Serilog;
 using Shared.Contracts.Enums;
-using Shared.Contracts.Interfaces;
-using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text.Json;
@@ -12,39 +9,20 @@ namespace BackupClient.BackupEngine.Providers;
 /// Dropbox API v2 ile dosya yedekleme. Yükleme oturumu (upload session) kullanılır; sonrasında
 /// Dropbox'ın bildirdiği boyut ve content_hash yerel dosyayla karşılaştırılır.
 /// </summary>
-public sealed class DropboxBackupProvider : IBackupProvider
+public sealed class DropboxBackupProvider : OAuthBackupProvider
 {
     /// <summary>Chunk size for upload_session/append_v2; Dropbox takes at most 150 MB per call.</summary>
     private const int ChunkSize = 8 * 1024 * 1024;
-    private readonly ILogger _logger = Log.ForContext<DropboxBackupProvider>();
-    private Dictionary<string, string> _config = new();
-    private string _folder = "JalriDex";
 
-    /// <summary>
-    /// One HttpClient shared by every instance; the 30-minute timeout covers one chunk or download.
-    /// </summary>
-    private static readonly HttpClient Http = new()
-    {
-        Timeout = TimeSpan.FromMinutes(30)
-    };
-
-    public BackupDestinationType DestinationType => BackupDestinationType.Dropbox;
-
-    public Task InitializeAsync(Dictionary<string, string> configuration, CancellationToken ct = default)
-    {
-        if (configuration.GetValueOrDefault("AccessToken") is null) throw new ArgumentException("Dropbox AccessToken gerekli");
-        // The caller's dictionary is kept, so a refreshed token lands in the server's CloudConfig.
-        _config = configuration;
-        _folder = (configuration.GetValueOrDefault("Folder")?.Trim() ?? "JalriDex").Replace('\\', '/').Trim('/');
-        return Task.CompletedTask;
-    }
+    protected override string Name => "Dropbox";
+    public override BackupDestinationType DestinationType => BackupDestinationType.Dropbox;
 
     /// <summary>
     /// Only the file name of remotePath is kept, so every upload lands in the configured folder
     /// (Dropbox creates missing folders) and overwrites a same-named file. Returns false on failure
     /// and rethrows only cancellation.
     /// </summary>
-    public async Task<bool> UploadFileAsync(string localFilePath, string remotePath, IProgress<long>? progress = null, CancellationToken ct = default)
+    public override async Task<bool> UploadFileAsync(string localFilePath, string remotePath, IProgress<long>? progress = null, CancellationToken ct = default)
     {
         try
         {
@@ -105,47 +83,16 @@ public sealed class DropboxBackupProvider : IBackupProvider
         }
     }
 
-    public async Task<bool> DownloadFileAsync(string remotePath, string localFilePath, IProgress<long>? progress = null, CancellationToken ct = default)
+    protected override async Task<HttpResponseMessage?> SendDownloadAsync(string remotePath, CancellationToken ct)
     {
-        try
+        var path = DropboxPath(Path.GetFileName(remotePath));
+        return await SendAsync(() => new HttpRequestMessage(HttpMethod.Post, "https://content.dropboxapi.com/2/files/download")
         {
-            var path = DropboxPath(Path.GetFileName(remotePath));
-            using var res = await SendAsync(() => new HttpRequestMessage(HttpMethod.Post, "https://content.dropboxapi.com/2/files/download")
-            {
-                Headers = { { "Dropbox-API-Arg", JsonSerializer.Serialize(new { path }) } }
-            }, ct, HttpCompletionOption.ResponseHeadersRead);
-            if (!res.IsSuccessStatusCode) return false;
-
-            await using var stream = await res.Content.ReadAsStreamAsync(ct);
-            var dir = Path.GetDirectoryName(localFilePath);
-            if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
-            await using var outFs = new FileStream(localFilePath, FileMode.Create, FileAccess.Write, FileShare.None);
-            await stream.CopyToAsync(outFs, ct);
-            progress?.Report(outFs.Length);
-            return true;
-        }
-        catch (OperationCanceledException) { throw; }
-        catch (Exception ex)
-        {
-            _logger.Error(ex, "Dropbox indirme hatası");
-            return false;
-        }
+            Headers = { { "Dropbox-API-Arg", JsonSerializer.Serialize(new { path }) } }
+        }, ct, HttpCompletionOption.ResponseHeadersRead);
     }
 
-    public async Task<bool> TestConnectionAsync(CancellationToken ct = default)
-    {
-        try
-        {
-            using var res = await SendAsync(() => new HttpRequestMessage(HttpMethod.Post, "https://api.dropboxapi.com/2/users/get_current_account"), ct);
-            return res.IsSuccessStatusCode;
-        }
-        catch (OperationCanceledException) { throw; }
-        catch (Exception ex)
-        {
-            _logger.Error(ex, "Dropbox bağlantı testi başarısız");
-            return false;
-        }
-    }
+    protected override HttpRequestMessage ConnectionTestRequest() => new(HttpMethod.Post, "https://api.dropboxapi.com/2/users/get_current_account");
 
     /// <summary>"Backup" + "a.zip" gives "/Backup/a.zip"; an empty folder means the Dropbox root.</summary>
     private string DropboxPath(string fileName) => string.IsNullOrEmpty(_folder) ? "/" + fileName : $"/{_folder}/{fileName}";
@@ -161,42 +108,17 @@ public sealed class DropboxBackupProvider : IBackupProvider
         return new HttpRequestMessage(HttpMethod.Post, uri) { Content = content, Headers = { { "Dropbox-API-Arg", JsonSerializer.Serialize(arg) } } };
     }
 
-    /// <summary>
-    /// Sends with the current access token; a 401 triggers one token refresh and one retry. The
-    /// request is built anew for the retry because a request message cannot be sent twice.
-    /// </summary>
-    private async Task<HttpResponseMessage> SendAsync(Func<HttpRequestMessage> create, CancellationToken ct, HttpCompletionOption completion = HttpCompletionOption.ResponseContentRead)
-    {
-        for (var attempt = 0; ; attempt++)
-        {
-            var request = create();
-            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", _config.GetValueOrDefault("AccessToken", string.Empty));
-            var response = await Http.SendAsync(request, completion, ct);
-            if (response.StatusCode != HttpStatusCode.Unauthorized || attempt > 0 || !await RefreshAsync(ct)) return response;
-            response.Dispose();
-        }
-    }
-
-    private async Task<bool> RefreshAsync(CancellationToken ct)
+    protected override (string TokenUri, Dictionary<string, string> Form)? TokenRequest()
     {
         var refresh = _config.GetValueOrDefault("RefreshToken");
         var appKey = _config.GetValueOrDefault("AppKey");
-        if (string.IsNullOrWhiteSpace(refresh) || string.IsNullOrWhiteSpace(appKey)) return false;
+        if (string.IsNullOrWhiteSpace(refresh) || string.IsNullOrWhiteSpace(appKey)) return null;
         var values = new Dictionary<string, string> { ["grant_type"] = "refresh_token", ["refresh_token"] = refresh, ["client_id"] = appKey };
         // Apps signed in with PKCE have no secret.
         if (!string.IsNullOrWhiteSpace(_config.GetValueOrDefault("AppSecret"))) values["client_secret"] = _config["AppSecret"];
-        using var form = new FormUrlEncodedContent(values);
-        using var res = await Http.PostAsync("https://api.dropboxapi.com/oauth2/token", form, ct);
-        if (!res.IsSuccessStatusCode)
-        {
-            _logger.Warning("Dropbox token yenileme başarısız: {Status}", (int)res.StatusCode);
-            return false;
-        }
-        var token = await res.Content.ReadFromJsonAsync<JsonElement>(ct);
-        if (!token.TryGetProperty("access_token", out var access) || string.IsNullOrWhiteSpace(access.GetString())) return false;
-        _config["AccessToken"] = access.GetString()!;
-        return true;
+        return ("https://api.dropboxapi.com/oauth2/token", values);
     }
 
-    public Task DisposeAsync() => Task.CompletedTask;
+    // Only the access token is taken from the refresh answer; the stored refresh token stays.
+    protected override bool KeepsNewRefreshToken => false;
 }

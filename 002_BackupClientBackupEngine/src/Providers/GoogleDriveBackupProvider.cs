@@ -1,8 +1,4 @@
-using Serilog;
 using Shared.Contracts.Enums;
-using Shared.Contracts.Interfaces;
-using System.Net;
-using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Security.Cryptography;
 using System.Text.Json;
@@ -13,33 +9,21 @@ namespace BackupClient.BackupEngine.Providers;
 /// Google Drive REST API (v3) ile dosya yedekleme. Yükleme sonrası Drive'ın bildirdiği boyut ve MD5
 /// yerel dosyayla karşılaştırılır.
 /// </summary>
-public sealed class GoogleDriveBackupProvider : IBackupProvider
+public sealed class GoogleDriveBackupProvider : OAuthBackupProvider
 {
     private const string FolderMimeType = "application/vnd.google-apps.folder";
-    private readonly ILogger _logger = Log.ForContext<GoogleDriveBackupProvider>();
-    private Dictionary<string, string> _config = new();
-    private string _folder = "JalriDex";
     private string? _folderId;
 
-    /// <summary>
-    /// One HttpClient shared by every instance; the 30-minute timeout covers large archive uploads.
-    /// </summary>
-    private static readonly HttpClient Http = new()
-    {
-        Timeout = TimeSpan.FromMinutes(30)
-    };
+    protected override string Name => "Google Drive";
+    protected override string TokenName => "Google";
+    public override BackupDestinationType DestinationType => BackupDestinationType.GoogleDrive;
 
-    public BackupDestinationType DestinationType => BackupDestinationType.GoogleDrive;
-
-    public Task InitializeAsync(Dictionary<string, string> configuration, CancellationToken ct = default)
+    public override Task InitializeAsync(Dictionary<string, string> configuration, CancellationToken ct = default)
     {
-        if (configuration.GetValueOrDefault("AccessToken") is null) throw new ArgumentException("Google Drive AccessToken gerekli");
-        // The caller's dictionary is kept, so a refreshed token lands in the server's CloudConfig.
-        _config = configuration;
-        _folder = (configuration.GetValueOrDefault("Folder")?.Trim() ?? "JalriDex").Replace('\\', '/').Trim('/');
+        var initialized = base.InitializeAsync(configuration, ct);
         // A configured FolderId wins over the folder name.
         _folderId = string.IsNullOrWhiteSpace(configuration.GetValueOrDefault("FolderId")) ? null : configuration["FolderId"].Trim();
-        return Task.CompletedTask;
+        return initialized;
     }
 
     /// <summary>
@@ -47,7 +31,7 @@ public sealed class GoogleDriveBackupProvider : IBackupProvider
     /// gets the new content instead of a duplicate. Returns false on failure and rethrows only
     /// cancellation.
     /// </summary>
-    public async Task<bool> UploadFileAsync(string localFilePath, string remotePath, IProgress<long>? progress = null, CancellationToken ct = default)
+    public override async Task<bool> UploadFileAsync(string localFilePath, string remotePath, IProgress<long>? progress = null, CancellationToken ct = default)
     {
         try
         {
@@ -94,47 +78,15 @@ public sealed class GoogleDriveBackupProvider : IBackupProvider
         }
     }
 
-    public async Task<bool> DownloadFileAsync(string remotePath, string localFilePath, IProgress<long>? progress = null, CancellationToken ct = default)
+    protected override async Task<HttpResponseMessage?> SendDownloadAsync(string remotePath, CancellationToken ct)
     {
-        try
-        {
-            var parentId = await EnsureFolderAsync(ct);
-            var fileId = await FindChildIdAsync(parentId, Path.GetFileName(remotePath), folder: false, ct);
-            if (fileId is null) return false;
-
-            using var res = await SendAsync(() => new HttpRequestMessage(HttpMethod.Get, $"https://www.googleapis.com/drive/v3/files/{Uri.EscapeDataString(fileId)}?alt=media"), ct, HttpCompletionOption.ResponseHeadersRead);
-            if (!res.IsSuccessStatusCode) return false;
-
-            await using var stream = await res.Content.ReadAsStreamAsync(ct);
-            var dir = Path.GetDirectoryName(localFilePath);
-            if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
-            await using var outFs = new FileStream(localFilePath, FileMode.Create, FileAccess.Write, FileShare.None);
-            await stream.CopyToAsync(outFs, ct);
-            progress?.Report(outFs.Length);
-            return true;
-        }
-        catch (OperationCanceledException) { throw; }
-        catch (Exception ex)
-        {
-            _logger.Error(ex, "Google Drive indirme hatası");
-            return false;
-        }
+        var parentId = await EnsureFolderAsync(ct);
+        var fileId = await FindChildIdAsync(parentId, Path.GetFileName(remotePath), folder: false, ct);
+        if (fileId is null) return null;
+        return await SendAsync(() => new HttpRequestMessage(HttpMethod.Get, $"https://www.googleapis.com/drive/v3/files/{Uri.EscapeDataString(fileId)}?alt=media"), ct, HttpCompletionOption.ResponseHeadersRead);
     }
 
-    public async Task<bool> TestConnectionAsync(CancellationToken ct = default)
-    {
-        try
-        {
-            using var res = await SendAsync(() => new HttpRequestMessage(HttpMethod.Get, "https://www.googleapis.com/drive/v3/about?fields=user"), ct);
-            return res.IsSuccessStatusCode;
-        }
-        catch (OperationCanceledException) { throw; }
-        catch (Exception ex)
-        {
-            _logger.Error(ex, "Google Drive bağlantı testi başarısız");
-            return false;
-        }
-    }
+    protected override HttpRequestMessage ConnectionTestRequest() => new(HttpMethod.Get, "https://www.googleapis.com/drive/v3/about?fields=user");
 
     /// <summary>
     /// Returns the configured FolderId, or walks the folder path from My Drive's root, creating each
@@ -170,51 +122,20 @@ public sealed class GoogleDriveBackupProvider : IBackupProvider
         return files.GetArrayLength() > 0 ? Text(files[0], "id") : null;
     }
 
-    /// <summary>
-    /// Sends with the current access token; a 401 triggers one token refresh and one retry. The
-    /// request is built anew for the retry because a request message cannot be sent twice.
-    /// </summary>
-    private async Task<HttpResponseMessage> SendAsync(Func<HttpRequestMessage> create, CancellationToken ct, HttpCompletionOption completion = HttpCompletionOption.ResponseContentRead)
-    {
-        for (var attempt = 0; ; attempt++)
-        {
-            var request = create();
-            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", _config.GetValueOrDefault("AccessToken", string.Empty));
-            var response = await Http.SendAsync(request, completion, ct);
-            if (response.StatusCode != HttpStatusCode.Unauthorized || attempt > 0 || !await RefreshAsync(ct)) return response;
-            response.Dispose();
-        }
-    }
-
-    private async Task<bool> RefreshAsync(CancellationToken ct)
+    protected override (string TokenUri, Dictionary<string, string> Form)? TokenRequest()
     {
         var refresh = _config.GetValueOrDefault("RefreshToken");
         var clientId = _config.GetValueOrDefault("ClientId");
         var clientSecret = _config.GetValueOrDefault("ClientSecret");
-        if (string.IsNullOrWhiteSpace(refresh) || string.IsNullOrWhiteSpace(clientId) || string.IsNullOrWhiteSpace(clientSecret)) return false;
-        using var form = new FormUrlEncodedContent(new Dictionary<string, string>
+        if (string.IsNullOrWhiteSpace(refresh) || string.IsNullOrWhiteSpace(clientId) || string.IsNullOrWhiteSpace(clientSecret)) return null;
+        return ("https://oauth2.googleapis.com/token", new Dictionary<string, string>
         {
             ["client_id"] = clientId,
             ["client_secret"] = clientSecret,
             ["refresh_token"] = refresh,
             ["grant_type"] = "refresh_token"
         });
-        using var res = await Http.PostAsync("https://oauth2.googleapis.com/token", form, ct);
-        if (!res.IsSuccessStatusCode)
-        {
-            _logger.Warning("Google token yenileme başarısız: {Status}", (int)res.StatusCode);
-            return false;
-        }
-        var token = await res.Content.ReadFromJsonAsync<JsonElement>(ct);
-        if (string.IsNullOrWhiteSpace(Text(token, "access_token"))) return false;
-        _config["AccessToken"] = Text(token, "access_token")!;
-        // Google usually sends no new refresh token; the stored one is kept then.
-        if (!string.IsNullOrWhiteSpace(Text(token, "refresh_token"))) _config["RefreshToken"] = Text(token, "refresh_token")!;
-        return true;
     }
 
     private static HttpRequestMessage JsonRequest(HttpMethod method, string uri, object body) => new(method, uri) { Content = JsonContent.Create(body) };
-    private static string? Text(JsonElement item, string name) => item.ValueKind == JsonValueKind.Object && item.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.String ? value.GetString() : null;
-
-    public Task DisposeAsync() => Task.CompletedTask;
 }

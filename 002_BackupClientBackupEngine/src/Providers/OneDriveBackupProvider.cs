@@ -1,7 +1,4 @@
-using Serilog;
 using Shared.Contracts.Enums;
-using Shared.Contracts.Interfaces;
-using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Security.Cryptography;
@@ -13,41 +10,22 @@ namespace BackupClient.BackupEngine.Providers;
 /// OneDrive'a Microsoft Graph API ile dosya yedekleme. Yükleme sonrası Graph'ın döndürdüğü öğenin
 /// boyutu ve (varsa) SHA-256/SHA-1 hash'i yerel dosyayla karşılaştırılır.
 /// </summary>
-public sealed class OneDriveBackupProvider : IBackupProvider
+public sealed class OneDriveBackupProvider : OAuthBackupProvider
 {
     /// <summary>Files up to this size go in one PUT; larger ones through an upload session.</summary>
     private const int SimpleUploadLimit = 4 * 1024 * 1024;
     /// <summary>Session chunks must be a multiple of 320 KiB; 32 × 320 KiB = 10 MiB.</summary>
     private const int ChunkSize = 32 * 320 * 1024;
-    private readonly ILogger _logger = Log.ForContext<OneDriveBackupProvider>();
-    private Dictionary<string, string> _config = new();
-    private string _folder = "JalriDex";
 
-    /// <summary>
-    /// One HttpClient shared by every instance; the 30-minute timeout covers one chunk or download.
-    /// </summary>
-    private static readonly HttpClient Http = new()
-    {
-        Timeout = TimeSpan.FromMinutes(30)
-    };
-
-    public BackupDestinationType DestinationType => BackupDestinationType.OneDrive;
-
-    public Task InitializeAsync(Dictionary<string, string> configuration, CancellationToken ct = default)
-    {
-        if (configuration.GetValueOrDefault("AccessToken") is null) throw new ArgumentException("OneDrive AccessToken gerekli");
-        // The caller's dictionary is kept, so a refreshed token lands in the server's CloudConfig.
-        _config = configuration;
-        _folder = (configuration.GetValueOrDefault("Folder")?.Trim() ?? "JalriDex").Replace('\\', '/').Trim('/');
-        return Task.CompletedTask;
-    }
+    protected override string Name => "OneDrive";
+    public override BackupDestinationType DestinationType => BackupDestinationType.OneDrive;
 
     /// <summary>
     /// Only the file name of remotePath is kept, so every upload lands in the configured folder
     /// (Graph creates missing folders) and replaces a same-named file. Returns false on failure and
     /// rethrows only cancellation.
     /// </summary>
-    public async Task<bool> UploadFileAsync(string localFilePath, string remotePath, IProgress<long>? progress = null, CancellationToken ct = default)
+    public override async Task<bool> UploadFileAsync(string localFilePath, string remotePath, IProgress<long>? progress = null, CancellationToken ct = default)
     {
         try
         {
@@ -116,46 +94,13 @@ public sealed class OneDriveBackupProvider : IBackupProvider
         }
     }
 
-    public async Task<bool> DownloadFileAsync(string remotePath, string localFilePath, IProgress<long>? progress = null, CancellationToken ct = default)
-    {
-        try
-        {
-            // Graph answers with a redirect to a pre-authorised download address, which HttpClient
-            // follows without the bearer token.
-            using var res = await SendAsync(() => new HttpRequestMessage(HttpMethod.Get, $"{ItemPath(Path.GetFileName(remotePath))}:/content"), ct, HttpCompletionOption.ResponseHeadersRead);
-            if (!res.IsSuccessStatusCode) return false;
+    // Graph answers with a redirect to a pre-authorised download address, which HttpClient follows
+    // without the bearer token.
+    protected override async Task<HttpResponseMessage?> SendDownloadAsync(string remotePath, CancellationToken ct) =>
+        await SendAsync(() => new HttpRequestMessage(HttpMethod.Get, $"{ItemPath(Path.GetFileName(remotePath))}:/content"), ct, HttpCompletionOption.ResponseHeadersRead);
 
-            await using var stream = await res.Content.ReadAsStreamAsync(ct);
-            var dir = Path.GetDirectoryName(localFilePath);
-            if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
-            await using var outFs = new FileStream(localFilePath, FileMode.Create, FileAccess.Write, FileShare.None);
-            await stream.CopyToAsync(outFs, ct);
-            progress?.Report(outFs.Length);
-            return true;
-        }
-        catch (OperationCanceledException) { throw; }
-        catch (Exception ex)
-        {
-            _logger.Error(ex, "OneDrive indirme hatası");
-            return false;
-        }
-    }
-
-    public async Task<bool> TestConnectionAsync(CancellationToken ct = default)
-    {
-        try
-        {
-            // The token is valid for backups only if Graph returns the user's drive.
-            using var res = await SendAsync(() => new HttpRequestMessage(HttpMethod.Get, "https://graph.microsoft.com/v1.0/me/drive"), ct);
-            return res.IsSuccessStatusCode;
-        }
-        catch (OperationCanceledException) { throw; }
-        catch (Exception ex)
-        {
-            _logger.Error(ex, "OneDrive bağlantı testi başarısız");
-            return false;
-        }
-    }
+    // The token is valid for backups only if Graph returns the user's drive.
+    protected override HttpRequestMessage ConnectionTestRequest() => new(HttpMethod.Get, "https://graph.microsoft.com/v1.0/me/drive");
 
     /// <summary>"Backup/Daily" + "a b.zip" gives ".../me/drive/root:/Backup/Daily/a%20b.zip".</summary>
     private string ItemPath(string fileName)
@@ -179,27 +124,11 @@ public sealed class OneDriveBackupProvider : IBackupProvider
         return true;
     }
 
-    /// <summary>
-    /// Sends with the current access token; a 401 triggers one token refresh and one retry. The
-    /// request is built anew for the retry because a request message cannot be sent twice.
-    /// </summary>
-    private async Task<HttpResponseMessage> SendAsync(Func<HttpRequestMessage> create, CancellationToken ct, HttpCompletionOption completion = HttpCompletionOption.ResponseContentRead)
-    {
-        for (var attempt = 0; ; attempt++)
-        {
-            var request = create();
-            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", _config.GetValueOrDefault("AccessToken", string.Empty));
-            var response = await Http.SendAsync(request, completion, ct);
-            if (response.StatusCode != HttpStatusCode.Unauthorized || attempt > 0 || !await RefreshAsync(ct)) return response;
-            response.Dispose();
-        }
-    }
-
-    private async Task<bool> RefreshAsync(CancellationToken ct)
+    protected override (string TokenUri, Dictionary<string, string> Form)? TokenRequest()
     {
         var refresh = _config.GetValueOrDefault("RefreshToken");
         var clientId = _config.GetValueOrDefault("ClientId");
-        if (string.IsNullOrWhiteSpace(refresh) || string.IsNullOrWhiteSpace(clientId)) return false;
+        if (string.IsNullOrWhiteSpace(refresh) || string.IsNullOrWhiteSpace(clientId)) return null;
         var values = new Dictionary<string, string>
         {
             ["client_id"] = clientId,
@@ -211,19 +140,6 @@ public sealed class OneDriveBackupProvider : IBackupProvider
         if (!string.IsNullOrWhiteSpace(_config.GetValueOrDefault("ClientSecret"))) values["client_secret"] = _config["ClientSecret"];
         // An empty tenant falls back to "common".
         var tenant = string.IsNullOrWhiteSpace(_config.GetValueOrDefault("Tenant")) ? "common" : _config["Tenant"].Trim();
-        using var form = new FormUrlEncodedContent(values);
-        using var res = await Http.PostAsync($"https://login.microsoftonline.com/{Uri.EscapeDataString(tenant)}/oauth2/v2.0/token", form, ct);
-        if (!res.IsSuccessStatusCode)
-        {
-            _logger.Warning("OneDrive token yenileme başarısız: {Status}", (int)res.StatusCode);
-            return false;
-        }
-        var token = await res.Content.ReadFromJsonAsync<JsonElement>(ct);
-        if (!token.TryGetProperty("access_token", out var access) || string.IsNullOrWhiteSpace(access.GetString())) return false;
-        _config["AccessToken"] = access.GetString()!;
-        if (token.TryGetProperty("refresh_token", out var next) && !string.IsNullOrWhiteSpace(next.GetString())) _config["RefreshToken"] = next.GetString()!;
-        return true;
+        return ($"https://login.microsoftonline.com/{Uri.EscapeDataString(tenant)}/oauth2/v2.0/token", values);
     }
-
-    public Task DisposeAsync() => Task.CompletedTask;
 }
