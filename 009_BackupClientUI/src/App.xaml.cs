@@ -96,6 +96,7 @@ public partial class App : Application
         services.AddSingleton<LinkedBackupAgentsStore>();
         services.AddSingleton<ControlCenterCoordinatorInboundService>();
         AddServersServices(services);
+        services.AddSingleton<CloudContentCipher>();
         services.AddTransient<LinkedBackupsViewModel>();
         services.AddTransient<ChangePasswordViewModel>();
         AddShellWindows(services);
