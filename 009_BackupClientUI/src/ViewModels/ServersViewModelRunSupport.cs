@@ -47,11 +47,20 @@ public partial class ServersViewModel
     /// <summary>The progress window's OK button: a close attempt that the window's Closing handlers may turn into a hide.</summary>
     private static void CloseProgressWindow(Window window) => window.Close();
 
-    /// <summary>Once the window really closes, the Servers screen stops pointing at it.</summary>
+    /// <summary>
+    /// Sees every close attempt; later Closing handlers may still cancel it (a running backup only
+    /// hides the window), so the Servers screen lets go of the window once it has really closed.
+    /// </summary>
     private void HandleProgressWindowClosing(object? sender, CancelEventArgs e)
     {
-        if (e.Cancel)
+        if (sender is not Window window)
             return;
+        window.Closed -= OnProgressWindowClosed;
+        window.Closed += OnProgressWindowClosed;
+    }
+
+    private void OnProgressWindowClosed(object? sender, EventArgs e)
+    {
         if (ReferenceEquals(sender, _activeServerBackupProgressWindow))
             _activeServerBackupProgressWindow = null;
     }
