@@ -14,14 +14,10 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Threading;
 using Microsoft.Data.SqlClient;
-using Shared.Contracts.Crypto;
 using Shared.Contracts.Enums;
 using Shared.Contracts.Models;
-using Shared.Contracts.Network;
 using Shared.Contracts.Security;
 using FluentFTP;
-using BackupClient.Core.Auth;
-using BackupClient.Core.Network.DownloadManager;
 using BackupClient.Core.Security;
 using BackupClient.Network;
 using BackupClient.Security;
@@ -245,7 +241,7 @@ public partial class RestorePage : System.Windows.Controls.UserControl
             var ftpWarning = await LoadBackupsFromFtpAsync();
             if (!string.IsNullOrWhiteSpace(ftpWarning)) warnings.Add(ftpWarning);
 
-            var gdriveWarning = await LoadBackupsFromGoogleDriveAsync();
+            var gdriveWarning = await LoadGoogleDriveBackupsAsync();
             if (!string.IsNullOrWhiteSpace(gdriveWarning)) warnings.Add(gdriveWarning);
 
             var otherCloudWarning = await LoadBackupsFromOtherCloudsAsync();

@@ -10,11 +10,8 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Media;
 using BackupClient.Core.Services;
-using BackupClient.BackupEngine.Services;
 using BackupClient.UI.Services;
-using BackupClient.Core.Models;
-using BackupClient.Network.Services;
-using BackupClient.UI.Views.Dialogs;
+using BackupClient.UI.Views;
 using Microsoft.Extensions.DependencyInjection;
 using Shared.Contracts.DTOs;
 using Microsoft.Win32;
@@ -471,7 +468,7 @@ public partial class RestorePage : UserControl
         // Marked started before any check, so a second click during the update prompt or the
         // dialogs returns early; the finally block always clears it, including on the early
         // returns.
-        _restoreOperationUi.MarkStarted();
+        _restoreOperationUi.Enter();
         try
         {
         if (!EnsureUpdateGuardAllowsCriticalAction())
@@ -789,7 +786,7 @@ public partial class RestorePage : UserControl
             Time = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"),
             BackupItemName = string.Join(", ", selectedBackups.Take(3).Select(x => x.BackupName)) + (selectedBackups.Count > 3 ? $" (+{selectedBackups.Count - 3})" : ""),
             Source = string.Join(", ", selectedBackups.Select(GetRestoreHistorySourceKindLabel).Distinct(StringComparer.OrdinalIgnoreCase)),
-            Destination = targetRoot,
+            Target = targetRoot,
             Status = string.Format(_uiLanguageService.T("restore.status.summary", "Tamamlandı ({0})"), summary)
         }, default);
 
@@ -816,7 +813,7 @@ public partial class RestorePage : UserControl
         // The preference is read before the dialog is awaited, so the explorer decision uses the
         // value as it was when the restore ended.
         var restoreOpenPref = _restoreUxSettings.GetPreference();
-        await LocalizedMessageBox.ShowRestoreCompleteAsync(message);
+        LocalizedMessageBox.ShowRaw(message, "Backup", MessageBoxButton.OK, MessageBoxImage.Information);
         if (_restoreUxSettings.ShouldOpenFolderInExplorer(restoreOpenPref) &&
             !string.IsNullOrWhiteSpace(lastSuccessRestoredFolderForExplorerOpen))
         {
@@ -825,7 +822,7 @@ public partial class RestorePage : UserControl
         }
         finally
         {
-            _restoreOperationUi.MarkFinished();
+            _restoreOperationUi.Exit();
         }
     }
 

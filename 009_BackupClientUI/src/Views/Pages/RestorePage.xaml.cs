@@ -1,20 +1,9 @@
-using BackupClient.Core.Backup;
 using BackupClient.Core.Restore;
 using BackupClient.Core.Sql;
-using BackupClient.Core.Sql.Diagnostics;
-using BackupClient.Core.Permissions;
-using BackupClient.Shared.Contracts.Services;
-using BackupClient.Security.Encryption;
-using BackupClient.Security.Tokens;
 using BackupClient.BackupEngine;
 using BackupClient.Network;
-using BackupClient.Restore;
 using BackupClient.UI.Services;
-using BackupClient.UI.Views.Pages.Helpers;
 using CommunityToolkit.Mvvm.Messaging;
-using ControlCenter.UI.Models;
-using ControlCenter.UI.Services;
-using ControlCenter.UI.Services.Nexus;
 using Microsoft.Data.SqlClient;
 using Microsoft.Extensions.DependencyInjection;
 using System;
@@ -228,6 +217,8 @@ namespace BackupClient.UI.Views.Pages
             // IsRestoring reads this state.
             _restoreOperationUi.Enter();
             _restoreShellEntered = true;
+            _restoreProgressTotal = Math.Max(1, totalItemsHint ?? 1);
+            _restoreProgressItemIndex = -1;
             if (BtnRestoreSelected != null)
             {
                 BtnRestoreSelected.IsEnabled = false;

@@ -16,8 +16,6 @@ using Microsoft.Data.SqlClient;
 using Microsoft.Win32;
 using Microsoft.Extensions.DependencyInjection;
 using BackupClient.UI.Services;
-using BackupClient.UI.ViewModels.Dialogs;
-using BackupClient.UI.Views.Windows;
 using Serilog;
 
 namespace BackupClient.UI.Views.Pages;
