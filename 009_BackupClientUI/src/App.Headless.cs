@@ -20,25 +20,25 @@ namespace BackupClient.UI;
 public partial class App
 {
     /// <summary>Run finished without errors.</summary>
-    public const int HeadlessExitSuccess = 0;
+    private const int HeadlessExitSuccess = 0;
 
     /// <summary>Run finished with errors, or did not run (update lock, unknown server or job).</summary>
-    public const int HeadlessExitFailure = 1;
+    private const int HeadlessExitFailure = 1;
 
     /// <summary>Arguments missing or malformed.</summary>
-    public const int HeadlessExitBadArguments = 2;
+    private const int HeadlessExitBadArguments = 2;
 
     /// <summary>True in a headless run: nothing may wait for a user's answer.</summary>
     public static bool IsHeadlessRun { get; private set; }
 
     /// <summary>A parsed headless command line.</summary>
-    public sealed record HeadlessRunRequest(string? ServerName, string? FolderSyncJobId, bool ForceSqlFull, Guid SchedulerTaskId);
+    private sealed record HeadlessRunRequest(string? ServerName, string? FolderSyncJobId, bool ForceSqlFull, Guid SchedulerTaskId);
 
     /// <summary>
     /// Null when the arguments ask for no headless run (a normal start). A headless switch with a
     /// missing name or task id sets <paramref name="error"/>.
     /// </summary>
-    public static HeadlessRunRequest? ParseHeadlessArguments(IReadOnlyList<string> args, out string? error)
+    private static HeadlessRunRequest? ParseHeadlessArguments(IReadOnlyList<string> args, out string? error)
     {
         error = null;
         string? server = null, job = null, taskText = null;
