@@ -92,6 +92,7 @@ public partial class App : Application
         services.AddSingleton<SupportPackageSendService>();
         services.AddSingleton<LinkedBackupAgentsStore>();
         services.AddSingleton<ControlCenterCoordinatorInboundService>();
+        services.AddSingleton<CloudContentCipher>();
         AddServersServices(services);
         services.AddTransient<LinkedBackupsViewModel>();
         services.AddTransient<ChangePasswordViewModel>();
