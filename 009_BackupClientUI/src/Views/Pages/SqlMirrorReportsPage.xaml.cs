@@ -15,12 +15,11 @@ namespace BackupClient.UI.Views.Pages
     public partial class SqlMirrorReportsPage : System.Windows.Controls.UserControl
     {
         /// <summary>
-        /// Fixed path under the app data root; both the reader and the folder button derive from
-        /// it, so moving the log means changing only this.
+        /// The file the Servers screen appends to, under the client log folder; both the reader and
+        /// the folder button derive from it.
         /// </summary>
         private static readonly string ReportsFilePath = Path.Combine(
-            AbClientPaths.AppDataAbRoot(),
-            "Logs",
+            Shared.Logging.ClientLogPath.GetLogDirectory(),
             "SqlMirror",
             "mirror-restore-reports.json");
 
