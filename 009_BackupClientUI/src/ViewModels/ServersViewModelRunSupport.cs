@@ -169,16 +169,9 @@ public partial class ServersViewModel
 
     // ── Performance profile ─────────────────────────────────────────────
 
-    private static string NormalizeBackupPerformanceProfile(string? profile)
-    {
-        if (string.Equals(profile, "Normal", StringComparison.OrdinalIgnoreCase))
-            return "Normal";
-        if (string.Equals(profile, "LowImpact", StringComparison.OrdinalIgnoreCase) ||
-            string.Equals(profile, "Low", StringComparison.OrdinalIgnoreCase))
-            return "LowImpact";
-
-        return "Balanced";
-    }
+    /// <summary>The Settings page's rule: "Low" is "LowImpact", anything unknown is "Balanced".</summary>
+    private static string NormalizeBackupPerformanceProfile(string? profile) =>
+        Views.Pages.SettingsPage.NormalizeBackupPerformanceProfile(profile);
 
     private static string GetBackupPerformanceProfileLabel(string profile) => profile switch
     {

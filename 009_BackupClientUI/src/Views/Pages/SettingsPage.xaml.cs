@@ -187,7 +187,7 @@ namespace BackupClient.UI.Views.Pages
         /// Accepts "Low" as an alias for "LowImpact". Anything unrecognised, including null,
         /// becomes "Balanced".
         /// </summary>
-        private static string NormalizeBackupPerformanceProfile(string? profile)
+        internal static string NormalizeBackupPerformanceProfile(string? profile)
         {
             if (string.Equals(profile, "Normal", StringComparison.OrdinalIgnoreCase))
                 return "Normal";
