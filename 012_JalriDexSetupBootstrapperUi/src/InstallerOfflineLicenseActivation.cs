@@ -12,28 +12,26 @@ namespace JalriDex.Setup.BootstrapperUi;
 
 /// <summary>
 /// Çevrimdışı aktivasyon: Ed25519 imzalı <see cref="OfflineActivationWirePackage"/> genel anahtarla doğrulanır,
-/// lisans anahtarının SHA-256 özeti ve son geçerlilik tarihi denetlenir. Genel anahtar JALRIDEX_OFFLINE_PEM'dir
-/// (PEM metni veya PEM dosyasının yolu); yoksa çevrimdışı yol kapalıdır.
+/// lisans anahtarının SHA-256 özeti ve son geçerlilik tarihi denetlenir. Genel anahtar derlemeye gömülü PEM'dir;
+/// yoksa çevrimdışı yol kapalıdır.
 /// </summary>
 internal static class InstallerOfflineLicenseActivation
 {
     private static readonly JsonSerializerOptions JsonOpts = new() { PropertyNameCaseInsensitive = true };
 
+    /// <summary>
+    /// The verification key is the PEM embedded in this assembly by the release build
+    /// (<c>offline-public.pem</c>); none ships with the source, so the offline path stays closed.
+    /// It is deliberately not read from the environment or a file, so no setting can swap the key.
+    /// </summary>
     internal static string? ReadPublicKeyPem()
     {
-        var v = Environment.GetEnvironmentVariable("JALRIDEX_OFFLINE_PEM")?.Trim();
-        if (string.IsNullOrEmpty(v))
+        var asm = typeof(InstallerOfflineLicenseActivation).Assembly;
+        var name = asm.GetManifestResourceNames().FirstOrDefault(n => n.EndsWith("offline-public.pem", StringComparison.OrdinalIgnoreCase));
+        if (name is null)
             return null;
-        if (v.Contains("-----BEGIN", StringComparison.Ordinal))
-            return v;
-        try
-        {
-            return File.Exists(v) ? File.ReadAllText(v) : null;
-        }
-        catch
-        {
-            return null;
-        }
+        using var stream = asm.GetManifestResourceStream(name);
+        return stream is null ? null : new StreamReader(stream).ReadToEnd();
     }
 
     /// <summary>Doğrulanan paketin alanlarını verir; <paramref name="error"/> kullanıcıya gösterilecek metindir.</summary>

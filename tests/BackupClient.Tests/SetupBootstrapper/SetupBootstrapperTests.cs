@@ -202,5 +202,9 @@ public class OfflineActivationTests
         Assert.False(InstallerOfflineLicenseActivation.TryVerify(Key, wire, NewKeyPair().Pem, DateTime.UtcNow, out _, out _));
         Assert.False(InstallerOfflineLicenseActivation.TryVerify(Key, wire, null, DateTime.UtcNow, out _, out var error));
         Assert.Contains("JALRIDEX_OFFLINE_PEM", error);
+        // No key ships with the source, and none is taken from the environment.
+        Environment.SetEnvironmentVariable("JALRIDEX_OFFLINE_PEM", pem);
+        Assert.Null(InstallerOfflineLicenseActivation.ReadPublicKeyPem());
+        Environment.SetEnvironmentVariable("JALRIDEX_OFFLINE_PEM", null);
     }
 }
