@@ -174,6 +174,8 @@ public partial class App
     {
         services.AddSingleton<LicenseProfileClientService>();
         services.AddSingleton<LicenseConcurrentJobCoordinator>();
+        services.AddSingleton<IMirrorAlertDashboardNotifier, MirrorAlertDashboardNotifier>();
+        services.AddSingleton<Shared.Contracts.Interfaces.IMirrorAlertAutoRecoveryHandler, MirrorAlertAutoRecoveryHandler>();
         services.AddSingleton<MirrorAlertService>();
         services.AddSingleton<ServersViewModel>();
     }
