@@ -5,11 +5,7 @@ namespace WixToolset.BootstrapperApplicationApi;
 /// <summary>Level of a message written to the engine log.</summary>
 public enum LogLevel
 {
-    None,
     Standard,
-    Verbose,
-    Debug,
-    Error,
 }
 
 /// <summary>Action the bundle was started for, or the action the application plans.</summary>

@@ -1,6 +1,7 @@
 // Stand-in for the installer engine's managed API (WixToolset.BootstrapperApplicationApi): only the
 // members the setup UI calls. It installs nothing: detect, plan and apply are answered from the
-// engine's own state, on a worker thread, as the real engine answers from its own thread.
+// engine's own state, on a worker thread, as the real engine answers from its own thread; apply
+// reports a failure, since no package is there to apply.
 using System.Reflection;
 
 namespace WixToolset.BootstrapperApplicationApi;
@@ -8,6 +9,7 @@ namespace WixToolset.BootstrapperApplicationApi;
 internal sealed class StandInEngine : IEngine, IBootstrapperCommand
 {
     private const int EInvalidState = unchecked((int)0x8007139F);
+    private const int ENotImpl = unchecked((int)0x80004001);
 
     private readonly BootstrapperApplication _application;
     private readonly Dictionary<string, string> _variables = new(StringComparer.OrdinalIgnoreCase);
@@ -33,7 +35,6 @@ internal sealed class StandInEngine : IEngine, IBootstrapperCommand
         var version = Assembly.GetEntryAssembly()?.GetName().Version;
         if (version is not null)
             _variables.TryAdd("WixBundleVersion", version.ToString());
-        _variables.TryAdd("WixBundleOriginalSource", Environment.ProcessPath ?? "");
         _logPath = Path.Combine(Path.GetTempPath(), "JalriDex_Setup_" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".log");
     }
 
@@ -89,16 +90,20 @@ internal sealed class StandInEngine : IEngine, IBootstrapperCommand
         _application.RaisePlanComplete(status);
     });
 
+    /// <summary>
+    /// The stand-in holds no packages, so a planned action cannot be carried out: it reports
+    /// E_NOTIMPL rather than a success for work it did not do.
+    /// </summary>
     public void Apply(IntPtr hwndParent) => Answer(() =>
     {
         int status;
         lock (_gate)
         {
-            status = _planned == LaunchAction.Unknown ? EInvalidState : 0;
+            status = _planned == LaunchAction.Unknown ? EInvalidState : ENotImpl;
             _planned = LaunchAction.Unknown;
         }
 
-        Log(LogLevel.Standard, "Apply status=" + status + " (stand-in engine: no package is installed)");
+        Log(LogLevel.Standard, "Apply status=" + status + " (stand-in engine: no package to install or remove)");
         _application.RaiseApplyComplete(status);
     });
 
