@@ -264,7 +264,7 @@ internal sealed class BackupPlatformBootstrapperApplication : BootstrapperApplic
                         }
 
                         // A JalriDex reply decides the outcome; no further address is tried.
-                        AcceptOnlineReply(url, http.Value, resp.IsSuccessStatusCode, text, root);
+                        AcceptOnlineReply(url, http.Value, resp.IsSuccessStatusCode, text, root, key);
                         return;
                     }
                 }
@@ -300,7 +300,7 @@ internal sealed class BackupPlatformBootstrapperApplication : BootstrapperApplic
         }
     }
 
-    private void AcceptOnlineReply(string url, int http, bool success, string text, Uri root)
+    private void AcceptOnlineReply(string url, int http, bool success, string text, Uri root, string key)
     {
         LicenseResolveDto? dto;
         try
@@ -357,7 +357,7 @@ internal sealed class BackupPlatformBootstrapperApplication : BootstrapperApplic
 
         Attempt(url, http, text, true, T("onlineActivationReasonOk") + " provisioning=" + source);
         _dealerName = dto.Dealer?.DisplayName;
-        var key = _window.LicenseKey.Text.Trim();
+        // The key sent to the server is the one stored; the field may have been edited while the reply was awaited.
         Accept(new InstallerProgramDataLicenseJson
         {
             IsActivated = true,
