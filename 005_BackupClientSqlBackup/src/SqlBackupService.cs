@@ -1,5 +1,6 @@
 using System.Data;
 using System.Globalization;
+using BackupClient.Core.Restore;
 using BackupClient.Core.Sql;
 using Microsoft.Data.SqlClient;
 using Serilog;
@@ -293,10 +294,7 @@ public sealed partial class SqlBackupService
         if (comma >= 0)
             s = s[..comma];
         var slash = s.IndexOf('\\');
-        var instance = slash >= 0 ? s[(slash + 1)..].Trim() : string.Empty;
-        return instance.Length == 0 || instance.Equals("MSSQLSERVER", StringComparison.OrdinalIgnoreCase)
-            ? "MSSQLSERVER"
-            : "MSSQL$" + instance;
+        return SqlWindowsServiceAccountResolver.GetWindowsServiceNameForInstance(slash >= 0 ? s[(slash + 1)..] : null);
     }
 
     /// <summary>
