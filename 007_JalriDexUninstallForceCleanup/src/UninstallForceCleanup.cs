@@ -306,7 +306,7 @@ public static class UninstallForceCleanup
     }
 
     /// <summary>Windows Installer's per-machine and per-user product registrations of the product.</summary>
-    private static void CleanupInstallerProductsCache(Action<string>? log)
+    public static void CleanupInstallerProductsCache(Action<string>? log)
     {
         using (var hklm = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
         {

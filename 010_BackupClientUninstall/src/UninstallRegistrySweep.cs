@@ -1,4 +1,5 @@
 using BackupClient.Core.Win32;
+using JalriDex.UninstallForceCleanup;
 using Microsoft.Win32;
 using Shared.Contracts;
 
@@ -46,73 +47,11 @@ internal static class UninstallRegistrySweep
 
     /// <summary>
     /// Windows Installer product registrations (<c>Installer\Products</c>, features and per-SID <c>UserData</c>)
-    /// whose product name is ours, so a failed msiexec does not block the next install.
+    /// whose product name is ours, so a failed msiexec does not block the next install. The forced
+    /// cleanup's own installer-cache step.
     /// </summary>
-    public static void RemoveOurProductInstallerProductsEntries(Action<string> log)
-    {
-        try
-        {
-            using var hklm = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
-            foreach (var packed in DeleteOurProducts(hklm, @"SOFTWARE\Classes\Installer\Products", log))
-            {
-                using var features = hklm.OpenSubKey(@"SOFTWARE\Classes\Installer\Features", writable: true);
-                features?.DeleteSubKeyTree(packed, throwOnMissingSubKey: false);
-            }
-
-            using var userData = hklm.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Installer\UserData");
-            foreach (var sid in userData?.GetSubKeyNames() ?? Array.Empty<string>())
-            {
-                using var products = userData!.OpenSubKey(sid + @"\Products", writable: true);
-                foreach (var packed in products?.GetSubKeyNames() ?? Array.Empty<string>())
-                {
-                    using (var props = products!.OpenSubKey(packed + @"\InstallProperties"))
-                    {
-                        if (!IsOurName(props?.GetValue("DisplayName") as string))
-                            continue;
-                    }
-
-                    products.DeleteSubKeyTree(packed, throwOnMissingSubKey: false);
-                    log($"Windows Installer UserData kaydı silindi: {sid}\\Products\\{packed}");
-                }
-            }
-        }
-        catch (Exception ex)
-        {
-            log("Windows Installer makine kayıtları temizlenemedi: " + ex.Message);
-        }
-
-        try
-        {
-            using var hkcu = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry64);
-            DeleteOurProducts(hkcu, @"Software\Microsoft\Installer\Products", log);
-        }
-        catch (Exception ex)
-        {
-            log("Windows Installer kullanıcı kayıtları temizlenemedi: " + ex.Message);
-        }
-    }
-
-    private static List<string> DeleteOurProducts(RegistryKey root, string path, Action<string> log)
-    {
-        var deleted = new List<string>();
-        using var products = root.OpenSubKey(path, writable: true);
-        if (products == null)
-            return deleted;
-        foreach (var packed in products.GetSubKeyNames())
-        {
-            using (var sk = products.OpenSubKey(packed))
-            {
-                if (!IsOurName(sk?.GetValue("ProductName") as string))
-                    continue;
-            }
-
-            products.DeleteSubKeyTree(packed, throwOnMissingSubKey: false);
-            deleted.Add(packed);
-            log($"Windows Installer ürün kaydı silindi: {path}\\{packed}");
-        }
-
-        return deleted;
-    }
+    public static void RemoveOurProductInstallerProductsEntries(Action<string> log) =>
+        UninstallForceCleanup.CleanupInstallerProductsCache(log);
 
     private static bool IsOurUninstallRow(RegistryKey sk)
     {

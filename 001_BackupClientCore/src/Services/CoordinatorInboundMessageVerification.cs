@@ -36,13 +36,13 @@ public static class CoordinatorInboundMessageVerification
         {
             if (requireSigned)
             {
-                rejectReason = "unsigned message while signatures are required";
+                rejectReason = "imza zorunluyken imzasız mesaj";
                 return false;
             }
 
             if (secret != null)
             {
-                rejectReason = "unsigned message for an agent with a configured key";
+                rejectReason = "anahtarı tanımlı ajandan imzasız mesaj";
                 return false;
             }
 
@@ -51,7 +51,7 @@ public static class CoordinatorInboundMessageVerification
 
         if (secret == null)
         {
-            rejectReason = "signed message but no unique agent key is configured";
+            rejectReason = "imzalı mesaj, ancak ajan için tekil anahtar tanımlı değil";
             return false;
         }
 
@@ -60,14 +60,14 @@ public static class CoordinatorInboundMessageVerification
             || !DateTimeOffset.TryParse(utcEl.GetString(), CultureInfo.InvariantCulture,
                 DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out var sentUtc))
         {
-            rejectReason = "signed message without a valid utc";
+            rejectReason = "imzalı mesajda geçerli utc yok";
             return false;
         }
 
         var skew = maxSkewSeconds > 0 ? maxSkewSeconds : DefaultMaxSkewSeconds;
         if (Math.Abs((DateTimeOffset.UtcNow - sentUtc).TotalSeconds) > skew)
         {
-            rejectReason = "message time outside the allowed skew";
+            rejectReason = "mesaj zamanı izin verilen saat farkının dışında";
             return false;
         }
 
@@ -78,14 +78,14 @@ public static class CoordinatorInboundMessageVerification
         }
         catch (FormatException)
         {
-            rejectReason = "signature is not hex";
+            rejectReason = "imza onaltılık değil";
             return false;
         }
 
         var expected = ComputeSignature(root, secret);
         if (!CryptographicOperations.FixedTimeEquals(given, expected))
         {
-            rejectReason = "signature mismatch";
+            rejectReason = "imza uyuşmuyor";
             return false;
         }
 
