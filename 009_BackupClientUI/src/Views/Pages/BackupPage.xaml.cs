@@ -110,22 +110,23 @@ public partial class BackupPage : UserControl
 
     /// <summary>
     /// Writes the form into the set (a new one is added) and saves the configuration. A blank name
-    /// or one another set already uses is refused with a message and nothing is saved.
+    /// or one another set already uses is refused with a message and nothing is saved; false when
+    /// nothing was saved.
     /// </summary>
-    public void SaveConfig()
+    public bool SaveConfig()
     {
         var form = ReadForm();
         if (string.IsNullOrWhiteSpace(form.SetName))
         {
             LocalizedMessageBox.Show("Lütfen yedek seti adını girin.", "Backup", MessageBoxButton.OK, MessageBoxImage.Warning);
-            return;
+            return false;
         }
 
         _config.BackupSets ??= [];
         if (_config.BackupSets.Any(b => !ReferenceEquals(b, _editing) && string.Equals(b.Name, form.SetName, StringComparison.OrdinalIgnoreCase)))
         {
             LocalizedMessageBox.Show("'" + form.SetName + "' adlı bir dosya yedek seti zaten var.", "Backup", MessageBoxButton.OK, MessageBoxImage.Warning);
-            return;
+            return false;
         }
 
         var set = _editing ?? new BackupSetConfig { Name = form.SetName };
@@ -166,7 +167,7 @@ public partial class BackupPage : UserControl
         catch (Exception ex)
         {
             LocalizedMessageBox.ShowRaw("Ayar dosyası kaydedilemedi: " + ex.Message, "Hata", MessageBoxButton.OK, MessageBoxImage.Error);
-            return;
+            return false;
         }
 
         _ = ClientSettingsSnapshotService.PushSnapshotAsync(_config);
@@ -178,6 +179,8 @@ public partial class BackupPage : UserControl
         {
             // best-effort
         }
+
+        return true;
     }
 
     private void Field_Changed(object sender, RoutedEventArgs e)
@@ -220,8 +223,7 @@ public partial class BackupPage : UserControl
 
     private void BtnSave_Click(object sender, RoutedEventArgs e)
     {
-        SaveConfig();
-        if (IsDirty) return;
+        if (!SaveConfig()) return;
         LocalizedMessageBox.Show("Dosya yedek seti kaydedildi.", "Backup", MessageBoxButton.OK, MessageBoxImage.Information);
         NavigateBackToBackupList();
     }

@@ -124,22 +124,22 @@ public partial class SqlBackupPage : UserControl
     /// <summary>
     /// Writes the form into the profile (a new one is added), saves the configuration and brings
     /// the mirror scheduler tasks in line. A blank name, a name another profile uses or a missing
-    /// server is refused with a message and nothing is saved.
+    /// server is refused with a message and nothing is saved; false when nothing was saved.
     /// </summary>
-    public void SaveConfig()
+    public bool SaveConfig()
     {
         var name = TxtName.Text.Trim();
         if (string.IsNullOrWhiteSpace(name) || string.IsNullOrWhiteSpace(TxtServerName.Text))
         {
             LocalizedMessageBox.Show("Lütfen yedekleme adını ve SQL sunucusunu girin.", "Backup", MessageBoxButton.OK, MessageBoxImage.Warning);
-            return;
+            return false;
         }
 
         _config.SqlBackups ??= [];
         if (_config.SqlBackups.Any(x => !ReferenceEquals(x, _editing) && string.Equals(x.Name, name, StringComparison.OrdinalIgnoreCase)))
         {
             LocalizedMessageBox.Show("'" + name + "' adlı bir SQL yedekleme zaten var.", "Backup", MessageBoxButton.OK, MessageBoxImage.Warning);
-            return;
+            return false;
         }
 
         var cfg = _editing ?? new SqlBackupConfig();
@@ -186,7 +186,7 @@ public partial class SqlBackupPage : UserControl
         catch (Exception ex)
         {
             LocalizedMessageBox.ShowRaw("Ayar dosyası kaydedilemedi: " + ex.Message, "Hata", MessageBoxButton.OK, MessageBoxImage.Error);
-            return;
+            return false;
         }
 
         // Mirror tasks are keyed by the profile name: the old name's tasks go before the new ones
@@ -203,6 +203,8 @@ public partial class SqlBackupPage : UserControl
         {
             // best-effort
         }
+
+        return true;
     }
 
     private async void BtnLoadDatabases_Click(object sender, RoutedEventArgs e)
@@ -248,8 +250,7 @@ public partial class SqlBackupPage : UserControl
 
     private void BtnSave_Click(object sender, RoutedEventArgs e)
     {
-        SaveConfig();
-        if (IsDirty) return;
+        if (!SaveConfig()) return;
         LocalizedMessageBox.Show("SQL yedekleme kaydedildi.", "Backup", MessageBoxButton.OK, MessageBoxImage.Information);
         NavigateBackToBackupList();
     }
