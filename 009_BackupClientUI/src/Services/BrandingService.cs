@@ -1,5 +1,3 @@
-using System.Security.Cryptography;
-using System.Text;
 using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
@@ -9,6 +7,7 @@ using Serilog;
 using Shared.Contracts;
 using Shared.Contracts.DTOs;
 using Shared.Contracts.Interfaces;
+using Shared.Contracts.Licensing;
 using Shared.Contracts.Models;
 
 namespace BackupClient.UI.Services;
@@ -194,7 +193,7 @@ public sealed class BrandingService
             }
         }
 
-        var hashPrefix = key.Length > 0 ? HashPrefix(key) : null;
+        var hashPrefix = key.Length > 0 ? LicenseKeyIdentifiers.HashPrefix16(key) : null;
         var envelope = new BrandingCacheEnvelope
         {
             Profile = profile,
@@ -280,10 +279,6 @@ public sealed class BrandingService
     private async Task<string?> TryGetLicenseHashPrefixAsync()
     {
         var key = (await _licenseService.GetCurrentLicenseKeyAsync().ConfigureAwait(false) ?? string.Empty).Trim();
-        return key.Length > 0 ? HashPrefix(key) : null;
+        return key.Length > 0 ? LicenseKeyIdentifiers.HashPrefix16(key) : null;
     }
-
-    /// <summary>First 16 hex characters of the key's SHA-256, so the key itself is never stored.</summary>
-    private static string HashPrefix(string licenseKey) =>
-        Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(licenseKey)))[..16].ToLowerInvariant();
 }

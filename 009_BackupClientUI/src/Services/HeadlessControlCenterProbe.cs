@@ -12,7 +12,8 @@ public static class HeadlessControlCenterProbe
 {
     private const string SchedulerTaskIdArgument = "--scheduler-task-id";
 
-    private static readonly string[] ExeFileNames =
+    /// <summary>The Control Center's executable names, current and legacy.</summary>
+    internal static readonly string[] ExeFileNames =
     [
         InstalledProductNames.ControlCenterExeFileName,
         InstalledProductNames.LegacyControlCenterExeFileName,

@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.Management;
-using Shared.Contracts;
 
 namespace BackupClient.UI.Services;
 
@@ -20,13 +19,7 @@ public static class HeadlessControlCenterZombieCleanup
         var ended = 0;
         try
         {
-            var exeNames = new[]
-            {
-                InstalledProductNames.ControlCenterExeFileName,
-                InstalledProductNames.LegacyControlCenterExeFileName,
-                InstalledProductNames.LegacyControlCenterExeFileNameBackupPlatform
-            };
-            var where = string.Join(" OR ", exeNames.Select(n => $"Name = '{n}'"));
+            var where = string.Join(" OR ", HeadlessControlCenterProbe.ExeFileNames.Select(n => $"Name = '{n}'"));
             using var searcher = new ManagementObjectSearcher($"SELECT ProcessId, CommandLine FROM Win32_Process WHERE {where}");
             foreach (var process in searcher.Get().Cast<ManagementObject>())
             {
