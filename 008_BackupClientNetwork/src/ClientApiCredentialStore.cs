@@ -70,7 +70,7 @@ public static class ClientApiCredentials
         }
     }
 
-    private static void AtomicWrite(string target,byte[] bytes)
+    internal static void AtomicWrite(string target,byte[] bytes)
     {
         // A unique temp name keeps concurrent writers from clobbering each other's partial file.
         var tmp=target+"."+Guid.NewGuid().ToString("N")+".partial";

@@ -50,16 +50,7 @@ public sealed class NexusLocalStore
         var bytes = ProtectedData.Protect(JsonSerializer.SerializeToUtf8Bytes(value, NexusProtocol.Json), Entropy(name), DataProtectionScope.LocalMachine);
         // Written to a unique temporary file and moved over the target, so a reader never sees a
         // half-written file.
-        var temporary = target + "." + Guid.NewGuid().ToString("N") + ".partial";
-        try
-        {
-            File.WriteAllBytes(temporary, bytes);
-            File.Move(temporary, target, true);
-        }
-        finally
-        {
-            if (File.Exists(temporary)) File.Delete(temporary);
-        }
+        ClientApiCredentials.AtomicWrite(target, bytes);
     }
 
     // The file name is the DPAPI entropy, so a file copied under another name fails to decrypt.
