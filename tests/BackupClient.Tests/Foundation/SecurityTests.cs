@@ -1,6 +1,7 @@
 using System.Security.Cryptography;
 using System.Text;
 using Shared.Security.Encryption;
+using Shared.Security.Hashing;
 using Shared.Security.Integrity;
 using Xunit;
 
@@ -36,5 +37,16 @@ public class SecurityTests
         Assert.True(hmac.VerifyHmac(data, key, tag));
         Assert.False(hmac.VerifyHmac(Encoding.UTF8.GetBytes("manifest!"), key, tag));
         Assert.False(hmac.VerifyHmac(data, RandomNumberGenerator.GetBytes(32), tag));
+    }
+
+    [Fact]
+    public void Password_hash_verifies_right_password_only()
+    {
+        var hasher = new PasswordHasher();
+        var stored = hasher.HashPassword("Gizli-123");
+
+        Assert.True(hasher.VerifyPassword("Gizli-123", stored));
+        Assert.False(hasher.VerifyPassword("gizli-123", stored));
+        Assert.False(hasher.VerifyPassword("Gizli-123", "bozuk-değer"));
     }
 }

@@ -586,6 +586,7 @@ namespace BackupClient.UI.Views.Pages
             PnlSqlRestore.Visibility = ((RbRestoreSqlMode.IsChecked != true) ? Visibility.Collapsed : Visibility.Visible);
             // In SQL mode the file target box is disabled, and the SQL panel is used instead.
             TxtRestoreTarget.IsEnabled = RbRestoreSqlMode.IsChecked != true;
+            ViewModels.MainWindowViewModel.SelectedRestoreTarget = RbRestoreSqlMode.IsChecked == true ? "SQL Database" : "File System";
             // Switching into SQL mode attempts an auto-fill right away. In file mode the call
             // returns early.
             TryPopulateRestoreSqlConnectionFromSelection();
