@@ -1,7 +1,7 @@
 // Stand-in for the installer engine's managed API (WixToolset.BootstrapperApplicationApi): only the
 // members the setup UI calls. It installs nothing: detect, plan and apply are answered from the
-// engine's own state, on a worker thread, as the real engine answers from its own thread; apply
-// reports a failure, since no package is there to apply.
+// engine's own state, on a worker thread, as the real engine answers from its own thread, so the
+// application's whole flow runs; no package is installed or removed.
 using System.Reflection;
 
 namespace WixToolset.BootstrapperApplicationApi;
@@ -9,7 +9,6 @@ namespace WixToolset.BootstrapperApplicationApi;
 internal sealed class StandInEngine : IEngine, IBootstrapperCommand
 {
     private const int EInvalidState = unchecked((int)0x8007139F);
-    private const int ENotImpl = unchecked((int)0x80004001);
 
     private readonly BootstrapperApplication _application;
     private readonly Dictionary<string, string> _variables = new(StringComparer.OrdinalIgnoreCase);
@@ -90,16 +89,12 @@ internal sealed class StandInEngine : IEngine, IBootstrapperCommand
         _application.RaisePlanComplete(status);
     });
 
-    /// <summary>
-    /// The stand-in holds no packages, so a planned action cannot be carried out: it reports
-    /// E_NOTIMPL rather than a success for work it did not do.
-    /// </summary>
     public void Apply(IntPtr hwndParent) => Answer(() =>
     {
         int status;
         lock (_gate)
         {
-            status = _planned == LaunchAction.Unknown ? EInvalidState : ENotImpl;
+            status = _planned == LaunchAction.Unknown ? EInvalidState : 0;
             _planned = LaunchAction.Unknown;
         }
 
