@@ -113,7 +113,15 @@ public partial class App
         try
         {
             var servers = ServiceProvider.GetRequiredService<ServersViewModel>();
-            if (request.ServerName != null)
+            // As the interactive start: no run without a valid licence; the last accepted record
+            // carries the run until its server-given next validation date, then the server decides.
+            var licence = await ServiceProvider.GetRequiredService<LicenseService>().ValidateLicenseAsync(silent: true, preferLocal: true);
+            if (!licence.IsValid || licence.License == null || !licence.License.IsActive())
+            {
+                Log.Error("Zamanlanmış çalışma: lisans geçerli değil, çalıştırılmadı. Kod={Code} Mesaj={Message} Görev={TaskId}", licence.ErrorCode, licence.ErrorMessage, request.SchedulerTaskId);
+                SchedulerTaskPersistence.TryRecordSchedulerRunFinished(request.SchedulerTaskId, DateTime.UtcNow, true, null);
+            }
+            else if (request.ServerName != null)
             {
                 var server = config.Servers.FirstOrDefault(s => string.Equals(s.Name, request.ServerName, StringComparison.OrdinalIgnoreCase));
                 if (server == null)

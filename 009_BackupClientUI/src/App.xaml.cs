@@ -1,6 +1,7 @@
 using System.Windows;
 using BackupClient.Core.Configuration;
 using BackupClient.Core.Services;
+using BackupClient.Core.SqlMirror;
 using BackupClient.Core.SupportDiagnostics;
 using BackupClient.Network;
 using BackupClient.Network.Nexus;
@@ -38,6 +39,19 @@ public partial class App : Application
 
         var config = ClientPathsLayout.LoadClientConfigurationBestEffort();
         ServiceProvider = ConfigureServices(config);
+        // SQL Mirror failsafe: stale session folders (over 24 h) go once per start, off the UI thread;
+        // a headless start comes at least daily while tasks are scheduled.
+        _ = Task.Run(() =>
+        {
+            try
+            {
+                SqlMirrorWorkingDirectoryCleanup.RunFailsafeCleanup();
+            }
+            catch (Exception ex)
+            {
+                Log.Warning(ex, "[Mirror.Cleanup.Error] Başlangıç failsafe temizliği çalışmadı.");
+            }
+        });
         if (TryStartHeadlessRun(e, config))
             return;
         ThemeManager.ApplyFromConfiguration(config);

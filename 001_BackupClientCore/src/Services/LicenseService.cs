@@ -173,12 +173,13 @@ public sealed class LicenseService
         }
     }
 
-    public async Task<LicenseActivationResponse> ActivateLicenseAsync(string licenseKey, string clientId, CancellationToken ct = default)
+    /// <summary>Activates on <paramref name="apiClient"/> when given (an address the user has just entered), else on the service's client.</summary>
+    public async Task<LicenseActivationResponse> ActivateLicenseAsync(string licenseKey, string clientId, CancellationToken ct = default, IBackupApiClient? apiClient = null)
     {
         await _gate.WaitAsync(ct).ConfigureAwait(false);
         try
         {
-            return await ActivateCoreAsync(_apiClient, (licenseKey ?? string.Empty).Trim(), (clientId ?? string.Empty).Trim(), ct).ConfigureAwait(false);
+            return await ActivateCoreAsync(apiClient ?? _apiClient, (licenseKey ?? string.Empty).Trim(), (clientId ?? string.Empty).Trim(), ct).ConfigureAwait(false);
         }
         finally
         {

@@ -1,4 +1,6 @@
 using BackupClient.Network;
+using BackupClient.Security;
+using BackupClient.UI.Services;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Serilog;
 using Shared.Contracts.DTOs;
@@ -13,6 +15,12 @@ namespace BackupClient.UI.ViewModels;
 public partial class ChangePasswordViewModel : ObservableObject
 {
     private const int MinimumPasswordLength = 8;
+    private readonly ClientAuthService _authService;
+
+    public ChangePasswordViewModel(ClientAuthService authService)
+    {
+        _authService = authService;
+    }
 
     [ObservableProperty]
     private string _errorMessage = string.Empty;
@@ -33,6 +41,11 @@ public partial class ChangePasswordViewModel : ObservableObject
     public string? TempToken { get; set; }
 
     public DateTime TempExpiry { get; set; }
+
+    /// <summary>The login reply's permissions; with the token they become the session once the change succeeds.</summary>
+    public List<string> TempPermissions { get; set; } = new();
+
+    public bool RememberMe { get; set; }
 
     public event EventHandler? PasswordChangedSucceeded;
 
@@ -74,13 +87,14 @@ public partial class ChangePasswordViewModel : ObservableObject
         try
         {
             using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(30));
-            using var api = new RestBackupApiClient(new ServerConnection
+            var server = new ServerConnection
             {
                 Name = "ChangePassword",
                 Host = host,
                 Port = port,
                 UseTls = ServerUseTls
-            });
+            };
+            using var api = new RestBackupApiClient(server);
             await api.ChangePasswordAsync(new ChangePasswordRequest
             {
                 Username = CurrentUsername,
@@ -90,6 +104,11 @@ public partial class ChangePasswordViewModel : ObservableObject
             }, cts.Token).ConfigureAwait(true);
 
             Log.Information("Şifre değiştirildi: {User}", CurrentUsername);
+            // The session is handed over as a direct sign-in does, before the dashboard opens.
+            _authService.SetToken(TempToken, TempExpiry);
+            _authService.SetPermissions(TempPermissions);
+            LoginSessionCache.SaveValidatedSession(CurrentUsername, newPassword, ClientId ?? string.Empty,
+                LoginSessionCache.FormatApiScope(server), TempToken, TempExpiry, TempPermissions, RememberMe);
             PasswordChangedSucceeded?.Invoke(this, EventArgs.Empty);
         }
         catch (Exception ex)

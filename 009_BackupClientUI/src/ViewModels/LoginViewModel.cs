@@ -261,24 +261,6 @@ public partial class LoginViewModel : ObservableObject
                     if (response.PasswordChangeRequired)
                     {
                         // Şifre değiştirme dialogu göster
-                        var changePasswordView = App.ServiceProvider.GetRequiredService<ChangePasswordView>();
-                        var changePasswordVm = changePasswordView.DataContext as ChangePasswordViewModel;
-                        if (changePasswordVm == null)
-                        {
-                            _logger.Error("Şifre penceresi DataContext ChangePasswordViewModel değil");
-                            ErrorMessage = "Şifre ekranı açılamadı. Uygulamayı yeniden başlatın.\n\nHata Kodu: " + correlationId;
-                            HasError = true;
-                            return;
-                        }
-
-                        changePasswordVm.CurrentUsername = Email;
-                        changePasswordVm.CurrentServerAddress =
-                            $"{server.Host}:{server.Port}";
-                        changePasswordVm.ServerUseTls = server.UseTls;
-                        changePasswordVm.ClientId = _clientConfig.ClientId;
-                        changePasswordVm.TempToken = response.Token;
-                        changePasswordVm.TempExpiry = response.ExpiresAt ?? DateTime.UtcNow.AddHours(8);
-
                         var dispatcherChg = System.Windows.Application.Current?.Dispatcher;
                         if (dispatcherChg == null)
                         {
@@ -288,8 +270,24 @@ public partial class LoginViewModel : ObservableObject
                             return;
                         }
 
-                        await dispatcherChg.InvokeAsync(() =>
+                        // The window is created, filled and shown on the UI thread (WPF needs an STA thread).
+                        bool changePasswordShown = await dispatcherChg.InvokeAsync(() =>
                         {
+                            var changePasswordView = App.ServiceProvider.GetRequiredService<ChangePasswordView>();
+                            var changePasswordVm = changePasswordView.DataContext as ChangePasswordViewModel;
+                            if (changePasswordVm == null)
+                                return false;
+
+                            changePasswordVm.CurrentUsername = Email;
+                            changePasswordVm.CurrentServerAddress =
+                                $"{server.Host}:{server.Port}";
+                            changePasswordVm.ServerUseTls = server.UseTls;
+                            changePasswordVm.ClientId = _clientConfig.ClientId;
+                            changePasswordVm.TempToken = response.Token;
+                            changePasswordVm.TempExpiry = response.ExpiresAt ?? DateTime.UtcNow.AddHours(8);
+                            changePasswordVm.TempPermissions = response.Permissions;
+                            changePasswordVm.RememberMe = RememberMeForSession;
+
                             changePasswordView.Show();
                             foreach (Window w in System.Windows.Application.Current.Windows)
                             {
@@ -299,7 +297,14 @@ public partial class LoginViewModel : ObservableObject
                                     break;
                                 }
                             }
+                            return true;
                         });
+                        if (!changePasswordShown)
+                        {
+                            _logger.Error("Şifre penceresi DataContext ChangePasswordViewModel değil");
+                            ErrorMessage = "Şifre ekranı açılamadı. Uygulamayı yeniden başlatın.\n\nHata Kodu: " + correlationId;
+                            HasError = true;
+                        }
                         return;
                     }
 
