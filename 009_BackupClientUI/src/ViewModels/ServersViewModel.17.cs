@@ -324,6 +324,17 @@ namespace BackupClient.UI.ViewModels
                     ActiveBackupServerName = server.Name;
                     StartActiveBackupElapsedTicker();
                     _activeServerBackupProgressWindow = progressWin;
+                    // Shown on the UI thread, owned by the main window while it is visible.
+                    RunOnUiThread(() =>
+                    {
+                        var mainWindow = Application.Current?.MainWindow;
+                        if (mainWindow is not null && mainWindow.IsVisible && progressWin is not null)
+                        {
+                            progressWin.Owner = mainWindow;
+                        }
+
+                        progressWin?.Show();
+                    });
                 }
 
                 // Marks that a scheduler outcome is owed. If no path records it, the finally
@@ -1130,6 +1141,41 @@ namespace BackupClient.UI.ViewModels
                                                 backupToken.ThrowIfCancellationRequested();
                                             var (isSuccess, message) = await sqlBackupService.BackupDatabaseAsync(sqlBackupConfig, databaseName, sqlBackupDir,
                                                 writeLog, backupToken).ConfigureAwait(false);
+
+                                            // A SQL Mirror run restores each new .bak onto the mirror server, as
+                                            // ServersViewModel.14 does; a failed restore counts as a SQL error.
+                                            if (isSuccess && mirrorPlan != null && !sqlBackupConfig.UseSqlScriptExport && !sqlBackupConfig.UseMdfBackup)
+                                            {
+                                                // The backup just taken is the database's newest recorded one.
+                                                var dbState = sqlBackupConfig.DatabaseStates?.FirstOrDefault(s => string.Equals(s.DatabaseName, databaseName.Trim(), StringComparison.OrdinalIgnoreCase));
+                                                var isDifferential = dbState?.LastDifferentialBackupUtc > dbState?.LastFullBackupUtc;
+                                                var backupType = isDifferential ? "Differential" : "Full";
+                                                var backupFile = (isDifferential ? dbState?.LastDifferentialBackupPath : dbState?.LastFullBackupPath) ?? string.Empty;
+                                                mirrorDiag("Restore.Queue", $"sqlProfile={sqlBackupName} db={databaseName} type={backupType} file={Path.GetFileName(backupFile)}");
+                                                var sourceSnapshot = await SqlMirrorCatalogSnapshot.TryCaptureAsync(sqlBackupConfig, databaseName, backupToken, mirrorPlan.Target.DataFreshness).ConfigureAwait(false);
+                                                var mirrorOutcome = await TrySqlMirrorRestoreWithRecoveryAsync(sqlBackupService, sqlBackupConfig, mirrorPlan, server, sqlBackupName, databaseName, sqlBackupDir, backupFile, backupType, backupToken,
+                                                    s => { mirrorDiag("Restore.Tail", s); writeLog(s); }, writeLog, schedulerTaskId, sqlMirrorDiagRunShort ?? string.Empty, isFullLog, sourceSnapshot).ConfigureAwait(false);
+                                                if (!mirrorOutcome.Success)
+                                                {
+                                                    if (!string.IsNullOrWhiteSpace(mirrorOutcome.UserBrief))
+                                                    {
+                                                        lastUserVisibleBackupError = mirrorOutcome.UserBrief;
+                                                        lastUserVisibleBackupHint = mirrorOutcome.UserHint;
+                                                        lastTechnicalBackupError = mirrorOutcome.TechnicalDetail;
+                                                        RunOnUiThread(() =>
+                                                        {
+                                                            if (progressWin != null)
+                                                            {
+                                                                progressWin.ViewModel.ActiveDetail = mirrorOutcome.UserBrief;
+                                                                progressWin.ViewModel.SetActiveDetailBrush(new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(244, 67, 54)));
+                                                            }
+                                                        });
+                                                    }
+                                                    Interlocked.Increment(ref sqlSetErrorCount);
+                                                    Interlocked.Increment(ref sqlErrorCount);
+                                                    return;
+                                                }
+                                            }
 
                                             if (isSuccess)
                                             {

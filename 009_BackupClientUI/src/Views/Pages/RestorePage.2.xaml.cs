@@ -188,6 +188,47 @@ public partial class RestorePage : System.Windows.Controls.UserControl
             e.Row.ClearValue(DataGridRow.BackgroundProperty);
     }
 
+    private void BtnClearHistory_Click(object sender, RoutedEventArgs e)
+    {
+        var confirm = LocalizedMessageBox.Show(
+            "Geri yükleme geçmişindeki tüm kayıtlar silinecek.\n\nDevam etmek istiyor musunuz?",
+            "Backup — Geçmişi Temizle",
+            MessageBoxButton.YesNo,
+            MessageBoxImage.Question);
+        if (confirm != MessageBoxResult.Yes) return;
+
+        // The emptied list is written to restore_history.json and read back, so the grid shows
+        // what the file now holds.
+        _restoreHistory.Clear();
+        SaveRestoreHistory();
+        LoadRestoreHistory();
+    }
+
+    private void BtnExportHistoryCsv_Click(object sender, RoutedEventArgs e)
+    {
+        if (_restoreHistory.Count == 0)
+        {
+            LocalizedMessageBox.Show("Dışa aktarılacak geçmiş kaydı yok.", "Backup", MessageBoxButton.OK, MessageBoxImage.Information);
+            return;
+        }
+
+        var dlg = new SaveFileDialog { Filter = "CSV (*.csv)|*.csv", FileName = $"restore-history-{DateTime.Now:yyyyMMdd-HHmmss}.csv" };
+        if (dlg.ShowDialog() != true) return;
+
+        // Same layout as the SQL activity export: the grid's columns, semicolon separated,
+        // each field quoted, UTF-8 with a byte order mark.
+        var sb = new System.Text.StringBuilder();
+        sb.AppendLine(string.Join(";", GridRestoreHistory.Columns.Select(c => $"\"{SqlDatabaseActivityPage.Csv(c.Header?.ToString())}\"")));
+        foreach (var h in _restoreHistory)
+        {
+            sb.AppendLine(string.Join(";", new[] { h.Time, h.Source, h.BackupItemName, h.Type, h.Target, h.Status }
+                .Select(v => $"\"{SqlDatabaseActivityPage.Csv(v)}\"")));
+        }
+
+        File.WriteAllText(dlg.FileName, sb.ToString(), new System.Text.UTF8Encoding(true));
+        LocalizedMessageBox.Show($"Kaydedildi:\n{dlg.FileName}", "Backup", MessageBoxButton.OK, MessageBoxImage.Information);
+    }
+
     private void LoadBackupsFromDisk()
     {
         try

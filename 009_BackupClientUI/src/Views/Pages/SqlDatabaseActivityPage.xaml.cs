@@ -405,7 +405,7 @@ public partial class SqlDatabaseActivityPage : UserControl
             MessageBoxImage.Information);
     }
 
-    private static string Csv(string? s) => (s ?? string.Empty).Replace("\"", "\"\"");
+    internal static string Csv(string? s) => (s ?? string.Empty).Replace("\"", "\"\"");
 
     private void BtnOpenState_Click(object sender, RoutedEventArgs e)
     {
