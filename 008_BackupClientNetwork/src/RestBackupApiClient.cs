@@ -1190,7 +1190,7 @@ public sealed class RestBackupApiClient : IBackupApiClient, IDisposable
         content.Add(new StringContent(form.SourceType ?? string.Empty), "sourceType");
         content.Add(new StringContent(form.DetectedIssueSummaryJson ?? "[]"), "detectedIssueSummary");
         var streamContent = new StreamContent(progressStream);
-        streamContent.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("application", "zip");
+        streamContent.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("application/zip");
         content.Add(streamContent, "package", "support-package.zip");
 
         // This six-minute limit is linked to ct and, for this request, comes before the

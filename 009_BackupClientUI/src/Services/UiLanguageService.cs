@@ -1366,5 +1366,6 @@ public sealed class UiLanguageService : INotifyPropertyChanged
 
         var serialized = JsonSerializer.Serialize(config, new JsonSerializerOptions { WriteIndented = true });
         File.WriteAllText(configPath, serialized);
+        BackupClient.Core.Configuration.ClientPathsLayout.TryMirrorClientConfigJson(serialized);
     }
 }

@@ -531,8 +531,8 @@ public partial class DashboardViewModel : ObservableObject
 
                 if (response == MessageBoxResult.Cancel)
                     return false;
-                if (response == MessageBoxResult.Yes)
-                    backupPage.SaveConfig();
+                if (response == MessageBoxResult.Yes && !backupPage.SaveConfig())
+                    return false;
             }
 
             if (CurrentPage is SqlBackupPage sqlPage && sqlPage.IsDirty)
@@ -545,8 +545,8 @@ public partial class DashboardViewModel : ObservableObject
 
                 if (response == MessageBoxResult.Cancel)
                     return false;
-                if (response == MessageBoxResult.Yes)
-                    sqlPage.SaveConfig();
+                if (response == MessageBoxResult.Yes && !sqlPage.SaveConfig())
+                    return false;
             }
 
             if (CurrentPage is ServersPage serversPage && serversPage.IsDirty)
@@ -559,8 +559,7 @@ public partial class DashboardViewModel : ObservableObject
 
                 if (response == MessageBoxResult.Cancel)
                     return false;
-                // For Servers and Settings, a failed save cancels navigation and keeps the user on
-                // the page. For Backup and SQL Backup, the save result is not checked.
+                // A failed save cancels navigation and keeps the user on the page.
                 if (response == MessageBoxResult.Yes && !serversPage.TrySaveChanges())
                     return false;
             }

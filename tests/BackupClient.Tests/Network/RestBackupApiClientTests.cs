@@ -3,6 +3,7 @@ using System.Text;
 using BackupClient.Network;
 using Shared.Contracts.DTOs;
 using Shared.Contracts.Models;
+using Shared.Contracts.Support;
 using Xunit;
 
 namespace BackupClient.Tests.Network;
@@ -137,6 +138,25 @@ public class RestBackupApiClientTests
         Assert.True((await client.ValidateLicenseAsync(check, forceRefresh: true)).IsValid is false);
         await client.ValidateLicenseAsync(check);
         Assert.Equal(3, api.Requests.Count(r => r.Path == "/api/license/validate"));
+    }
+
+    [Fact]
+    public async Task Support_package_is_sent_as_an_application_zip_part()
+    {
+        using var api = new LoopbackApi((_, _) => (200, """{"success":true,"trackingCode":"SP-1"}"""));
+        using var client = new RestBackupApiClient(api.Server);
+        var zip = Path.GetTempFileName();
+        await File.WriteAllBytesAsync(zip, [0x50, 0x4B, 0x05, 0x06]);
+        var form = new SupportPackageClientUploadForm { LicenseKeyMasked = "K***", SourceType = "Manual", DetectedIssueSummaryJson = "[]" };
+
+        var result = await client.UploadSupportPackageAsync(zip, form, null);
+        File.Delete(zip);
+
+        Assert.True(result.Success);
+        Assert.Equal("SP-1", result.TrackingCode);
+        var (path, body) = Assert.Single(api.Requests);
+        Assert.Equal("/api/support/packages/upload", path);
+        Assert.Contains("Content-Type: application/zip", body);
     }
 
     private static string ManifestOf(string completeBody) =>

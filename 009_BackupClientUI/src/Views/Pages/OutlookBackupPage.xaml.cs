@@ -108,6 +108,7 @@ public partial class OutlookBackupPage : UserControl
     private void SaveConfig()
     {
         var backup = GetCurrentBackup();
+        var oldName = backup.Name;
         // A blank name becomes the fixed "Outlook Yedekleme". It is not numbered by position.
         backup.Name = string.IsNullOrWhiteSpace(TxtBackupName.Text)
             ? "Outlook Yedekleme"
@@ -119,6 +120,17 @@ public partial class OutlookBackupPage : UserControl
         backup.IncludePstFiles = ChkIncludePst.IsChecked == true;
         backup.IncludeOstFiles = ChkIncludeOst.IsChecked == true;
         _config.OutlookBackups ??= [];
+        // Servers refer to an Outlook set by name, so a rename of a listed set is carried over to them.
+        if (_config.OutlookBackups.Contains(backup) && !string.Equals(oldName, backup.Name, StringComparison.Ordinal))
+        {
+            foreach (var server in _config.Servers ?? [])
+            {
+                var i = server.OutlookBackupNames?.FindIndex(n => string.Equals(n, oldName, StringComparison.OrdinalIgnoreCase)) ?? -1;
+                if (i >= 0)
+                    server.OutlookBackupNames![i] = backup.Name;
+            }
+        }
+
         // Contains compares by reference, so the set is added only if this exact instance is not
         // already in the list.
         if (!_config.OutlookBackups.Contains(backup))
@@ -134,6 +146,7 @@ public partial class OutlookBackupPage : UserControl
 
         var json = JsonSerializer.Serialize(_config, new JsonSerializerOptions { WriteIndented = true });
         File.WriteAllText(path, json);
+        BackupClient.Core.Configuration.ClientPathsLayout.TryMirrorClientConfigJson(json);
         // This call is not awaited. The local file write above finishes before it, but the
         // snapshot push may still be running when SaveConfig returns.
         ClientSettingsSnapshotService.PushSnapshotAsync(_config);

@@ -267,7 +267,7 @@ public partial class SettingsPage : UserControl
                 await System.Windows.Application.Current.Dispatcher.InvokeAsync(() =>
                 {
                     LocalizedMessageBox.Show(
-                        response.Message ?? "Güncelleme kontrolü başarısız oldu.",
+                        response.CheckFailureMessage ?? "Güncelleme kontrolü başarısız oldu.",
                         "Güncelleme Kontrolü",
                         MessageBoxButton.OK,
                         MessageBoxImage.Warning);

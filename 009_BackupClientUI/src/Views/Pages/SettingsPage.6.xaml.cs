@@ -449,6 +449,7 @@ public partial class SettingsPage : UserControl
         // catch.
         var json = System.Text.Json.JsonSerializer.Serialize(config, new System.Text.Json.JsonSerializerOptions { WriteIndented = true });
         File.WriteAllText(configPath, json);
+        BackupClient.Core.Configuration.ClientPathsLayout.TryMirrorClientConfigJson(json);
     }
 
     public bool TrySaveChanges()

@@ -89,6 +89,12 @@ public partial class SqlBackupPage : UserControl
             ChkScriptExport.IsChecked = cfg.UseSqlScriptExport;
             ChkMirrorProfile.IsChecked = cfg.UseSqlMirrorProfile;
             ChkMirrorSchedule.IsChecked = cfg.MirrorScheduleEnabled;
+            ChkBackupToUncShare.IsChecked = cfg.BackupToUncShare;
+            ChkUseRemoteAgent.IsChecked = cfg.UseRemoteAgent;
+            TxtRemoteAgentAuth.Text = cfg.RemoteAgentAuth ?? string.Empty;
+            ChkUseSqlClientAgent.IsChecked = cfg.UseSqlClientAgent;
+            TxtSqlClientAgentPort.Text = cfg.SqlClientAgentPort.ToString();
+            TxtSqlClientAgentAuth.Text = cfg.SqlClientAgentAuth ?? string.Empty;
         }
         finally
         {
@@ -161,6 +167,12 @@ public partial class SqlBackupPage : UserControl
         cfg.UseSqlScriptExport = ChkScriptExport.IsChecked == true;
         cfg.UseSqlMirrorProfile = ChkMirrorProfile.IsChecked == true;
         cfg.MirrorScheduleEnabled = ChkMirrorSchedule.IsChecked == true;
+        cfg.BackupToUncShare = ChkBackupToUncShare.IsChecked == true;
+        cfg.UseRemoteAgent = ChkUseRemoteAgent.IsChecked == true;
+        cfg.RemoteAgentAuth = string.IsNullOrWhiteSpace(TxtRemoteAgentAuth.Text) ? null : TxtRemoteAgentAuth.Text.Trim();
+        cfg.UseSqlClientAgent = ChkUseSqlClientAgent.IsChecked == true;
+        cfg.SqlClientAgentPort = ParseNonNegative(TxtSqlClientAgentPort.Text, cfg.SqlClientAgentPort);
+        cfg.SqlClientAgentAuth = string.IsNullOrWhiteSpace(TxtSqlClientAgentAuth.Text) ? null : TxtSqlClientAgentAuth.Text.Trim();
         if (_editing == null)
             _config.SqlBackups.Add(cfg);
 

@@ -381,6 +381,7 @@ public partial class UnifiedBackupSourcesListPage : UserControl
             // instance.
             var json = System.Text.Json.JsonSerializer.Serialize(_config, new System.Text.Json.JsonSerializerOptions { WriteIndented = true });
             File.WriteAllText(configPath, json);
+            BackupClient.Core.Configuration.ClientPathsLayout.TryMirrorClientConfigJson(json);
             // The snapshot push is fire-and-forget: its failures are not shown here, and the save
             // counts as done once the file is written.
             _ = ClientSettingsSnapshotService.PushSnapshotAsync(_config);
