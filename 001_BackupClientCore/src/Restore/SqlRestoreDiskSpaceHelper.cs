@@ -1,4 +1,5 @@
 using System.Globalization;
+using System.Runtime.InteropServices;
 
 namespace BackupClient.Core.Restore;
 
@@ -48,14 +49,28 @@ public static class SqlRestoreDiskSpaceHelper
                 return false;
             }
 
-            var drive = new DriveInfo(root);
-            if (!drive.IsReady)
+            if (root.StartsWith(@"\\", StringComparison.Ordinal))
             {
-                message = "Sürücü hazır değil: " + root;
-                return false;
-            }
+                var uncRoot = root.EndsWith('\\') ? root : root + "\\";
+                if (!GetDiskFreeSpaceEx(uncRoot, out var available, out _, out _))
+                {
+                    message = "Sürücü hazır değil: " + root;
+                    return false;
+                }
 
-            freeBytes = drive.AvailableFreeSpace;
+                freeBytes = (long)Math.Min(available, (ulong)long.MaxValue);
+            }
+            else
+            {
+                var drive = new DriveInfo(root);
+                if (!drive.IsReady)
+                {
+                    message = "Sürücü hazır değil: " + root;
+                    return false;
+                }
+
+                freeBytes = drive.AvailableFreeSpace;
+            }
             if (freeBytes < requiredBytes)
             {
                 message =
@@ -72,6 +87,10 @@ public static class SqlRestoreDiskSpaceHelper
             return false;
         }
     }
+
+    [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
+    [return: MarshalAs(UnmanagedType.Bool)]
+    private static extern bool GetDiskFreeSpaceEx(string lpDirectoryName, out ulong lpFreeBytesAvailable, out ulong lpTotalNumberOfBytes, out ulong lpTotalNumberOfFreeBytes);
 
     private static string FormatMb(long bytes) =>
         (bytes / (1024.0 * 1024.0)).ToString("0.##", CultureInfo.CurrentCulture);
