@@ -6,12 +6,13 @@ using Shared.Contracts.Models;
 namespace BackupClient.Core.Scheduling;
 
 /// <summary>
-/// One one-shot timer per backup set name, re-armed after each firing. The dictionary is not
-/// synchronized, so concurrent callers and timer callbacks share it without a lock.
+/// One one-shot timer per backup set name, re-armed after each firing. The dictionary is
+/// guarded by a lock, since concurrent callers and timer callbacks share it.
 /// </summary>
 public sealed class BackupScheduler : IDisposable
 {
     private readonly Dictionary<string, Timer> _timers = new();
+    private readonly object _lock = new();
     private readonly Serilog.ILogger _logger = Serilog.Log.ForContext<BackupScheduler>();
 
     public event EventHandler<BackupSetConfig>? BackupTriggered;
@@ -34,24 +35,38 @@ public sealed class BackupScheduler : IDisposable
         var timer = new Timer(_ =>
         {
             _logger.Information("Zamanlanmış yedekleme tetiklendi: {BackupSet}", backupSet.Name);
-            BackupTriggered?.Invoke(this, backupSet);
+            try
+            {
+                BackupTriggered?.Invoke(this, backupSet);
+            }
+            catch (Exception ex)
+            {
+                _logger.Error(ex, "Zamanlanmış yedekleme işleyicisi hata verdi: {BackupSet}", backupSet.Name);
+            }
 
             // The timer fires once, so the next occurrence is only armed here, after the handlers
-            // return. A handler that throws would stop the chain for this set.
+            // return. A handler that throws is logged and the chain continues for this set.
             ScheduleBackup(backupSet);
         }, null, delay, Timeout.InfiniteTimeSpan);
 
-        // Overwrites the entry that RemoveSchedule cleared, so the key always maps to the newest
-        // timer.
-        _timers[backupSet.Name] = timer;
+        // Disposes any timer stored for the set since RemoveSchedule ran, so the key always maps
+        // to the newest timer.
+        lock (_lock)
+        {
+            if (_timers.TryGetValue(backupSet.Name, out var existing)) existing.Dispose();
+            _timers[backupSet.Name] = timer;
+        }
     }
 
     public void RemoveSchedule(string backupSetName)
     {
-        if (_timers.TryGetValue(backupSetName, out var timer))
+        lock (_lock)
         {
-            timer.Dispose();
-            _timers.Remove(backupSetName);
+            if (_timers.TryGetValue(backupSetName, out var timer))
+            {
+                timer.Dispose();
+                _timers.Remove(backupSetName);
+            }
         }
     }
 
@@ -113,8 +128,11 @@ public sealed class BackupScheduler : IDisposable
 
     public void Dispose()
     {
-        foreach (var timer in _timers.Values)
-            timer.Dispose();
-        _timers.Clear();
+        lock (_lock)
+        {
+            foreach (var timer in _timers.Values)
+                timer.Dispose();
+            _timers.Clear();
+        }
     }
 }
