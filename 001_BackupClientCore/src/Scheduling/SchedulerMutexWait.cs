@@ -37,10 +37,9 @@ public static class SchedulerMutexWait
             }
             catch (AbandonedMutexException)
             {
-                // An abandoned mutex means its previous owner exited while holding it. This
-                // retries the wait for the same slice; the catch does not itself treat the lock as
-                // acquired.
-                got = mutex.WaitOne(step);
+                // An abandoned mutex means its previous owner exited while holding it. The wait
+                // has still given this thread ownership, so the lock counts as acquired.
+                got = true;
             }
 
             if (got)

@@ -79,6 +79,27 @@ public class SchedulerTaskPlannerTests
     }
 }
 
+public class SchedulerMutexWaitTests
+{
+    [Fact]
+    public void An_abandoned_mutex_is_taken_once_so_one_release_frees_it()
+    {
+        using var mutex = new Mutex(false);
+        var previousOwner = new Thread(() => mutex.WaitOne());
+        previousOwner.Start();
+        previousOwner.Join();
+
+        Assert.True(SchedulerMutexWait.WaitWithPeriodicTrace(mutex, TimeSpan.FromSeconds(5), TimeSpan.FromSeconds(1), "Test", "test", "", null));
+        mutex.ReleaseMutex();
+
+        var takenByAnotherThread = false;
+        var other = new Thread(() => takenByAnotherThread = mutex.WaitOne(0));
+        other.Start();
+        other.Join();
+        Assert.True(takenByAnotherThread);
+    }
+}
+
 [CollectionDefinition("CoreTempHome", DisableParallelization = true)]
 public class CoreTempHomeCollection
 {
