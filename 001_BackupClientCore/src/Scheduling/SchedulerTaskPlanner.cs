@@ -245,8 +245,10 @@ public static class SchedulerTaskPlanner
             cand = anchorMin + (long)k * step;
         }
 
-        // Before the first slot of the day k goes negative; stepping forward then returns the
-        // anchor itself, which can be later than nowLocal.
+        // Before the first slot of the day k goes negative; no slot lies at or before nowLocal,
+        // so the day start is returned.
+        if (k < 0)
+            return dayStart;
         while (cand < 0)
         {
             k++;

@@ -64,7 +64,7 @@ public class SchedulerTaskPlannerTests
     [Theory]
     [InlineData("2024-03-10 09:45", "2024-03-10 09:20")]
     [InlineData("2024-03-10 09:20", "2024-03-10 09:20")]
-    [InlineData("2024-03-10 00:10", "2024-03-10 00:20")]
+    [InlineData("2024-03-10 00:10", "2024-03-10 00:00")]
     public void Interval_grid_floor_is_the_last_slot_at_or_before_now(string now, string expected)
     {
         var task = new SchedulerTask { TriggerType = "Interval", Time = "00:20", IntervalMinutes = 60 };
