@@ -920,6 +920,7 @@ public class AutoUpdateService
         string[] lines =
         {
             "@echo off",
+            "chcp 65001 >nul",
             "setlocal",
             "set \"INSTALLER=" + inst + "\"",
             "set \"LOG=" + log + "\"",
@@ -942,8 +943,8 @@ public class AutoUpdateService
             "exit /b 0",
         };
         // Using Environment.NewLine gives CRLF line endings, which cmd expects. The encoding
-        // writes a UTF-8 byte order mark at the start of the file.
-        File.WriteAllText(watchdogPath, string.Join(Environment.NewLine, lines) + Environment.NewLine, new System.Text.UTF8Encoding(encoderShouldEmitUTF8Identifier: true));
+        // writes UTF-8 without a byte order mark, and the script switches cmd to code page 65001.
+        File.WriteAllText(watchdogPath, string.Join(Environment.NewLine, lines) + Environment.NewLine, new System.Text.UTF8Encoding(encoderShouldEmitUTF8Identifier: false));
     }
 
     private sealed class UpdateState
