@@ -307,7 +307,9 @@ public sealed class SupportPackageBuilder
 
             try
             {
-                var text = File.ReadAllText(f.FullPath);
+                using var fs = new FileStream(f.FullPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
+                using var reader = new StreamReader(fs);
+                var text = reader.ReadToEnd();
                 if (text.Length > 96 * 1024)
                 {
                     // Keeps the end of the file, because the newest entries are at the tail.
