@@ -59,7 +59,7 @@ public static class SupportPackageSanitizer
         var s = SanitizeConnectionString(text);
         s = BearerRegex.Replace(s, "Bearer ***");
         // Token names are rewritten with ": ***" whether the original used ':' or '='.
-        s = Regex.Replace(s, @"(?i)(refresh[_-]?token|access[_-]?token|api[_-]?token|agent[_-]?secret|webhook[_-]?secret)\s*[:=]\s*[\w\-._+/=]+", m => m.Groups[1].Value + ": ***");
+        s = Regex.Replace(s, @"(?i)(refresh[_-]?token|access[_-]?token|api[_-]?token|agent[_-]?secret|webhook[_-]?secret)""?\s*[:=]\s*""?[\w\-._+/=]+", m => m.Groups[1].Value + ": ***");
         return s;
     }
 
@@ -72,9 +72,20 @@ public static class SupportPackageSanitizer
         try
         {
             using var doc = JsonDocument.Parse(json);
-            // Only an object root is redacted field by field; an array or scalar root falls back
-            // to plain-text masking.
-            var root = JsonSerializer.SerializeToNode(doc.RootElement) as JsonObject;
+            // An object root, and the objects inside an array root, are redacted field by field;
+            // a scalar root falls back to plain-text masking.
+            var node = JsonSerializer.SerializeToNode(doc.RootElement);
+            if (node is JsonArray rootArr)
+            {
+                foreach (var item in rootArr)
+                {
+                    if (item is JsonObject io)
+                        RedactJsonObject(io);
+                }
+                return rootArr.ToJsonString(new JsonSerializerOptions { WriteIndented = true });
+            }
+
+            var root = node as JsonObject;
             if (root is null)
                 return SanitizeText(json);
 

@@ -31,16 +31,22 @@ public class SupportPackageSanitizerTests
         Assert.Equal("Merkez", (string?)node["Servers"]![0]!["Name"]);
         Assert.Equal("Server=db;User Id=sa;Password=***;", (string?)node["SqlConnectionString"]);
         Assert.Equal(6443, (int)node["Port"]!);
+
+        // An array root is redacted item by item too.
+        var items = JsonNode.Parse(SupportPackageSanitizer.SanitizeJson("""[ { "Password": "gizli", "Name": "Merkez" } ]"""))!;
+        Assert.Equal("***", (string?)items[0]!["Password"]);
+        Assert.Equal("Merkez", (string?)items[0]!["Name"]);
     }
 
     [Fact]
     public void Log_text_loses_bearer_tokens_and_passwords()
     {
-        var text = SupportPackageSanitizer.SanitizeText("Authorization: Bearer eyJhbGciOi.abc refresh_token=xyz Pwd=secret1;Server=a");
+        var text = SupportPackageSanitizer.SanitizeText("Authorization: Bearer eyJhbGciOi.abc refresh_token=xyz Pwd=secret1;Server=a {\"access_token\": \"q1w2e3\"}");
 
         Assert.DoesNotContain("eyJhbGciOi", text);
         Assert.DoesNotContain("xyz", text);
         Assert.DoesNotContain("secret1", text);
+        Assert.DoesNotContain("q1w2e3", text);
         Assert.Contains("Server=a", text);
     }
 
