@@ -92,10 +92,9 @@ public sealed class ClientAuthService
     /// </summary>
     public bool HasPermission(string permission)
     {
-        // A token equal to "demo-token" or the offline session token grants every permission,
-        // whatever SetPermissions stored and whether or not the expiry has passed.
-        if (_currentToken == "demo-token"
-            || _currentToken == OfflineLocalSessionToken)
+        // The offline session token grants every permission, whatever SetPermissions stored and
+        // whether or not the expiry has passed.
+        if (_currentToken == OfflineLocalSessionToken)
         {
             return true;
         }
