@@ -79,6 +79,7 @@ public static class RemoteAgentUpdateResumingDownloader
                 await fs.WriteAsync(buffer.AsMemory(0, read), cancellationToken).ConfigureAwait(false);
 
             await fs.FlushAsync(cancellationToken).ConfigureAwait(false);
+            await fs.DisposeAsync().ConfigureAwait(false);
             // The old file is deleted first so File.Move does not fail when the target exists.
             if (File.Exists(destinationPath))
                 File.Delete(destinationPath);
