@@ -469,9 +469,11 @@ public static class BackupPhysicalStorageLayout
         string rootFull, pathFull;
         try
         {
-            // Trailing separators are trimmed before resolving so that a root given as "D:\depo\"
-            // still equals the resolved "D:\depo" in the exact-match test.
-            rootFull = Path.GetFullPath(storageRoot.TrimEnd(System.IO.Path.DirectorySeparatorChar, System.IO.Path.AltDirectorySeparatorChar));
+            // Trailing separators are trimmed after resolving, except on a bare root, so that a
+            // root given as "D:\depo\" still equals the resolved "D:\depo" in the exact-match test.
+            rootFull = Path.GetFullPath(storageRoot);
+            if (rootFull.Length > (Path.GetPathRoot(rootFull)?.Length ?? 0))
+                rootFull = rootFull.TrimEnd(System.IO.Path.DirectorySeparatorChar, System.IO.Path.AltDirectorySeparatorChar);
             pathFull = Path.GetFullPath(fullPath);
         }
         catch (Exception ex)
@@ -497,7 +499,7 @@ public static class BackupPhysicalStorageLayout
     }
 
     private static readonly Regex TimestampFolder =
-        new(@"^\d{14}(\d{3})?(_\d+)?$", RegexOptions.Compiled);
+        new(@"^\d{14}(\d{3})?(_[0-9a-fA-F]+)?$", RegexOptions.Compiled);
 
     /// <summary>Eski zip köklerinde <c>..._1234567</c> gibi biten 7 haneli lisans/sürüm soneki.</summary>
     private static readonly Regex LegacyLicenseSuffix = new(@"_\d{7}$", RegexOptions.Compiled);
