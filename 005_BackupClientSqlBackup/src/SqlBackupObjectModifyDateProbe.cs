@@ -19,7 +19,7 @@ public static class SqlBackupObjectModifyDateProbe
     /// still comes back.
     /// </summary>
     private const string Sql =
-@"SELECT CAST(ISNULL(MAX(o.modify_date), '1970-01-01') AS datetime2(3)) AS MaxMod
+@"SELECT CAST(ISNULL(DATEADD(MINUTE, -DATEPART(TZOFFSET, SYSDATETIMEOFFSET()), MAX(o.modify_date)), '1970-01-01') AS datetime2(3)) AS MaxMod
 FROM sys.objects o WITH (NOLOCK)
 WHERE o.is_ms_shipped = 0;";
 
