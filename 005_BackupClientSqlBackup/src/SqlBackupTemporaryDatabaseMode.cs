@@ -118,7 +118,7 @@ public static class SqlBackupDatabaseActivityProbe
     /// </summary>
     private const string Sql = """
         SELECT
-            (SELECT CAST(ISNULL(MAX(o.modify_date), '1970-01-01') AS datetime2(3))
+            (SELECT CAST(ISNULL(DATEADD(minute, -DATEPART(TZOFFSET, SYSDATETIMEOFFSET()), MAX(o.modify_date)), '1970-01-01') AS datetime2(3))
              FROM sys.objects o WITH (NOLOCK)
              WHERE o.is_ms_shipped = 0) AS MaxMod,
             (SELECT CAST(SUM(CAST(df.size AS bigint)) * 8.0 / 1024.0 AS float)
