@@ -152,7 +152,8 @@ public sealed class SqlClientAgentClient : IDisposable
             return null;
         }
 
-        if (!data.TryGetProperty("cachedFullPath", out var pEl) ||
+        if (data.ValueKind != JsonValueKind.Object ||
+            !data.TryGetProperty("cachedFullPath", out var pEl) ||
             pEl.ValueKind is JsonValueKind.Null or JsonValueKind.Undefined)
         {
             return null;
