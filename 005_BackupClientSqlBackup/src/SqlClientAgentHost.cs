@@ -30,6 +30,13 @@ public static class SqlClientAgentHost
             host = host[..comma];
         }
 
+        // Drops a "\instance" suffix, e.g. "db01\SQLEXPRESS" gives "db01".
+        var backslash = host.IndexOf('\\');
+        if (backslash > 0)
+        {
+            host = host[..backslash];
+        }
+
         return host;
     }
 }
