@@ -62,9 +62,9 @@ public static class SqlDatabaseActivityRemoteAgentClient
 
         await writer.WriteLineAsync(reqLine).ConfigureAwait(false);
 
-        // Linked to the connect token, so the earlier connect deadline still covers the wait for
-        // the reply.
-        var waitCts = CancellationTokenSource.CreateLinkedTokenSource(connectCts.Token);
+        // Linked to the caller's token only, so the reply wait has its own deadline and is not
+        // cut short by the connect deadline.
+        var waitCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
         // Reply wait is TimeoutSeconds plus 120 s, within 120 to 7200 s; e.g. 300 s gives 420 s.
         waitCts.CancelAfter(TimeSpan.FromSeconds(Math.Clamp(request.TimeoutSeconds + 120, 120, 7200)));
         var line = await reader.ReadLineAsync(waitCts.Token).ConfigureAwait(false);
