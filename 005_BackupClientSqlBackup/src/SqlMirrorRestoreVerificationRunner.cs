@@ -87,7 +87,7 @@ public static class SqlMirrorRestoreVerificationRunner
                 // any failure in either skips this and records a single combined failure.
                 seed.VerifyOnlySucceeded = true;
             }
-            catch (Exception ex)
+            catch (Exception ex) when (ex is not OperationCanceledException)
             {
                 seed.VerifyOnlySucceeded = false;
                 seed.ValidationResults.Add(new MirrorValidationResult
@@ -151,7 +151,7 @@ public static class SqlMirrorRestoreVerificationRunner
                     });
                 }
             }
-            catch (Exception ex)
+            catch (Exception ex) when (ex is not OperationCanceledException)
             {
                 seed.RestoreHistoryConfirmed = false;
                 seed.ValidationResults.Add(new MirrorValidationResult
