@@ -113,7 +113,7 @@ public static class ClientApiCredentials
                     var stored=JsonSerializer.Deserialize<StoredCredential>(unprotected);
                     // Decrypted contents must repeat the authority and id; expired or mismatched
                     // entries fall through to the next root.
-                    if(stored?.Authority==authority&&stored.ClientId==guid.ToString("D")&&stored.ExpiresAt>DateTime.UtcNow) return stored.Token;
+                    if(stored?.Authority==authority&&stored.ClientId==guid.ToString("D")&&(stored.ExpiresAt.Kind==DateTimeKind.Local?stored.ExpiresAt.ToUniversalTime():stored.ExpiresAt)>DateTime.UtcNow) return stored.Token;
                 }
                 catch(Exception ex) when(ex is IOException or UnauthorizedAccessException or CryptographicException or JsonException) { }
             }
