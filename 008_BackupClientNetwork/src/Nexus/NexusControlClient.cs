@@ -38,7 +38,7 @@ public sealed class NexusControlClient : IDisposable
         // A clock more than 30 seconds behind the last observed time is treated as rolled back;
         // syncing is refused so an old offline window cannot be reopened.
         if(Now+30<state.LastSeenTime)return new(true,false,false,"Bilgisayar saati geriye alınmış. Saat ayarını kontrol edin.",null);
-        try{var response=await SendAsync(state.Trust,key,"sync","{}",ct);var config=AcceptConfiguration(state,key,response);_store.Write(StateFile,state);try{await FlushEventsAsync(state,key,ct);}catch(TransientFailure){return new(true,true,false,"Yapılandırma güncel; bildirimler gönderilmeyi bekliyor.",config);}return new(true,true,false,"Nexus bilgileri güncel.",config);}
+        try{var response=await SendAsync(state.Trust,key,"sync","{}",ct);var config=AcceptConfiguration(state,key,response);_store.Write(StateFile,state);try{await FlushEventsAsync(state,key,ct);}catch(Exception flushFailure) when(flushFailure is TransientFailure or NexusControlException){return new(true,true,false,"Yapılandırma güncel; bildirimler gönderilmeyi bekliyor.",config);}return new(true,true,false,"Nexus bilgileri güncel.",config);}
         catch(TransientFailure){state.LastSeenTime=Math.Max(state.LastSeenTime,Now);_store.Write(StateFile,state);return Cached(state,key,false);}
         catch(NexusControlException exception){state.Denied=true;_store.Write(StateFile,state);return new(true,false,false,"Nexus doğrulaması başarısız: "+exception.Code,null);}
     }
