@@ -837,7 +837,8 @@ public sealed class RestBackupApiClient : IBackupApiClient, IDisposable
         var urls = BuildConfiguredApiUrls("support-tickets")
             .Concat(new[] { "support-tickets" })
             .Concat(BuildTicketFallbackUrls("support-tickets"))
-            .Distinct(StringComparer.OrdinalIgnoreCase)
+            .Select(ToAbsoluteTelemetryUrl)
+            .DistinctBy(u => fanoutAll ? TicketTargetKey(u) : u, StringComparer.OrdinalIgnoreCase)
             .ToList();
         foreach (var url in urls)
         {
@@ -888,6 +889,19 @@ public sealed class RestBackupApiClient : IBackupApiClient, IDisposable
             IsSuccess = false,
             ErrorMessage = string.Join(" | ", errors.Distinct(StringComparer.OrdinalIgnoreCase))
         };
+    }
+
+    /// <summary>
+    /// Groups URLs that reach the same server; loopback names and the local machine name count as one host.
+    /// </summary>
+    private static string TicketTargetKey(string url)
+    {
+        if (!Uri.TryCreate(url, UriKind.Absolute, out var u))
+            return url;
+        var host = u.IsLoopback || u.Host.Equals(Environment.MachineName, StringComparison.OrdinalIgnoreCase)
+            ? "localhost"
+            : u.Host;
+        return $"{u.Scheme}://{host}:{u.Port}{u.AbsolutePath}";
     }
 
     /// <summary>

@@ -87,6 +87,12 @@ public class RestBackupApiClientTests
         Assert.Equal("Yedek hatası", created.Ticket!.Subject);
         Assert.Equal("Yedek alınamadı", System.Text.Json.JsonDocument.Parse(api.Requests.Single().Body).RootElement.GetProperty("message").GetString());
 
+        // With fan-out on, the relative address and the loopback names of the same server are one
+        // target, so the ticket is posted there once.
+        using var fanout = new RestBackupApiClient(api.Server);
+        Assert.True((await fanout.CreateSupportTicketAsync(new CreateSupportTicketRequest { ClientId = "c1", Subject = "Yedek hatası", Message = "Yedek alınamadı" })).IsSuccess);
+        Assert.Equal(2, api.Requests.Count(r => r.Path == "/api/support-tickets"));
+
         var list = await client.GetSupportTicketsAsync("c1");
         Assert.False(list.IsSuccess);
         Assert.Contains("404", list.ErrorMessage);
