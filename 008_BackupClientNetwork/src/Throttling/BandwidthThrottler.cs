@@ -44,7 +44,7 @@ public sealed class BandwidthThrottler
 
         if (_bytesTransferredInWindow > bytesPerSecond)
         {
-            var delayNeeded = 1.0 - elapsed;
+            var delayNeeded = (double)_bytesTransferredInWindow / bytesPerSecond - elapsed;
             if (delayNeeded > 0)
             {
                 await Task.Delay(TimeSpan.FromSeconds(delayNeeded), ct);
