@@ -113,7 +113,7 @@ public static class UpdateCheckViaPublicBaseUrl
         if (!Version.TryParse(latestNorm, out var latest) || !Version.TryParse(currentNorm, out var current))
             return;
 
-        var computed = latest > current;
+        var computed = PadVersion(latest) > PadVersion(current);
         if (computed != payload.IsUpdateAvailable)
         {
             logger.Warning(
@@ -128,6 +128,9 @@ public static class UpdateCheckViaPublicBaseUrl
         payload.IsUpdateAvailable = computed;
         payload.LatestVersion = latestNorm;
     }
+
+    private static Version PadVersion(Version v) =>
+        new Version(v.Major, v.Minor, Math.Max(v.Build, 0), Math.Max(v.Revision, 0));
 
     private static bool TryNormalizeVersionForCompare(string? raw, out string normalized)
     {
