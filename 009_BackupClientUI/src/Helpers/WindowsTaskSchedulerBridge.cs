@@ -270,12 +270,14 @@ public static class WindowsTaskSchedulerBridge
     private static IEnumerable<string> ToWeekDayXmlElements(string? days)
     {
         var d = (days ?? string.Empty).ToLowerInvariant();
-        if (d.Contains("paz", StringComparison.Ordinal) || d.Contains("sunday", StringComparison.Ordinal))
+        if (d.Replace("pazartesi", string.Empty, StringComparison.Ordinal).Contains("paz", StringComparison.Ordinal)
+            || d.Contains("sunday", StringComparison.Ordinal))
         {
             yield return "<Sunday />";
         }
 
-        if (d.Contains("pzt", StringComparison.Ordinal) || d.Contains("monday", StringComparison.Ordinal))
+        if (d.Contains("pzt", StringComparison.Ordinal) || d.Contains("pazartesi", StringComparison.Ordinal)
+            || d.Contains("monday", StringComparison.Ordinal))
         {
             yield return "<Monday />";
         }
