@@ -11,8 +11,5 @@ public enum ConnectionTestResultKind
     /// </summary>
     Success,
     Warning,
-    Error,
-
-    /// <summary>Plain information that is not a test outcome; it gets no hints.</summary>
-    Info
+    Error
 }

@@ -43,8 +43,8 @@ public static class ConnectionTestResultPresentation
 
     public static IReadOnlyList<string> BuildHints(string message, ConnectionTestResultKind kind)
     {
-        // Info returns no hints at all, not even the generic fallback added at the end.
-        if (kind == ConnectionTestResultKind.Info)
+        // Success returns no hints at all, not even the generic fallback added at the end.
+        if (kind == ConnectionTestResultKind.Success)
             return Array.Empty<string>();
 
         var hints = new List<string>();
