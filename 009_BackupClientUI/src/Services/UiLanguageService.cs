@@ -215,16 +215,17 @@ public sealed class UiLanguageService : INotifyPropertyChanged
         ["wo"] = ("Wolof", "SN", "Sénégal"),
         ["za"] = ("Sawcuengh", "CN", "中国")
     };
-    /// <summary>
-    /// This runs during type initialization, after KnownLanguages above; moving it before that
-    /// field would make it run while the table is still null.
-    /// </summary>
-    private static readonly IReadOnlyList<UiLanguageOption> AllLanguageOptions = BuildAllLanguageOptions();
     private static readonly Lazy<Dictionary<string, string>> TwoLetterLangToFlagRegion =
         new(BuildTwoLetterLangToFlagRegionMap);
 
     private static readonly Lazy<Dictionary<string, string>> ThreeLetterLangToFlagRegion =
         new(BuildThreeLetterLangToFlagRegionMap);
+
+    /// <summary>
+    /// This runs during type initialization, after KnownLanguages and the flag maps above; moving
+    /// it before those fields would make it run while they are still null.
+    /// </summary>
+    private static readonly IReadOnlyList<UiLanguageOption> AllLanguageOptions = BuildAllLanguageOptions();
 
     public IReadOnlyList<UiLanguageOption> GetLanguageOptions() => AllLanguageOptions;
 
