@@ -53,6 +53,7 @@ public partial class DashboardViewModel : ObservableObject
     private DateTime _statsDay = DateTime.Today;
     private string _lastActivitySignature = string.Empty;
     private DateTime? _manualBackupStartedUtc;
+    private DateTime _statusHoldUntilUtc = DateTime.MinValue;
     private readonly List<double> _transferSparklineMbps = new();
     private DateTime _lastSparkSampleUtc = DateTime.MinValue;
     /// <summary>
@@ -601,6 +602,7 @@ public partial class DashboardViewModel : ObservableObject
 
         IsBackupRunning = true;
         _manualBackupStartedUtc = DateTime.UtcNow;
+        _statusHoldUntilUtc = DateTime.MaxValue;
         Status = "Çalışıyor...";
         StatusColor = "AccentWarningBrush";
         BackupProgress = 0;
@@ -616,6 +618,7 @@ public partial class DashboardViewModel : ObservableObject
 
             if (servers.Count == 0)
             {
+                _statusHoldUntilUtc = DateTime.MinValue;
                 ApplyGlobalActivityToStatus();
                 LocalizedMessageBox.Show(
                     "Kayıtlı sunucu bulunamadı. Lütfen önce Sunucu Yönetimi bölümünden sunucu ekleyin.",
@@ -676,11 +679,13 @@ public partial class DashboardViewModel : ObservableObject
         }
         finally
         {
+            _statusHoldUntilUtc = DateTime.UtcNow.AddSeconds(2);
             IsBackupRunning = false;
             _manualBackupStartedUtc = null;
             // The final status stays visible for 2 seconds before the live activity status
             // replaces it.
             await Task.Delay(2000);
+            _statusHoldUntilUtc = DateTime.MinValue;
             ApplyGlobalActivityToStatus();
             BackupProgress = 0;
         }
@@ -970,6 +975,7 @@ public partial class DashboardViewModel : ObservableObject
                                 MessageBoxButton.OK,
                                 MessageBoxImage.Error);
 
+                            _statusHoldUntilUtc = DateTime.UtcNow.AddSeconds(2);
                             Status = "Güncelleme Hatası!";
                             StatusColor = "ErrorBrush";
                         }
@@ -1226,12 +1232,12 @@ public partial class DashboardViewModel : ObservableObject
             // through the window's dispatcher.
             ui.Invoke(() =>
             {
+                cancelButton.IsEnabled = false;
+                closeButton.IsEnabled = true;
                 if (!result)
                 {
                     statusText.Text = "İndirme/kurulum başarısız.";
                     AppendLog("Güncelleme tamamlanamadı.");
-                    cancelButton.IsEnabled = false;
-                    closeButton.IsEnabled = true;
                 }
             });
             return result;
@@ -1903,8 +1909,11 @@ public partial class DashboardViewModel : ObservableObject
             var (state, snapshot) = BuildDashboardActivityState();
             // An untranslated status key falls back to the translated "status.ready" text, and
             // then to "Hazır".
-            Status = _uiLanguageService.T(state.StatusResourceKey, _uiLanguageService.T("status.ready", "Hazır"));
-            StatusColor = state.StatusResourceKey == "dashboard.status.ready" ? "AccentBrush" : "AccentWarningBrush";
+            if (DateTime.UtcNow >= _statusHoldUntilUtc)
+            {
+                Status = _uiLanguageService.T(state.StatusResourceKey, _uiLanguageService.T("status.ready", "Hazır"));
+                StatusColor = state.StatusResourceKey == "dashboard.status.ready" ? "AccentBrush" : "AccentWarningBrush";
+            }
             QueueCount = FormatQueueCount(Math.Max(0, state.ActiveJobCount));
             ActiveOperationDisplay = BuildActiveOperationDisplay(snapshot);
             var transferText = FormatTransferFromBytesPerSecond(state.CombinedTransferBytesPerSecond);
@@ -2443,6 +2452,7 @@ public partial class DashboardViewModel : ObservableObject
 
     private void SetUpdateFailedState()
     {
+        _statusHoldUntilUtc = DateTime.UtcNow.AddSeconds(2);
         Status = "Güncelleme Hatası!";
         StatusColor = "ErrorBrush";
     }
