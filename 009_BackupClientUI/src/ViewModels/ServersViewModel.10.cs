@@ -682,6 +682,7 @@ namespace BackupClient.UI.ViewModels
                 dest.Write(buffer, 0, bytesRead);
                 SyncTransferMetrics.RecordBytes(bytesRead);
             }
+            dest.Flush();
 
             try
             {
