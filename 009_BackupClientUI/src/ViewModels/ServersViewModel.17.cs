@@ -78,6 +78,8 @@ namespace BackupClient.UI.ViewModels
             var schedulerRunFinishPending = false;
             var schedulerRunFinishWritten = false;
             Mutex? backupMutex = null;
+            ManualResetEventSlim? mutexReleaseSignal = null;
+            Thread? mutexOwnerThread = null;
             var hasPerServerMutex = false;
             var licenseReservationId = Guid.Empty;
             var backupStartFailed = false;
@@ -550,6 +552,50 @@ namespace BackupClient.UI.ViewModels
                             writeLog(LocalizedMessageBox.L("backup.mutex.waitingMain"));
 
                             // SQL Mirror: ikinci tetikleyici aynı sunucuda aktifse bekleme yok (UI + zamanlayıcı headless).
+                            // The mutex is thread-affine, so one dedicated thread acquires it, holds it
+                            // and releases it once mutexReleaseSignal is set.
+                            Task<bool> AcquireBackupMutexOnOwnerThread(Mutex mutex, Func<Mutex, bool> acquire)
+                            {
+                                var acquired = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+                                var releaseSignal = new ManualResetEventSlim(false);
+                                mutexReleaseSignal = releaseSignal;
+                                mutexOwnerThread = new Thread(() =>
+                                {
+                                    var owned = false;
+                                    try
+                                    {
+                                        owned = acquire(mutex);
+                                        acquired.SetResult(owned);
+                                    }
+                                    catch (AbandonedMutexException ex)
+                                    {
+                                        owned = true;
+                                        acquired.SetException(ex);
+                                    }
+                                    catch (Exception ex)
+                                    {
+                                        acquired.SetException(ex);
+                                    }
+
+                                    if (!owned)
+                                    {
+                                        return;
+                                    }
+
+                                    releaseSignal.Wait();
+                                    try
+                                    {
+                                        mutex.ReleaseMutex();
+                                    }
+                                    catch
+                                    {
+                                        /* ignore */
+                                    }
+                                }) { IsBackground = true };
+                                mutexOwnerThread.Start();
+                                return acquired.Task;
+                            }
+
                             bool gotMutex;
                             // SQL Mirror does not wait at all. A second trigger for the same
                             // server gives up at once instead of queueing behind the first.
@@ -558,9 +604,9 @@ namespace BackupClient.UI.ViewModels
                                 try
                                 {
                                     // A zero timeout tests the lock and returns immediately. An
-                                    // abandoned mutex still passes ownership to this thread, so
+                                    // abandoned mutex still passes ownership to the owner thread, so
                                     // that case counts as acquired.
-                                    gotMutex = backupMutex.WaitOne(0);
+                                    gotMutex = await AcquireBackupMutexOnOwnerThread(backupMutex, m => m.WaitOne(0));
                                 }
                                 catch (AbandonedMutexException)
                                 {
@@ -573,8 +619,8 @@ namespace BackupClient.UI.ViewModels
                                     mirrorDiag("Mutex.Busy", $"name={perServerMutexName} sqlMirrorNoWait ui={autoShowProgressWindow} taskId={schedulerTaskId}");
                                     try
                                     {
-                                        // Disposed without ReleaseMutex because this thread never
-                                        // owned it. The field is nulled so the finally does not
+                                        // Disposed without ReleaseMutex because the mutex was never
+                                        // acquired. The field is nulled so the finally does not
                                         // touch it again.
                                         backupMutex.Dispose();
                                     }
@@ -629,8 +675,8 @@ namespace BackupClient.UI.ViewModels
                                 // Every destination other than SQL Mirror waits up to 45 minutes,
                                 // tracing every 2 minutes. The callback shows the minutes waited
                                 // in the progress window.
-                                gotMutex = SchedulerMutexWait.WaitWithPeriodicTrace(
-                                    backupMutex,
+                                gotMutex = await AcquireBackupMutexOnOwnerThread(backupMutex, m => SchedulerMutexWait.WaitWithPeriodicTrace(
+                                    m,
                                     TimeSpan.FromMinutes(45),
                                     TimeSpan.FromMinutes(2),
                                     schedulerTaskId.HasValue ? "HeadlessBackup" : "BackupUi",
@@ -651,7 +697,7 @@ namespace BackupClient.UI.ViewModels
                                                 waited.TotalMinutes);
                                             progressWin.ViewModel.FlowSubtitle = LocalizedMessageBox.L("backup.mutex.flowSubtitle");
                                         });
-                                    });
+                                    }));
                             }
 
                             if (!gotMutex)
@@ -762,7 +808,7 @@ namespace BackupClient.UI.ViewModels
                                     hasPerServerMutex = false;
                                     try
                                     {
-                                        backupMutex?.ReleaseMutex();
+                                        mutexReleaseSignal?.Set();
                                     }
                                     catch
                                     {
@@ -2646,18 +2692,17 @@ namespace BackupClient.UI.ViewModels
                     }
                 }
 
-                // The mutex is released only when ownership was recorded. Dispose follows either
-                // way to close the handle.
-                if (hasPerServerMutex)
+                // The owner thread releases the mutex if it holds it. Dispose follows after that
+                // thread has finished, to close the handle.
+                try
                 {
-                    try
-                    {
-                        backupMutex?.ReleaseMutex();
-                    }
-                    catch
-                    {
-                        /* ignore */
-                    }
+                    mutexReleaseSignal?.Set();
+                    mutexOwnerThread?.Join();
+                    mutexReleaseSignal?.Dispose();
+                }
+                catch
+                {
+                    /* ignore */
                 }
 
                 try
