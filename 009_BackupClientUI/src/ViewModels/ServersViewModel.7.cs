@@ -166,7 +166,7 @@ public partial class ServersViewModel : ObservableObject
                 ct: ct,
                 folderSync: folderSync);
         }
-        catch (Exception ex) when (transferMethod == "Modern")
+        catch (Exception ex) when (transferMethod == "Modern" && ex is not OperationCanceledException)
         {
             // A wrong username or password fails the same way in either mode, so the user is not
             // offered a pointless retry.
@@ -414,9 +414,9 @@ public partial class ServersViewModel : ObservableObject
 
                 if (folderSync?.Stats is { } totalStats) totalStats.TotalFiles++;
 
-                // The relative path is taken from the sync root, not the current folder, because
+                // The relative path is taken from the current folder, not the sync root, because
                 // the baseline passed into deeper levels already points at the matching subfolder.
-                var relative = Path.GetRelativePath(ftpLocalSyncRoot, localPath);
+                var relative = Path.GetRelativePath(localDirectory, localPath);
                 var candidateBaselinePath = baselineRoot == null
                     ? null
                     : Path.Combine(baselineRoot, relative);
