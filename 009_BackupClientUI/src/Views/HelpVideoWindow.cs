@@ -65,9 +65,8 @@ public sealed class HelpVideoWindow : Window
 		selector.SelectionChanged += (_, _) => { _code = selector.SelectedIndex == 0 ? "tr" : "en"; Load(); };
 		// The timer stops here so it does not keep polling a position that will never advance.
 		_video.MediaFailed += (_, e) => { _timer.Stop(); _notice.Text = _language.T("help.video.error"); Serilog.Log.Warning("Help video playback failed: {ErrorType}", e.ErrorException.GetType().Name); };
-		// Index 3 assumes every guide has at least four steps; ShowStep indexes the array directly
-		// and would throw on a shorter list.
-		_video.MediaEnded += (_, _) => { _timer.Stop(); _stepIndex = 3; ShowStep(); };
+		// The final step of the current guide is shown when playback ends, whatever its step count.
+		_video.MediaEnded += (_, _) => { _timer.Stop(); _stepIndex = _guide.Steps[_code].Length - 1; ShowStep(); };
 		_timer.Tick += (_, _) =>
 		{
 			// Each step covers six seconds of video, so 14.5 s maps to step 2; the clamp keeps
