@@ -492,7 +492,15 @@ public partial class RestorePage : UserControl
 
         // The target is created up front, so every restore path below can assume the root folder
         // exists.
-        Directory.CreateDirectory(targetRoot);
+        try
+        {
+            Directory.CreateDirectory(targetRoot);
+        }
+        catch (Exception ex)
+        {
+            LocalizedMessageBox.Show("Geri yükleme hedef klasörü oluşturulamadı:\n" + ex.Message, "Backup", MessageBoxButton.OK, MessageBoxImage.Warning);
+            return;
+        }
         bool installBackupSetChainEachLink = false;
         // The chain question is asked only when a server config exists, so without one
         // installBackupSetChainEachLink stays false.
