@@ -65,164 +65,195 @@ namespace BackupClient.UI.Views.Pages
             // other in the shared RestoreTemp folder.
             string localPath = Path.Combine(tempRoot, $"{Guid.NewGuid():N}_{fileName}");
 
-            if (string.Equals(entry.RemoteProvider, "Service", StringComparison.OrdinalIgnoreCase))
+            try
             {
-                if (string.IsNullOrWhiteSpace(entry.RemoteFileId))
+                if (string.Equals(entry.RemoteProvider, "Service", StringComparison.OrdinalIgnoreCase))
                 {
-                    throw new InvalidOperationException("Servis dosyası için fileId bilgisi eksik.");
-                }
-
-                List<string> baseUrls = BuildServiceDownloadBaseUrls(entry);
-                if (baseUrls.Count == 0)
-                {
-                    throw new InvalidOperationException("Servis dosyası için endpoint bilgisi eksik.");
-                }
-
-                Exception lastError = null;
-                // Each base URL is tried in order, and the first full copy returns. Only the last
-                // failure is rethrown, and earlier ones are dropped. A failed attempt may leave a
-                // partial file at localPath, and the next attempt overwrites it through
-                // File.Create.
-                foreach (string baseUrl in baseUrls)
-                {
-                    try
+                    if (string.IsNullOrWhiteSpace(entry.RemoteFileId))
                     {
-                        string downloadUrl = string.Concat(baseUrl.TrimEnd('/'), "/api/backup/restore-files/", entry.RemoteFileId, "/download");
-                        using (HttpClient http = CreateServiceHttpClientForRequestUrl(downloadUrl, TimeSpan.FromMinutes(10.0)))
+                        throw new InvalidOperationException("Servis dosyası için fileId bilgisi eksik.");
+                    }
+
+                    List<string> baseUrls = BuildServiceDownloadBaseUrls(entry);
+                    if (baseUrls.Count == 0)
+                    {
+                        throw new InvalidOperationException("Servis dosyası için endpoint bilgisi eksik.");
+                    }
+
+                    Exception lastError = null;
+                    // Each base URL is tried in order, and the first full copy returns. Only the last
+                    // failure is rethrown, and earlier ones are dropped. A failed attempt may leave a
+                    // partial file at localPath, and the next attempt overwrites it through
+                    // File.Create.
+                    foreach (string baseUrl in baseUrls)
+                    {
+                        try
                         {
-                            await using (Stream remoteStream = await http.GetStreamAsync(downloadUrl, cancellationToken))
+                            string downloadUrl = string.Concat(baseUrl.TrimEnd('/'), "/api/backup/restore-files/", entry.RemoteFileId, "/download");
+                            using (HttpClient http = CreateServiceHttpClientForRequestUrl(downloadUrl, TimeSpan.FromMinutes(10.0)))
                             {
-                                await using (FileStream localStream = File.Create(localPath))
+                                await using (Stream remoteStream = await http.GetStreamAsync(downloadUrl, cancellationToken))
                                 {
-                                    await remoteStream.CopyToAsync(localStream, cancellationToken);
-                                    // The return sits inside the using blocks, so both streams are
-                                    // disposed before the caller gets the path.
-                                    return localPath;
+                                    await using (FileStream localStream = File.Create(localPath))
+                                    {
+                                        await remoteStream.CopyToAsync(localStream, cancellationToken);
+                                        // The return sits inside the using blocks, so both streams are
+                                        // disposed before the caller gets the path.
+                                        return localPath;
+                                    }
                                 }
                             }
                         }
-                    }
-                    catch (Exception ex)
-                    {
-                        lastError = ex;
-                    }
-                }
-
-                throw lastError ?? new InvalidOperationException("Servisten indirme tüm adreslerde başarısız oldu.");
-            }
-
-            if (string.Equals(entry.RemoteProvider, "FTP", StringComparison.OrdinalIgnoreCase))
-            {
-                if (string.IsNullOrWhiteSpace(entry.RemoteEndpoint) || string.IsNullOrWhiteSpace(entry.RemotePath))
-                {
-                    throw new InvalidOperationException("FTP dosyası için endpoint/path bilgisi eksik.");
-                }
-
-                string[] endpointParts = entry.RemoteEndpoint.Split(':', StringSplitOptions.RemoveEmptyEntries);
-                string host = endpointParts.FirstOrDefault() ?? throw new InvalidOperationException("FTP host yok.");
-                // When the port is missing or not a number, 21 is used. For example "host:2121"
-                // gives port 2121, and "host" or "host:x" gives 21.
-                int port = endpointParts.Length > 1 && int.TryParse(endpointParts[1], out int parsedPort) ? parsedPort : 21;
-
-                await using (AsyncFtpClient ftp = FtpConnectionHelper.CreateClient(
-                    host,
-                    port,
-                    entry.RemoteUsername ?? string.Empty,
-                    entry.RemotePassword ?? string.Empty,
-                    entry.RemoteUseSsl,
-                    FtpConnectionHelper.NormalizeFtpMethod(entry.RemoteTransferMethod)))
-                {
-                    await ftp.AutoConnect();
-                    // FtpLocalExists.Resume appends to a file already at localPath. Here that path
-                    // is always new because of its GUID prefix.
-                    if (await ftp.DownloadFile(localPath, entry.RemotePath, FtpLocalExists.Resume, FtpVerify.None, null, cancellationToken) != FtpStatus.Success)
-                    {
-                        throw new IOException("FTP geri yükleme dosyası indirilemedi.");
-                    }
-
-                    // The checkbox can only be read on the UI thread, so the read is marshalled
-                    // through the Dispatcher.
-                    bool verifyRequested = await Dispatcher.InvokeAsync(() => ChkVerifyIntegrity.IsChecked == true);
-                    // Zip backups skip the .sha256 sidecar. This step only loads the expected hash
-                    // into the entry, and the comparison happens after this method returns.
-                    if (verifyRequested && !entry.RemotePath.EndsWith(".zip", StringComparison.OrdinalIgnoreCase))
-                    {
-                        string hashPath = localPath + ".sha256";
-                        try
+                        catch (Exception ex)
                         {
-                            if (await ftp.DownloadFile(hashPath, entry.RemotePath + ".sha256", FtpLocalExists.Resume, FtpVerify.None, null, cancellationToken) != FtpStatus.Success)
-                            {
-                                throw new InvalidDataException("FTP yedeğinin doğrulama özeti yok; eski yedek için doğrulama seçimini kaldırabilirsiniz.");
-                            }
-
-                            string hashText = await File.ReadAllTextAsync(hashPath);
-                            entry.ExpectedSha256 = hashText.Trim();
-                        }
-                        finally
-                        {
-                            // The sidecar file is removed whether the hash download succeeds or
-                            // fails, so it never sits next to the backup.
-                            if (File.Exists(hashPath))
-                            {
-                                File.Delete(hashPath);
-                            }
+                            lastError = ex;
                         }
                     }
 
+                    throw lastError ?? new InvalidOperationException("Servisten indirme tüm adreslerde başarısız oldu.");
+                }
+
+                if (string.Equals(entry.RemoteProvider, "FTP", StringComparison.OrdinalIgnoreCase))
+                {
+                    if (string.IsNullOrWhiteSpace(entry.RemoteEndpoint) || string.IsNullOrWhiteSpace(entry.RemotePath))
+                    {
+                        throw new InvalidOperationException("FTP dosyası için endpoint/path bilgisi eksik.");
+                    }
+
+                    string[] endpointParts = entry.RemoteEndpoint.Split(':', StringSplitOptions.RemoveEmptyEntries);
+                    string host = endpointParts.FirstOrDefault() ?? throw new InvalidOperationException("FTP host yok.");
+                    // When the port is missing or not a number, 21 is used. For example "host:2121"
+                    // gives port 2121, and "host" or "host:x" gives 21.
+                    int port = endpointParts.Length > 1 && int.TryParse(endpointParts[1], out int parsedPort) ? parsedPort : 21;
+
+                    await using (AsyncFtpClient ftp = FtpConnectionHelper.CreateClient(
+                        host,
+                        port,
+                        entry.RemoteUsername ?? string.Empty,
+                        entry.RemotePassword ?? string.Empty,
+                        entry.RemoteUseSsl,
+                        FtpConnectionHelper.NormalizeFtpMethod(entry.RemoteTransferMethod)))
+                    {
+                        await ftp.AutoConnect();
+                        // FtpLocalExists.Resume appends to a file already at localPath. Here that path
+                        // is always new because of its GUID prefix.
+                        if (await ftp.DownloadFile(localPath, entry.RemotePath, FtpLocalExists.Resume, FtpVerify.None, null, cancellationToken) != FtpStatus.Success)
+                        {
+                            throw new IOException("FTP geri yükleme dosyası indirilemedi.");
+                        }
+
+                        // The checkbox can only be read on the UI thread, so the read is marshalled
+                        // through the Dispatcher.
+                        bool verifyRequested = await Dispatcher.InvokeAsync(() => ChkVerifyIntegrity.IsChecked == true);
+                        // Zip backups skip the .sha256 sidecar. This step only loads the expected hash
+                        // into the entry, and the comparison happens after this method returns.
+                        if (verifyRequested && !entry.RemotePath.EndsWith(".zip", StringComparison.OrdinalIgnoreCase))
+                        {
+                            string hashPath = localPath + ".sha256";
+                            try
+                            {
+                                if (await ftp.DownloadFile(hashPath, entry.RemotePath + ".sha256", FtpLocalExists.Resume, FtpVerify.None, null, cancellationToken) != FtpStatus.Success)
+                                {
+                                    throw new InvalidDataException("FTP yedeğinin doğrulama özeti yok; eski yedek için doğrulama seçimini kaldırabilirsiniz.");
+                                }
+
+                                string hashText = await File.ReadAllTextAsync(hashPath);
+                                entry.ExpectedSha256 = hashText.Trim();
+                            }
+                            finally
+                            {
+                                // The sidecar file is removed whether the hash download succeeds or
+                                // fails, so it never sits next to the backup.
+                                if (File.Exists(hashPath))
+                                {
+                                    File.Delete(hashPath);
+                                }
+                            }
+                        }
+
+                        return localPath;
+                    }
+                }
+
+                if (string.Equals(entry.RemoteProvider, "GoogleDrive", StringComparison.OrdinalIgnoreCase))
+                {
+                    if (string.IsNullOrWhiteSpace(entry.RemoteFileId) || string.IsNullOrWhiteSpace(entry.RemoteEndpoint))
+                    {
+                        throw new InvalidOperationException("Google Drive dosyası için sunucu adı veya dosya kimliği eksik.");
+                    }
+
+                    await DownloadGoogleDriveFileToPathAsync(entry.RemoteEndpoint, entry.RemoteFileId, localPath, cancellationToken);
                     return localPath;
                 }
-            }
 
-            if (string.Equals(entry.RemoteProvider, "GoogleDrive", StringComparison.OrdinalIgnoreCase))
+                if (IsApiCloudProvider(entry.RemoteProvider))
+                {
+                    // The server is matched by its name against RemoteEndpoint, ignoring case. The
+                    // first match wins when names are duplicated.
+                    Shared.Contracts.Models.ServerConnection server = LoadClientConfig()?.Servers?
+                        .FirstOrDefault(s => string.Equals(s.Name, entry.RemoteEndpoint, StringComparison.OrdinalIgnoreCase));
+                    if (server == null)
+                    {
+                        throw new InvalidOperationException("Bulut sunucusu yapılandırması bulunamadı.");
+                    }
+
+                    // The catalog size is required because CloudRestoreFile takes a non-null size. A
+                    // missing value means the list is stale.
+                    if (string.IsNullOrWhiteSpace(entry.RemoteFileId) || !entry.ExpectedFileSize.HasValue)
+                    {
+                        throw new InvalidDataException("Bulut dosyası katalog bilgisi eksik; listeyi yenileyin.");
+                    }
+
+                    using (var cloudClient = new BackupClient.BackupEngine.Providers.CloudRestoreClient(server, null))
+                    {
+                        var cloudFile = new BackupClient.BackupEngine.Providers.CloudRestoreFile(
+                            entry.RemoteFileId,
+                            entry.BackupName,
+                            entry.ExpectedFileSize.Value,
+                            entry.BackupDateTime.ToUniversalTime(),
+                            entry.RemoteHash,
+                            entry.RemoteHashKind);
+                        // This download ignores the caller's cancellation token.
+                        // VerifiedDuringDownload records whether the client already checked the file,
+                        // so a later checksum step can rely on it.
+                        entry.VerifiedDuringDownload = await cloudClient.DownloadAsync(cloudFile, localPath, CancellationToken.None);
+                        // The credentials are saved after the download, since the client may have
+                        // refreshed tokens during the transfer.
+                        PersistRefreshedCloudCredentials(server);
+                        return localPath;
+                    }
+                }
+
+                throw new InvalidOperationException("Desteklenmeyen uzak kaynak türü.");
+            }
+            catch
             {
-                if (string.IsNullOrWhiteSpace(entry.RemoteFileId) || string.IsNullOrWhiteSpace(entry.RemoteEndpoint))
-                {
-                    throw new InvalidOperationException("Google Drive dosyası için sunucu adı veya dosya kimliği eksik.");
-                }
-
-                await DownloadGoogleDriveFileToPathAsync(entry.RemoteEndpoint, entry.RemoteFileId, localPath, cancellationToken);
-                return localPath;
+                // The caller never receives the path on failure, so the partial file and a
+                // per-call folder are removed here.
+                DeleteIncompleteDownload(localPath, forSqlRestoreReadablePath ? tempRoot : null);
+                throw;
             }
+        }
 
-            if (IsApiCloudProvider(entry.RemoteProvider))
+        private static void DeleteIncompleteDownload(string localPath, string ownedFolder)
+        {
+            try
             {
-                // The server is matched by its name against RemoteEndpoint, ignoring case. The
-                // first match wins when names are duplicated.
-                Shared.Contracts.Models.ServerConnection server = LoadClientConfig()?.Servers?
-                    .FirstOrDefault(s => string.Equals(s.Name, entry.RemoteEndpoint, StringComparison.OrdinalIgnoreCase));
-                if (server == null)
+                if (File.Exists(localPath))
                 {
-                    throw new InvalidOperationException("Bulut sunucusu yapılandırması bulunamadı.");
+                    File.Delete(localPath);
                 }
-
-                // The catalog size is required because CloudRestoreFile takes a non-null size. A
-                // missing value means the list is stale.
-                if (string.IsNullOrWhiteSpace(entry.RemoteFileId) || !entry.ExpectedFileSize.HasValue)
+                if (ownedFolder != null && Directory.Exists(ownedFolder))
                 {
-                    throw new InvalidDataException("Bulut dosyası katalog bilgisi eksik; listeyi yenileyin.");
-                }
-
-                using (var cloudClient = new BackupClient.BackupEngine.Providers.CloudRestoreClient(server, null))
-                {
-                    var cloudFile = new BackupClient.BackupEngine.Providers.CloudRestoreFile(
-                        entry.RemoteFileId,
-                        entry.BackupName,
-                        entry.ExpectedFileSize.Value,
-                        entry.BackupDateTime.ToUniversalTime(),
-                        entry.RemoteHash,
-                        entry.RemoteHashKind);
-                    // This download ignores the caller's cancellation token.
-                    // VerifiedDuringDownload records whether the client already checked the file,
-                    // so a later checksum step can rely on it.
-                    entry.VerifiedDuringDownload = await cloudClient.DownloadAsync(cloudFile, localPath, CancellationToken.None);
-                    // The credentials are saved after the download, since the client may have
-                    // refreshed tokens during the transfer.
-                    PersistRefreshedCloudCredentials(server);
-                    return localPath;
+                    Directory.Delete(ownedFolder, true);
                 }
             }
-
-            throw new InvalidOperationException("Desteklenmeyen uzak kaynak türü.");
+            catch (IOException)
+            {
+            }
+            catch (UnauthorizedAccessException)
+            {
+            }
         }
 
         /// <summary>
