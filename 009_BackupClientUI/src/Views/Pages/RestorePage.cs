@@ -119,8 +119,8 @@ public partial class RestorePage
             {
                 var entry = backupList[i];
                 // This cancellation check sits outside the per-item try, so a cancel between items
-                // leaves the loop and the method through the finally block only. No summary is
-                // shown and no history record is written for the remaining items.
+                // leaves the loop and the method through the outer catch and finally blocks only. No
+                // summary is shown and no history record is written for the remaining items.
                 ThrowIfRestoreCancelled();
 
             await RunRestoreUiAsync(() =>
@@ -317,6 +317,10 @@ public partial class RestorePage
             // The target folder is opened only when at least one item was restored.
             if (successCount > 0)
                 TryOpenFolderInExplorer(restoreTarget);
+        }
+        catch (OperationCanceledException)
+        {
+            Log.Information("[Restore] Cancelled between items.");
         }
         finally
         {
