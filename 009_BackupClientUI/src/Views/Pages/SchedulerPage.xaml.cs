@@ -120,6 +120,8 @@ public partial class SchedulerPage : UserControl
     private readonly UiLanguageService _uiLanguageService;
     private readonly System.Windows.Threading.DispatcherTimer _tasksFileRefreshTimer;
     private Guid? _manualRunSchedulerTaskId;
+    private bool _tasksSaveFailed;
+    private bool _tasksLoadFailed;
 
     private void OnSchedulerLanguageChanged(object? sender, EventArgs e)
     {
@@ -892,6 +894,10 @@ public partial class SchedulerPage : UserControl
 
             toAdd = BuildTasksForCurrentForm(server, null);
             descriptor = $"Sunucu: {server.Name}";
+            // The chosen template is written into the matching SQL backup profiles, which also
+            // saves the client configuration.
+            if (toAdd.Count > 0 && toAdd[0].TemplateTag != "ManualInterval")
+                ApplyTemplateSqlPolicy(toAdd[0].TemplateTag ?? string.Empty, server);
         }
 
         // An empty build ends silently. No tasks are added, saved or reported.
@@ -910,6 +916,8 @@ public partial class SchedulerPage : UserControl
         }
 
         SaveTasks();
+        if (_tasksSaveFailed)
+            return;
 
         LocalizedMessageBox.Show(
             $"Toplam {toAdd.Count} görev eklendi.\n{descriptor}",
@@ -986,6 +994,7 @@ public partial class SchedulerPage : UserControl
         rebuilt.LastSuccessfulRunUtc = _taskBeingEdited.LastSuccessfulRunUtc;
         rebuilt.LastSchedulerRunHadErrors = _taskBeingEdited.LastSchedulerRunHadErrors;
         rebuilt.LastBackupType = _taskBeingEdited.LastBackupType;
+        rebuilt.Status = _taskBeingEdited.Status;
 
         var editedId = _taskBeingEdited.Id;
         var idx = -1;
@@ -1005,6 +1014,11 @@ public partial class SchedulerPage : UserControl
             return;
         }
 
+        if (RbScheduleKindSync?.IsChecked != true
+            && CmbBackupServer.SelectedItem is ServerConnection policyServer
+            && rebuilt.TemplateTag != "ManualInterval")
+            ApplyTemplateSqlPolicy(rebuilt.TemplateTag ?? string.Empty, policyServer);
+
         // The old registration is removed before the new one is added, so that a changed time or
         // trigger does not leave the old OS entry active.
         if (UseWindowsTaskSchedulerHooks())
@@ -1019,6 +1033,8 @@ public partial class SchedulerPage : UserControl
 
         SaveTasks();
         DgTasks.Items.Refresh();
+        if (_tasksSaveFailed)
+            return;
         _taskBeingEdited = null;
         UpdateNewTaskFormTitleAndSaveButton();
 
@@ -1550,11 +1566,6 @@ public partial class SchedulerPage : UserControl
             ? ResolveTemplateForFolderSync(requestedTag)
             : ResolveTemplate(requestedTag, selectedServer!);
 
-        // For server tasks the chosen template is written into the matching SQL backup profiles
-        // before the tasks are built, and that also saves the client configuration.
-        if (!isFolderSync)
-            ApplyTemplateSqlPolicy(template, selectedServer!);
-
         var targetServer = isFolderSync
             ? ResolveFolderSyncTargetEndpointSummary(folderSyncJob!)
             : selectedServer!.TargetEndpointSummary;
@@ -1747,18 +1758,30 @@ public partial class SchedulerPage : UserControl
 
     private void SaveTasks()
     {
+        _tasksSaveFailed = false;
         try
         {
+            if (_tasksLoadFailed)
+                throw new IOException(_uiLanguageService.T("scheduler.msg.tasksNotLoaded",
+                    "Görev dosyası okunamadığı için kayıt yapılmadı."));
             var dir = Path.GetDirectoryName(ConfigPath);
             if (!Directory.Exists(dir)) Directory.CreateDirectory(dir!);
             // The in-memory list is the source of truth. The file is fully overwritten, then
-            // mirrored to a second location. Write failures are swallowed, so the grid can show
-            // tasks that were not saved.
+            // mirrored to a second location. Write failures are reported to the user, and the
+            // grid can still show tasks that were not saved.
             var json = JsonSerializer.Serialize(_tasks.ToList(), SchedulerTasksJsonOptions.ForFile);
             File.WriteAllText(ConfigPath, json);
             ClientPathsLayout.TryMirrorSchedulerTasksJson(json);
         }
-        catch { }
+        catch (Exception ex)
+        {
+            _tasksSaveFailed = true;
+            LocalizedMessageBox.Show(
+                string.Format(_uiLanguageService.T("scheduler.msg.saveFailed", "Görevler kaydedilemedi: {0}"), ex.Message),
+                "Backup",
+                MessageBoxButton.OK,
+                MessageBoxImage.Error);
+        }
 
         // The SQL plan column is recomputed after every save, whether or not the write succeeded.
         RefreshSqlNextPlanColumnTexts();
@@ -1866,8 +1889,8 @@ public partial class SchedulerPage : UserControl
     {
         try
         {
-            // A missing or unreadable file leaves the list empty. Exceptions are swallowed so the
-            // page still opens.
+            // A missing file leaves the list empty. A read failure is reported and blocks saving
+            // until a reload succeeds, so the page still opens.
             if (!File.Exists(ConfigPath))
                 return;
             var json = File.ReadAllText(ConfigPath);
@@ -1886,7 +1909,15 @@ public partial class SchedulerPage : UserControl
             AlignSchedulerTaskTargetEndpointsFromConfig();
             RefreshSqlNextPlanColumnTexts();
         }
-        catch { }
+        catch (Exception ex)
+        {
+            _tasksLoadFailed = true;
+            LocalizedMessageBox.Show(
+                string.Format(_uiLanguageService.T("scheduler.msg.loadFailed", "Görev dosyası okunamadı: {0}"), ex.Message),
+                "Backup",
+                MessageBoxButton.OK,
+                MessageBoxImage.Warning);
+        }
     }
 
     /// <summary>Zamanlayıcı arka planda görevi çalıştırınca grid durumunu güncellemek için görev dosyasını yeniden yükler.</summary>
@@ -1917,6 +1948,7 @@ public partial class SchedulerPage : UserControl
             _tasks.Clear();
             foreach (var t in loaded)
                 _tasks.Add(t);
+            _tasksLoadFailed = false;
             SchedulerRunStateSidecar.ApplyToTasks(_tasks);
             AlignSchedulerTaskTargetEndpointsFromConfig();
             RefreshSqlNextPlanColumnTexts();
