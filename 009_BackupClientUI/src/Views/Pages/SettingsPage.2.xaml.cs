@@ -272,10 +272,10 @@ namespace BackupClient.UI.Views.Pages
         {
             var urls = new List<string>();
 
-            // The configured scheme is tried first and the opposite scheme second, so a wrong TLS
-            // setting still reaches the server on the same port.
+            // The configured scheme is tried first and https second, so a plain HTTP setting still
+            // reaches a TLS server on the same port. A TLS setting stays on https only.
             var preferredScheme = server.UseTls ? "https" : "http";
-            var fallbackScheme = server.UseTls ? "http" : "https";
+            var fallbackScheme = "https";
             // Guesses that the API listens one port below the configured one, for servers that
             // split UI and API ports. Math.Max keeps the port at least 1, so a configured port of
             // 1 or 0 yields 1 instead of 0 or a negative number.
@@ -286,7 +286,7 @@ namespace BackupClient.UI.Views.Pages
             urls.Add($"{fallbackScheme}://{server.Host}:{server.Port}/");
 
             // Bazı sunucularda UI/API port ayrımı olabildiği için 1 port düşüğü varsayımını da dene.
-            urls.Add($"http://{server.Host}:{likelyApiPort}/");
+            urls.Add($"{preferredScheme}://{server.Host}:{likelyApiPort}/");
             urls.Add($"https://{server.Host}:{likelyApiPort}/");
 
             // Duplicates are removed case-insensitively, e.g. when the derived port equals the
