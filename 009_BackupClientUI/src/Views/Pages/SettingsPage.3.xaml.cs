@@ -320,9 +320,16 @@ public partial class SettingsPage : UserControl
                 });
 
                 // Declining, a missing download URL, or a missing service all end the method
-                // silently. Note that btn is not re-enabled on this path.
+                // silently. btn is re-enabled on this path.
                 if (result != MessageBoxResult.Yes || string.IsNullOrEmpty(response.DownloadUrl) || updateService == null)
                 {
+                    if (btn != null)
+                    {
+                        await System.Windows.Application.Current.Dispatcher.InvokeAsync(() =>
+                        {
+                            btn.IsEnabled = true;
+                        });
+                    }
                     return;
                 }
 
@@ -515,6 +522,14 @@ public partial class SettingsPage : UserControl
                         "Güncelleme Kontrolü",
                         MessageBoxButton.OK,
                         MessageBoxImage.Information);
+                });
+            }
+
+            if (btn != null)
+            {
+                await System.Windows.Application.Current.Dispatcher.InvokeAsync(() =>
+                {
+                    btn.IsEnabled = true;
                 });
             }
         }
