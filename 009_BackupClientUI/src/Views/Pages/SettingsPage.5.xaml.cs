@@ -118,12 +118,12 @@ namespace BackupClient.UI.Views.Pages
 
             btnApproveSelected.Click += (_, _) =>
             {
-                RefreshFilteredGrid();
                 var selectedHosts = grid.SelectedItems
                     .Cast<ClientSettingsSnapshotService.PendingServerCertPinChange>()
                     .Select(item => item.Host)
                     .Where(x => !string.IsNullOrWhiteSpace(x))
                     .ToList();
+                RefreshFilteredGrid();
                 var count = selectedHosts.Count == 0
                     ? 0
                     : ClientSettingsSnapshotService.ApprovePendingServerCertificateChangesForHosts(selectedHosts);
@@ -509,7 +509,7 @@ namespace BackupClient.UI.Views.Pages
 
         private static async Task<(List<ApiEndpointServer>? Servers, bool UsedFallback)> FetchApiServerListWithFallbackAsync(HttpClient client, ServerConnection sourceServer)
         {
-            var schemes = new[] { sourceServer.UseTls ? "https" : "http", sourceServer.UseTls ? "http" : "https" }
+            var schemes = (sourceServer.UseTls ? new[] { "https" } : new[] { "http", "https" })
                 .Distinct(StringComparer.OrdinalIgnoreCase)
                 .ToArray();
 
