@@ -400,7 +400,15 @@ public partial class SqlDatabaseActivityPage : UserControl
 
         // UTF-8 with a byte order mark, so spreadsheet tools detect the encoding of non-ASCII
         // names.
-        File.WriteAllText(dlg.FileName, sb.ToString(), new UTF8Encoding(true));
+        try
+        {
+            File.WriteAllText(dlg.FileName, sb.ToString(), new UTF8Encoding(true));
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            LocalizedMessageBox.ShowRaw($"Kayıt hatası:\n{ex.Message}", "SQL aktivite", MessageBoxButton.OK, MessageBoxImage.Error);
+            return;
+        }
         LocalizedMessageBox.Show($"Kaydedildi:\n{dlg.FileName}", "SQL aktivite", MessageBoxButton.OK,
             MessageBoxImage.Information);
     }
