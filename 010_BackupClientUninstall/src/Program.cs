@@ -191,7 +191,8 @@ internal static class Program
         UninstallRunLog.Initialize();
 
         var silent = args.Any(IsSilentSetupSwitch);
-        var purgeProgramData = ArgsHasSwitch(args, "/purgedata", "--purgedata");
+        var purgeProgramData = ArgsHasSwitch(args, "/purgedata", "--purgedata")
+                               || ArgsHasSwitch(args, "-purgedata", "-purgedata");
         var noMsi = args.Any(a => string.Equals(a, "--no-msi", StringComparison.OrdinalIgnoreCase));
         var quiet = silent || args.Any(a =>
             string.Equals(a, "--quiet", StringComparison.OrdinalIgnoreCase));

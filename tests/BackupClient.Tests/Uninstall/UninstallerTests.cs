@@ -68,6 +68,7 @@ public sealed class UninstallerTests : IDisposable
     [Theory]
     [InlineData(new[] { "/VERYSILENT" }, "Mod: Upgrade, ProgramData korunacak: true")]
     [InlineData(new[] { " -silent", "--PurgeData" }, "Mod: Silent, ProgramData korunacak: false")]
+    [InlineData(new[] { "-verysilent", "-purgedata" }, "Mod: Silent, ProgramData korunacak: false")]
     [InlineData(new[] { "-force-cleanup-only", "--quiet" }, "Mod: ForceCleanupOnly, ProgramData korunacak: false")]
     public void Switches_pick_the_uninstall_mode(string[] args, string expectedModeLine)
     {
