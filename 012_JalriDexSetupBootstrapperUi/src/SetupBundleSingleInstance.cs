@@ -104,6 +104,6 @@ internal static class SetupBundleSingleInstance
         }
     }
 
-    [DllImport("user32.dll", CharSet = CharSet.Unicode, ExactSpelling = true)]
+    [DllImport("user32.dll", EntryPoint = "MessageBoxW", CharSet = CharSet.Unicode, ExactSpelling = true)]
     private static extern int MessageBox(IntPtr hWnd, string text, string caption, uint type);
 }
