@@ -127,10 +127,9 @@ public static class SchedulerTaskPlanner
     {
         var set = new HashSet<DayOfWeek>();
         // Matching is by substring, so one text such as "Pzt, Çar, Cum" can name several days;
-        // note "paz" also occurs inside "pzt"-free text like "Pazartesi", which then adds Sunday
-        // as well.
+        // "paz" inside the full name "Pazartesi" is not read as Sunday.
         var s = (days ?? string.Empty).ToLowerInvariant();
-        if (s.Contains("pzt"))
+        if (s.Contains("pzt") || s.Contains("pazartesi"))
             set.Add(DayOfWeek.Monday);
         if (s.Contains("sal"))
             set.Add(DayOfWeek.Tuesday);
@@ -142,7 +141,7 @@ public static class SchedulerTaskPlanner
             set.Add(DayOfWeek.Friday);
         if (s.Contains("cmt"))
             set.Add(DayOfWeek.Saturday);
-        if (s.Contains("paz"))
+        if (s.Replace("pazartesi", string.Empty).Contains("paz"))
             set.Add(DayOfWeek.Sunday);
 
         // An empty or unrecognised day list falls back to Monday only.

@@ -50,6 +50,7 @@ public class SchedulerTaskPlannerTests
     [InlineData("Daily", "", "02:00", "2024-03-10 02:00", "2024-03-11 02:00")]
     [InlineData("Daily", "", "02:00", "2024-03-10 01:59", "2024-03-10 02:00")]
     [InlineData("Weekly", "Pzt, Cum", "08:30", "2024-03-12 09:00", "2024-03-15 08:30")]
+    [InlineData("Weekly", "Pazartesi", "08:30", "2024-03-09 09:00", "2024-03-11 08:30")]
     [InlineData("Monthly", "31. gün", "03:00", "2024-02-01 00:00", "2024-02-29 03:00")]
     [InlineData("Monthly", "Son gün", "03:00", "2024-04-30 03:00", "2024-05-31 03:00")]
     [InlineData("Interval", "", "00:20", "2024-03-10 09:45", "2024-03-10 10:20")]
