@@ -225,7 +225,15 @@ public partial class RestorePage : System.Windows.Controls.UserControl
                 .Select(v => $"\"{SqlDatabaseActivityPage.Csv(v)}\"")));
         }
 
-        File.WriteAllText(dlg.FileName, sb.ToString(), new System.Text.UTF8Encoding(true));
+        try
+        {
+            File.WriteAllText(dlg.FileName, sb.ToString(), new System.Text.UTF8Encoding(true));
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            LocalizedMessageBox.ShowRaw($"Kayıt hatası:\n{ex.Message}", "Backup", MessageBoxButton.OK, MessageBoxImage.Error);
+            return;
+        }
         LocalizedMessageBox.Show($"Kaydedildi:\n{dlg.FileName}", "Backup", MessageBoxButton.OK, MessageBoxImage.Information);
     }
 
