@@ -1590,7 +1590,7 @@ public sealed class RestBackupApiClient : IBackupApiClient, IDisposable
 
         // The local version comparison overrides the server's IsUpdateAvailable flag. A mismatch
         // is only logged.
-        var computedAvailable = latest > current;
+        var computedAvailable = UpdateCheckViaPublicBaseUrl.PadVersion(latest) > UpdateCheckViaPublicBaseUrl.PadVersion(current);
         if (computedAvailable != payload.IsUpdateAvailable)
         {
             _logger.Warning(
@@ -1627,8 +1627,7 @@ public sealed class RestBackupApiClient : IBackupApiClient, IDisposable
             return false;
 
         // Version.ToString keeps only the given parts, so "1.2" stays "1.2" while "1.02" becomes
-        // "1.2". A two-part version compares as lower than the same version written with three
-        // parts, so "1.2" < "1.2.0".
+        // "1.2". The comparison pads missing parts with zero, so "1.2" equals "1.2.0".
         normalized = v.ToString();
         return true;
     }
@@ -1640,7 +1639,7 @@ public sealed class RestBackupApiClient : IBackupApiClient, IDisposable
             && Version.TryParse(ln, out var latestV)
             && Version.TryParse(cn, out var currentV))
         {
-            return latestV > currentV;
+            return UpdateCheckViaPublicBaseUrl.PadVersion(latestV) > UpdateCheckViaPublicBaseUrl.PadVersion(currentV);
         }
 
         return !string.Equals(latest?.Trim(), current?.Trim(), StringComparison.OrdinalIgnoreCase);

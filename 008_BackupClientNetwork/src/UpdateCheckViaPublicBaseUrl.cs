@@ -129,7 +129,7 @@ public static class UpdateCheckViaPublicBaseUrl
         payload.LatestVersion = latestNorm;
     }
 
-    private static Version PadVersion(Version v) =>
+    internal static Version PadVersion(Version v) =>
         new Version(v.Major, v.Minor, Math.Max(v.Build, 0), Math.Max(v.Revision, 0));
 
     private static bool TryNormalizeVersionForCompare(string? raw, out string normalized)
