@@ -837,7 +837,8 @@ public sealed class RestBackupApiClient : IBackupApiClient, IDisposable
         var urls = BuildConfiguredApiUrls("support-tickets")
             .Concat(new[] { "support-tickets" })
             .Concat(BuildTicketFallbackUrls("support-tickets"))
-            .Distinct(StringComparer.OrdinalIgnoreCase)
+            .Select(ToAbsoluteTelemetryUrl)
+            .DistinctBy(u => fanoutAll ? TicketTargetKey(u) : u, StringComparer.OrdinalIgnoreCase)
             .ToList();
         foreach (var url in urls)
         {
@@ -888,6 +889,19 @@ public sealed class RestBackupApiClient : IBackupApiClient, IDisposable
             IsSuccess = false,
             ErrorMessage = string.Join(" | ", errors.Distinct(StringComparer.OrdinalIgnoreCase))
         };
+    }
+
+    /// <summary>
+    /// Groups URLs that reach the same server; loopback names and the local machine name count as one host.
+    /// </summary>
+    private static string TicketTargetKey(string url)
+    {
+        if (!Uri.TryCreate(url, UriKind.Absolute, out var u))
+            return url;
+        var host = u.IsLoopback || u.Host.Equals(Environment.MachineName, StringComparison.OrdinalIgnoreCase)
+            ? "localhost"
+            : u.Host;
+        return $"{u.Scheme}://{host}:{u.Port}{u.AbsolutePath}";
     }
 
     /// <summary>
@@ -1576,7 +1590,7 @@ public sealed class RestBackupApiClient : IBackupApiClient, IDisposable
 
         // The local version comparison overrides the server's IsUpdateAvailable flag. A mismatch
         // is only logged.
-        var computedAvailable = latest > current;
+        var computedAvailable = UpdateCheckViaPublicBaseUrl.PadVersion(latest) > UpdateCheckViaPublicBaseUrl.PadVersion(current);
         if (computedAvailable != payload.IsUpdateAvailable)
         {
             _logger.Warning(
@@ -1613,8 +1627,7 @@ public sealed class RestBackupApiClient : IBackupApiClient, IDisposable
             return false;
 
         // Version.ToString keeps only the given parts, so "1.2" stays "1.2" while "1.02" becomes
-        // "1.2". A two-part version compares as lower than the same version written with three
-        // parts, so "1.2" < "1.2.0".
+        // "1.2". The comparison pads missing parts with zero, so "1.2" equals "1.2.0".
         normalized = v.ToString();
         return true;
     }
@@ -1626,7 +1639,7 @@ public sealed class RestBackupApiClient : IBackupApiClient, IDisposable
             && Version.TryParse(ln, out var latestV)
             && Version.TryParse(cn, out var currentV))
         {
-            return latestV > currentV;
+            return UpdateCheckViaPublicBaseUrl.PadVersion(latestV) > UpdateCheckViaPublicBaseUrl.PadVersion(currentV);
         }
 
         return !string.Equals(latest?.Trim(), current?.Trim(), StringComparison.OrdinalIgnoreCase);

@@ -50,6 +50,7 @@ public class SchedulerTaskPlannerTests
     [InlineData("Daily", "", "02:00", "2024-03-10 02:00", "2024-03-11 02:00")]
     [InlineData("Daily", "", "02:00", "2024-03-10 01:59", "2024-03-10 02:00")]
     [InlineData("Weekly", "Pzt, Cum", "08:30", "2024-03-12 09:00", "2024-03-15 08:30")]
+    [InlineData("Weekly", "Pazartesi", "08:30", "2024-03-09 09:00", "2024-03-11 08:30")]
     [InlineData("Monthly", "31. gün", "03:00", "2024-02-01 00:00", "2024-02-29 03:00")]
     [InlineData("Monthly", "Son gün", "03:00", "2024-04-30 03:00", "2024-05-31 03:00")]
     [InlineData("Interval", "", "00:20", "2024-03-10 09:45", "2024-03-10 10:20")]
@@ -64,7 +65,7 @@ public class SchedulerTaskPlannerTests
     [Theory]
     [InlineData("2024-03-10 09:45", "2024-03-10 09:20")]
     [InlineData("2024-03-10 09:20", "2024-03-10 09:20")]
-    [InlineData("2024-03-10 00:10", "2024-03-10 00:20")]
+    [InlineData("2024-03-10 00:10", "2024-03-10 00:00")]
     public void Interval_grid_floor_is_the_last_slot_at_or_before_now(string now, string expected)
     {
         var task = new SchedulerTask { TriggerType = "Interval", Time = "00:20", IntervalMinutes = 60 };
@@ -76,6 +77,27 @@ public class SchedulerTaskPlannerTests
     public void Paused_task_has_no_next_run()
     {
         Assert.Null(SchedulerTaskPlanner.GetNextRunLocalForDisplay(new SchedulerTask { Status = "Pasif" }));
+    }
+}
+
+public class SchedulerMutexWaitTests
+{
+    [Fact]
+    public void An_abandoned_mutex_is_taken_once_so_one_release_frees_it()
+    {
+        using var mutex = new Mutex(false);
+        var previousOwner = new Thread(() => mutex.WaitOne());
+        previousOwner.Start();
+        previousOwner.Join();
+
+        Assert.True(SchedulerMutexWait.WaitWithPeriodicTrace(mutex, TimeSpan.FromSeconds(5), TimeSpan.FromSeconds(1), "Test", "test", "", null));
+        mutex.ReleaseMutex();
+
+        var takenByAnotherThread = false;
+        var other = new Thread(() => takenByAnotherThread = mutex.WaitOne(0));
+        other.Start();
+        other.Join();
+        Assert.True(takenByAnotherThread);
     }
 }
 
