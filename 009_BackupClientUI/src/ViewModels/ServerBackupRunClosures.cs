@@ -8,7 +8,7 @@ namespace BackupClient.UI.ViewModels;
 
 /// <summary>
 /// State one server backup run shares with the per-database and per-source workers of
-/// ServersViewModel.14 (rm, rp, rq). The workers reach it through the short field names they use:
+/// ServersViewModel.SqlDatabaseBackup.cs (rm, rp, rq). The workers reach it through the short field names they use:
 /// set (dqx) → SQL run (dqu) → counters (dqt) → log (dtl) → session (drn) → owner (dqi) → view model (dqg).
 /// </summary>
 public partial class ServersViewModel

@@ -1189,7 +1189,7 @@ namespace BackupClient.UI.ViewModels
                                                 writeLog, backupToken).ConfigureAwait(false);
 
                                             // A SQL Mirror run restores each new .bak onto the mirror server, as
-                                            // ServersViewModel.14 does; a failed restore counts as a SQL error.
+                                            // BackupDatabaseAsync in ServersViewModel.SqlDatabaseBackup.cs does; a failed restore counts as a SQL error.
                                             if (isSuccess && mirrorPlan != null && !sqlBackupConfig.UseSqlScriptExport && !sqlBackupConfig.UseMdfBackup)
                                             {
                                                 // The backup just taken is the database's newest recorded one.
