@@ -7,9 +7,9 @@ using Shared.Contracts.Models;
 namespace BackupClient.UI.ViewModels;
 
 /// <summary>
-/// State one server backup run shares with the per-database and per-source workers of
-/// ServersViewModel.SqlDatabaseBackup.cs (rm, rp, rq). The workers reach it through the short field names they use:
-/// set (dqx) → SQL run (dqu) → counters (dqt) → log (dtl) → session (drn) → owner (dqi) → view model (dqg).
+/// State one server backup run shares with the per-database and per-source workers in
+/// ServersViewModel.SqlDatabaseBackup.cs. The workers reach it through a chain of fields:
+/// setState → sqlRun → counters → log → session → owner → viewModel.
 /// </summary>
 public partial class ServersViewModel
 {
@@ -18,13 +18,13 @@ public partial class ServersViewModel
     {
         public ServerConnection server = null!;
         public Guid? schedulerTaskId;
-        public ServersViewModel dqg = null!;
+        public ServersViewModel viewModel = null!;
     }
 
     /// <summary>Session-wide results and diagnostics of the run.</summary>
     private sealed class BackupRunSessionState
     {
-        public BackupRunOwnerState dqi = null!;
+        public BackupRunOwnerState owner = null!;
         public Action<string, string> mirrorDiag = (_, _) => { };
         public string? sqlMirrorDiagRunShort;
         public string? lastSqlBackupType;
@@ -34,34 +34,34 @@ public partial class ServersViewModel
         public bool backupUiClosed;
 
         /// <summary>Runs the action on the UI thread (directly when there is no application, as in headless runs).</summary>
-        internal void dqo(Action action) => dqi.dqg.RunOnUiThread(action);
+        internal void RunOnUiThread(Action action) => owner.viewModel.RunOnUiThread(action);
     }
 
     /// <summary>The run's log writer, cancellation token and progress window.</summary>
     private sealed class BackupRunLogState
     {
-        public BackupRunSessionState drn = null!;
+        public BackupRunSessionState session = null!;
         public CancellationToken backupToken;
         public Action<string> writeLog = _ => { };
         public bool isFullLog;
         public ServerBackupProgressWindow? progressWin;
-        public Action<string>? dro;
+        public Action<string>? restoreTailLog;
         private bool _backupStageEntered;
 
         /// <summary>Writes one line as given.</summary>
-        internal void dru(string line) => writeLog(line);
+        internal void WriteLine(string line) => writeLog(line);
 
         /// <summary>Writes a localized line.</summary>
-        internal void drv(string line) => writeLog(LocalizedMessageBox.L(line));
+        internal void WriteLocalized(string line) => writeLog(LocalizedMessageBox.L(line));
 
         /// <summary>Writes a localized, formatted line.</summary>
-        internal void drw(string format, params object?[] args) => writeLog(string.Format(LocalizedMessageBox.L(format), args));
+        internal void WriteLocalizedFormat(string format, params object?[] args) => writeLog(string.Format(LocalizedMessageBox.L(format), args));
 
         /// <summary>Writes a technical (untranslated) formatted line.</summary>
-        internal void dry(string format, params object?[] args) => writeLog(string.Format(format, args));
+        internal void WriteTechnicalFormat(string format, params object?[] args) => writeLog(string.Format(format, args));
 
         /// <summary>Marks the backup stage of the progress window as working, once per run.</summary>
-        internal void drr()
+        internal void EnterBackupStage()
         {
             if (_backupStageEntered || progressWin == null)
             {
@@ -76,7 +76,7 @@ public partial class ServersViewModel
     /// <summary>Run-wide SQL counters, shared by the parallel database tasks through Interlocked.</summary>
     private sealed class BackupRunCounterState
     {
-        public BackupRunLogState dtl = null!;
+        public BackupRunLogState log = null!;
         public string targetDirectory = string.Empty;
         public bool sqlPipelineEnabled;
         public int sqlSuccessCount;
@@ -90,7 +90,7 @@ public partial class ServersViewModel
     /// <summary>The SQL phase of a run: its service, session folder and optional mirror plan.</summary>
     private sealed class SqlBackupRunState
     {
-        public BackupRunCounterState dqt = null!;
+        public BackupRunCounterState counters = null!;
         public SqlBackupService sqlBackupService = null!;
         public string sqlBackupDir = string.Empty;
         public SqlMirrorRestorePlan? mirrorPlan;
@@ -99,14 +99,14 @@ public partial class ServersViewModel
     /// <summary>One SQL backup profile (set) of the run.</summary>
     private sealed class SqlBackupSetState
     {
-        public SqlBackupRunState dqu = null!;
+        public SqlBackupRunState sqlRun = null!;
         public string sqlBackupName = string.Empty;
     }
 
-    /// <summary>Per-set state of the database worker <see cref="rm.BackupDatabaseAsync"/>.</summary>
-    private sealed partial class rm
+    /// <summary>Per-set state of the database worker <see cref="SqlDatabaseBackupWorker.BackupDatabaseAsync"/>.</summary>
+    private sealed partial class SqlDatabaseBackupWorker
     {
-        public SqlBackupSetState dqx = null!;
+        public SqlBackupSetState setState = null!;
         public SqlBackupConfig sqlBackupConfig = null!;
         public Dictionary<string, SqlSmartSelectionPlanItem>? smartPlanByDb;
         public SemaphoreSlim backupSemaphore = null!;
@@ -116,20 +116,20 @@ public partial class ServersViewModel
         public int[] sqlSetSkipped = { 0 };
     }
 
-    /// <summary>Holds the run log for the file-set worker <see cref="rp"/>.</summary>
-    private sealed class se
+    /// <summary>Holds the run log for the file-set worker <see cref="FileBackupSetState"/>.</summary>
+    private sealed class FileBackupRunLog
     {
-        public BackupRunLogState dtl = null!;
+        public BackupRunLogState log = null!;
     }
 
-    private sealed partial class rq
+    private sealed partial class FileSourceCopyWorker
     {
         /// <summary>Copies one source of the set into the set folder and adds its result to the set counters.</summary>
-        internal async Task CopySourceAsync(BackupSourceConfig source)
+        internal async Task CopySourceCoreAsync(BackupSourceConfig source)
         {
-            var log = drg.drd.dtl;
+            var log = fileSet.runLog.log;
             var counters = new FileSourceCopyCounters();
-            await log.drn.dqi.dqg.CopyBackupSourceAsync(
+            await log.session.owner.viewModel.CopyBackupSourceAsync(
                 source,
                 backupSet,
                 setBackupDir,
@@ -152,12 +152,12 @@ public partial class ServersViewModel
         }
     }
 
-    /// <summary>Async state machine of <see cref="rq.drh"/>: awaits <see cref="rq.CopySourceAsync"/> for one source.</summary>
-    private struct zg : IAsyncStateMachine
+    /// <summary>Async state machine of <see cref="FileSourceCopyWorker.CopySourceAsync"/>: awaits <see cref="FileSourceCopyWorker.CopySourceCoreAsync"/> for one source.</summary>
+    private struct CopySourceStateMachine : IAsyncStateMachine
     {
-        public int fej;
-        public AsyncTaskMethodBuilder fek;
-        public rq fel;
+        public int state;
+        public AsyncTaskMethodBuilder builder;
+        public FileSourceCopyWorker worker;
         public BackupSourceConfig source;
         private TaskAwaiter _awaiter;
 
@@ -165,32 +165,32 @@ public partial class ServersViewModel
         {
             try
             {
-                if (fej != 0)
+                if (state != 0)
                 {
-                    _awaiter = fel.CopySourceAsync(source).GetAwaiter();
+                    _awaiter = worker.CopySourceCoreAsync(source).GetAwaiter();
                     if (!_awaiter.IsCompleted)
                     {
-                        fej = 0;
-                        fek.AwaitUnsafeOnCompleted(ref _awaiter, ref this);
+                        state = 0;
+                        builder.AwaitUnsafeOnCompleted(ref _awaiter, ref this);
                         return;
                     }
                 }
 
-                fej = -1;
+                state = -1;
                 _awaiter.GetResult();
             }
             catch (Exception ex)
             {
-                fej = -2;
-                fek.SetException(ex);
+                state = -2;
+                builder.SetException(ex);
                 return;
             }
 
-            fej = -2;
-            fek.SetResult();
+            state = -2;
+            builder.SetResult();
         }
 
-        public void SetStateMachine(IAsyncStateMachine stateMachine) => fek.SetStateMachine(stateMachine);
+        public void SetStateMachine(IAsyncStateMachine stateMachine) => builder.SetStateMachine(stateMachine);
     }
 
     /// <summary>Endpoints gathered for a server's sibling pool and the primary connection they borrow name and certificate from.</summary>

@@ -23,15 +23,15 @@ namespace BackupClient.UI.ViewModels;
 
 public partial class ServersViewModel : ObservableObject
 {
-    private sealed partial class rm
+    private sealed partial class SqlDatabaseBackupWorker
     {
         internal async Task BackupDatabaseAsync(string databaseName)
         {
-            var run = dqx.dqu.dqt;
-            var log = run.dtl;
-            var session = log.drn;
-            var owner = session.dqi;
-            var viewModel = owner.dqg;
+            var run = setState.sqlRun.counters;
+            var log = run.log;
+            var session = log.session;
+            var owner = session.owner;
+            var viewModel = owner.viewModel;
 
             // Stays null on the skip, agent-direct and error paths. The check before the upload
             // phase relies on this to send nothing for those runs.
@@ -47,7 +47,7 @@ public partial class ServersViewModel : ObservableObject
                 try
                 {
                     log.backupToken.ThrowIfCancellationRequested();
-                    log.drw("  Veritabanı yedekleniyor: {0}...", databaseName);
+                    log.WriteLocalizedFormat("  Veritabanı yedekleniyor: {0}...", databaseName);
                     SqlSmartSelectionPlanItem smartPlanItem = null;
                     smartPlanByDb?.TryGetValue(databaseName, out smartPlanItem);
                     // An override is passed only when the smart plan asks for a full backup.
@@ -59,25 +59,25 @@ public partial class ServersViewModel : ObservableObject
                     // Only peeks at the decision, for diagnostics. The real backup-or-skip choice
                     // is made again by BackupDatabaseByPolicyAsync, so wouldSkip is logged as
                     // "may_skip", not as a certain result.
-                    SqlBackupService.SqlBackupPlanPeekResult sqlBackupPlanPeekResult = dqx.dqu.sqlBackupService.PeekPlannedBackup(sqlBackupConfig, databaseName, sqlBackupPolicyOverrides);
+                    SqlBackupService.SqlBackupPlanPeekResult sqlBackupPlanPeekResult = setState.sqlRun.sqlBackupService.PeekPlannedBackup(sqlBackupConfig, databaseName, sqlBackupPolicyOverrides);
                     session.mirrorDiag.Invoke("Backup.Decision", $"db={databaseName} planned={sqlBackupPlanPeekResult.PlannedBackupType} wouldSkip={sqlBackupPlanPeekResult.WouldSkip}");
                     string text = (sqlBackupPlanPeekResult.WouldSkip ? " note=may_skip_min_interval" : string.Empty);
                     session.mirrorDiag.Invoke("Backup.Start", $"db={databaseName} type={sqlBackupPlanPeekResult.PlannedBackupType}{text}");
 
-                    SqlBackupService.SqlBackupExecutionResult result = await dqx.dqu.sqlBackupService.BackupDatabaseByPolicyAsync(sqlBackupConfig, databaseName, dqx.dqu.sqlBackupDir, log.backupToken, log.dru, sqlBackupPolicyOverrides);
+                    SqlBackupService.SqlBackupExecutionResult result = await setState.sqlRun.sqlBackupService.BackupDatabaseByPolicyAsync(sqlBackupConfig, databaseName, setState.sqlRun.sqlBackupDir, log.backupToken, log.WriteLine, sqlBackupPolicyOverrides);
                     if (result.IsSkipped)
                     {
                         // The counters are single-element arrays shared across parallel database
                         // tasks. Interlocked on element 0 keeps the increments from being lost.
                         Interlocked.Increment(ref sqlSetSkipped[0]);
                         Interlocked.Increment(ref run.sqlSkippedTotal[0]);
-                        log.drw("  ⏭ {0} atlandı: {1}", databaseName, result.Message);
+                        log.WriteLocalizedFormat("  ⏭ {0} atlandı: {1}", databaseName, result.Message);
                         // In mirror-profile mode the skip also means no restore happened, so the
                         // log explains the skip condition.
                         if (sqlBackupConfig.UseSqlMirrorProfile)
                         {
-                            log.drw("  ⚠ SQL Mirror: Bu koşuda restore çalıştırılmadı (fark atlandı). Atlanma koşulu: minimum fark süresi dolmadı ve SQL modified_extent_page_count toplamı 0 (bu aralıkta diferansiyel için bekleyen extent yok).");
-                            log.dru("    Kaynakta yeni yazım olduysa normalde fark alınır; bu mesajı görüyorsanız büyük olasılıkla gerçekten veri değişimi yoktur. Şüphede günlükte «SqlDiffIntervalGate» satırlarına bakın.");
+                            log.WriteLocalizedFormat("  ⚠ SQL Mirror: Bu koşuda restore çalıştırılmadı (fark atlandı). Atlanma koşulu: minimum fark süresi dolmadı ve SQL modified_extent_page_count toplamı 0 (bu aralıkta diferansiyel için bekleyen extent yok).");
+                            log.WriteLine("    Kaynakta yeni yazım olduysa normalde fark alınır; bu mesajı görüyorsanız büyük olasılıkla gerçekten veri değişimi yoktur. Şüphede günlükte «SqlDiffIntervalGate» satırlarına bakın.");
                         }
                         if (owner.server.BackupDestination == BackupDestinationType.SqlMirror)
                         {
@@ -85,7 +85,7 @@ public partial class ServersViewModel : ObservableObject
                             {
                                 CreatedAtUtc = DateTime.UtcNow,
                                 ServerName = owner.server.Name,
-                                SqlBackupName = dqx.sqlBackupName,
+                                SqlBackupName = setState.sqlBackupName,
                                 DatabaseName = databaseName,
                                 BackupType = "Skipped",
                                 IsSuccess = false,
@@ -121,25 +121,25 @@ public partial class ServersViewModel : ObservableObject
                     // phase.
                     if (result.AgentDirectUploadSucceeded)
                     {
-                        log.drw("  ✓ {0} ({1}) ajan tarafından doğrudan FTP/Backup hedefine yüklendi; Control Center dosyayı indirmedi.", databaseName, backupType);
+                        log.WriteLocalizedFormat("  ✓ {0} ({1}) ajan tarafından doğrudan FTP/Backup hedefine yüklendi; Control Center dosyayı indirmedi.", databaseName, backupType);
                         Interlocked.Increment(ref run.sqlSuccessCount);
                         Interlocked.Increment(ref sqlSetSuccessCount);
                         Interlocked.Increment(ref run.sqlAgentDirectOnlyCount[0]);
                         if (run.sqlPipelineEnabled)
                         {
                             Interlocked.Increment(ref run.sqlPipelineUploadSuccessCount);
-                            log.drw("    ↥ SQL hedefe ajan üzerinden tamamlandı (CC gönderimi atlandı): {0}", databaseName);
+                            log.WriteLocalizedFormat("    ↥ SQL hedefe ajan üzerinden tamamlandı (CC gönderimi atlandı): {0}", databaseName);
                         }
-                        viewModel.TryRecordLinkedAgentSqlBackup(sqlBackupConfig, true, null, AgentBackupPathMode.DirectToServer, dqx.sqlBackupName);
+                        viewModel.TryRecordLinkedAgentSqlBackup(sqlBackupConfig, true, null, AgentBackupPathMode.DirectToServer, setState.sqlBackupName);
                         // With a mirror plan, the report records that no restore ran, because
                         // restore needs a local file.
-                        if (dqx.dqu.mirrorPlan != null)
+                        if (setState.sqlRun.mirrorPlan != null)
                         {
                             AppendSqlMirrorReport(new SqlMirrorReportEntry
                             {
                                 CreatedAtUtc = DateTime.UtcNow,
                                 ServerName = owner.server.Name,
-                                SqlBackupName = dqx.sqlBackupName,
+                                SqlBackupName = setState.sqlBackupName,
                                 DatabaseName = databaseName,
                                 BackupType = "AgentDirect",
                                 IsSuccess = false,
@@ -154,7 +154,7 @@ public partial class ServersViewModel : ObservableObject
 
                     // A missing or empty result throws into the catch below, so the database is
                     // counted as an error and reported like any backup failure.
-                    sessionBackupFile = EnsureSqlBackupInSessionFolder(backupPath, dqx.dqu.sqlBackupDir, log.writeLog);
+                    sessionBackupFile = EnsureSqlBackupInSessionFolder(backupPath, setState.sqlRun.sqlBackupDir, log.writeLog);
                     if (string.IsNullOrWhiteSpace(sessionBackupFile) || !File.Exists(sessionBackupFile))
                     {
                         throw new InvalidOperationException(string.Format(LocalizedMessageBox.L("SQL yedeği oturum klasörüne taşınamadı: {0}"), backupPath));
@@ -166,28 +166,28 @@ public partial class ServersViewModel : ObservableObject
                         FileInfo fileInfo = new FileInfo(sessionBackupFile);
                         // Bytes are converted to MB with two decimals, for example 52428800 bytes
                         // gives 50.00 MB.
-                        log.drw("  ✓ {0} ({1}) yedeklendi: {2} ({3:F2} MB)", databaseName, backupType, fileInfo.Name, (double)fileInfo.Length / 1024.0 / 1024.0);
+                        log.WriteLocalizedFormat("  ✓ {0} ({1}) yedeklendi: {2} ({3:F2} MB)", databaseName, backupType, fileInfo.Name, (double)fileInfo.Length / 1024.0 / 1024.0);
                     }
                     catch
                     {
-                        log.drw("  ✓ {0} ({1}) yedeklendi: {2}", databaseName, backupType, Path.GetFileName(sessionBackupFile));
+                        log.WriteLocalizedFormat("  ✓ {0} ({1}) yedeklendi: {2}", databaseName, backupType, Path.GetFileName(sessionBackupFile));
                         if (log.isFullLog)
                         {
-                            log.drv("    Not: Dosya boyutu okunamadı (erişim kısıtı olabilir)");
+                            log.WriteLocalized("    Not: Dosya boyutu okunamadı (erişim kısıtı olabilir)");
                         }
                     }
 
                     // Mirror restore runs only in plain .bak mode. Script export and MDF profiles
                     // go to the else branch, which only writes a report entry.
-                    if (dqx.dqu.mirrorPlan != null && !sqlBackupConfig.UseSqlScriptExport && !sqlBackupConfig.UseMdfBackup)
+                    if (setState.sqlRun.mirrorPlan != null && !sqlBackupConfig.UseSqlScriptExport && !sqlBackupConfig.UseMdfBackup)
                     {
-                        session.mirrorDiag.Invoke("Restore.Queue", $"sqlProfile={dqx.sqlBackupName} db={databaseName} type={backupType} file={Path.GetFileName(sessionBackupFile)}");
+                        session.mirrorDiag.Invoke("Restore.Queue", $"sqlProfile={setState.sqlBackupName} db={databaseName} type={backupType} file={Path.GetFileName(sessionBackupFile)}");
                         MirrorSourceCatalogSnapshot sourceSnapshot = null;
                         try
                         {
                             // A capture failure is only logged here. The null snapshot then fails
                             // the sufficiency check below, and restore is skipped.
-                            sourceSnapshot = await SqlMirrorCatalogSnapshot.TryCaptureAsync(sqlBackupConfig, databaseName, log.backupToken, dqx.dqu.mirrorPlan.Target.DataFreshness).ConfigureAwait(continueOnCapturedContext: false);
+                            sourceSnapshot = await SqlMirrorCatalogSnapshot.TryCaptureAsync(sqlBackupConfig, databaseName, log.backupToken, setState.sqlRun.mirrorPlan.Target.DataFreshness).ConfigureAwait(continueOnCapturedContext: false);
                         }
                         catch (Exception ex2)
                         {
@@ -200,12 +200,12 @@ public partial class ServersViewModel : ObservableObject
                         {
                             string message2 = LocalizedMessageBox.L("SQL Mirror: kaynak katalog anlık görüntüsü zorunludur (checksum / tablo / view sayıları). Okunamadı; restore güvenli yapılamaz ve atlandı.");
                             session.mirrorDiag.Invoke("Restore.Snapshot", message2);
-                            log.drw("  ✗ {0}", message2);
+                            log.WriteLocalizedFormat("  ✗ {0}", message2);
                             AppendSqlMirrorReport(new SqlMirrorReportEntry
                             {
                                 CreatedAtUtc = DateTime.UtcNow,
                                 ServerName = owner.server.Name,
-                                SqlBackupName = dqx.sqlBackupName,
+                                SqlBackupName = setState.sqlBackupName,
                                 DatabaseName = databaseName,
                                 BackupType = backupType,
                                 IsSuccess = false,
@@ -218,18 +218,18 @@ public partial class ServersViewModel : ObservableObject
                             }, owner.schedulerTaskId);
                             Interlocked.Increment(ref run.sqlErrorCount);
                             Interlocked.Increment(ref sqlSetErrorCount);
-                            viewModel.TryRecordLinkedAgentSqlBackup(sqlBackupConfig, false, "SQL Mirror source catalog snapshot failed", AgentBackupPathMode.ViaControlCenter, dqx.sqlBackupName);
+                            viewModel.TryRecordLinkedAgentSqlBackup(sqlBackupConfig, false, "SQL Mirror source catalog snapshot failed", AgentBackupPathMode.ViaControlCenter, setState.sqlBackupName);
                             return;
                         }
 
                         // The delegate is created once and cached on the log object, so later
                         // databases in the same run reuse it.
-                        Action<string> restoreTailLog = log.dro ??= s =>
+                        Action<string> restoreTailLog = log.restoreTailLog ??= s =>
                         {
                             session.mirrorDiag.Invoke("Restore.Tail", s);
-                            log.drw("{0}", s);
+                            log.WriteLocalizedFormat("{0}", s);
                         };
-                        SqlMirrorRestoreOutcome mirrorOutcome = await viewModel.TrySqlMirrorRestoreWithRecoveryAsync(dqx.dqu.sqlBackupService, sqlBackupConfig, dqx.dqu.mirrorPlan, owner.server, dqx.sqlBackupName, databaseName, dqx.dqu.sqlBackupDir, sessionBackupFile, backupType, log.backupToken, restoreTailLog, log.dru, owner.schedulerTaskId, session.sqlMirrorDiagRunShort, log.isFullLog, sourceSnapshot);
+                        SqlMirrorRestoreOutcome mirrorOutcome = await viewModel.TrySqlMirrorRestoreWithRecoveryAsync(setState.sqlRun.sqlBackupService, sqlBackupConfig, setState.sqlRun.mirrorPlan, owner.server, setState.sqlBackupName, databaseName, setState.sqlRun.sqlBackupDir, sessionBackupFile, backupType, log.backupToken, restoreTailLog, log.WriteLine, owner.schedulerTaskId, session.sqlMirrorDiagRunShort, log.isFullLog, sourceSnapshot);
                         // A failed restore counts the whole database as an error, even though the
                         // backup file exists, and the upload phase is not reached.
                         if (!mirrorOutcome.Success)
@@ -244,7 +244,7 @@ public partial class ServersViewModel : ObservableObject
                                 session.lastTechnicalBackupError = mirrorOutcome.TechnicalDetail;
                                 // Runs through the session's dispatcher. The window is checked
                                 // inside because it may have closed before the callback runs.
-                                session.dqo(() =>
+                                session.RunOnUiThread(() =>
                                 {
                                     if (log.progressWin != null && !session.backupUiClosed)
                                     {
@@ -255,17 +255,17 @@ public partial class ServersViewModel : ObservableObject
                             }
                             Interlocked.Increment(ref run.sqlErrorCount);
                             Interlocked.Increment(ref sqlSetErrorCount);
-                            viewModel.TryRecordLinkedAgentSqlBackup(sqlBackupConfig, false, mirrorOutcome.UserBrief ?? "SQL Mirror restore failed", AgentBackupPathMode.ViaControlCenter, dqx.sqlBackupName);
+                            viewModel.TryRecordLinkedAgentSqlBackup(sqlBackupConfig, false, mirrorOutcome.UserBrief ?? "SQL Mirror restore failed", AgentBackupPathMode.ViaControlCenter, setState.sqlBackupName);
                             return;
                         }
                     }
-                    else if (dqx.dqu.mirrorPlan != null)
+                    else if (setState.sqlRun.mirrorPlan != null)
                     {
                         AppendSqlMirrorReport(new SqlMirrorReportEntry
                         {
                             CreatedAtUtc = DateTime.UtcNow,
                             ServerName = owner.server.Name,
-                            SqlBackupName = dqx.sqlBackupName,
+                            SqlBackupName = setState.sqlBackupName,
                             DatabaseName = databaseName,
                             BackupType = (sqlBackupConfig.UseSqlScriptExport ? "Script" : "MDF"),
                             IsSuccess = false,
@@ -282,7 +282,7 @@ public partial class ServersViewModel : ObservableObject
                     // instead, so the agent result reflects the transfer.
                     if (!run.sqlPipelineEnabled)
                     {
-                        viewModel.TryRecordLinkedAgentSqlBackup(sqlBackupConfig, true, null, AgentBackupPathMode.ViaControlCenter, dqx.sqlBackupName);
+                        viewModel.TryRecordLinkedAgentSqlBackup(sqlBackupConfig, true, null, AgentBackupPathMode.ViaControlCenter, setState.sqlBackupName);
                     }
                 }
                 catch (Exception ex3)
@@ -293,15 +293,15 @@ public partial class ServersViewModel : ObservableObject
                     session.lastUserVisibleBackupError = userBrief;
                     session.lastUserVisibleBackupHint = text2;
                     session.lastTechnicalBackupError = SqlBackupErrorText.TechnicalDetail(ex3);
-                    log.drw("  ✗ {0}", userBrief);
+                    log.WriteLocalizedFormat("  ✗ {0}", userBrief);
                     if (!string.IsNullOrWhiteSpace(text2))
                     {
-                        log.drv("    → " + text2);
+                        log.WriteLocalized("    → " + text2);
                     }
-                    log.dry("    (Teknik) {0}", ex3.Message);
+                    log.WriteTechnicalFormat("    (Teknik) {0}", ex3.Message);
                     // The UI update is skipped if the progress window is gone or the backup UI has
                     // been closed.
-                    session.dqo(() =>
+                    session.RunOnUiThread(() =>
                     {
                         if (log.progressWin != null && !session.backupUiClosed)
                         {
@@ -313,7 +313,7 @@ public partial class ServersViewModel : ObservableObject
                     // background service makes the SQL connection.
                     if (owner.schedulerTaskId.HasValue && ex3.Message.Contains("Login failed", StringComparison.OrdinalIgnoreCase))
                     {
-                        log.dru("    [!] İPUCU: Arka plan servisi (SYSTEM) SQL'e bağlanamadı. SQL Auth (sa vb.) kullanın veya servis hesabını yetkilendirin.");
+                        log.WriteLine("    [!] İPUCU: Arka plan servisi (SYSTEM) SQL'e bağlanamadı. SQL Auth (sa vb.) kullanın veya servis hesabını yetkilendirin.");
                     }
                     viewModel._logger?.Error(ex3, "Veritabanı yedekleme hatası: {Database}", databaseName);
                     // A mirror report entry is written for mirror destinations even when the
@@ -324,7 +324,7 @@ public partial class ServersViewModel : ObservableObject
                         {
                             CreatedAtUtc = DateTime.UtcNow,
                             ServerName = owner.server.Name,
-                            SqlBackupName = dqx.sqlBackupName,
+                            SqlBackupName = setState.sqlBackupName,
                             DatabaseName = databaseName,
                             BackupType = "Backup",
                             IsSuccess = false,
@@ -336,7 +336,7 @@ public partial class ServersViewModel : ObservableObject
                     }
                     Interlocked.Increment(ref run.sqlErrorCount);
                     Interlocked.Increment(ref sqlSetErrorCount);
-                    viewModel.TryRecordLinkedAgentSqlBackup(sqlBackupConfig, false, ex3.Message, AgentBackupPathMode.ViaControlCenter, dqx.sqlBackupName);
+                    viewModel.TryRecordLinkedAgentSqlBackup(sqlBackupConfig, false, ex3.Message, AgentBackupPathMode.ViaControlCenter, setState.sqlBackupName);
                     return;
                 }
             }
@@ -361,19 +361,19 @@ public partial class ServersViewModel : ObservableObject
                 {
                     log.backupToken.ThrowIfCancellationRequested();
                     session.mirrorDiag.Invoke("Transfer.Start", "db=" + databaseName + " file=" + Path.GetFileName(sessionBackupFile));
-                    await viewModel.UploadSingleSqlBackupToDestinationAsync(owner.server, run.targetDirectory, sessionBackupFile, log.dru, log.backupToken);
+                    await viewModel.UploadSingleSqlBackupToDestinationAsync(owner.server, run.targetDirectory, sessionBackupFile, log.WriteLine, log.backupToken);
                     session.mirrorDiag.Invoke("Transfer.Ok", "db=" + databaseName + " file=" + Path.GetFileName(sessionBackupFile));
-                    log.drw("    ✓ SQL hedefe gönderildi: {0}", Path.GetFileName(sessionBackupFile));
+                    log.WriteLocalizedFormat("    ✓ SQL hedefe gönderildi: {0}", Path.GetFileName(sessionBackupFile));
                     Interlocked.Increment(ref run.sqlPipelineUploadSuccessCount);
-                    viewModel.TryRecordLinkedAgentSqlBackup(sqlBackupConfig, true, null, AgentBackupPathMode.ViaControlCenter, dqx.sqlBackupName);
+                    viewModel.TryRecordLinkedAgentSqlBackup(sqlBackupConfig, true, null, AgentBackupPathMode.ViaControlCenter, setState.sqlBackupName);
                 }
                 catch (Exception ex4)
                 {
                     session.mirrorDiag.Invoke("Transfer.Error", "db=" + databaseName + " error=" + ex4.Message);
-                    log.drw("    ✗ SQL hedef gönderim hatası ({0}): {1}", databaseName, ex4.Message);
+                    log.WriteLocalizedFormat("    ✗ SQL hedef gönderim hatası ({0}): {1}", databaseName, ex4.Message);
                     viewModel._logger?.Error(ex4, "SQL pipeline hedef gönderim hatası: {Database}", databaseName);
                     Interlocked.Increment(ref run.sqlPipelineUploadErrorCount);
-                    viewModel.TryRecordLinkedAgentSqlBackup(sqlBackupConfig, false, ex4.Message, AgentBackupPathMode.ViaControlCenter, dqx.sqlBackupName);
+                    viewModel.TryRecordLinkedAgentSqlBackup(sqlBackupConfig, false, ex4.Message, AgentBackupPathMode.ViaControlCenter, setState.sqlBackupName);
                 }
             }
             finally
@@ -383,22 +383,22 @@ public partial class ServersViewModel : ObservableObject
         }
     }
 
-    private sealed class rp
+    private sealed class FileBackupSetState
     {
         public string backupSetName;
 
-        public se drd;
+        public FileBackupRunLog runLog;
 
         /// <summary>
         /// Changes the progress text only when a progress window exists. Headless or scheduled runs
         /// leave the UI alone.
         /// </summary>
-        internal void dre()
+        internal void ShowFileBackupProgress()
         {
-            if (drd.dtl.progressWin != null)
+            if (runLog.log.progressWin != null)
             {
-                drd.dtl.drr();
-                drd.dtl.progressWin.ViewModel.ActiveDetail = string.Format(LocalizedMessageBox.L("Dosya yedekleme yapılıyor: {0}..."), backupSetName);
+                runLog.log.EnterBackupStage();
+                runLog.log.progressWin.ViewModel.ActiveDetail = string.Format(LocalizedMessageBox.L("Dosya yedekleme yapılıyor: {0}..."), backupSetName);
             }
         }
 
@@ -406,13 +406,13 @@ public partial class ServersViewModel : ObservableObject
         /// Matches the set by exact, case-sensitive name, so sets differing only in case are
         /// treated as different.
         /// </summary>
-        internal bool drf(BackupSetConfig b)
+        internal bool MatchesSetName(BackupSetConfig b)
         {
             return b.Name == backupSetName;
         }
     }
 
-    private sealed partial class rq
+    private sealed partial class FileSourceCopyWorker
     {
         public BackupSetConfig backupSet;
 
@@ -438,18 +438,18 @@ public partial class ServersViewModel : ObservableObject
 
         public int copyYieldDelayMs;
 
-        public rp drg;
+        public FileBackupSetState fileSet;
 
-        [AsyncStateMachine(typeof(zg))]
-        internal Task drh(BackupSourceConfig source)
+        [AsyncStateMachine(typeof(CopySourceStateMachine))]
+        internal Task CopySourceAsync(BackupSourceConfig source)
         {
-            zg stateMachine = default(zg);
-            stateMachine.fek = AsyncTaskMethodBuilder.Create();
-            stateMachine.fel = this;
+            CopySourceStateMachine stateMachine = default(CopySourceStateMachine);
+            stateMachine.builder = AsyncTaskMethodBuilder.Create();
+            stateMachine.worker = this;
             stateMachine.source = source;
-            stateMachine.fej = -1;
-            stateMachine.fek.Start(ref stateMachine);
-            return stateMachine.fek.Task;
+            stateMachine.state = -1;
+            stateMachine.builder.Start(ref stateMachine);
+            return stateMachine.builder.Task;
         }
     }
 }
