@@ -28,7 +28,7 @@ public enum BackupDestinationType
     Dropbox,
     YandexDisk,
 
-    /// <summary>Reserved <see cref="DestinationProviderRegistry"/> code for Nexus upload (ARK-006 U3 / future shim).</summary>
+    /// <summary>Reserved <see cref="DestinationProviderRegistry"/> code for Nexus upload.</summary>
     NexusStorage
 }
 
