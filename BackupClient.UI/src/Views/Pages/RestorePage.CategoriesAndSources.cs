@@ -579,7 +579,7 @@ namespace BackupClient.UI.Views.Pages
         {
             // Checked events can fire during XAML load before the named elements exist, so this
             // handler returns until the panels are created.
-            if ((object)PnlSqlRestore == null || (object)TxtRestoreTarget == null)
+            if (PnlSqlRestore == null || TxtRestoreTarget == null)
             {
                 return;
             }
@@ -599,7 +599,7 @@ namespace BackupClient.UI.Views.Pages
         {
             // This can be called before the panel is created. In that case it returns without
             // changing anything.
-            if ((object)PnlSqlAuthInputs == null)
+            if (PnlSqlAuthInputs == null)
             {
                 return;
             }
@@ -654,7 +654,7 @@ namespace BackupClient.UI.Views.Pages
                 {
                     return;
                 }
-                if ((object)TxtSqlServer == null || (object)TxtSqlPort == null)
+                if (TxtSqlServer == null || TxtSqlPort == null)
                 {
                     return;
                 }
