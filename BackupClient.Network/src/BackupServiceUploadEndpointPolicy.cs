@@ -1,6 +1,7 @@
 using System.Collections.Concurrent;
 using System.Net.Http;
 using System.Security.Authentication;
+using Shared.Contracts;
 using Shared.Contracts.Enums;
 using Shared.Contracts.Models;
 
@@ -102,7 +103,7 @@ public static class BackupServiceUploadEndpointPolicy
                 {
                     Name = string.IsNullOrWhiteSpace(e.Name) ? primary.Name : e.Name.Trim(),
                     Host = e.Host.Trim(),
-                    Port = e.Port > 0 ? e.Port : 6443,
+                    Port = e.Port > 0 ? e.Port : JalriDexEnvironment.ApiHttpsListenPort,
                     UseTls = e.UseTls,
                     CertificatePath = primary.CertificatePath,
                     CertificatePassword = primary.CertificatePassword,

@@ -18,7 +18,7 @@ public static class ClientApiServerResolver
 
     /// <summary>API HTTPS / internal HTTP port booked for the backup platform (Kestrel). Ignores arbitrary local services.</summary>
     public static bool IsLikelyBackupPlatformApiListenerPort(int port) =>
-        port is 6443 or 6442 or 5443 or 5442 or 443 or 8443 or 80;
+        port is JalriDexEnvironment.ApiHttpsListenPort or JalriDexEnvironment.ApiHttpListenPort or JalriDexEnvironment.LegacyApiHttpsListenPort or JalriDexEnvironment.LegacyApiHttpListenPort or 443 or 8443 or 80;
 
     /// <summary>
     /// Order is license profile, then installer license, then client_config, then appsettings, then
@@ -102,7 +102,7 @@ public static class ClientApiServerResolver
             {
                 Name = "Default",
                 Host = "localhost",
-                Port = 6443,
+                Port = JalriDexEnvironment.ApiHttpsListenPort,
                 UseTls = true,
                 BackupDestination = BackupDestinationType.LocalDisk
             };
@@ -136,7 +136,7 @@ public static class ClientApiServerResolver
         {
             Name = "Default",
             Host = "localhost",
-            Port = 6443,
+            Port = JalriDexEnvironment.ApiHttpsListenPort,
             UseTls = true,
             BackupDestination = BackupDestinationType.LocalDisk
         };
@@ -224,7 +224,7 @@ public static class ClientApiServerResolver
             if (!ep.IsEnabled || string.IsNullOrWhiteSpace(ep.Host)) continue;
             // A port of zero or below means unset and falls back to 6443. UseTls is taken as
             // configured, not derived from the port.
-            var p = ep.Port > 0 ? ep.Port : 6443;
+            var p = ep.Port > 0 ? ep.Port : JalriDexEnvironment.ApiHttpsListenPort;
             TryAdd(
                 new ServerConnection
                 {
@@ -458,7 +458,7 @@ public static class ClientApiServerResolver
         if (!raw.Contains("://", StringComparison.Ordinal))
         {
             var host = raw;
-            var port = 6443;
+            var port = JalriDexEnvironment.ApiHttpsListenPort;
             // For host:port, the last colon is split only if the host part has no other colon, so
             // a bare IPv6 address keeps its whole text as the host, with port 6443.
             var colon = host.LastIndexOf(':');
@@ -470,8 +470,8 @@ public static class ClientApiServerResolver
                 host = host[..colon].Trim();
                 // The port 5442 maps to 6442 (plain HTTP). Other ports go through the HTTPS
                 // normalization.
-                port = parsedPort == 5442
-                    ? 6442
+                port = parsedPort == JalriDexEnvironment.LegacyApiHttpListenPort
+                    ? JalriDexEnvironment.ApiHttpListenPort
                     : JalriDexEnvironment.NormalizeApiHttpsListenPort(parsedPort);
             }
 
@@ -480,7 +480,7 @@ public static class ClientApiServerResolver
 
             // Without a scheme, TLS is assumed unless the final port is 6442. For example,
             // "srv:5442" gives http on 6442.
-            var useTls = port != 6442;
+            var useTls = port != JalriDexEnvironment.ApiHttpListenPort;
             connection = new ServerConnection
             {
                 Name = "Central API",
@@ -501,7 +501,7 @@ public static class ClientApiServerResolver
             return false;
 
         var port2 = uri.IsDefaultPort
-            ? (httpsScheme ? 6443 : 6442)
+            ? (httpsScheme ? JalriDexEnvironment.ApiHttpsListenPort : JalriDexEnvironment.ApiHttpListenPort)
             : (httpsScheme
                 ? JalriDexEnvironment.NormalizeApiHttpsListenPort(uri.Port)
                 : JalriDexEnvironment.NormalizeApiHttpListenPort(uri.Port));

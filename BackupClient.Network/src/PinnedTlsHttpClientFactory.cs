@@ -69,7 +69,7 @@ public static class PinnedTlsHttpClientFactory
         {
             if (server.Port <= 0)
             {
-                return 6443;
+                return JalriDexEnvironment.ApiHttpsListenPort;
             }
 
             return JalriDexEnvironment.NormalizeBackupApiListenPort(server.Port, useTls: true);
@@ -78,7 +78,7 @@ public static class PinnedTlsHttpClientFactory
         // Non-TLS connections expect HTTPS one port above the stored one: port 8080 gives 8081,
         // and a zero or negative port falls back to 6442, giving 6443. The clamp keeps 65535 from
         // becoming 65536.
-        return Math.Clamp((server.Port > 0 ? server.Port : 6442) + 1, 1, 65535);
+        return Math.Clamp((server.Port > 0 ? server.Port : JalriDexEnvironment.ApiHttpListenPort) + 1, 1, 65535);
     }
 
     private static string? ResolvePin(ServerConnection server)

@@ -283,7 +283,7 @@ public sealed partial class SqlBackupService
 
     private static SqlClientAgentClient CreateAgentClient(SqlBackupConfig config) =>
         new(SqlClientAgentHost.Resolve(config.ServerName),
-            JalriDexEnvironment.NormalizeRemoteAgentListenPort(config.SqlClientAgentPort > 0 ? config.SqlClientAgentPort : 26162),
+            JalriDexEnvironment.NormalizeRemoteAgentListenPort(config.SqlClientAgentPort > 0 ? config.SqlClientAgentPort : JalriDexEnvironment.RemoteAgentTcpPort),
             config.SqlClientAgentAuth ?? string.Empty);
 
     /// <summary>"PC\SQLEXPRESS" gives MSSQL$SQLEXPRESS; a default instance gives MSSQLSERVER.</summary>

@@ -5,6 +5,7 @@ using System.Text.Json;
 using BackupClient.Network;
 using BackupClient.Core.Services;
 using Microsoft.Extensions.DependencyInjection;
+using Shared.Contracts;
 using Shared.Contracts.DTOs;
 using Shared.Contracts.Models;
 using Shared.Contracts.Security;
@@ -748,7 +749,7 @@ internal static partial class ClientSettingsSnapshotService
         }
 
         if (urls.Count == 0)
-            urls.Add($"https://localhost:{6443}");
+            urls.Add($"https://localhost:{JalriDexEnvironment.ApiHttpsListenPort}");
 
         // Only HTTPS or loopback addresses survive, and duplicates are removed case-insensitively
         // while keeping the first-seen order.

@@ -9,6 +9,7 @@ using System.Threading.Tasks;
 using BackupClient.Core.Services;
 using BackupClient.SqlBackup;
 using Serilog;
+using Shared.Contracts;
 using Shared.Contracts.Models;
 using Shared.Contracts.Security;
 
@@ -55,7 +56,7 @@ public sealed class ControlCenterCoordinatorInboundService : IDisposable
                 return;
             }
 
-            const int port = 26163;
+            const int port = JalriDexEnvironment.ControlCenterCoordinatorListenPort;
             try
             {
                 // Binds all interfaces; a busy port or missing permission throws from Start and

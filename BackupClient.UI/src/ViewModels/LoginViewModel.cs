@@ -9,6 +9,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.DependencyInjection;
 using Serilog;
+using Shared.Contracts;
 using Shared.Contracts.Interfaces;
 using Shared.Contracts.Models;
 using BackupClient.Core.Services;
@@ -157,7 +158,7 @@ public partial class LoginViewModel : ObservableObject
                      "Hata Kodu: " + correlationId
                     : "BackupPlatform API sunucusu tanımlı değil veya yedek hedefi satırlarından güvenli şekilde çıkarılamıyor.\n\n" +
                      "Lisans kayıt ekranında veya Ayarlar’da «API uç noktası» olarak Control Center’ın HTTPS adresini " +
-                     "(genelde port " + 6443 + ") girin.\n\n" +
+                     "(genelde port " + JalriDexEnvironment.ApiHttpsListenPort + ") girin.\n\n" +
                      "Hata Kodu: " + correlationId;
                 HasError = true;
                 return;

@@ -1,6 +1,7 @@
 using System.Text.Json.Serialization;
 using BackupClient.SqlBackup;
 using CommunityToolkit.Mvvm.ComponentModel;
+using Shared.Contracts;
 using Shared.Contracts.Models;
 using Shared.Logging;
 using Path = System.IO.Path;
@@ -109,7 +110,7 @@ public partial class ServersViewModel : ObservableObject
         /// <summary>
         /// Default agent port used when no other port is given.
         /// </summary>
-        public int AgentPort { get; init; } = 26162;
+        public int AgentPort { get; init; } = JalriDexEnvironment.RemoteAgentTcpPort;
         public string AgentAuth { get; init; } = string.Empty;
         public string AgentTlsThumbprint { get; init; } = string.Empty;
     }

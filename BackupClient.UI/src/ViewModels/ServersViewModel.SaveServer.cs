@@ -63,7 +63,7 @@ namespace BackupClient.UI.ViewModels
             // typed. All other destinations use Port.
             int effectiveEndpointPort = BackupDestination == BackupDestinationType.SqlMirror
                 ? (SqlMirrorViaAgent
-                    ? JalriDexEnvironment.NormalizeRemoteAgentListenPort(SqlMirrorAgentPort > 0 ? SqlMirrorAgentPort : 26162)
+                    ? JalriDexEnvironment.NormalizeRemoteAgentListenPort(SqlMirrorAgentPort > 0 ? SqlMirrorAgentPort : JalriDexEnvironment.RemoteAgentTcpPort)
                     : SqlMirrorPort)
                 : Port;
 
@@ -261,7 +261,7 @@ namespace BackupClient.UI.ViewModels
                         ["Password"] = SqlMirrorPassword,
                         ["MirrorStagingUnc"] = SqlMirrorStagingUnc ?? "",
                         ["MirrorViaAgent"] = SqlMirrorViaAgent.ToString(),
-                        ["MirrorAgentPort"] = JalriDexEnvironment.NormalizeRemoteAgentListenPort(SqlMirrorAgentPort > 0 ? SqlMirrorAgentPort : 26162).ToString(),
+                        ["MirrorAgentPort"] = JalriDexEnvironment.NormalizeRemoteAgentListenPort(SqlMirrorAgentPort > 0 ? SqlMirrorAgentPort : JalriDexEnvironment.RemoteAgentTcpPort).ToString(),
                         ["MirrorAgentAuth"] = SqlMirrorAgentAuth ?? "",
                         ["MirrorAgentTlsThumbprint"] = SqlMirrorAgentTlsThumbprint ?? "",
                         ["MirrorTargetSqlServer"] = string.IsNullOrWhiteSpace(SqlMirrorTargetSqlServer) 
@@ -434,7 +434,7 @@ namespace BackupClient.UI.ViewModels
                         ["Password"] = SqlMirrorPassword,
                         ["MirrorStagingUnc"] = SqlMirrorStagingUnc ?? "",
                         ["MirrorViaAgent"] = SqlMirrorViaAgent.ToString(),
-                        ["MirrorAgentPort"] = JalriDexEnvironment.NormalizeRemoteAgentListenPort(SqlMirrorAgentPort > 0 ? SqlMirrorAgentPort : 26162).ToString(),
+                        ["MirrorAgentPort"] = JalriDexEnvironment.NormalizeRemoteAgentListenPort(SqlMirrorAgentPort > 0 ? SqlMirrorAgentPort : JalriDexEnvironment.RemoteAgentTcpPort).ToString(),
                         ["MirrorAgentAuth"] = SqlMirrorAgentAuth ?? "",
                         ["MirrorAgentTlsThumbprint"] = SqlMirrorAgentTlsThumbprint ?? "",
                         ["MirrorTargetSqlServer"] = string.IsNullOrWhiteSpace(SqlMirrorTargetSqlServer) 

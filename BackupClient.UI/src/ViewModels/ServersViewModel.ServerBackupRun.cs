@@ -28,6 +28,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using FluentFTP;
 using Microsoft.Data.SqlClient;
+using Shared.Contracts;
 using Shared.Contracts.Enums;
 using Shared.Contracts.Models;
 using BackupClient.SqlBackup;
@@ -377,7 +378,7 @@ namespace BackupClient.UI.ViewModels
                     // The host and port here only feed the log line. An empty host is shown as
                     // localhost, and a port of zero or less is shown as 6443.
                     var host = string.IsNullOrWhiteSpace(server.Host) ? "localhost" : server.Host.Trim();
-                    var portForLog = server.Port > 0 ? server.Port : 6443;
+                    var portForLog = server.Port > 0 ? server.Port : JalriDexEnvironment.ApiHttpsListenPort;
                     var sch = server.UseTls ? "https" : "http";
                     writeLog(string.Format(
                         LocalizedMessageBox.L("JalriDex Control Center: {0}://{1}:{2} (TLS: {3}) — dosya gönderiminde bu adrese bağlanılacak."),

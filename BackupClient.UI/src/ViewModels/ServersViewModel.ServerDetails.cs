@@ -15,6 +15,7 @@ using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Win32;
 using Serilog;
+using Shared.Contracts;
 using Shared.Contracts.Enums;
 using Shared.Contracts.Models;
 using Shared.Logging;
@@ -38,7 +39,7 @@ public partial class ServersViewModel
         // port of 0 or below falls back to 6443 first. Other destinations keep the stored port
         // unchanged, including 0.
         Port = server.BackupDestination == BackupDestinationType.Server
-            ? Shared.Contracts.JalriDexEnvironment.NormalizeBackupApiListenPort(server.Port > 0 ? server.Port : 6443, server.UseTls)
+            ? Shared.Contracts.JalriDexEnvironment.NormalizeBackupApiListenPort(server.Port > 0 ? server.Port : JalriDexEnvironment.ApiHttpsListenPort, server.UseTls)
             : server.Port;
         UseTls = server.UseTls;
         CertificatePath = server.CertificatePath ?? string.Empty;
@@ -131,7 +132,7 @@ public partial class ServersViewModel
                 // shared listen-port normalizer, so the form may show a value different from the
                 // stored one.
                 SqlMirrorAgentPort = Shared.Contracts.JalriDexEnvironment.NormalizeRemoteAgentListenPort(
-                    int.TryParse(server.CloudConfig.GetValueOrDefault("MirrorAgentPort", "26162"), out var map) ? map : 26162);
+                    int.TryParse(server.CloudConfig.GetValueOrDefault("MirrorAgentPort", "26162"), out var map) ? map : JalriDexEnvironment.RemoteAgentTcpPort);
                 SqlMirrorAgentAuth = server.CloudConfig.GetValueOrDefault("MirrorAgentAuth", string.Empty);
                 SqlMirrorAgentTlsThumbprint = server.CloudConfig.GetValueOrDefault("MirrorAgentTlsThumbprint", string.Empty);
                 SqlMirrorTargetSqlServer = server.CloudConfig.GetValueOrDefault("MirrorTargetSqlServer", "localhost");
@@ -171,7 +172,7 @@ public partial class ServersViewModel
             SqlMirrorPassword = string.Empty;
             SqlMirrorStagingUnc = string.Empty;
             SqlMirrorViaAgent = false;
-            SqlMirrorAgentPort = 26162;
+            SqlMirrorAgentPort = JalriDexEnvironment.RemoteAgentTcpPort;
             SqlMirrorAgentAuth = string.Empty;
             SqlMirrorAgentTlsThumbprint = string.Empty;
             SqlMirrorTargetSqlServer = "localhost";
@@ -203,7 +204,7 @@ public partial class ServersViewModel
         _editingServerOriginalName = null;
         ServerName = string.Empty;
         Host = string.Empty;
-        Port = 6443;
+        Port = JalriDexEnvironment.ApiHttpsListenPort;
         UseTls = true;
         CertificatePath = string.Empty;
         BackupDestination = BackupDestinationType.Server;
@@ -249,7 +250,7 @@ public partial class ServersViewModel
         SqlMirrorPassword = string.Empty;
         SqlMirrorStagingUnc = string.Empty;
         SqlMirrorViaAgent = false;
-        SqlMirrorAgentPort = 26162;
+        SqlMirrorAgentPort = JalriDexEnvironment.RemoteAgentTcpPort;
         SqlMirrorAgentAuth = string.Empty;
         SqlMirrorAgentTlsThumbprint = string.Empty;
         SqlMirrorTargetSqlServer = "localhost";

@@ -72,10 +72,10 @@ public partial class ServersViewModel : ObservableObject
         // The agent port defaults to 26162 when it is missing or unparsable, and is then passed
         // through the environment normalizer.
         var agentDefaultPort = Shared.Contracts.JalriDexEnvironment.NormalizeRemoteAgentListenPort(
-            int.TryParse(map.GetValueOrDefault("MirrorAgentPort", 26162.ToString()),
+            int.TryParse(map.GetValueOrDefault("MirrorAgentPort", JalriDexEnvironment.RemoteAgentTcpPort.ToString()),
                 out var ap)
                 ? ap
-                : 26162);
+                : JalriDexEnvironment.RemoteAgentTcpPort);
         var agentAuth = map.GetValueOrDefault("MirrorAgentAuth", string.Empty) ?? string.Empty;
         var finalServer = targetServer;
         string agentHostForTcp = string.Empty;

@@ -119,7 +119,7 @@ namespace BackupClient.UI.ViewModels
             var host = SqlMirrorServer.Trim();
             // The port falls back to 26162 when it is zero or negative, and is then normalized, so
             // the value shown in messages is the one actually dialled.
-            var port = JalriDexEnvironment.NormalizeRemoteAgentListenPort(SqlMirrorAgentPort > 0 ? SqlMirrorAgentPort : 26162);
+            var port = JalriDexEnvironment.NormalizeRemoteAgentListenPort(SqlMirrorAgentPort > 0 ? SqlMirrorAgentPort : JalriDexEnvironment.RemoteAgentTcpPort);
             // A blank shared key becomes null rather than an empty string, so the client sends no
             // key at all.
             var auth = string.IsNullOrWhiteSpace(SqlMirrorAgentAuth) ? null : SqlMirrorAgentAuth.Trim();

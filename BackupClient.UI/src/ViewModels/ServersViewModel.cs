@@ -17,6 +17,7 @@ using BackupClient.UI.Services;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using BackupClient.Core.Services;
+using Shared.Contracts;
 using Shared.Contracts.Enums;
 using Shared.Contracts.Models;
 using Shared.Logging;
@@ -247,7 +248,7 @@ public partial class ServersViewModel : ObservableObject
     [ObservableProperty]
     private string _host = string.Empty;
     [ObservableProperty]
-    private int _port = 6443;
+    private int _port = JalriDexEnvironment.ApiHttpsListenPort;
     [ObservableProperty]
     private bool _useTls = true;
     [ObservableProperty]
@@ -344,7 +345,7 @@ public partial class ServersViewModel : ObservableObject
     [NotifyPropertyChangedFor(nameof(SqlMirrorDirectMode))]
     private bool _sqlMirrorViaAgent;
     [ObservableProperty]
-    private int _sqlMirrorAgentPort = 26162;
+    private int _sqlMirrorAgentPort = JalriDexEnvironment.RemoteAgentTcpPort;
     [ObservableProperty]
     private string _sqlMirrorAgentAuth = string.Empty;
     [ObservableProperty]

@@ -43,7 +43,7 @@ public sealed class ServerConnection
         set => _host = (value ?? string.Empty).Trim();
     }
 
-    public int Port { get; set; } = 6443;
+    public int Port { get; set; } = JalriDexEnvironment.ApiHttpsListenPort;
     public bool UseTls { get; set; } = true;
     public string TlsCertificateThumbprint { get; set; } = string.Empty;
     public string? CertificatePath { get; set; }

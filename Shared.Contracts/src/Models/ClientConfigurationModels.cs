@@ -174,7 +174,7 @@ public sealed class ApiEndpointServer
 {
     public string Name { get; set; } = "Primary API";
     public string Host { get; set; } = "localhost";
-    public int Port { get; set; } = 6443;
+    public int Port { get; set; } = JalriDexEnvironment.ApiHttpsListenPort;
     public bool UseTls { get; set; } = true;
     public string TlsCertificateThumbprint { get; set; } = "";
     public bool IsEnabled { get; set; } = true;

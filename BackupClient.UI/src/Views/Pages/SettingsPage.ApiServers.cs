@@ -14,6 +14,7 @@ using Serilog;
 using BackupClient.UI.Services;
 using BackupClient.Security;
 using BackupClient.UI.ViewModels;
+using Shared.Contracts;
 using Shared.Contracts.Models;
 using Shared.Contracts.Interfaces;
 using Microsoft.Extensions.DependencyInjection;
@@ -405,7 +406,7 @@ namespace BackupClient.UI.Views.Pages
 
             TxtManualServerName.Text = string.Empty;
             TxtManualServerHost.Text = string.Empty;
-            TxtManualServerPort.Text = 6443.ToString();
+            TxtManualServerPort.Text = JalriDexEnvironment.ApiHttpsListenPort.ToString();
             ChkManualServerTls.IsChecked = true;
         }
 

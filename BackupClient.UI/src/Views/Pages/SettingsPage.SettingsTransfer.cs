@@ -11,6 +11,7 @@ using Microsoft.Data.SqlClient;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Win32;
 using Serilog;
+using Shared.Contracts;
 using Shared.Contracts.Models;
 using Shared.Contracts.DTOs;
 using System.Text.Json;
@@ -144,7 +145,7 @@ namespace BackupClient.UI.Views.Pages
                         {
                             Name = "Default",
                             Host = "localhost",
-                            Port = 6443,
+                            Port = JalriDexEnvironment.ApiHttpsListenPort,
                             UseTls = true,
                             CertificatePath = certPath
                         };

@@ -38,6 +38,7 @@ using Microsoft.Win32;
 using BackupClient.UI.ViewModels;
 using System.Windows.Markup;
 using System.Windows.Shell;
+using Shared.Contracts;
 
 namespace BackupClient.UI.Views.Pages
 {
@@ -789,7 +790,7 @@ namespace BackupClient.UI.Views.Pages
                 var host = parts[1].Trim();
                 var portText = parts[2].Trim();
                 if (!int.TryParse(portText, out var port))
-                    port = 6443;
+                    port = JalriDexEnvironment.ApiHttpsListenPort;
                 var tlsText = parts[3].Trim();
                 var useTls = tlsText == "1" || tlsText.Equals("true", StringComparison.OrdinalIgnoreCase);
 
@@ -824,7 +825,7 @@ namespace BackupClient.UI.Views.Pages
             {
                 Name = "JALRIDEX_Local",
                 Host = "localhost",
-                Port = 6443,
+                Port = JalriDexEnvironment.ApiHttpsListenPort,
                 UseTls = true,
                 IsEnabled = true
             });

@@ -139,7 +139,7 @@ public partial class SqlDatabaseActivityPage : UserControl
 
         // A profile port of zero or below falls back to 26162 before normalizing.
         var port = JalriDexEnvironment.NormalizeRemoteAgentListenPort(
-            profile.SqlClientAgentPort > 0 ? profile.SqlClientAgentPort : 26162);
+            profile.SqlClientAgentPort > 0 ? profile.SqlClientAgentPort : JalriDexEnvironment.RemoteAgentTcpPort);
         var response = await SqlDatabaseActivityRemoteAgentClient.SendAnalyzeAsync(host, port, profile.SqlClientAgentAuth, dto, ct)
             .ConfigureAwait(false);
         if (!response.Success)
