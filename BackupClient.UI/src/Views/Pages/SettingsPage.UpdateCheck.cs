@@ -27,7 +27,7 @@ public partial class SettingsPage : UserControl
     /// Runs one update check end to end: connectivity probe, policy read, then optional download
     /// and install. Cancellation is seen through the token source or the isCancelled flag passed
     /// in, and isCancelled is a copied value, so a later change by the caller is not seen here. The
-    /// finally block always closes progressDialog, on every return path.
+    /// finally block always closes progressDialog and re-enables btn, on every return path.
     /// </summary>
     private async Task CheckForUpdatesAsync(
         Window progressDialog,
@@ -320,16 +320,9 @@ public partial class SettingsPage : UserControl
                 });
 
                 // Declining, a missing download URL, or a missing service all end the method
-                // silently. btn is re-enabled on this path.
+                // silently; the finally block re-enables btn.
                 if (result != MessageBoxResult.Yes || string.IsNullOrEmpty(response.DownloadUrl) || updateService == null)
                 {
-                    if (btn != null)
-                    {
-                        await System.Windows.Application.Current.Dispatcher.InvokeAsync(() =>
-                        {
-                            btn.IsEnabled = true;
-                        });
-                    }
                     return;
                 }
 
@@ -524,14 +517,6 @@ public partial class SettingsPage : UserControl
                         MessageBoxImage.Information);
                 });
             }
-
-            if (btn != null)
-            {
-                await System.Windows.Application.Current.Dispatcher.InvokeAsync(() =>
-                {
-                    btn.IsEnabled = true;
-                });
-            }
         }
         catch (SocketException socketEx)
         {
@@ -624,6 +609,7 @@ public partial class SettingsPage : UserControl
             await System.Windows.Application.Current.Dispatcher.InvokeAsync(() =>
             {
                 progressDialog?.Close();
+                if (btn != null) btn.IsEnabled = true;
             });
         }
     }
