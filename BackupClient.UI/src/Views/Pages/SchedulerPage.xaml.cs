@@ -120,7 +120,6 @@ public partial class SchedulerPage : UserControl
     private readonly UiLanguageService _uiLanguageService;
     private readonly System.Windows.Threading.DispatcherTimer _tasksFileRefreshTimer;
     private Guid? _manualRunSchedulerTaskId;
-    private bool _tasksSaveFailed;
     private bool _tasksLoadFailed;
 
     private void OnSchedulerLanguageChanged(object? sender, EventArgs e)
@@ -915,8 +914,7 @@ public partial class SchedulerPage : UserControl
                 WindowsTaskSchedulerBridge.Register(t);
         }
 
-        SaveTasks();
-        if (_tasksSaveFailed)
+        if (!SaveTasks())
             return;
 
         LocalizedMessageBox.Show(
@@ -1031,9 +1029,9 @@ public partial class SchedulerPage : UserControl
         // property changes from the copied fields may not be observed by the grid.
         _tasks[idx] = rebuilt;
 
-        SaveTasks();
+        var saved = SaveTasks();
         DgTasks.Items.Refresh();
-        if (_tasksSaveFailed)
+        if (!saved)
             return;
         _taskBeingEdited = null;
         UpdateNewTaskFormTitleAndSaveButton();
@@ -1756,9 +1754,9 @@ public partial class SchedulerPage : UserControl
         return $"Ayın {CmbMonthDay.SelectedItem ?? 1}. günü";
     }
 
-    private void SaveTasks()
+    private bool SaveTasks()
     {
-        _tasksSaveFailed = false;
+        var saved = true;
         try
         {
             if (_tasksLoadFailed)
@@ -1775,7 +1773,7 @@ public partial class SchedulerPage : UserControl
         }
         catch (Exception ex)
         {
-            _tasksSaveFailed = true;
+            saved = false;
             LocalizedMessageBox.Show(
                 string.Format(_uiLanguageService.T("scheduler.msg.saveFailed", "Görevler kaydedilemedi: {0}"), ex.Message),
                 "Backup",
@@ -1785,6 +1783,7 @@ public partial class SchedulerPage : UserControl
 
         // The SQL plan column is recomputed after every save, whether or not the write succeeded.
         RefreshSqlNextPlanColumnTexts();
+        return saved;
     }
 
     /// <summary>«Planlanan SQL yedek» sütun metinlerini görev listesi üzerinden yeniden hesaplar.</summary>
