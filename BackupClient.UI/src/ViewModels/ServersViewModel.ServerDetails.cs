@@ -39,7 +39,7 @@ public partial class ServersViewModel
         // port of 0 or below falls back to 6443 first. Other destinations keep the stored port
         // unchanged, including 0.
         Port = server.BackupDestination == BackupDestinationType.Server
-            ? Shared.Contracts.JalriDexEnvironment.NormalizeBackupApiListenPort(server.Port > 0 ? server.Port : JalriDexEnvironment.ApiHttpsListenPort, server.UseTls)
+            ? JalriDexEnvironment.NormalizeBackupApiListenPort(server.Port > 0 ? server.Port : JalriDexEnvironment.ApiHttpsListenPort, server.UseTls)
             : server.Port;
         UseTls = server.UseTls;
         CertificatePath = server.CertificatePath ?? string.Empty;
