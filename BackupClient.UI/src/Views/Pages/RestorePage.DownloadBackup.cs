@@ -228,31 +228,23 @@ namespace BackupClient.UI.Views.Pages
             }
             catch
             {
-                // The caller never receives the path on failure, so the partial file and a
-                // per-call folder are removed here.
-                DeleteIncompleteDownload(localPath, forSqlRestoreReadablePath ? tempRoot : null);
+                // The caller never receives the path on failure, so the partial file is removed
+                // here; a SQL restore download removes its per-call scratch session folder.
+                if (forSqlRestoreReadablePath)
+                {
+                    BackupClient.Core.Restore.SqlRestoreArchiveHelper.TryDeleteSqlRestoreStagingFolder(localPath, AppendSqlRestoreDiagLine);
+                }
+                else
+                {
+                    try
+                    {
+                        File.Delete(localPath);
+                    }
+                    catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+                    {
+                    }
+                }
                 throw;
-            }
-        }
-
-        private static void DeleteIncompleteDownload(string localPath, string ownedFolder)
-        {
-            try
-            {
-                if (File.Exists(localPath))
-                {
-                    File.Delete(localPath);
-                }
-                if (ownedFolder != null && Directory.Exists(ownedFolder))
-                {
-                    Directory.Delete(ownedFolder, true);
-                }
-            }
-            catch (IOException)
-            {
-            }
-            catch (UnauthorizedAccessException)
-            {
             }
         }
 
