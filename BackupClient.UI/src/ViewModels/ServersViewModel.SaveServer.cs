@@ -108,6 +108,57 @@ namespace BackupClient.UI.ViewModels
                 return;
             }
 
+            // SqlMirror inputs are checked before an entry is changed or added, so a rejected save
+            // leaves the configuration as it was.
+            if (BackupDestination == BackupDestinationType.SqlMirror)
+            {
+                // A SqlMirror destination needs at least one linked SQL backup.
+                if (!SelectedSqlBackupNames.Any())
+                {
+                    LocalizedMessageBox.Show("SQL Mirror için en az bir SQL yedekleme seçmelisiniz.", "Uyarı",
+                        System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Warning);
+                    return;
+                }
+                // Only names that exist in _config.SqlBackups are checked. Each one must use
+                // the full plus differential method; any that do not are listed by name in the
+                // warning.
+                var nonFdLinks = _config.SqlBackups
+                    .Where(x => SelectedSqlBackupNames.Contains(x.Name) && !x.UseFullAndDifferential)
+                    .Select(x => x.Name).ToList();
+                if (nonFdLinks.Count > 0)
+                {
+                    LocalizedMessageBox.Show(
+                        "SQL Mirror hedefinde sadece 'Full + Fark' yöntemi kullanan SQL yedeklemeler seçilebilir.\n\nUygun olmayanlar: " + string.Join(", ", nonFdLinks),
+                        "Kural İhlali", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Warning);
+                    return;
+                }
+
+                // A strict UNC staging path is required only when the mirror does not go
+                // through the agent.
+                var mirrorGoErr = GetSqlMirrorStagingUncValidationError(SqlMirrorStagingUnc, requireUncStaging: !SqlMirrorViaAgent);
+                if (mirrorGoErr != null)
+                {
+                    LocalizedMessageBox.Show(mirrorGoErr, "SQL Mirror", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Warning);
+                    return;
+                }
+                // The normalized values are discarded. This call only decides whether the
+                // inputs are acceptable and supplies the error text.
+                if (!BackupClient.SqlBackup.SqlMirrorCatalogSnapshot.TryNormalizeFreshnessInputs(
+                        MirrorFreshnessSchema,
+                        MirrorFreshnessTable,
+                        MirrorFreshnessColumn,
+                        out _,
+                        out var freshErr))
+                {
+                    LocalizedMessageBox.Show(
+                        freshErr ?? "Veri güncellik ayarları geçersiz.",
+                        "SQL Mirror",
+                        System.Windows.MessageBoxButton.OK,
+                        System.Windows.MessageBoxImage.Warning);
+                    return;
+                }
+            }
+
             // In edit mode the entry is found by its original name; otherwise by the new name.
             // Both comparisons trim and ignore case. So adding a name that already exists, in any
             // casing, updates that entry instead of adding a second one.
@@ -116,56 +167,6 @@ namespace BackupClient.UI.ViewModels
                 : _config.Servers.FirstOrDefault(x => string.Equals(x.Name?.Trim(), _editingServerOriginalName.Trim(), StringComparison.OrdinalIgnoreCase));
             if (existing != null)
             {
-                // SqlMirror inputs are checked before the entry is touched, so a rejected edit
-                // leaves the stored entry as it was.
-                if (BackupDestination == BackupDestinationType.SqlMirror)
-                {
-                    // A SqlMirror destination needs at least one linked SQL backup.
-                    if (!SelectedSqlBackupNames.Any())
-                    {
-                        LocalizedMessageBox.Show("SQL Mirror için en az bir SQL yedekleme seçmelisiniz.", "Uyarı",
-                            System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Warning);
-                        return;
-                    }
-                    // Only names that exist in _config.SqlBackups are checked. Each one must use
-                    // the full plus differential method; any that do not are listed by name in the
-                    // warning.
-                    var nonFdLinks = _config.SqlBackups
-                        .Where(x => SelectedSqlBackupNames.Contains(x.Name) && !x.UseFullAndDifferential)
-                        .Select(x => x.Name).ToList();
-                    if (nonFdLinks.Count > 0)
-                    {
-                        LocalizedMessageBox.Show(
-                            "SQL Mirror hedefinde sadece 'Full + Fark' yöntemi kullanan SQL yedeklemeler seçilebilir.\n\nUygun olmayanlar: " + string.Join(", ", nonFdLinks),
-                            "Kural İhlali", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Warning);
-                        return;
-                    }
-
-                    // A strict UNC staging path is required only when the mirror does not go
-                    // through the agent.
-                    var mirrorGoErr = GetSqlMirrorStagingUncValidationError(SqlMirrorStagingUnc, requireUncStaging: !SqlMirrorViaAgent);
-                    if (mirrorGoErr != null)
-                    {
-                        LocalizedMessageBox.Show(mirrorGoErr, "SQL Mirror", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Warning);
-                        return;
-                    }
-                    // The normalized values are discarded. This call only decides whether the
-                    // inputs are acceptable and supplies the error text.
-                    if (!BackupClient.SqlBackup.SqlMirrorCatalogSnapshot.TryNormalizeFreshnessInputs(
-                            MirrorFreshnessSchema,
-                            MirrorFreshnessTable,
-                            MirrorFreshnessColumn,
-                            out _,
-                            out var freshErr))
-                    {
-                        LocalizedMessageBox.Show(
-                            freshErr ?? "Veri güncellik ayarları geçersiz.",
-                            "SQL Mirror",
-                            System.Windows.MessageBoxButton.OK,
-                            System.Windows.MessageBoxImage.Warning);
-                        return;
-                    }
-                }
                 // Captured before Name is overwritten, because the rename step below needs it to
                 // relink backup sets.
                 string oldServerName = existing.Name;
@@ -379,44 +380,6 @@ namespace BackupClient.UI.ViewModels
                 }
                 else if (BackupDestination == BackupDestinationType.SqlMirror)
                 {
-                    if (!SelectedSqlBackupNames.Any())
-                    {
-                        LocalizedMessageBox.Show("SQL Mirror için en az bir SQL yedekleme seçmelisiniz.", "Uyarı",
-                            System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Warning);
-                        return;
-                    }
-                    var nonFdLinks = _config.SqlBackups
-                        .Where(x => SelectedSqlBackupNames.Contains(x.Name) && !x.UseFullAndDifferential)
-                        .Select(x => x.Name).ToList();
-                    if (nonFdLinks.Count > 0)
-                    {
-                        LocalizedMessageBox.Show(
-                            "SQL Mirror hedefinde sadece 'Full + Fark' yöntemi kullanan SQL yedeklemeler seçilebilir.\n\nUygun olmayanlar: " + string.Join(", ", nonFdLinks),
-                            "Kural İhlali", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Warning);
-                        return;
-                    }
-
-                    var mirrorNewErr = GetSqlMirrorStagingUncValidationError(SqlMirrorStagingUnc, requireUncStaging: !SqlMirrorViaAgent);
-                    if (mirrorNewErr != null)
-                    {
-                        LocalizedMessageBox.Show(mirrorNewErr, "SQL Mirror", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Warning);
-                        return;
-                    }
-                    if (!BackupClient.SqlBackup.SqlMirrorCatalogSnapshot.TryNormalizeFreshnessInputs(
-                            MirrorFreshnessSchema,
-                            MirrorFreshnessTable,
-                            MirrorFreshnessColumn,
-                            out _,
-                            out var freshErrNew))
-                    {
-                        LocalizedMessageBox.Show(
-                            freshErrNew ?? "Veri güncellik ayarları geçersiz.",
-                            "SQL Mirror",
-                            System.Windows.MessageBoxButton.OK,
-                            System.Windows.MessageBoxImage.Warning);
-                        return;
-                    }
-
                     string fmTableTrimmedNew = (MirrorFreshnessTable ?? string.Empty).Trim();
                     string fmColumnNew = string.IsNullOrEmpty(fmTableTrimmedNew)
                         ? string.Empty
