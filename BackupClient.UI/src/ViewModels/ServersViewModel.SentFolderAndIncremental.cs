@@ -264,10 +264,9 @@ public partial class ServersViewModel : ObservableObject
                 _postFtpSentCreatedDirs.Add(ctx.SentRoot);
             }
 
-            // The configured Skip mode is turned into Overwrite here, so the Skip branch below never
-            // runs; any mode other than ReplaceIfOriginalNewer falls through to a move with
-            // overwrite.
-            var conflictMode = backupSet.SentSubfolderConflictMode == SentSubfolderConflictMode.Skip ? SentSubfolderConflictMode.Overwrite : backupSet.SentSubfolderConflictMode;
+            // Skip leaves an existing sent file and the original in place; DateCheck deletes an
+            // original that is not newer; any other case falls through to a move with overwrite.
+            var conflictMode = backupSet.SentSubfolderConflictMode;
             var destDir = Path.GetDirectoryName(dest);
             if (!string.IsNullOrWhiteSpace(destDir) && !_postFtpSentCreatedDirs.Contains(destDir))
             {
