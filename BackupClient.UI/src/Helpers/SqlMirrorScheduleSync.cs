@@ -151,14 +151,12 @@ public static class SqlMirrorScheduleSync
                  || string.Equals(t.TemplateTag, "SqlMirrorAutoFull", System.StringComparison.OrdinalIgnoreCase))
                 && setNames.Contains(t.SetName));
 
+            // After unregistering, the list is kept only as a source of old Ids, not as a set of
+            // tasks to delete again.
             foreach (var t in toUnregister)
             {
                 WindowsTaskSchedulerBridge.Unregister(t);
             }
-
-            // This runs after unregistering. The list is kept only as a source of old Ids, not as
-            // a set of tasks to delete again.
-            toUnregister.Clear();
 
             // The differential interval is held between 1 and 1439 minutes, so it always fits
             // within one day. For example, a total of 2000 minutes becomes 1439.
@@ -291,8 +289,8 @@ public static class SqlMirrorScheduleSync
     }
 
     /// <summary>
-    /// A missing file, unreadable JSON or a JSON null all give an empty list. Because of this, the
-    /// next save can overwrite a file that exists but could not be parsed.
+    /// A missing file or a JSON null gives an empty list. A file that exists but can't be read or
+    /// parsed throws, so the callers skip the save instead of writing an empty list over it.
     /// </summary>
     private static List<SchedulerTask> LoadTasks()
     {
@@ -309,7 +307,7 @@ public static class SqlMirrorScheduleSync
         }
         catch
         {
-            return new List<SchedulerTask>();
+            throw;
         }
     }
 
