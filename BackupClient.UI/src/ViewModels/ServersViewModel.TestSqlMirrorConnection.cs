@@ -394,11 +394,15 @@ namespace BackupClient.UI.ViewModels
                     Password = SqlMirrorPassword ?? string.Empty
                 };
                 // The target is queried in the database with the same name as the source, so the
-                // mirror is expected to keep the source database name.
+                // mirror is expected to keep the source database name. Through an agent the target
+                // is reached only from the agent's machine, which compares it during the mirror
+                // restore, so it is not queried from here.
                 var connTgt = SqlBackupService.BuildMirrorConnectionString(mirrorTarget, db);
-                var (okTgt, maxTgt, errTgt) = await SqlMirrorCatalogSnapshot
-                    .TryQueryDataFreshnessMaxAsync(connTgt, db, spec, ct)
-                    .ConfigureAwait(true);
+                var (okTgt, maxTgt, errTgt) = SqlMirrorViaAgent
+                    ? (false, null, "ajan üzerinden hedef SQL bu bilgisayardan sorgulanamaz; ajan, Mirror geri yüklemesinde karşılaştırır.")
+                    : await SqlMirrorCatalogSnapshot
+                        .TryQueryDataFreshnessMaxAsync(connTgt, db, spec, ct)
+                        .ConfigureAwait(true);
 
                 var sb = new System.Text.StringBuilder();
                 sb.Append("Profil: ").Append(sqlName).Append("\r\n");
