@@ -294,21 +294,14 @@ public static class SqlMirrorScheduleSync
     /// </summary>
     private static List<SchedulerTask> LoadTasks()
     {
-        try
+        var path = ClientPathsLayout.ResolveSchedulerTasksPathForReading();
+        if (!File.Exists(path))
         {
-            var path = ClientPathsLayout.ResolveSchedulerTasksPathForReading();
-            if (!File.Exists(path))
-            {
-                return new List<SchedulerTask>();
-            }
+            return new List<SchedulerTask>();
+        }
 
-            var json = File.ReadAllText(path);
-            return JsonSerializer.Deserialize<List<SchedulerTask>>(json, SchedulerTasksJsonOptions.ForFile) ?? new List<SchedulerTask>();
-        }
-        catch
-        {
-            throw;
-        }
+        var json = File.ReadAllText(path);
+        return JsonSerializer.Deserialize<List<SchedulerTask>>(json, SchedulerTasksJsonOptions.ForFile) ?? new List<SchedulerTask>();
     }
 
     private static void SaveTasks(List<SchedulerTask> tasks)
